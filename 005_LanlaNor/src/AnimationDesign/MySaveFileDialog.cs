@@ -1,0 +1,63 @@
+using System.Windows.Forms;
+using System.IO;
+
+namespace LanlaNor.AnimationDesign
+{
+	/// <summary>
+	/// A convieient wrapper for the saveFileDialog, that stores the directory
+	/// so you don't have to make up your own directory each time.
+	/// </summary>
+	public class MySaveFileDialog
+	{
+		private AbstractGraphicWindow graphicWindow;
+		private System.Windows.Forms.Form activateForm;
+
+		System.Windows.Forms.SaveFileDialog saveFileDialog;
+		public string FileName { get {return saveFileDialog.FileName;} }
+
+		public MySaveFileDialog(AbstractGraphicWindow graphicWindow, Form activateForm,  
+								bool usingStoredDirectory,
+								string initialDirectory, string  filter, int filterIndex, 
+								bool restoreDirectory)
+			: this (null, graphicWindow, activateForm, usingStoredDirectory, initialDirectory,
+					filter, filterIndex, restoreDirectory) {
+		}
+
+		public MySaveFileDialog(string fileNameIn, 
+								AbstractGraphicWindow graphicWindow, Form activateForm,  
+								bool usingStoredDirectory,
+			string initialDirectory, string filter, int filterIndex, 
+			bool restoreDirectory ) {
+
+			this.graphicWindow =graphicWindow;
+			this.activateForm = activateForm;
+
+			saveFileDialog = new SaveFileDialog();
+			// I had to add this, for the filter to operate properly,
+			// that is, even if you don't use a default file name.
+			saveFileDialog.FileName = fileNameIn;
+
+			// graphicWindow is read here only when usingStoredDirectory is true. ShowDialog still
+			// needs it to be non-null whenever the user presses OK.
+			if (usingStoredDirectory && graphicWindow.currentDirectory != null) {
+				saveFileDialog.InitialDirectory = graphicWindow.currentDirectory;
+			} else {	
+				saveFileDialog.InitialDirectory = initialDirectory;
+			}
+			saveFileDialog.Filter = filter;
+			saveFileDialog.FilterIndex = filterIndex;
+			saveFileDialog.RestoreDirectory = restoreDirectory;
+		}
+
+		public DialogResult ShowDialog() {
+			DialogResult result = saveFileDialog.ShowDialog();
+			if (result == DialogResult.OK) {
+				// The folder is stored on the shared graphic window, so later open and save
+				// dialogs start from it. The value is the process's current directory after the
+				// dialog closes.
+				graphicWindow.currentDirectory = Directory.GetCurrentDirectory();
+			}
+			return result;
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace LanlaNor {
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class BaseBorder {
+    }
+}
