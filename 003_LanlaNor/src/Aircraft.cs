@@ -8,7 +8,7 @@ using Device = Microsoft.DirectX.Direct3D.Device;
 
 namespace LanlaNor
 {
-    public abstract class Aircraft : BasicVisibleObjectAircraft
+    public abstract partial class Aircraft : BasicVisibleObjectAircraft
     {
         public float testA;
         public float testB;

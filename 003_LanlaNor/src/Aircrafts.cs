@@ -7,8 +7,6 @@ namespace LanlaNor
 	using Microsoft.DirectX.DirectSound;
 
 	using System.Windows.Forms;
-	using MyD3DUtility;
-	using MyCharacterClasses;
 
 	//---------------------------------------------------------------------------------------------
 	/// <summary>

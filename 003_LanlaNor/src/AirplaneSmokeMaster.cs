@@ -3,7 +3,6 @@ using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 using System.Collections;
 using System.Drawing;
-using CharacterClasses;
 
 namespace LanlaNor
 {

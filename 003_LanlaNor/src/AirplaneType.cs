@@ -61,7 +61,7 @@ namespace LanlaNor
 			efHandleBladeBlur= efBlade.GetTechnique("BladeBlur");
 			efHandleBladeNoBlur = efBlade.GetTechnique("BladeNoBlur");
 			efPart = Effect.FromFile(device,Application.StartupPath+"\\Media\\Aircraft\\BodyPart.fx",null,0,null);
-			efHandlePartNoBlur = efBlade.GetTechnique("NoBlur");
+			efHandlePartNoBlur = efPart.GetTechnique("NoBlur");
 			GraphicsStream adjacencyStream;
 			Mesh mesh = Mesh.FromFile(Application.StartupPath+"\\Media\\Aircraft\\roundplate.x",MeshFlags.Managed,device,out adjacencyStream);
 			using (Mesh cleanedMesh = Mesh.Clean(mesh,adjacencyStream,adjacencyStream))

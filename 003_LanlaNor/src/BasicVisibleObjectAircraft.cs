@@ -9,8 +9,6 @@ namespace LanlaNor
 	using Microsoft.DirectX.DirectInput;
 
 	using System.Windows.Forms;
-	using MyD3DUtility;
-	using MyCharacterClasses;
 	public  class BasicVisibleObjectAircraft
 	{
 		public BaseGraphicWindow graphicWindow;

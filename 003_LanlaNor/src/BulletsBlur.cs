@@ -3,8 +3,6 @@ using System.Windows.Forms;
 using Microsoft.DirectX.Direct3D;
 using Microsoft.DirectX.Direct3DX;
 using Microsoft.DirectX;
-using Microsoft.Samples.DirectX.UtilityToolkit;
-using VOrderFD601AircraftClassLibrary;
 
 namespace LanlaNor
 {

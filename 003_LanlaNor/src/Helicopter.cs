@@ -279,7 +279,7 @@ namespace LanlaNor
 		bool isMinusCAproachStarted=false;
 		bool isMinusCAproachReducing=false;
 		float minusCAproachLast=0;
-		public SmallRadarObject chasingTarget=null;
+		public SmallRadarObject chasingTarget;
 		bool isLevelingRaiseStarted=false;
 		float levelRaiseValue=0;
 		int levelingRaiseTickCount=0;
@@ -594,6 +594,18 @@ namespace LanlaNor
 			// rotation left it out.
 			swingrollAngle+=tempSwingRollIncrease;
 
+			theAPositon.Position=theAPositon.Position+vSpeed*(appTime-this.appTime);
+		}
+		/// <summary>
+		/// Helicopter style: the swing turns it about its own up axis without banking, and pitch
+		/// and roll tilt the rotor, whose thrust then moves it.
+		/// </summary>
+		private void UpdatePositionForInAir(float appTime){
+			float pitchAngleNow=pitchStrength*(appTime-this.appTime);
+			float swingAngleNow=SwingStrength*(appTime-this.appTime);
+			float rollAngleNow=rollStrength*(appTime-this.appTime);
+			lastSwingStrenth=swingStrength;
+			SetNewMatrixAfterMatrixRotations(0, swingAngleNow, 0, rollAngleNow, pitchAngleNow);
 			theAPositon.Position=theAPositon.Position+vSpeed*(appTime-this.appTime);
 		}
 		

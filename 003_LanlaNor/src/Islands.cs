@@ -3,7 +3,6 @@ using System.Collections;
 using Microsoft.DirectX.Direct3D;
 using Microsoft.DirectX.Direct3DX;
 using Microsoft.DirectX;
-using Microsoft.Samples.DirectX.UtilityToolkit;
 using Microsoft.Win32;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows.Forms;

@@ -3,7 +3,6 @@ using Microsoft.DirectX.Direct3D;
 using Microsoft.DirectX.DirectSound;
 using Microsoft.DirectX.Direct3DX;
 using Microsoft.DirectX;
-using Microsoft.Samples.DirectX.UtilityToolkit;
 using System.Collections;
 using Microsoft.Win32;
 using System.Diagnostics.CodeAnalysis;

@@ -8,7 +8,6 @@ namespace LanlaNor.AnimationPlay {
 	using Microsoft.DirectX.DirectInput;
 	using Microsoft.DirectX.DirectSound;
 	using System.Data;
-	using LanlaNor.CharacterClasses;
 	using LanlaNor.AnimationDesign;
 
 	public partial class AnimationPlayGraphicWindow : LanlaNor.BaseGraphicWindow {
@@ -482,13 +481,13 @@ namespace LanlaNor.AnimationPlay {
 											try {
 												mainAnimationInfo.isPrimaryAnimation = true;
 												mainAnimationInfo.BoneAction = AnimationStorer.CreacteBoneActionFromDataSet(dsCharacterList, dsCharacter, newCharacter, actionID, this, soundManager, null, false, false);
-												if (mainAnimationInfo.BoneAction.type==BoneAction.Type.Engage) {
+												ArrayList characterList;
+												ArrayList iconNameList;
+												ArrayList enganeAniInfoList;
+												if (mainAnimationInfo.BoneAction.type==BoneAction.Type.Engaged) {
 													if (dsEngagedAction==null) {
 														dsEngagedAction = AnimationStorer.GetEngageActionDataSet();
 													}
-													ArrayList characterList;
-													ArrayList iconNameList;
-													ArrayList enganeAniInfoList;
 													CreateEngagedCharacterAndAnimationInfos(characterInfo, (MainAnimationInfo)mainAnimationInfo, dsCharacterList, dsEngagedAction, out characterList, out iconNameList, out enganeAniInfoList);
 													// An engaged action lasts as long as its longest
 													// participant, for example main 120 and slaves 90

@@ -416,12 +416,12 @@ namespace LanlaNor.AnimationPlay
 						RenderTarget.Cursor=this.zoomViewCursor;						
 						break; 
 					}
-					case ViewNavigateType.Rotate:
+					case ViewNavigateType.SimpleRotate:
 					{
 						RenderTarget.Cursor=this.rotateViewCursor;
 						break; 
 					}
-					case ViewNavigateType.AdvanceRotate:
+					case ViewNavigateType.AdvancedRotate:
 					{
 						RenderTarget.Cursor=this.adVanceRotateViewCursor;						
 						break; 
@@ -787,6 +787,8 @@ namespace LanlaNor.AnimationPlay
 
 			// Animation Rotation & Movement
 			AnimationKeyBoardControl(keyboardState);
+			// M switches the jukebox on and off.
+			MusicKeyBoardControl(keyboardState);
 		}
 
 		private void AnimationKeyBoardControl(KeyboardState keyBoardState)
@@ -986,7 +988,7 @@ namespace LanlaNor.AnimationPlay
 					// defaults to one shot.
 					if (keyBoardState[Key.LeftAlt] || keyBoardState[Key.RightAlt])
 					{
-						selectedAnimationPlayStyle=AnimationInfo.PlayStyle.OneShotWithReady;
+						selectedAnimationPlayStyle=AnimationInfo.PlayStyle.OnceAndRetreat;
 					}
 					else if (keyBoardState[Key.LeftShift] || keyBoardState[Key.RightShift])
 					{
@@ -994,11 +996,11 @@ namespace LanlaNor.AnimationPlay
 					}
 					else if (keyBoardState[Key.LeftControl] || keyBoardState[Key.RightControl])
 					{
-						selectedAnimationPlayStyle=AnimationInfo.PlayStyle.RepeatLastFrame;
+						selectedAnimationPlayStyle=AnimationInfo.PlayStyle.Stop;
 					}
 					else
 					{
-						selectedAnimationPlayStyle=AnimationInfo.PlayStyle.OneShot;
+						selectedAnimationPlayStyle=AnimationInfo.PlayStyle.Once;
 					}
 					#endregion
 				}

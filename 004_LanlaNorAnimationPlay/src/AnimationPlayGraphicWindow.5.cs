@@ -6,14 +6,13 @@ using System.Collections;
 
 using Microsoft.DirectX.Direct3D;
 
-using BasicD3DClasses;
 
 namespace LanlaNor.AnimationPlay
 {
     	public partial class AnimationPlayGraphicWindow: BaseGraphicWindow
 	{
 
-        private class ObjectManipulateManager: ControlPanel 
+        private partial class ObjectManipulateManager: ControlPanel 
         {
                 /// <summary>
                 /// These values index the eight arrow buttons. The centre button has no entry here.
@@ -33,7 +32,7 @@ namespace LanlaNor.AnimationPlay
             /// A screen-space button with three looks: plain, highlighted on hover, and pressed
             /// while held. It is drawn as a sprite through the owning panel.
             /// </summary>
-            private class BaseButton: BaseControlUnit
+            private partial class BaseButton: BaseControlUnit
             {   
                 protected ObjectManipulateManager 
                     objectManipulateManager;

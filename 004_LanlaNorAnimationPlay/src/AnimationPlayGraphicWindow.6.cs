@@ -18,6 +18,10 @@ namespace LanlaNor.AnimationPlay {
 			// The character this class is currently managing the display of
 			public CharacterInfo CharacterInfo {
 				get { return this.characterInfo; }
+				set {
+					this.characterInfo = value;
+					BuildControlBars();
+				}
 			}
 
 			private AnimationControlBar.AnimationControlButton SelectedButton {
@@ -325,7 +329,7 @@ namespace LanlaNor.AnimationPlay {
 								// a left click changes into it at once. The style must be stored
 								// before SelectedButton is set, because setting it triggers
 								// DoAction, which reads animationChangeStyle.
-								this.highlightedButton.animationChangeStyle = (e.Button == MouseButtons.Right ? AnimationInfo.ChangeStyle.QueueOverCurrentStyle : AnimationInfo.ChangeStyle.ChangeIntoCurrentStyle);
+								this.highlightedButton.animationChangeStyle = (e.Button == MouseButtons.Right ? AnimationInfo.ChangeStyle.Wait : AnimationInfo.ChangeStyle.Instant);
 								// Going through the property selects the button, which clears its
 								// highlight and starts the animation change.
 								this.SelectedButton = this.highlightedButton;
@@ -363,7 +367,7 @@ namespace LanlaNor.AnimationPlay {
 			#endregion ControlPanel implementation
 
 			#region Special Other Buttons
-			private class AffectAllSpotButton {
+			private partial class AffectAllSpotButton {
 				protected AnimationControlManager animationControlManager;
 
 				public Point location;
@@ -485,7 +489,7 @@ namespace LanlaNor.AnimationPlay {
 				}
 			}
 
-			private class CharacterNameLabel {
+			private partial class CharacterNameLabel {
 				protected AnimationControlManager animationControlManager;
 
 				public Point location;
@@ -679,14 +683,14 @@ namespace LanlaNor.AnimationPlay {
 										animationControlButton.Selected = false;
 									}
 								}
-								// Only one bar with a body-locking bone action may show a
-								// selection at a time. Other locking bars have their buttons
+								// Only one bar with a body-locking (non-embedded) bone action may
+								// show a selection at a time. Other locking bars have their buttons
 								// cleared through the field rather than the property, so no
 								// recursion and no DoAction run for them.
-								if ((this.animationControlBar.aniInfo.BoneAction.type == BoneAction.Type.LockedByFirstInvokedCharacterChange) || (this.animationControlBar.aniInfo.BoneAction.type == BoneAction.Type.LockToBody)) {
+								if (this.animationControlBar.aniInfo.BoneAction.type != BoneAction.Type.Embeded) {
 									foreach (AnimationControlBar otherAnimationControlBar in this.animationControlBar.animationControlManager.animationControlBars) {
 										if (otherAnimationControlBar != this.animationControlBar) {
-											if ((otherAnimationControlBar.aniInfo.BoneAction.type == BoneAction.Type.LockedByFirstInvokedCharacterChange) || (otherAnimationControlBar.aniInfo.BoneAction.type == BoneAction.Type.LockToBody)) {
+											if (otherAnimationControlBar.aniInfo.BoneAction.type != BoneAction.Type.Embeded) {
 												foreach (AnimationControlButton animationControlButton in otherAnimationControlBar.animationControlButtons) {
 													animationControlButton.selected = false;
 												}

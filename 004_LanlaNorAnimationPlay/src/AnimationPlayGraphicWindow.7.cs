@@ -161,9 +161,9 @@ namespace LanlaNor.AnimationPlay
 					public AniStopButton(AnimationControlBar animationControlBar, Point location, Size size, Texture plainTx, Texture highlightedTx, Texture selectedTx)
 						: base(animationControlBar, location, size, plainTx, highlightedTx, selectedTx)
 					{
-						// Stop and once-and-retreat are offered only for PullOut bone actions, and
+						// Stop and once-and-retreat are offered only for embedded bone actions, and
 						// stay hidden for other animations.
-						visible = animationControlBar.aniInfo.BoneAction.type == BoneAction.Type.PullOut;
+						visible = animationControlBar.aniInfo.BoneAction.type == BoneAction.Type.Embeded;
 					}
 
 				} // AniStopButton
@@ -186,7 +186,7 @@ namespace LanlaNor.AnimationPlay
 					public AniOnceAndRetreatButton(AnimationControlBar animationControlBar, Point location, Size size, Texture plainTx, Texture highlightedTx, Texture selectedTx)
 						: base(animationControlBar, location, size, plainTx, highlightedTx, selectedTx)
 					{
-						visible = animationControlBar.aniInfo.BoneAction.type == BoneAction.Type.PullOut;
+						visible = animationControlBar.aniInfo.BoneAction.type == BoneAction.Type.Embeded;
 					}
 
 				} // AniOnceAndRetreatButton
@@ -202,7 +202,7 @@ namespace LanlaNor.AnimationPlay
 		
 		#region ** ObjectListBox
 
-		class ObjectListBox : BaseControl
+		partial class ObjectListBox : BaseControl
 		{
 			#region * member variables and functions
 
@@ -823,7 +823,7 @@ namespace LanlaNor.AnimationPlay
 
 		#region ** character object related classes
 
-		public class CharacterObject
+		public partial class CharacterObject
 		{
 			public MasterCharacterInfo characterInfo;
 

@@ -8,7 +8,6 @@ namespace LanlaNor.AnimationPlay
     using Microsoft.DirectX;
     using Microsoft.DirectX.DirectInput;
     using Microsoft.DirectX.DirectSound;
-    using CharacterPlays;
     using Microsoft.Win32;
     using System.Collections;
     using System.ComponentModel;
@@ -793,12 +792,12 @@ namespace LanlaNor.AnimationPlay
             // for all objects
             foreach (CharacterObject scObject in playSet.characters)
             {
-                scObject.characterInfo.Update(localAppTime, this);
+                scObject.characterInfo.Update(localAppTime, this, false);
             }
 
             foreach (MasterCharacterInfo scObject in extraCharacterInfos)
             {
-                scObject.Update(localAppTime, this);
+                scObject.Update(localAppTime, this, false);
             }
 
             // Pause aniamtion objects outside of boundary

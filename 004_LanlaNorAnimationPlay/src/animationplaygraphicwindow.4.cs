@@ -517,15 +517,15 @@ namespace LanlaNor.AnimationPlay
 
 			                    if (underCursorBtn == rotationViewBtn)
 			                    {
-			                        graphicWindow.viewNavigateType = ViewNavigateType.RotationViewNavigate;
+			                        graphicWindow.viewNavigateType = ViewNavigateType.SimpleRotate;
 			                    }
 			                    else if (underCursorBtn == panViewBtn)
 			                    {
-			                        graphicWindow.viewNavigateType = ViewNavigateType.PanViewNavigate;
+			                        graphicWindow.viewNavigateType = ViewNavigateType.Pan;
 			                    }
 			                    else if (underCursorBtn == zoomViewBtn)
 			                    {
-			                        graphicWindow.viewNavigateType = ViewNavigateType.ZoomViewNavigate;
+			                        graphicWindow.viewNavigateType = ViewNavigateType.Zoom;
 			                    }
 			                }
 			            }

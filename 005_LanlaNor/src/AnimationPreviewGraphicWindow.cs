@@ -6,7 +6,6 @@ using Microsoft.DirectX.Direct3D;
 using Microsoft.DirectX.DirectSound;
 using System.Windows.Forms;
 using LanlaNor.AnimationDesign;
-using CharacterClasses;
 namespace LanlaNor
 {
 	public class AnimationPreviewGraphicWindow : BaseGraphicWindow

@@ -1140,9 +1140,9 @@ namespace LanlaNor
         }
 
 
-        public void OnViewParameterChanged(Vector3 vLookAtPtToEye, Vector3 vEyeLookAtPt, Vector3 vEyeUp)
+        protected override void OnViewParameterChanged(Vector3 vNewEyePoint, Vector3 vEyeLookAtPt, Vector3 vEyeUp)
         {
-            this.vLookAtPtToEye = vLookAtPtToEye;
+            this.vLookAtPtToEye = vEyeLookAtPt - vNewEyePoint;
             vEyePt = vEyeLookAtPt - vLookAtPtToEye;
             this.vEyeLookAtPt = vEyeLookAtPt;
             this.vEyeUp = vEyeUp;
@@ -1152,6 +1152,26 @@ namespace LanlaNor
             UpdateEnvironmentView();      
         }
 
+
+        /// <summary>
+        /// From the look-at point to the eye, negated: the eye sits at vEyeLookAtPt - vLookAtPtToEye.
+        /// </summary>
+        protected Vector3 vLookAtPtToEye;
+        private KeyboardViewState kbv = new KeyboardViewState();
+
+        private class KeyboardViewState
+        {
+            public bool anyPanMode;
+        }
+
+        /// <summary>
+        /// Builds the view from vEyePt, vEyeLookAtPt and vEyeUp and redraws.
+        /// </summary>
+        protected void UpdateEnvironmentView()
+        {
+            base.OnViewParameterChanged(vEyePt, vEyeLookAtPt, vEyeUp);
+            UpdateView();
+        }
 
         public void SetEyeViewByEyeVector(Vector3 vLookAtPtToEye, 
             Vector3 vEyeLookAtPt, Vector3 vEyeUp)
@@ -1597,7 +1617,7 @@ namespace LanlaNor
                 // 2.0000 s and the timer now at 2.0004 s, the gap of 0.0004 s is under 0.001 s, so
                 // this frame is skipped and lastPresentTime is left as it was.
                 faNumber = 1000 ;
-                tempTime = DXUtil.Timer(DirectXTimer.GetAccurateTime) ;
+                tempTime = DXUtil.Timer(DirectXTimer.GetAbsoluteTime) ;
                 if (tempTime - lastPresentTime < 1.0f / faNumber)
                 {
                     return ;
@@ -2099,7 +2119,7 @@ namespace LanlaNor
 		/// </summary>
 		private void UpdateStats()
 		{			
-			float s = DXUtil.Timer(DirectXTimer.GetAccurateTime);
+			float s = DXUtil.Timer(DirectXTimer.GetAbsoluteTime);
 			frames ++ ;
 			if (s - lastTime > 1.0f)
 			{
@@ -2410,6 +2430,72 @@ namespace LanlaNor
 			}
         }
 
+        /// <summary>
+        /// Reads back what SaveCustomSettings wrote, once "Initialized" is there. Lights and head
+        /// light take effect when the lights are made; a value that is missing keeps its default.
+        /// </summary>
+        protected virtual void RetrieveCustomSettings()
+        {
+            if (registryPath == null)
+            {
+                return;
+            }
+            RegistryKey key = null;
+            try
+            {
+                key = Registry.LocalMachine.OpenSubKey(registryPath);
+                if (key == null || string.Compare("True", (string)key.GetValue("Initialized"), true) != 0)
+                {
+                    return;
+                }
+                VolumeScale = float.Parse((string)key.GetValue("VolumeScale"));
+                sceneWindowBackColor = Color.FromArgb(int.Parse((string)key.GetValue("SceneColor")));
+                GlobalAmbientColor = Color.FromArgb(int.Parse((string)key.GetValue("GlobalAmbientColor")));
+                headLightOnFromCustomSetting = (string)key.GetValue("HeadLightOn") == "True";
+
+                firstLightEnabled = (string)key.GetValue("FirstLightEnabled") == "True";
+                firstLightColor = Color.FromArgb(int.Parse((string)key.GetValue("FirstLightColor")));
+                firstLightColorAmbient = Color.FromArgb(int.Parse((string)key.GetValue("FirstLightColorAmbient")));
+                firstLightColorSpecular = Color.FromArgb(int.Parse((string)key.GetValue("FirstLightColorSpecular")));
+                secondLightEnabled = (string)key.GetValue("SecondLightEnabled") == "True";
+                secondLightColor = Color.FromArgb(int.Parse((string)key.GetValue("SecondLightColor")));
+                secondLightColorAmbient = Color.FromArgb(int.Parse((string)key.GetValue("SecondLightColorAmbient")));
+                secondLightColorSpecular = Color.FromArgb(int.Parse((string)key.GetValue("SecondLightColorSpecular")));
+                thirdLightEnabled = (string)key.GetValue("ThirdLightEnabled") == "True";
+                thirdLightColor = Color.FromArgb(int.Parse((string)key.GetValue("ThirdLightColor")));
+                thirdLightColorAmbient = Color.FromArgb(int.Parse((string)key.GetValue("ThirdLightColorAmbient")));
+                thirdLightColorSpecular = Color.FromArgb(int.Parse((string)key.GetValue("ThirdLightColorSpecular")));
+
+                firstLightDir = new Vector3(float.Parse((string)key.GetValue("FirstLightDirX")),
+                    float.Parse((string)key.GetValue("FirstLightDirY")), float.Parse((string)key.GetValue("FirstLightDirZ")));
+                secondLightDir = new Vector3(float.Parse((string)key.GetValue("SecondLightDirX")),
+                    float.Parse((string)key.GetValue("SecondLightDirY")), float.Parse((string)key.GetValue("SecondLightDirZ")));
+                thirdLightDir = new Vector3(float.Parse((string)key.GetValue("ThirdLightDirX")),
+                    float.Parse((string)key.GetValue("ThirdLightDirY")), float.Parse((string)key.GetValue("ThirdLightDirZ")));
+
+                if (floor != null)
+                {
+                    floor.Visible = (string)key.GetValue("FloorVisible") == "True";
+                    floor.textureCharacterID = int.Parse((string)key.GetValue("FloorTxCharacterID"));
+                    floor.textureMeshID = int.Parse((string)key.GetValue("FloorTxMeshID"));
+                    floor.textureHasAlpha = (string)key.GetValue("FloorTxHasAlpha") == "True";
+                    floor.SetMaterialTransparency(int.Parse((string)key.GetValue("FloorAlpha")));
+                    floor.isNormalMap = (string)key.GetValue("FloorNormallMaping") == "True";
+                    floor.tile = int.Parse((string)key.GetValue("FloorTile"));
+                }
+            }
+            catch
+            {
+            }
+            finally
+            {
+                if (key != null)
+                {
+                    key.Close();
+                }
+            }
+        }
+
     # region LightManager
 
         /// <summary>
@@ -2471,6 +2557,24 @@ namespace LanlaNor
             {
                 cleared = true;
                 graphicWindow.OnLightManagerDeactivated();
+            }
+
+            /// <summary>
+            /// Draws the arrows of the enabled lights on a sphere around the look-at point, a third
+            /// of the way to the eye; nothing while cleared.
+            /// </summary>
+            public void Render()
+            {
+                if (cleared || arrow == null)
+                {
+                    return;
+                }
+                circleRadius = (graphicWindow.vEyePt - graphicWindow.vEyeLookAtPt).Length() / 3f;
+                float scaleForArrow = circleRadius / 5f;
+                foreach (LightObject lightObj in lights)
+                {
+                    lightObj.Render(circleRadius, scaleForArrow);
+                }
             }
 
             public void OnMouseUp(object sender, System.Windows.Forms.MouseEventArgs e)

@@ -66,6 +66,21 @@ namespace LanlaNor
 		private Material unSelectedMaterialSwingSpinSet;
 
 		/// <summary>
+		/// Highlighted in yellow when selected, grey otherwise, at the default bone size 0.9.
+		/// </summary>
+		public BoneSwingArrow(BaseGraphicWindow graphicWindow)
+		{
+			this.graphicWindow = graphicWindow;
+			selectedMaterial.Diffuse = Color.Yellow;
+			selectedMaterial.Ambient = selectedMaterial.Diffuse;
+			unSelectedMaterialSwingSpinSet.Diffuse = Color.Gray;
+			unSelectedMaterialSwingSpinSet.Ambient = unSelectedMaterialSwingSpinSet.Diffuse;
+			parentMatrix = Matrix.Identity;
+			matrix = Matrix.Identity;
+			SetScale(0.9f, 0);
+		}
+
+		/// <summary>
 		/// Chains to the single-argument constructor first, then gives the unselected material the
 		/// passed colour for both diffuse and ambient.
 		/// </summary>

@@ -18,6 +18,60 @@ namespace LanlaNor
 		private static float arrowRadius;
 
     private float scale = 0.9f;
+    private const int numSegments = 12;
+
+    /// <summary>
+    /// A cone of length 1 along +Z, tip at z = 1, base of radius 0.3 at z = 0.
+    /// </summary>
+    public ConeArrow(BaseGraphicWindow graphicWindow)
+    {
+      this.graphicWindow = graphicWindow;
+      normalMaterial.Diffuse = System.Drawing.Color.LightGray;
+      normalMaterial.Ambient = System.Drawing.Color.LightGray;
+      hilightedMaterial.Diffuse = System.Drawing.Color.Yellow;
+      hilightedMaterial.Ambient = System.Drawing.Color.Yellow;
+
+      if (triangleList == null)
+      {
+        Vector3 tip = new Vector3(0, 0, 1);
+        Vector3 baseCenter = new Vector3(0, 0, 0);
+        Vector3[] rim = new Vector3[numSegments];
+        for (int i = 0; i < numSegments; i++)
+        {
+          double a = 2 * Math.PI * i / numSegments;
+          rim[i] = new Vector3(0.3f * (float)Math.Cos(a), 0.3f * (float)Math.Sin(a), 0);
+        }
+        triangleList = new SurfaceTriangle[2 * numSegments];
+        verts = new CustomVertex.PositionNormal[triangleList.Length * 3];
+        indices = new short[verts.Length];
+        for (int i = 0; i < numSegments; i++)
+        {
+          Vector3 r0 = rim[i];
+          Vector3 r1 = rim[(i + 1) % numSegments];
+          SetTriangle(2 * i, r1, r0, tip);
+          SetTriangle(2 * i + 1, r0, r1, baseCenter);
+        }
+        arrowCenterPt = new Vector3(0, 0, 0.5f);
+        arrowRadius = (float)Math.Sqrt(0.3f * 0.3f + 0.5f * 0.5f);
+      }
+    }
+
+    private static void SetTriangle(int index, Vector3 p0, Vector3 p1, Vector3 p2)
+    {
+      SurfaceTriangle triangle = new SurfaceTriangle();
+      triangle.vPt0 = p0;
+      triangle.vPt1 = p1;
+      triangle.vPt2 = p2;
+      SurfaceTriangle.SetProperties(triangle);
+      triangleList[index] = triangle;
+      Vector3[] pts = { p0, p1, p2 };
+      for (int k = 0; k < 3; k++)
+      {
+        verts[index * 3 + k].SetPosition(pts[k]);
+        verts[index * 3 + k].SetNormal(triangle.vNormal);
+        indices[index * 3 + k] = (short)(index * 3 + k);
+      }
+    }
     /// <summary>
     /// The caller passes the same matrix used for Render, so picking and drawing use one transform.
     /// </summary>

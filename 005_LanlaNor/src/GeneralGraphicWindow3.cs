@@ -48,6 +48,24 @@ namespace LanlaNor
         #endregion
         #endregion
 
+        public GeneralGraphicWindow3(GraphicForm mainForm, Control ourRenderTarget)
+            : base(mainForm, ourRenderTarget)
+        {
+            this.isSimplyTypeGraphicWindow = true;
+            this.viewControlManager = new ViewControlManager(this);
+
+            this.normalCursor = Cursors.Arrow;
+            this.myCursor = normalCursor;
+            this.mouseUpCursor = normalCursor;
+            this.RenderTarget.Cursor = normalCursor;
+            this.rotateViewCursor =
+                new Cursor(Application.StartupPath + "\\Media\\AnimationDesign\\Cursors\\rotationViewCursor.cur");
+            this.panViewCursor =
+                new Cursor(Application.StartupPath + "\\Media\\AnimationDesign\\Cursors\\panViewCursor.cur");
+            this.zoomViewCursor =
+                new Cursor(Application.StartupPath + "\\Media\\AnimationDesign\\Cursors\\zoomViewCursor.cur");
+        }
+
         #region protect methods
 
         #region overrides

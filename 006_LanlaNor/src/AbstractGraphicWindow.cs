@@ -1874,7 +1874,7 @@ namespace LanlaNor
                 return result;
             }
         }
-        private CharacterManager characterManager;
+        private CharacterManager characterManager = new CharacterManager();
 
         // Since Terrain charecter must get be accessed instantly and frequently, accessing such characters from whole characters must be avoided.
         // So we have this flag field for marking whether someting we should contain terrain charcters.

@@ -1,6 +1,4 @@
 using System.Windows.Forms;
-using Y3DConstants;
-using Y3DEnums;
 
 namespace LanlaNor
 {

@@ -8,7 +8,7 @@ using Microsoft.DirectX.Direct3D;
 
 namespace LanlaNor
 {
-	public class BaseCharacterHolder
+	public partial class BaseCharacterHolder
 	{
 		public class FrameInfo
 		{

@@ -3,7 +3,6 @@ using System.Collections;
 
 using Microsoft.DirectX;
 using Microsoft.DirectX.DirectSound;
-using GlobalUtilities;
 
 namespace LanlaNor
 {

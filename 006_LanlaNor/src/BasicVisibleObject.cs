@@ -35,6 +35,20 @@ namespace LanlaNor
 		public	bool					isInVertexMode;									
 		#endregion
 
+		public BasicVisibleObject()
+		{
+		}
+
+		/// <summary>
+		/// An object of the window, unscaled at the origin.
+		/// </summary>
+		public BasicVisibleObject(AbstractGraphicWindow graphicWindow)
+		{
+			this.graphicWindow = graphicWindow;
+			vScale = new Vector3(1, 1, 1);
+			baseMatrix = Matrix.Identity;
+		}
+
 		#region 获得中点的位置
 		/// <summary>
 		/// 获得中点的位置

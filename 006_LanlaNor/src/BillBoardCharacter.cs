@@ -7,7 +7,6 @@ using Microsoft.DirectX.Direct3D;
 using System.Data;
 using System.Windows.Forms;
 using System.IO;
-using LanlaNor.TexturePackAttributes;
 
 namespace LanlaNor
 {
@@ -319,7 +318,7 @@ namespace LanlaNor
             renderFrontFaceFirstInNoneCullMode = false;
         }
 
-        public override System.IO.MemoryStream GetSkinSpecificData(BoneAction boneAction)
+        public System.IO.MemoryStream GetAnimationSepecialDataSetStream(BoneAction boneAction)
         {
             BillBoardCharacterAnimation bilboardAction = (BillBoardCharacterAnimation)boneAction;
             DataSet ds = BillBoardCharacter.GenerateAnimationSepecialDataSet(TypeName);

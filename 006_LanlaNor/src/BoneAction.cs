@@ -168,7 +168,7 @@ namespace LanlaNor
 
         public bool lightingEnabled;
 
-        public Microsoft.DirectX.Direct3D.Cull faceCullMode = Microsoft.DirectX.Direct3D.Cull.Counterclockwise;
+        public Microsoft.DirectX.Direct3D.Cull faceCullMode = Microsoft.DirectX.Direct3D.Cull.CounterClockwise;
 
         /// <summary>
         /// attaching to curve 상황일 때

@@ -435,7 +435,7 @@ namespace LanlaNor
             this.frameRoot.Name = FrameRootDefaultName;
             // The quarter turn about Y swings the root's +X view axis round a right angle inside
             // the character.
-            this.frameRoot.TransformationMatrix = Matrix.RotationY(Rapi.Pi/2.0f);
+            this.frameRoot.TransformationMatrix = Matrix.RotationY((float)Math.PI/2.0f);
             this.frameRoot.TransformMatrixPrev = this.frameRoot.TransformationMatrix;
 
             FrameDerived frame =  new FrameDerived();
@@ -535,7 +535,7 @@ namespace LanlaNor
                         Matrix gitteringMatrice = influenceMatrice * Matrix.Translation(explosionGravity * downTime * downDirInObj);
                         Vector3 posOrigInWorld = Vector3.TransformCoordinate(Vector3.Empty, gitteringMatrice*Matrix);
 
-                        FieldData fieldData = graphicWindow.GroundHeightField(posOrigInWorld.X, posOrigInWorld.Y, posOrigInWorld.Z);
+                        PhisicalPoint fieldData = graphicWindow.GroundHeightField(posOrigInWorld.X, posOrigInWorld.Y, posOrigInWorld.Z);
                         float distanceFromGround = posOrigInWorld.Y - fieldData.height;
                         // A position below the ground is lifted back up to the ground height.
                         if( distanceFromGround < 0.0f)

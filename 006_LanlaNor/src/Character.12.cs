@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using Microsoft.DirectX.Direct3D;
 
-using LanlaNor.Animating;
 
 namespace LanlaNor
 {

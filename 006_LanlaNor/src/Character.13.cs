@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using SI = LanlaNor.Global;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 

@@ -3,10 +3,8 @@ namespace LanlaNor
     using System;
     using System.Collections;
     using System.Drawing;
-    using MGui.Datatypes;
     using Microsoft.DirectX;
     using Microsoft.DirectX.Direct3D;
-    using Direct3D;
 
 
     public partial class Character : BasicVisibleObject

@@ -551,7 +551,7 @@ namespace LanlaNor
 								// re-evaluated from time 0. The string-constraint list is restored
 								// afterwards, so the time-0 search does not replace it.
 								ArrayList prevStringConstraintCharacters = this.stringConstraintCharacters;
-								this.FindStringConstraintCharacters(this, 0f, graphicWindow.containedCharacters);
+								FindStringConstraintCharacters(this, 0f, graphicWindow.containedCharacters);
 								this.UpdateCharacterDetail(0f, currentTimeScalerReading, ref timeScalerReadingSaved, true, true, isPlayingAnimation, isGoFreeAnimation, true, isSettingFreeFall);
 								this.stringConstraintCharacters = prevStringConstraintCharacters;
 							}

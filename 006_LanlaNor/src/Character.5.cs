@@ -7,16 +7,16 @@ using Microsoft.DirectX.Direct3D;
 namespace LanlaNor{
 	public partial class Character: BasicVisibleObject
 	{
-		public static void SetIKFramesPoses_CommonIKZAxis_NotUsed(BasicVisibleObject.FrameDerived endEffectFrame, ReferenceMatrix targetCombineMat, bool performWithinBoundryOnly)
+		public static void SetIKFramesPoses_CommonIKZAxis_NotUsed(FrameDerived endEffectFrame, ReferenceMatrix targetCombineMat, bool performWithinBoundryOnly)
 		{
 			// The goal point is expressed in the IK plane's local space; its Y component is the
 			// offset that pinLen measures below.
 			Microsoft.DirectX.Vector3 v = Microsoft.DirectX.Vector3.TransformCoordinate(endEffectFrame.ikInfo.goalPt, Microsoft.DirectX.Matrix.Invert(endEffectFrame.ikInfo.ikPlaneMatrix.matrix) );
 
-			BasicVisibleObject.FrameDerived masterFrame = endEffectFrame.ikInfo.masterRigFrame;
-			BasicVisibleObject.FrameDerived slaveFrame = endEffectFrame.ikInfo.slaveRigFrame;
-			BasicVisibleObject.FrameDerived fixedFrame = endEffectFrame.ikInfo.fixedRigFrame;
-			BasicVisibleObject.FrameDerived controlFrame = endEffectFrame.ikInfo.controlRigFrame;
+			FrameDerived masterFrame = endEffectFrame.ikInfo.masterRigFrame;
+			FrameDerived slaveFrame = endEffectFrame.ikInfo.slaveRigFrame;
+			FrameDerived fixedFrame = endEffectFrame.ikInfo.fixedRigFrame;
+			FrameDerived controlFrame = endEffectFrame.ikInfo.controlRigFrame;
 			bool offset = endEffectFrame.ikInfo.isCenterBoneOffSetRigging;
 
 			Vector3 target;
@@ -364,7 +364,7 @@ namespace LanlaNor{
 		/// <summary>
 		/// This forwards to SetIKFramesPoses_New with null for its third argument.
 		/// </summary>
-		public static bool SetIKFramesPoses(BasicVisibleObject.FrameDerived endEffectFrame, ReferenceMatrix targetCombineMat, bool performWithinBoundryOnly)
+		public static bool SetIKFramesPoses(FrameDerived endEffectFrame, ReferenceMatrix targetCombineMat, bool performWithinBoundryOnly)
 		{
 			return SetIKFramesPoses_New(endEffectFrame, targetCombineMat, null, performWithinBoundryOnly);
 		}

@@ -291,7 +291,7 @@ namespace LanlaNor
         public void InitializeBasicInfo()
         {
             this.SetFrameAdditionalProperies(this.frameRoot, null);
-            this.SetBoneNature(this);
+            SetBoneNature(this);
             // A specular power of -1 means none is set, so the material is left alone.
             if (this.SpecularPower != -1)
             {
@@ -301,7 +301,7 @@ namespace LanlaNor
             {
                 this.InitializeMeshExplosionData();
             }
-            this.SetupHelpingFrameInfos(this);
+            SetupHelpingFrameInfos(this);
             // A frame affects animation when it, or any frame it contains, has a skin or a static
             // mesh.
             if ((this.isInDesignMode || this.isForExtractingAnimation) || this.isImportingCharacter)

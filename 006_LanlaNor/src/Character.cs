@@ -178,37 +178,37 @@ namespace LanlaNor
 
         #region //base materials
 
-        private static Material boneSelectedMaterial = null;
-        private static Material boneParentSelectedMaterial = null;
+        private static Material boneSelectedMaterial;
+        private static Material boneParentSelectedMaterial;
 
-        protected static Material boneCharacterUnSelectedMaterial = null;
-        protected static Material boneCharacterSelectedMaterial = null;
+        protected static Material boneCharacterUnSelectedMaterial;
+        protected static Material boneCharacterSelectedMaterial;
 
-        private static Material boneSupportMaterial = null;
-        private static Material boneSupportMaterialDark = null;
+        private static Material boneSupportMaterial;
+        private static Material boneSupportMaterialDark;
         
-        private static Material boneSelectedAndSupportMaterial = null;
+        private static Material boneSelectedAndSupportMaterial;
         
-        private static Material boneSelectedForScalingMaterial = null;
-        private static Material boneSelectedForScalingHighlightMaterial = null;
+        private static Material boneSelectedForScalingMaterial;
+        private static Material boneSelectedForScalingHighlightMaterial;
 
-        private static Material boneSelectedForParentMaterial = null;
-        private static Material boneSelectedForParentHighlightMaterial = null;
+        private static Material boneSelectedForParentMaterial;
+        private static Material boneSelectedForParentHighlightMaterial;
 
-        private static Material boneVirtualMaterialSelected = null;
-        private static Material boneVirtualMaterialUnselected = null;
+        private static Material boneVirtualMaterialSelected;
+        private static Material boneVirtualMaterialUnselected;
 
-        private static Material boneSkinSelectedMaterial = null;
-        protected static Material transparentMaterialUnselected = null;
+        private static Material boneSkinSelectedMaterial;
+        protected static Material transparentMaterialUnselected;
 
-        protected static Material transParentMaterialSelected = null;
+        protected static Material transParentMaterialSelected;
 
-        protected static Material grayMaterialSelected = null;
-        protected static Material grayMaterialUnselected = null;
+        protected static Material grayMaterialSelected;
+        protected static Material grayMaterialUnselected;
         
-        private static Material backFacingFaceMaterial = null;
+        private static Material backFacingFaceMaterial;
 
-        protected static Material WireFrameMaterial = null;
+        protected static Material WireFrameMaterial;
         #endregion
 
         private static VertexBufferContainer shadowVertexBufferContainer = null;

@@ -1,5 +1,3 @@
-using LanlaNor.GraphicsDevice;
-using DatabaseCharacterDataConnector;
 using System.Collections;
 using System.Drawing;
 using System.Windows.Forms;

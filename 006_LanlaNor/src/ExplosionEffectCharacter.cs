@@ -12,7 +12,7 @@ using System.IO;
 namespace LanlaNor
 {
     [Character("ExplosionObject", IsEffectObject = true, CanHaveMultipleSkin = false)]
-    public class ExplosionEffectCharacter : ParticleEffectCharacter
+    public partial class ExplosionEffectCharacter : ParticleEffectCharacter
     {
         private static void SetSpecialAnimationData(Character characterIn, System.IO.MemoryStream st, BoneAction boneAction, out IUseTexcturePack txUser, out string txCharacterGuid, out string txMeshGuid)
         {
@@ -620,7 +620,7 @@ namespace LanlaNor
             }
         }
 
-        public class ExplosionEffectStep : EffectStep
+        public partial class ExplosionEffectStep : EffectStep
         {
             private class ParticleUnit
             {

@@ -8,7 +8,6 @@ using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 using Microsoft.DirectX.DirectSound;
 
-using LanlaNor.Cartoon;
 
 namespace LanlaNor
 {

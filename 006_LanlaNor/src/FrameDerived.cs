@@ -121,6 +121,20 @@ namespace LanlaNor
         /// </summary>
         private FrameActionSettingProperty frameActionSettingProperty;      // encapsulating all the runtime animation related properties
 
+        /// <summary>
+        /// A new frame has its own runtime state, unit scale and identity matrices.
+        /// </summary>
+        public FrameDerived()
+        {
+            frameActionSettingProperty = new FrameActionSettingProperty();
+            vScale = new Vector3(1f, 1f, 1f);
+            freshScale = 1f;
+            freshScaleLength = 1f;
+            transformPrev = Matrix.Identity;
+            combined = Matrix.Identity;
+            combinedMatToChildren = Matrix.Identity;
+        }
+
         public FrameActionStep currentStep { get { return frameActionSettingProperty.currentStep; } set { frameActionSettingProperty.currentStep = value; } }
         /// <summary>
         /// Clearing the step makes the next animation update start from the beginning rather than

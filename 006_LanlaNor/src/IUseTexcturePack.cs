@@ -1,4 +1,3 @@
-using GlobalUtilities;
 
 namespace LanlaNor
 {

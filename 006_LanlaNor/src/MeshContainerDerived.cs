@@ -8,7 +8,7 @@ using Microsoft.DirectX.Direct3D;
 namespace LanlaNor
 {
 	/// Mesh container class, derived from mesh container.
-	public class MeshContainerDerived:Microsoft.DirectX.Direct3D.MeshContainer
+	public partial class MeshContainerDerived:Microsoft.DirectX.Direct3D.MeshContainer
 	{
 		public Character character;
 		

@@ -30,7 +30,7 @@ namespace LanlaNor {
 			techniqueNames[0]="TFlame";
 			techniqueNames[1]="TSmoke";
 			effectContainer=new EffectContainer(effectFile, techniqueNames);
-			defaultTextureContainer=new GeneralTextureContainer("Media\\Particle\\particle.bmp");
+			defaultTextureContainer=new GeneralTextureContainer("Media\\Particle\\Particle.bmp");
 			devices=new ArrayList();
 		}
 

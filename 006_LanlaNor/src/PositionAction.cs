@@ -1,4 +1,3 @@
-using LanlaNor.GraphicsExecution;
 using Microsoft.DirectX;
 using System;
 using System.Collections;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Windows.Forms;
 using Microsoft.DirectX.Direct3D;
 using Microsoft.DirectX;
-using XPaint3D;
 using System.Collections;
 using System.Drawing;
 

@@ -3,7 +3,7 @@ namespace LanlaNor
 	/// <summary>
 	/// Holds raw sound file bytes; it is a container, not a visible mesh.
 	/// </summary>
-	[CharacterAttributeAttribute("SoundContainerObject", IsSoundContainerObject=true, IsPlayVisible=false)]
+	[CharacterAttribute("SoundContainerObject", IsSoundContainerObject=true, IsPlayVisible=false)]
 	public class SoundContainerCharacter : Character
 	{
 		public byte[] soundFileBytes;

@@ -63,7 +63,7 @@ namespace LanlaNor
         public bool smothFinish = true;
     }
 
-    public class BoneActionStep : BaseStep
+    public partial class BoneActionStep : BaseStep
     {
         public FrameDerived frameAttachTo;
 
@@ -74,7 +74,12 @@ namespace LanlaNor
             PivotBind,
             SurfaceBind,
             InAir,
-            ConstraintFree
+            ConstraintFree,
+            Stand,
+            Static = Stand,
+            StandardBind,
+            Fix,
+            SingleEnd
         }
 
         public Style style = Style.ConstraintFree;
@@ -825,6 +830,17 @@ namespace LanlaNor
         /// <summary>
         /// Changes the shared default for every instance, not just one setting.
         /// </summary>
+        /// <summary>
+        /// A key at rest: identity matrix, unit scale, and the parent boundary angle the program
+        /// currently starts keys with.
+        /// </summary>
+        public BoneActionSettings()
+        {
+            matrix = Matrix.Identity;
+            vScale = new Vector3(1f, 1f, 1f);
+            parentBoundaryAngle = parentBoundaryAngleStatic;
+        }
+
         public static void ZeroParentBoundaryAngleDefaultValue()
         {
             parentBoundaryAngleStatic = 0;

@@ -5,7 +5,7 @@ namespace LanlaNor
 	/// <summary>
 	/// Holds texture bytes and one TexturePack per mesh GUID; not shown during play.
 	/// </summary>
-	[CharacterAttributeAttribute("TextureContainerObject", IsTextureContainerObject=true, IsPlayVisible=false)]
+	[CharacterAttribute("TextureContainerObject", IsTextureContainerObject=true, IsPlayVisible=false)]
 	public class TextureContainerCharacter : Character
 	{
 		public byte[] textureFileBytes;

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
-using Y3DConstants;
 
 namespace LanlaNor
 {

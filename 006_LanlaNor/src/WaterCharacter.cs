@@ -834,7 +834,7 @@ namespace LanlaNor
 
 						// avoid going into the ground
 						Vector3	checkPoint = Vector3.TransformCoordinate(Vector3.Empty, m * this.Matrix);
-						GroundPointInfo info = this.graphicWindow.GroundHeightField(
+						PhisicalPoint info = this.graphicWindow.GroundHeightField(
 							checkPoint.X, checkPoint.Y, checkPoint.Z);
 
 						float heightFromE2G = checkPoint.Y - info.height;

@@ -8,7 +8,6 @@ using Microsoft.DirectX.Direct3D;
 using System.Threading;
 using System.ComponentModel;
 using LanlaNor;
-using LanlaNor.ModelFileSerializer;
 
 
 

@@ -65,7 +65,7 @@ namespace LanlaNor.AnimationDesign
 		/// design mode wins over the character count. One character gives Standard, and two or more
 		/// give Engaged.
 		/// </summary>
-		public AnimationSaveForm(Character character, bool designModeForEmbeded, string animationName, float secondsPerScale, LanlaNor.My3D.Embedment.BaseGraphicWindow graphicWindow, FrontOperationForm parentForm) : base(graphicWindow, parentForm)
+		public AnimationSaveForm(Character character, bool designModeForEmbeded, string animationName, float secondsPerScale, BaseGraphicWindow graphicWindow, FrontOperationForm parentForm) : base(graphicWindow, parentForm)
 		{
 			//
 			// Required for Windows Form Designer support
@@ -85,7 +85,7 @@ namespace LanlaNor.AnimationDesign
 
             else if (designModeForEmbeded)
             {
-                actionType = BoneAction.Type.Embed;
+                actionType = BoneAction.Type.Embeded;
             }
             else if (graphicWindow.containedCharacters.Count == 1)
             {
@@ -480,7 +480,7 @@ namespace LanlaNor.AnimationDesign
                         // of the behaviour, not decoration.
                         if ((bool)engageRow["IsIntrinsic"])
                         {
-                            l3Node.NodeFont = new Font(treeView1.Font.FontFamily.Name, treeView1.Font.SizeInPoints,
+                            l3Node.NodeFont = new System.Drawing.Font(treeView1.Font.FontFamily.Name, treeView1.Font.SizeInPoints,
                                 FontStyle.Italic);
                         }
                     }
@@ -495,9 +495,9 @@ namespace LanlaNor.AnimationDesign
         private void LayOutTreeViewStandardAndEmbeded(string typeNodeText, string groupNodeText, string actionNodeText)
         {
             ///add base action route node
-            if (actionType == BoneAction.Type.Embed)
+            if (actionType == BoneAction.Type.Embeded)
             {
-                treeView1.Nodes.Add(new TreeNode(BoneAction.Type.Embed.ToString()));
+                treeView1.Nodes.Add(new TreeNode(BoneAction.Type.Embeded.ToString()));
             }
             else if (actionType == BoneAction.Type.Standard)
             {
@@ -566,7 +566,7 @@ namespace LanlaNor.AnimationDesign
                                         groupNode.Nodes.Add(actionNode);
                                         if ((bool)drag["IsIntrinsic"])
                                         {
-                                            actionNode.NodeFont = new Font(treeView1.Font.FontFamily.Name, treeView1.Font.SizeInPoints,
+                                            actionNode.NodeFont = new System.Drawing.Font(treeView1.Font.FontFamily.Name, treeView1.Font.SizeInPoints,
                                                 FontStyle.Italic);
                                         }
                                     }
@@ -590,7 +590,7 @@ namespace LanlaNor.AnimationDesign
             // An Embed save stores only framesInAnimation. With no frames there is nothing to
             // save, so the dialog result becomes Cancel. Setting DialogResult on a modal form
             // closes it once Load returns, and the rest of Load still runs first.
-            if (actionType == BoneAction.Type.Embed)
+            if (actionType == BoneAction.Type.Embeded)
             {
                 if (character.boneAction.framesInAnimation == null || character.boneAction.framesInAnimation.Length < 1)
                 {
@@ -978,10 +978,10 @@ namespace LanlaNor.AnimationDesign
         /// free-fall groups, pin steps, frame actions and steps, special data and glow steps.
         /// actionID only names the sound files copied here.
         /// </summary>
-        private static FileManagerTwoPointTwo.ActionDataSet CreateNewActionDataSet_New(DataSet characterDataSet,
-            Character theCharacter, int actionID, My3D.Embedment.BaseGraphicWindow graphicWindow, BoneAction.Type actionType)
+        private static FileManagerTwoPointOne.ActionDataSet CreateNewActionDataSet_New(DataSet characterDataSet,
+            Character theCharacter, int actionID, BaseGraphicWindow graphicWindow, BoneAction.Type actionType)
         {
-            FileManagerTwoPointTwo.ActionDataSet ds = new FileManagerTwoPointTwo.ActionDataSet();
+            FileManagerTwoPointOne.ActionDataSet ds = new FileManagerTwoPointOne.ActionDataSet();
 
             /////////////////misc table/////////////////////
 
@@ -995,16 +995,16 @@ namespace LanlaNor.AnimationDesign
             {
                 /////////////////main texture animation table/////////////////
 
-                FileManagerTwoPointTwo.MainTextureAnimationTable mainTable = ds.mainTextureAnimationTable;
+                FileManagerTwoPointOne.MainTextureAnimationTable mainTable = ds.mainTextureAnimationTable;
                 // Counts the sub rows first so both arrays can be sized exactly before filling.
                 // The fill loop below must visit mesh and container keys in the same order as this
                 // count.
                 ArrayList meshGuids = TextureAnimationObject.GetKeys(theCharacter.boneAction.textureAnimationObject);
-                mainTable.rows = new FileManagerTwoPointTwo.MainTextureAnimationTableRow[meshGuids.Count];
+                mainTable.rows = new FileManagerTwoPointOne.MainTextureAnimationTableRow[meshGuids.Count];
 
 
                 /////count how many rows in subtable for pre assigning array size.
-                FileManagerTwoPointTwo.SubTextureAnimationTable subTable = ds.subTextureAnimationTable;
+                FileManagerTwoPointOne.SubTextureAnimationTable subTable = ds.subTextureAnimationTable;
                 int subCount = 0;
                 for (int i = 0; i < meshGuids.Count; i++)
                 {
@@ -1014,13 +1014,13 @@ namespace LanlaNor.AnimationDesign
                         subCount++;
                     }
                 }
-                subTable.rows = new FileManagerTwoPointTwo.SubTextureAnimationTableRow[subCount];
+                subTable.rows = new FileManagerTwoPointOne.SubTextureAnimationTableRow[subCount];
 
                 /////////////fill main tabel and subtable
                 int subTableRowIndex = 0;
                 for (int i = 0; i < meshGuids.Count; i++)
                 {
-                    mainTable.rows[i] = new FileManagerTwoPointTwo.MainTextureAnimationTableRow();
+                    mainTable.rows[i] = new FileManagerTwoPointOne.MainTextureAnimationTableRow();
                     // The main row ID is the mesh index, and each sub row's MainID points back to
                     // it. Example: meshes A (2 containers) and B (1 container) give sub rows with
                     // MainID 0, 0, 1.
@@ -1030,7 +1030,7 @@ namespace LanlaNor.AnimationDesign
                     ArrayList containerNames = TextureAnimationObject.GetSubKeys(theCharacter.boneAction.textureAnimationObject, (string)meshGuids[i]);
                     for (int j = 0; j < containerNames.Count; j++)
                     {
-                        subTable.rows[subTableRowIndex] = new FileManagerTwoPointTwo.SubTextureAnimationTableRow();
+                        subTable.rows[subTableRowIndex] = new FileManagerTwoPointOne.SubTextureAnimationTableRow();
                         subTable.rows[subTableRowIndex].MeshContainerName = (string)containerNames[j];
                         subTable.rows[subTableRowIndex].MainID = i;
                         bool brighten, onMainLightSide;
@@ -1067,20 +1067,20 @@ namespace LanlaNor.AnimationDesign
                 if (theCharacter.boneAction.secondsPerTimeScaleOnRecording > 0f)
                 {
                     //sound time mark and effect
-                    FileManagerTwoPointTwo.SoundTimeMarkTable soundTimeMarkTable = ds.soundTimeMarkTable;
-                    soundTimeMarkTable.rows = new FileManagerTwoPointTwo.SoundTimeMarkTableRow[theCharacter.boneAction.timeMarks.Count];
+                    FileManagerTwoPointOne.SoundTimeMarkTable soundTimeMarkTable = ds.soundTimeMarkTable;
+                    soundTimeMarkTable.rows = new FileManagerTwoPointOne.SoundTimeMarkTableRow[theCharacter.boneAction.timeMarks.Count];
                     // sound time marks.
                     TimeMark timeMark;
                     for (int i = 0; i < theCharacter.boneAction.timeMarks.Count; i++)
                     {                        
                         timeMark = (TimeMark)theCharacter.boneAction.timeMarks[i];
-                        soundTimeMarkTable.rows[i] = new FileManagerTwoPointTwo.SoundTimeMarkTableRow();
+                        soundTimeMarkTable.rows[i] = new FileManagerTwoPointOne.SoundTimeMarkTableRow();
                         soundTimeMarkTable.rows[i].BackGround = false;
                         soundTimeMarkTable.rows[i].TimeScaleReading = timeMark.timePosition;
                         soundTimeMarkTable.rows[i].On = timeMark.on;
                     }
                     //sound effect
-                    FileManagerTwoPointTwo.SoundEffectTable soundEffectTable = ds.soundEffectTable;
+                    FileManagerTwoPointOne.SoundEffectTable soundEffectTable = ds.soundEffectTable;
                     // -1 parent and BackGround false mark foreground effects in the action file.
                     CreateNewSoundEffectEntryRow_New(theCharacter.boneAction.effectInfos, soundEffectTable, -1, false);
                 }
@@ -1090,13 +1090,13 @@ namespace LanlaNor.AnimationDesign
                 if (actionType == BoneAction.Type.Standard && soundManager.secondaryBufferBackGround != null)
                 {
                     soundManager.CopySoundFileToSoundFolder(theCharacter, actionID, true);
-                    FileManagerTwoPointTwo.SoundTimeMarkTable soundBlendingTable = ds.soundTimeMarkTable;
+                    FileManagerTwoPointOne.SoundTimeMarkTable soundBlendingTable = ds.soundTimeMarkTable;
                     // Background marks are appended after the foreground ones in the same table.
                     // Example: 3 foreground and 2 background marks give 5 rows, and the background
                     // marks sit at indices 3 and 4 with BackGround true.
                     int originalCount = soundBlendingTable.rows == null ? 0 : soundBlendingTable.rows.Length;
-                    FileManagerTwoPointTwo.SoundTimeMarkTableRow[] drsNew =
-                        new FileManagerTwoPointTwo.SoundTimeMarkTableRow[originalCount + soundManager.timeMarksBackGround.Count];
+                    FileManagerTwoPointOne.SoundTimeMarkTableRow[] drsNew =
+                        new FileManagerTwoPointOne.SoundTimeMarkTableRow[originalCount + soundManager.timeMarksBackGround.Count];
                     for (int i = 0; i < originalCount; i++)
                     {
                         drsNew[i] = soundBlendingTable.rows[i];
@@ -1107,13 +1107,13 @@ namespace LanlaNor.AnimationDesign
                     for (int i = 0; i < soundManager.timeMarksBackGround.Count; i++)
                     {
                         TimeMark tm = (TimeMark)soundManager.timeMarksBackGround[i];
-                        soundBlendingTable.rows[i + originalCount] = new FileManagerTwoPointTwo.SoundTimeMarkTableRow();
+                        soundBlendingTable.rows[i + originalCount] = new FileManagerTwoPointOne.SoundTimeMarkTableRow();
                         soundBlendingTable.rows[i + originalCount].BackGround = true;
                         soundBlendingTable.rows[i+originalCount].TimeScaleReading = tm.timePosition;
                         soundBlendingTable.rows[i + originalCount].On = tm.on;
                     }
 
-                    FileManagerTwoPointTwo.SoundEffectTable soundBlendingEffectTable = ds.soundEffectTable;
+                    FileManagerTwoPointOne.SoundEffectTable soundBlendingEffectTable = ds.soundEffectTable;
                     // This replaces soundEffectTable.rows, so when both effect sets exist only the
                     // background effects remain in the table.
                     CreateNewSoundEffectEntryRow_New(soundManager.effectInfosBackGround, soundBlendingEffectTable, -1, true);
@@ -1124,14 +1124,14 @@ namespace LanlaNor.AnimationDesign
             
             #region ///////////////////frame scale table/////////////////////
 
-            FileManagerTwoPointTwo.FrameScaleTable frameScaleTable = ds.frameScaleTable;
+            FileManagerTwoPointOne.FrameScaleTable frameScaleTable = ds.frameScaleTable;
 
             // One row per frame in allFrames order. Rows are matched to FrameTable by name, and a
             // null frame name is matched as an empty string.
-            frameScaleTable.rows = new FileManagerTwoPointTwo.FrameScaleTableRow[theCharacter.allFrames.Length];
+            frameScaleTable.rows = new FileManagerTwoPointOne.FrameScaleTableRow[theCharacter.allFrames.Length];
             for (int i = 0; i < theCharacter.allFrames.Length; i++)
             {
-                frameScaleTable.rows[i] = new FileManagerTwoPointTwo.FrameScaleTableRow();
+                frameScaleTable.rows[i] = new FileManagerTwoPointOne.FrameScaleTableRow();
                 FrameDerived frame = (FrameDerived)theCharacter.allFrames[i];
                 frameScaleTable.rows[i].Scale = frame.freshScale;
                 frameScaleTable.rows[i].ScaleLength = frame.freshScaleLength;
@@ -1160,17 +1160,17 @@ namespace LanlaNor.AnimationDesign
             #region // emebeded frame table
 
             //////////////embeded frame table
-            if (actionType == BoneAction.Type.Embed)
+            if (actionType == BoneAction.Type.Embeded)
             {
                 // Only the bones chosen for the embedded animation are listed. Load has already
                 // rejected an empty list for Embed.
                 if (theCharacter.boneAction.framesInAnimation != null)
                 {
-                    FileManagerTwoPointTwo.EmbededFrameTable embededFrameTable = ds.embededFrameTable;
-                    embededFrameTable.rows = new FileManagerTwoPointTwo.EmbededFrameTableRow[theCharacter.boneAction.framesInAnimation.Length];
+                    FileManagerTwoPointOne.EmbededFrameTable embededFrameTable = ds.embededFrameTable;
+                    embededFrameTable.rows = new FileManagerTwoPointOne.EmbededFrameTableRow[theCharacter.boneAction.framesInAnimation.Length];
                     for (int i = 0; i < theCharacter.boneAction.framesInAnimation.Length; i++)
                     {
-                        embededFrameTable.rows[i] = new FileManagerTwoPointTwo.EmbededFrameTableRow();
+                        embededFrameTable.rows[i] = new FileManagerTwoPointOne.EmbededFrameTableRow();
                         FrameDerived frame = (FrameDerived)theCharacter.boneAction.framesInAnimation[i];
                         foreach (DataRow dr in characterDataSet.Tables["FrameTable"].Rows)
                         {
@@ -1189,14 +1189,14 @@ namespace LanlaNor.AnimationDesign
             #region // action table and related           
 
             /////////////////////////action step table
-            FileManagerTwoPointTwo.ActionStepTable actionStepTable = ds.actionStepTable;
-            actionStepTable.rows = new FileManagerTwoPointTwo.ActionStepTableRow[theCharacter.boneAction.positionAction.steps.Count];            
+            FileManagerTwoPointOne.ActionStepTable actionStepTable = ds.actionStepTable;
+            actionStepTable.rows = new FileManagerTwoPointOne.ActionStepTableRow[theCharacter.boneAction.positionAction.steps.Count];            
             // Step IDs are local to this file. They restart at 100 on every save, so the first
             // step is 100 and the third is 102.
             int maxStepID = 99;
             for (int i = 0; i < theCharacter.boneAction.positionAction.steps.Count; i++)
             {
-                actionStepTable.rows[i] = new FileManagerTwoPointTwo.ActionStepTableRow();
+                actionStepTable.rows[i] = new FileManagerTwoPointOne.ActionStepTableRow();
                 BoneActionStep fasPositionStep = (BoneActionStep)theCharacter.boneAction.positionAction.steps[i];
 
                 maxStepID++;
@@ -1357,7 +1357,7 @@ namespace LanlaNor.AnimationDesign
             }
 
             //arrtch frame combined matrix table
-            FileManagerTwoPointTwo.AttachFrameCombineMatrixTable afcmTable = ds.attachFrameCombineMatrixTable;
+            FileManagerTwoPointOne.AttachFrameCombineMatrixTable afcmTable = ds.attachFrameCombineMatrixTable;
 
             // The first pass counts attached steps to size the array. The second pass fills it,
             // starting the index at -1 and pre-incrementing, so the first attached step lands at
@@ -1372,7 +1372,7 @@ namespace LanlaNor.AnimationDesign
                 }
             }
 
-            afcmTable.rows = new FileManagerTwoPointTwo.AttachFrameCombineMatrixTableRow[attachCount];
+            afcmTable.rows = new FileManagerTwoPointOne.AttachFrameCombineMatrixTableRow[attachCount];
             attachCount = -1;
             for (int i = 0; i < theCharacter.boneAction.positionAction.steps.Count; i++)
             {
@@ -1380,7 +1380,7 @@ namespace LanlaNor.AnimationDesign
                 if (position.frameAttachTo != null)
                 {
                     attachCount++;
-                    afcmTable.rows[attachCount] = new FileManagerTwoPointTwo.AttachFrameCombineMatrixTableRow();
+                    afcmTable.rows[attachCount] = new FileManagerTwoPointOne.AttachFrameCombineMatrixTableRow();
                     // StepNo is the index into positionAction.steps. Rows exist only for attached
                     // steps, so StepNo values can have gaps, for example 1 and 4.
                     afcmTable.rows[attachCount].StepNo = i;
@@ -1420,11 +1420,11 @@ namespace LanlaNor.AnimationDesign
                 }
             }
             
-            FileManagerTwoPointTwo.FreeFallGroupTable freeFallGroupTable = ds.freeFallGroupTable;
-            freeFallGroupTable.rows = new FileManagerTwoPointTwo.FreeFallGroupTableRow[theCharacter.boneAction.positionAction.freeFallGroups.Count];
+            FileManagerTwoPointOne.FreeFallGroupTable freeFallGroupTable = ds.freeFallGroupTable;
+            freeFallGroupTable.rows = new FileManagerTwoPointOne.FreeFallGroupTableRow[theCharacter.boneAction.positionAction.freeFallGroups.Count];
             for (int i = 0; i < theCharacter.boneAction.positionAction.freeFallGroups.Count; i++)
             {
-                freeFallGroupTable.rows[i] = new FileManagerTwoPointTwo.FreeFallGroupTableRow();
+                freeFallGroupTable.rows[i] = new FileManagerTwoPointOne.FreeFallGroupTableRow();
                 FreeFallGroup freeFallGroup = (FreeFallGroup)theCharacter.boneAction.positionAction.freeFallGroups[i];
                 freeFallGroupTable.rows[i].StartStepNo = freeFallGroup.startStepNo;
                 freeFallGroupTable.rows[i].EndStepNo = freeFallGroup.endStepNo;
@@ -1432,11 +1432,11 @@ namespace LanlaNor.AnimationDesign
             }
 
             ///////////////////////pinedframe step
-            FileManagerTwoPointTwo.PinFrameStepTable pinFrameStepTable = ds.pinFrameStepTable;
-            pinFrameStepTable.rows = new FileManagerTwoPointTwo.PinFrameStepTableRow[theCharacter.boneAction.pinFrameObject.steps.Count];
+            FileManagerTwoPointOne.PinFrameStepTable pinFrameStepTable = ds.pinFrameStepTable;
+            pinFrameStepTable.rows = new FileManagerTwoPointOne.PinFrameStepTableRow[theCharacter.boneAction.pinFrameObject.steps.Count];
             for (int i = 0; i < theCharacter.boneAction.pinFrameObject.steps.Count; i++)
             {
-                pinFrameStepTable.rows[i] = new FileManagerTwoPointTwo.PinFrameStepTableRow();
+                pinFrameStepTable.rows[i] = new FileManagerTwoPointOne.PinFrameStepTableRow();
                 PinFrameStep step = (PinFrameStep)theCharacter.boneAction.pinFrameObject.steps[i];
                 // A pin step's frame is reached through its frame action step's parent
                 // FrameAction, so each pin step must belong to a step that sits inside a
@@ -1478,21 +1478,21 @@ namespace LanlaNor.AnimationDesign
             }
 
             //////////////////////bone action table....bone action frame action scale step.
-            FileManagerTwoPointTwo.FrameActionTable actionTable = ds.frameActionTable;
+            FileManagerTwoPointOne.FrameActionTable actionTable = ds.frameActionTable;
             // The frame action table and the step loop below both enumerate the same hashtable.
             // Their orders match only while the hashtable is not changed between the two loops.
-            actionTable.rows = new FileManagerTwoPointTwo.FrameActionTableRow[theCharacter.boneAction.frameActionsHashtable.Values.Count];
+            actionTable.rows = new FileManagerTwoPointOne.FrameActionTableRow[theCharacter.boneAction.frameActionsHashtable.Values.Count];
             int frameActionCounter = 0;
             foreach (FrameAction fa in theCharacter.boneAction.frameActionsHashtable.Values)
             {
-                actionTable.rows[frameActionCounter] = new FileManagerTwoPointTwo.FrameActionTableRow();
+                actionTable.rows[frameActionCounter] = new FileManagerTwoPointOne.FrameActionTableRow();
                 actionTable.rows[frameActionCounter].FrameID = AnimationStorer.GetFrameIDByFrame(fa.frame, characterDataSet);
                 actionTable.rows[frameActionCounter].IsStartAndEndMatrixTheSame = fa.isStartAndEndMatrixTheSame;
                 frameActionCounter++;
             }
 
             ////////////////////////frame step table
-            FileManagerTwoPointTwo.FrameStepTable frameStepTable = ds.frameStepTable;
+            FileManagerTwoPointOne.FrameStepTable frameStepTable = ds.frameStepTable;
             // Counts steps over all frame actions to size one flat array. Each row carries FrameID
             // so it can be regrouped on load.
             int steps = 0;
@@ -1503,7 +1503,7 @@ namespace LanlaNor.AnimationDesign
                     steps++;
                 }
             }
-            frameStepTable.rows = new FileManagerTwoPointTwo.FrameStepTableRow[steps];
+            frameStepTable.rows = new FileManagerTwoPointOne.FrameStepTableRow[steps];
             steps = 0;
             int frameID;
             foreach (FrameAction fa in theCharacter.boneAction.frameActionsHashtable.Values)
@@ -1513,7 +1513,7 @@ namespace LanlaNor.AnimationDesign
                 for (int j = 0; j < fa.steps.Count; j++)
                 {
                     FrameActionStep step = (FrameActionStep)fa.steps[j];
-                    frameStepTable.rows[steps] = new FileManagerTwoPointTwo.FrameStepTableRow();
+                    frameStepTable.rows[steps] = new FileManagerTwoPointOne.FrameStepTableRow();
                     frameStepTable.rows[steps].FrameID = frameID;
                     frameStepTable.rows[steps].TimeScaleReading = step.timeScaleReading;
                     frameStepTable.rows[steps].SoftingStart = step.softingStart;
@@ -1531,7 +1531,7 @@ namespace LanlaNor.AnimationDesign
                     // the file.
                     if (step.combinedToBaseMatrix != null)
                     {
-                        frameStepTable.rows[steps].CombinedToBaseMatrix = new ReferenceMatrix();
+                        frameStepTable.rows[steps].CombinedToBaseMatrix = new LanlaNor.FileManager.ReferenceMatrix();
                         frameStepTable.rows[steps].CombinedToBaseMatrix.M11 = step.combinedToBaseMatrix.matrix.M11;
                         frameStepTable.rows[steps].CombinedToBaseMatrix.M12 = step.combinedToBaseMatrix.matrix.M12;
                         frameStepTable.rows[steps].CombinedToBaseMatrix.M13 = step.combinedToBaseMatrix.matrix.M13;
@@ -1556,20 +1556,20 @@ namespace LanlaNor.AnimationDesign
                         frameStepTable.rows[steps].FocusingCharacterName = step.focusingFrame.character.characterName;
 
 						// The constraint axis is written only when a focusing frame exists.
-						frameStepTable.rows[steps].ConstraintAxis = new ReferenceVector3(step.constraintAxis.v.X, step.constraintAxis.v.Y, step.constraintAxis.v.Z);
+						frameStepTable.rows[steps].ConstraintAxis = new LanlaNor.FileManager.ReferenceVector3(step.constraintAxis.v.X, step.constraintAxis.v.Y, step.constraintAxis.v.Z);
                     }
 
                     if (step.attachingInfo != null)
                     {
-                        FileManagerTwoPointTwo.FrameStepTableRow.AttachingInfo ai =
-                            new FileManagerTwoPointTwo.FrameStepTableRow.AttachingInfo();
+                        FileManagerTwoPointOne.FrameStepTableRow.AttachingInfo ai =
+                            new FileManagerTwoPointOne.FrameStepTableRow.AttachingInfo();
                         // An attaching frame takes priority. A curve attachment is written only
                         // when there is no frame. When neither exists, attachingInfo stays unset.
                         if (step.attachingInfo.attachingFrame != null)
                         {
                             ai.attachingCharacterName = step.attachingInfo.attachingFrame.character.characterName;
                             ai.attchingFrameName = step.attachingInfo.attachingFrame.Name;
-                            ai.attachingMatrix = new ReferenceMatrix();
+                            ai.attachingMatrix = new LanlaNor.FileManager.ReferenceMatrix();
                             ai.attachingMatrix.M11 = step.attachingInfo.attachingMatrix.matrix.M11;
                             ai.attachingMatrix.M12 = step.attachingInfo.attachingMatrix.matrix.M12;
                             ai.attachingMatrix.M13 = step.attachingInfo.attachingMatrix.matrix.M13;
@@ -1701,11 +1701,11 @@ namespace LanlaNor.AnimationDesign
             #region ////////////////////// Glow Steps  //////////////////////////
 
             {
-                FileManagerTwoPointTwo.GlowStepTable glowStepTable = ds.glowStepTable;
-                glowStepTable.rows = new FileManagerTwoPointTwo.GlowStepTableRow[theCharacter.boneAction.effectObject.steps.Count];
+                FileManagerTwoPointOne.GlowStepTable glowStepTable = ds.glowStepTable;
+                glowStepTable.rows = new FileManagerTwoPointOne.GlowStepTableRow[theCharacter.boneAction.effectObject.steps.Count];
                 for (int i = 0; i < theCharacter.boneAction.effectObject.steps.Count; i++)
                 {
-                    glowStepTable.rows[i] = new FileManagerTwoPointTwo.GlowStepTableRow();
+                    glowStepTable.rows[i] = new FileManagerTwoPointOne.GlowStepTableRow();
                     GlowEffectStep glowEffectStep = (GlowEffectStep)theCharacter.boneAction.effectObject.steps[i];
                     glowStepTable.rows[i].TimeScaleReading = glowEffectStep.timeScaleReading;
                     glowStepTable.rows[i].SoftingStart = glowEffectStep.softingStart;
@@ -1747,8 +1747,8 @@ namespace LanlaNor.AnimationDesign
         /// Writes the position frame, first and last step matrices, eye, sound, shadow, specular,
         /// lighting and constraint flags into miscInfo.
         /// </summary>
-        private static void FillActionDataSetMiscData(FileManagerTwoPointTwo.ActionDataSet ds, Character theCharacter,
-            My3D.Embedment.BaseGraphicWindow graphicWindow, BoneAction.Type actionType)
+        private static void FillActionDataSetMiscData(FileManagerTwoPointOne.ActionDataSet ds, Character theCharacter,
+            BaseGraphicWindow graphicWindow, BoneAction.Type actionType)
         {
             // With no position frame set, the root frame's name is stored, so the field is never
             // left for a missing frame.
@@ -1914,14 +1914,14 @@ namespace LanlaNor.AnimationDesign
         /// value slots. It replaces soundEffectTable.rows on each call. A null list leaves the
         /// table untouched.
         /// </summary>
-        private static void CreateNewSoundEffectEntryRow_New(ArrayList effectInfos, FileManagerTwoPointTwo.SoundEffectTable soundEffectTable, int parentID, bool backGround)
+        private static void CreateNewSoundEffectEntryRow_New(ArrayList effectInfos, FileManagerTwoPointOne.SoundEffectTable soundEffectTable, int parentID, bool backGround)
         {
             if (effectInfos != null)
             {
-                soundEffectTable.rows = new FileManagerTwoPointTwo.SoundEffectTableRow[effectInfos.Count];
+                soundEffectTable.rows = new FileManagerTwoPointOne.SoundEffectTableRow[effectInfos.Count];
                 for (int i = 0; i < effectInfos.Count; i++)
                 {
-                    soundEffectTable.rows[i] = new FileManagerTwoPointTwo.SoundEffectTableRow();
+                    soundEffectTable.rows[i] = new FileManagerTwoPointOne.SoundEffectTableRow();
                     EffectInfo effectInfo = (EffectInfo)effectInfos[i];
                     Type effectType = effectInfo.Effect.GetType();
 
@@ -2351,12 +2351,12 @@ namespace LanlaNor.AnimationDesign
         /// The order matters. The ActionTable row gives the ID, the ID names the action data set,
         /// and then both are written. Public so other code can save without the dialog.
         /// </summary>
-        public static void AddAnimationIntoCharacterAnimationCollection(DataSet dsCharacter, Character character, My3D.Embedment.BaseGraphicWindow graphicWindow, BoneAction.Type actionType, float secondsPerScale, string aniGuid, string animationName, string groupName)
+        public static void AddAnimationIntoCharacterAnimationCollection(DataSet dsCharacter, Character character, BaseGraphicWindow graphicWindow, BoneAction.Type actionType, float secondsPerScale, string aniGuid, string animationName, string groupName)
         {
             int actionID = CreateNewActionEntryInCharacterIndividualDataSet(dsCharacter, character, groupName,
                 animationName, -1, aniGuid, actionType, secondsPerScale);
 
-            FileManagerTwoPointTwo.ActionDataSet actionDataSet = CreateNewActionDataSet_New(dsCharacter, character, actionID, graphicWindow, actionType);
+            FileManagerTwoPointOne.ActionDataSet actionDataSet = CreateNewActionDataSet_New(dsCharacter, character, actionID, graphicWindow, actionType);
 
             AnimationStorer.WriteCharacterIndividualDataSet(dsCharacter);
             AnimationStorer.WriteCharacterActionDataSet(actionDataSet, character.characterID, actionID);
@@ -2591,7 +2591,7 @@ namespace LanlaNor.AnimationDesign
                         int actionID = CreateNewActionEntryInCharacterIndividualDataSet(ds, graphicWindowChar, groupName,
                             newName, maxEngageID, saveActionGuidString, actionType, secondsPerScale);
 
-                        FileManagerTwoPointTwo.ActionDataSet actionDataSet = CreateNewActionDataSet_New(ds, graphicWindowChar, actionID, graphicWindow, actionType);
+                        FileManagerTwoPointOne.ActionDataSet actionDataSet = CreateNewActionDataSet_New(ds, graphicWindowChar, actionID, graphicWindow, actionType);
                         AnimationStorer.WriteCharacterActionDataSet(actionDataSet, graphicWindowChar.characterID, actionID);
 
                         ////updae the characters anaimation proeprites

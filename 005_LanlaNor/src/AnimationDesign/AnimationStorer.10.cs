@@ -6,11 +6,8 @@ using System.Drawing;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 using Microsoft.DirectX.DirectInput;
-using MyFileStores;
-using LanlaNor.StringCrypt;
-using LanlaNor.FileManagerTwoPointTwo;
+using LanlaNor.FileManagerTwoPointOne;
 using Microsoft.DirectX.DirectSound;
-using comspace;
 using System.Windows.Forms;
 namespace LanlaNor.AnimationDesign
 {
@@ -26,7 +23,7 @@ namespace LanlaNor.AnimationDesign
             // dropped. When table.rows is null the method returns before this, and the old list is
             // left as it was.
             arEffectInfos.Clear();
-            for (int i = 0; i < table.rows.Count; i++)
+            for (int i = 0; i < table.rows.Length; i++)
             {
                 SoundEffectTableRow row = (SoundEffectTableRow)table.rows[i];
                 EffectDescription description = new EffectDescription();
@@ -150,7 +147,7 @@ namespace LanlaNor.AnimationDesign
             Character character,
             string newMeshGuid,
             float meshPaletteEntriesModifier,
-            AbstractGraphicWindow graphicWindow)
+            BaseGraphicWindow graphicWindow)
         {
             if (character != null && newMeshGuid != null)
             {
@@ -172,7 +169,7 @@ namespace LanlaNor.AnimationDesign
             int newCharacterID,
             int newMeshID,
             float meshPaletteEntriesModifier,
-            AbstractGraphicWindow graphicWindow,
+            BaseGraphicWindow graphicWindow,
             bool isForAnimationDesign)
         {
             // Nothing happens unless the character id or mesh id changes. A palette modifier that

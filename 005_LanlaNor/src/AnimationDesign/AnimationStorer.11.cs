@@ -5,8 +5,7 @@ using System.Windows.Forms;
 
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
-using BasicD3DClasses;
-using LanlaNor.FileManagerTwoPointTwo;
+using LanlaNor.FileManagerTwoPointOne;
 
 namespace LanlaNor.AnimationDesign
 {

@@ -7,7 +7,6 @@ using Microsoft.DirectX.DirectInput;
 using System.Collections;
 using System.Drawing;
 using System.IO;
-using FileManager;
 
 namespace LanlaNor.AnimationDesign
 {

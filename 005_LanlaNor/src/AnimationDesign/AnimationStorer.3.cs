@@ -8,7 +8,6 @@ namespace LanlaNor.AnimationDesign
     using System.Globalization;
     using System.IO;
     using System.Runtime.CompilerServices;
-    using GraphicsEngine;
     using Microsoft.DirectX;
     using Microsoft.DirectX.Direct3D;
 
@@ -430,7 +429,7 @@ namespace LanlaNor.AnimationDesign
         /// An overridingCharacterID of -1 means a new character entry is created. Any other value
         /// reuses that ID and looks up its GUID, which stays null if the ID has no matching row.
         /// </summary>
-        public static void AddModelToDataSet(BaseCharacterHolder characterHolder, DataSet dsCharacterList, string studioName, string projectName, string groupName, string genericName, string typeName, FileManagerTwoPointTwo.CharacterSourceFile sf, FileManagerTwoPointTwo.CharacterMediaFile mf, FrameDerived frameRoot, int totalVertices, int totalFaces, string characterGuidIn, int overridingCharacterID, out int characterID, out int meshID, out string characterGuid)
+        public static void AddModelToDataSet(BaseCharacterHolder characterHolder, DataSet dsCharacterList, string studioName, string projectName, string groupName, string genericName, string typeName, FileManagerTwoPointOne.CharacterSourceFile sf, FileManagerTwoPointOne.CharacterMediaFile mf, FrameDerived frameRoot, int totalVertices, int totalFaces, string characterGuidIn, int overridingCharacterID, out int characterID, out int meshID, out string characterGuid)
         {
             characterID = -1;
             meshID = maxNameLength;

@@ -365,15 +365,15 @@ namespace LanlaNor.AnimationDesign
                     // prepare type method constants
                     int actionType = -1;
 
-                    if (animationNode.Text == BoneAction.Type.POSE.ToString())
+                    if (animationNode.Text == BoneAction.Type.Standard.ToString())
                     {
                         actionType = 0;
                     }
-                    else if (animationNode.Text == BoneAction.Type.ENGAGE.ToString())
+                    else if (animationNode.Text == BoneAction.Type.Engaged.ToString())
                     {
                         actionType = 1;
                     }
-                    else if (animationNode.Text == BoneAction.Type.MELEE.ToString())
+                    else if (animationNode.Text == BoneAction.Type.Embeded.ToString())
                     {
                         actionType = 2;
                     }
@@ -387,15 +387,15 @@ namespace LanlaNor.AnimationDesign
                     int actionType = -1;
                     string actionName = ((BaseExplorerOperation.AnimationNode)animationNode.Parent).Text;
 
-                    if (actionName == BoneAction.Type.POSE.ToString())
+                    if (actionName == BoneAction.Type.Standard.ToString())
                     {
                         actionType = 0;
                     }
-                    else if (actionName == BoneAction.Type.ENGAGE.ToString())
+                    else if (actionName == BoneAction.Type.Engaged.ToString())
                     {
                         actionType = 1;
                     }
-                    else if (actionName == BoneAction.Type.MELEE.ToString())
+                    else if (actionName == BoneAction.Type.Embeded.ToString())
                     {
                         actionType = 2;
                     }
@@ -443,7 +443,7 @@ namespace LanlaNor.AnimationDesign
                             
                             // ENGAGE actions store protection in the separate engage data set.
                             // Nothing is changed here when the caller passed no engage data set.
-                            if (animationNode.typeNode.Text == BoneAction.Type.ENGAGE.ToString())
+                            if (animationNode.typeNode.Text == BoneAction.Type.Engaged.ToString())
                             {
                                 if (dsEngage != null)
                                 {
@@ -695,13 +695,13 @@ namespace LanlaNor.AnimationDesign
                             {
                                 // groupName null for single node else a targeted group name
                                 if ((actionType == 0 &&
-                                     (string)drAction["TypeName"] == BoneAction.Type.POSE.ToString() &&
+                                     (string)drAction["TypeName"] == BoneAction.Type.Standard.ToString() &&
                                      ( groupName == null || groupName == (string)drAction["GroupName"] )) ||
                                     (actionType == 1 &&
-                                     (string)drAction["TypeName"] == BoneAction.Type.ENGAGE.ToString() &&
+                                     (string)drAction["TypeName"] == BoneAction.Type.Engaged.ToString() &&
                                      (groupName == null || groupName == (string)drAction["GroupName"] )) ||
                                     (actionType == 2 &&
-                                     (string)drAction["TypeName"] == BoneAction.Type.MELEE.ToString() &&
+                                     (string)drAction["TypeName"] == BoneAction.Type.Embeded.ToString() &&
                                      (groupName == null || groupName == (string)drAction["GroupName"] ))
                                     )
                                 {

@@ -945,7 +945,7 @@ namespace LanlaNor.AnimationDesign
 		public static void CreateNewAnimationGroup(DataSet dsCharacter, string typeName,string newGroupName)
 		{ 
 			// Inverse kinematic actions get no group row.
-			if(typeName == BoneAction.Type.Inverse_Kinematic.ToString())
+			if(typeName == "Inverse_Kinematic")
 			{
 				return;
 			}

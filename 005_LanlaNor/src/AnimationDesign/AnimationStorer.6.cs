@@ -3,7 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.ComponentModel;
 
-using LanlaNor.FileManagerTwoPointTwo;
+using LanlaNor.FileManagerTwoPointOne;
 
 namespace LanlaNor.AnimationDesign
 {

@@ -17,7 +17,7 @@ using System.Drawing;
 
 using Microsoft.DirectX.AudioVideoPlayback;
 
-using LanlaNor.FileManagerTwoPointTwo;
+using LanlaNor.FileManagerTwoPointOne;
 
 
 namespace LanlaNor.AnimationDesign
@@ -529,7 +529,7 @@ frameTable.Columns.Add(new DataColumn("MatM44",  typeof(System.Single)));
 
 					feedinRw.FrameID = newFrameID;
 					feedinRw.TimeScaleReading = 0;
-					feedinRw.Style = BoneActionSettings.BoneActionStyle.CONTINUOUS.ToString();
+					feedinRw.Style = BoneActionSettings.BoneActionStyle.Rotate.ToString();
 
 					feedinRw.IsParentRightHanded = frame.parentFrame != null ? frame.parentFrame.isRightHanded : false;
 					feedinRw.IsRightHanded = frame.isRightHanded;

@@ -5,8 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using Microsoft.DirectX.Direct3D;
-using LanlaNor.AnimationCenter;
-using LanlaNor.FileManagerTwoPointTwo;
+using LanlaNor.FileManagerTwoPointOne;
 
 namespace LanlaNor.AnimationDesign
 {
@@ -240,7 +239,7 @@ namespace LanlaNor.AnimationDesign
 
 
                 // EmbedStartingFrame Table ////////////////////////////////                                
-                if (actionTypeName == BoneAction.Type.Position.ToString())
+                if (actionTypeName == BoneAction.Type.Embeded.ToString())
                 {
                     DataTable embedStartingFrameTable = ds.Tables["EmbedStartingFrameTable"];
                     ArrayList deletedEbededStartingFrames = new ArrayList();
@@ -940,7 +939,7 @@ namespace LanlaNor.AnimationDesign
 
 			// For Engage, one action is built per character in the hashtable that belongs to the
 			// set. The character argument and actionType are then not used for the lookup.
-			if(BoneAction.Type.Engage.ToString() == actionType)
+			if(BoneAction.Type.Engaged.ToString() == actionType)
 			{
 				DataSet engageDataset = AnimationStorer.GetEngageActionDataSet();
 

@@ -3,28 +3,18 @@ using System.Collections;
 using System.Data;
 using System.Drawing;
 using Microsoft.DirectX;
-using System.Windows;
 using Microsoft.DirectX.Direct3D;
 using Microsoft.DirectX.DirectSound;
 using System.IO;
 using System.Windows.Forms;
-using LanlaNor.CharacterClasses;
-using LanlaNor.FileManagerTwoPointTwo;
 using LanlaNor.FileManagerTwoPointOne;
 using LanlaNor;
 using Device = Microsoft.DirectX.Direct3D.Device;
-using MDisplayMode = System.Windows.Forms.DisplayMode;
 using MMesh = Microsoft.DirectX.Direct3D.Mesh;
 using MSkinInformation = Microsoft.DirectX.Direct3D.SkinInformation;
 using MEffect = Microsoft.DirectX.Direct3D.Effect;
-using MCamera3D = LanlaNor.CharacterClasses.Camera3D;
-using MBaseAnimationSound = LanlaNor.CharacterClasses.BaseAnimationSound;
-using MBaseBackGroundSound = LanlaNor.CharacterClasses.BaseBackGroundSound;
-using MBaseSound = LanlaNor.CharacterClasses.BaseSound;
-using MCube3D = LanlaNor.BasicD3D.Cube3D;
 using MFile = System.IO.File;
 using MDirectory = System.IO.Directory;
-using LanlaNor.ExportingApp;
 
 namespace LanlaNor.AnimationDesign {
 	public partial class AnimationStorer {

@@ -9,7 +9,7 @@ namespace LanlaNor.AnimationDesign
     using System.Runtime.Serialization;
     using System.Data;
 
-    using LanlaNor.FileManagerTwoPointTwo;
+    using LanlaNor.FileManagerTwoPointOne;
 
     #endregion
 
@@ -353,15 +353,15 @@ namespace LanlaNor.AnimationDesign
                 switch (i)
                 {
                     case 0:
-                        actionRow["Name"] = BoneAction.Type.Animation.ToString();
+                        actionRow["Name"] = BoneAction.Type.Standard.ToString();
                         break;
 
                     case 1:
-                        actionRow["Name"] = BoneAction.Type.Engage.ToString();
+                        actionRow["Name"] = BoneAction.Type.Engaged.ToString();
                         break;
 
                     case 2:
-                        actionRow["Name"] = BoneAction.Type.Expression.ToString();
+                        actionRow["Name"] = BoneAction.Type.Embeded.ToString();
                         break;
                 }
                 actionTypeTable.Rows.Add(actionRow);
@@ -661,7 +661,7 @@ namespace LanlaNor.AnimationDesign
                     DataSet dsChar = GetCharacterIndividualDataSet(characterID);
 
                     DeleteActionEntryInIndividualDataSet(dsChar, characterID,
-                        "", "", engageID, BoneAction.Type.Engage.ToString());
+                        "", "", engageID, BoneAction.Type.Engaged.ToString());
 
                     WriteCharacterIndividualDataSet(dsChar);
 
@@ -726,7 +726,7 @@ namespace LanlaNor.AnimationDesign
                         DataSet dsChar = GetCharacterIndividualDataSet(id);
 
                         DeleteActionEntryInIndividualDataSet(dsChar, id,
-                            "", "", engageID, BoneAction.Type.Engage.ToString());
+                            "", "", engageID, BoneAction.Type.Engaged.ToString());
 
                         WriteCharacterIndividualDataSet(dsChar);
                     }

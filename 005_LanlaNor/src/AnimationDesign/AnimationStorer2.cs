@@ -5,7 +5,7 @@ using System.IO;
 using System.Drawing;
 using System.Windows.Forms;
 
-using LanlaNor.FileManagerTwoPointTwo;
+using LanlaNor.FileManagerTwoPointOne;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 

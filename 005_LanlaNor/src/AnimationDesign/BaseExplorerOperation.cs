@@ -5,7 +5,6 @@ using System.Collections;
 using System.Windows.Forms;
 using System.Drawing;
 
-using CharacterClasses;
 using LanlaNor.AnimationPlay;
 
 namespace LanlaNor.AnimationDesign
@@ -683,7 +682,7 @@ namespace LanlaNor.AnimationDesign
             /// </summary>
             private bool IsEngageType(TreeNode typeNode)
 			{
-				return (typeNode.Text == ((BoneAction.Type)(BoneAction.Type.Engage)).ToString());
+				return (typeNode.Text == ((BoneAction.Type)(BoneAction.Type.Engaged)).ToString());
 			}
 
             private bool IsStandardType(TreeNode typeNode)
@@ -1544,7 +1543,7 @@ namespace LanlaNor.AnimationDesign
                 // entry.
                 foreach(TreeNode typeNode in tv.Nodes)
 				{
-						if (typeNode.Text == ((BoneAction.Type)BoneAction.Type.Engage).ToString())
+						if (typeNode.Text == ((BoneAction.Type)BoneAction.Type.Engaged).ToString())
 						{
 							// Group names are collected first, without duplicates and in the order
 							// of the engage table. Each group keeps the IsIntrinsic of its first
@@ -1555,7 +1554,7 @@ namespace LanlaNor.AnimationDesign
 							{
 								foreach (DataRow rowAction in dsCharacter.Tables["ActionTable"].Rows)
 								{
-									if ((string)rowAction["TypeName"] == ((BoneAction.Type)BoneAction.Type.Engage).ToString() &&
+									if ((string)rowAction["TypeName"] == ((BoneAction.Type)BoneAction.Type.Engaged).ToString() &&
 										(int)rowAction["EngageID"] == (int)rowEngage["ID"] &&
 										(string)rowAction["GroupName"] == (string)rowEngage["GroupName"] &&
 										(string)rowAction["Name"] == (string)rowEngage["Name"])
@@ -1593,7 +1592,7 @@ namespace LanlaNor.AnimationDesign
 								{
 									foreach (DataRow rowEngage in dsEngage.Tables["EngageIDTable"].Rows)
 									{
-										if ((string)rowAction["TypeName"] == ((BoneAction.Type)BoneAction.Type.Engage).ToString() &&
+										if ((string)rowAction["TypeName"] == ((BoneAction.Type)BoneAction.Type.Engaged).ToString() &&
 											(int)rowAction["EngageID"] == (int)rowEngage["ID"] &&
 											(string)rowAction["GroupName"] == (string)rowEngage["GroupName"] &&
 											(string)rowAction["Name"] == (string)rowEngage["Name"])

@@ -2,13 +2,11 @@ using System;
 using System.Collections;
 using System.Drawing;
 using System.Windows.Forms;
-using CharacterClasses;
-using ModelFormatConverter.AnimationSampler;
+using static LanlaNor.AnimationDesign.ModelFormatConverter.AnimationSampler;
 using Microsoft.DirectX;
 using System.Data;
 using Microsoft.DirectX.Direct3D;
 using System.ComponentModel;
-using LanlaNor.AnimationDesign.MeshExplorer;
 
 
 namespace LanlaNor.AnimationDesign

@@ -2,11 +2,7 @@ using System;
 using System.Drawing;
 using System.Collections;
 using System.Windows.Forms;
-using LanlaNor.Animation2DControl;
-using LanlaNor.CommonDefine;
-using FaceDll;
 using System.Data ;
-using FrameCaptureLib;
 
 namespace LanlaNor.AnimationDesign
 {

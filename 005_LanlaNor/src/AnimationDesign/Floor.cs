@@ -72,6 +72,26 @@ namespace LanlaNor.AnimationDesign
             }
         }
 
+        /// <summary>
+        /// A 100 x 100 floor at the origin: a grid of 100 intervals, or 10 x 10 texture tiles.
+        /// </summary>
+        public Floor(BaseGraphicWindow graphicWindow)
+        {
+            this.graphicWindow = graphicWindow;
+            this.Visible = true;
+            this.meshSize = new Size(100, 100);
+            this.numIntervals = 100;
+            this.tile = 10;
+            this.isNormalMap = true;
+            this.textureCharacterID = -1;
+            this.textureMeshID = -1;
+            this.wireColorOriginal = Color.Gray;
+            this.defaultAlphaValue = 128;
+            this.material = new Material();
+            this.material.Ambient = Color.White;
+            this.SetMaterialTransparency(this.defaultAlphaValue);
+        }
+
         public void InitializeDeviceObjects(Microsoft.DirectX.Direct3D.Device device)
         {
             if (device != (Device)null)
@@ -278,6 +298,34 @@ namespace LanlaNor.AnimationDesign
             double num3;
             double num4;
             this.Render(canRenderCenterLine, out vector, out num, out num2, out num3, out num4);
+        }
+
+        /// <summary>
+        /// Draws the textured floor, or the grid when it has no texture (or wire frame is asked
+        /// for). Gives back the floor point under the look-at point, the grid column and row
+        /// nearest to it and the grid intervals along X and Z.
+        /// </summary>
+        public void Render(bool canRenderCenterLine, out Vector3 lookAtPtOnFloor, out int column, out int row, out double intervalX, out double intervalZ)
+        {
+            float width = this.scale * this.meshSize.Width;
+            float height = this.scale * this.meshSize.Height;
+            intervalX = width / this.numIntervals;
+            intervalZ = height / this.numIntervals;
+            lookAtPtOnFloor = new Vector3(this.graphicWindow.vEyeLookAtPt.X, 0f, this.graphicWindow.vEyeLookAtPt.Z);
+            column = (int)Math.Round((lookAtPtOnFloor.X + width / 2f) / intervalX);
+            row = (int)Math.Round((height / 2f - lookAtPtOnFloor.Z) / intervalZ);
+            if (!this.Visible)
+            {
+                return;
+            }
+            if (this.drawInWireFrame || this.texturePack == null || this.effect == null)
+            {
+                this.RenderInWireFrame();
+            }
+            else
+            {
+                this.RenderMesh();
+            }
         }
 
         private void RenderMesh()

@@ -5,12 +5,9 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
-using LanlaNor.FrontEnd;
-using LanlaNor.ModelFormatConverter;
+using static LanlaNor.AnimationDesign.ModelFormatConverter;
 using System.Data;
 using System.IO;
-using LanlaNor.ExceptionBase;
-using LanlaNor.CharacterClasses;
 
 namespace LanlaNor.AnimationDesign
 {

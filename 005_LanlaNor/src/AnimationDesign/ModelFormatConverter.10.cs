@@ -4,14 +4,8 @@ using System.IO;
 using System.Windows.Forms;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
-using FileManager;
-using FileManager2;
-using CharacterClasses;
-using BasicD3DClasses;
-using SimpleClasses;
-using ImageHandling;
-using MeshUtilities;
-using AnimeR_StaticMethods;
+using LanlaNor.FileManager;
+using LanlaNor.BasicD3DClasses;
 
 namespace LanlaNor.AnimationDesign
 {

@@ -5,9 +5,7 @@ using System.IO;
 
 using Microsoft.DirectX;
 
-using CharacterClasses;
 using LanlaNor.FileManager;
-using LanlaNor.MyDataStructures;
 
 namespace LanlaNor.AnimationDesign
 {
@@ -680,6 +678,17 @@ namespace LanlaNor.AnimationDesign
                 {
                     this.boneIndex = boneIndex;
                 }
+                /// <summary>
+                /// A skeleton line: bone index, position x y z, then rotation x y z in radians.
+                /// </summary>
+                public BoneMatrix(string[] words)
+                {
+                    boneIndex = int.Parse(words[0]);
+                    vPosition = new Vector3(float.Parse(words[1]), float.Parse(words[2]), float.Parse(words[3]));
+                    xAngle = float.Parse(words[4]);
+                    yAngle = float.Parse(words[5]);
+                    zAngle = float.Parse(words[6]);
+                }
                 public Matrix GetBoneMatrix()
                 {
                     // Rotation is applied about X, then Y, then Z, then translation, in Direct3D
@@ -700,6 +709,27 @@ namespace LanlaNor.AnimationDesign
                 public Vector3 vNormal;
                 public float u, v;
                 public ArrayList vertexSkinWeights;
+                /// <summary>
+                /// A triangle vertex line: parent bone, position, normal, u v, then optionally the number of
+                /// links and that many bone and weight pairs. V is flipped, as the exporter flips it.
+                /// </summary>
+                public Vertex(string[] words)
+                {
+                    boneIndex = int.Parse(words[0]);
+                    vPos = new Vector3(float.Parse(words[1]), float.Parse(words[2]), float.Parse(words[3]));
+                    vNormal = new Vector3(float.Parse(words[4]), float.Parse(words[5]), float.Parse(words[6]));
+                    u = float.Parse(words[7]);
+                    v = 1 - float.Parse(words[8]);
+                    vertexSkinWeights = new ArrayList();
+                    if (words.Length > 9)
+                    {
+                        int links = int.Parse(words[9]);
+                        for (int i = 0; i < links && 11 + 2 * i < words.Length; i++)
+                        {
+                            vertexSkinWeights.Add(new VertexSkinWeight(words[10 + 2 * i], words[11 + 2 * i]));
+                        }
+                    }
+                }
             }
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using FenleLioFramework1;
 using Microsoft.DirectX;
 using System.Collections;
 using System.IO;
@@ -86,7 +85,7 @@ namespace LanlaNor.AnimationDesign
 					string fileExtension = ".smd";
 					// The dialog starts in Media\My Models under the application folder and shows
 					// only .smd files.
-					MySaveFileDialog saveFileDialog = new MySaveFileDialog(this.characterHolder.CharacterObject.characterName, graphicWindow as AbstractGraphicWindow, null, true, Application.StartupPath + @"\Media\My Models", fileExtension + " files (*" + fileExtension + ")|*" + fileExtension, 0, false);
+					MySaveFileDialog saveFileDialog = new MySaveFileDialog(this.characterHolder.CharacterObject.characterName, graphicWindow, null, true, Application.StartupPath + @"\Media\My Models", fileExtension + " files (*" + fileExtension + ")|*" + fileExtension, 0, false);
 					if(saveFileDialog.ShowDialog() == DialogResult.OK)
 					{
 						activatingForm.Cursor = Cursors.WaitCursor;
@@ -597,7 +596,7 @@ namespace LanlaNor.AnimationDesign
 					// ConvertCommonVisibleObject
 					foreach(BaseComponent component in characterHolder.components)
 					{
-						Frame[] frames = component.GetFrames();
+						FrameDerived[] frames = component.GetFrames();
 						Matrix[] offsetMatrices = new Matrix[frames.Length];
 						for(int index = 0; index < frames.Length; index++)
 						{

@@ -460,6 +460,16 @@ namespace LanlaNor.AnimationDesign
 				public int joint;
 				public float weight;
 				public Vector3 vPos;
+				/// <summary>
+				/// A weight line: "weight", index, joint, bias, then the position x y z.
+				/// </summary>
+				public Weight(string[] words)
+				{
+					index = int.Parse(words[1]);
+					joint = int.Parse(words[2]);
+					weight = float.Parse(words[3]);
+					vPos = new Vector3(float.Parse(words[4]), float.Parse(words[5]), float.Parse(words[6]));
+				}
 			}
 			#endregion
 		}

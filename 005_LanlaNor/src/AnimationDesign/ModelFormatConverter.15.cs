@@ -11,23 +11,13 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.Text;
 
-using CharacterClasses;
 
-using FileManager;
+using LanlaNor.FileManager;
 
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 
-using Object_por;
-using Object_cfx;
-using Object_skl;
-using Object_skl.SkeletonSource;
-using Object_anm;
-using Object_skn;
-using Object_dsc;
-using Object_mmh;
 
-using VoidWorld1;
 
 namespace LanlaNor.AnimationDesign
 {
@@ -1101,11 +1091,11 @@ namespace LanlaNor.AnimationDesign
                         // stored in radians and written in degrees, so pi/2 becomes 90.
                         if (Collada.exportMiscInfo.rotationStyle == RotationStyle.RotationXYZ)
                         {
-                            values.Add(Geometry.RadianToDegree(framePoseInfo.angleX_xyz));
+                            values.Add(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(framePoseInfo.angleX_xyz));
                         }
                         else
                         {
-                            values.Add(Geometry.RadianToDegree(framePoseInfo.angleX_zyx));
+                            values.Add(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(framePoseInfo.angleX_zyx));
                         }
                     }
 
@@ -1175,11 +1165,11 @@ namespace LanlaNor.AnimationDesign
                         // XYZ decomposition, and the value is written in degrees.
                         if (Collada.exportMiscInfo.rotationStyle == RotationStyle.RotationXYZ)
                         {
-                            values.Add(Geometry.RadianToDegree(framePoseInfo.angleY_xyz));
+                            values.Add(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(framePoseInfo.angleY_xyz));
                         }
                         else
                         {
-                            values.Add(Geometry.RadianToDegree(framePoseInfo.angleY_zyx));
+                            values.Add(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(framePoseInfo.angleY_zyx));
                         }
                     }
 

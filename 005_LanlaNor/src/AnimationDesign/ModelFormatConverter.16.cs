@@ -3,9 +3,6 @@ using System.Collections;
 using System.IO;
 using System.Xml;
 using LanlaNor.BasicD3DClasses;
-using LanlaNor.CharacterClasses;
-using LanlaNor.FileManager2.Engine;
-using LanlaNor.FileManager2.Helper;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 using File=System.IO.File;
@@ -59,11 +56,11 @@ namespace LanlaNor.AnimationDesign
                     // drives a rotate element whose angle is in degrees.
                     if (exportMiscInfo.rotationStyle == RotationStyle.RotationXYZ)
                     {
-                        list.Add(Geometry.RadianToDegree(framePoseInfo.angleZ_xyz));
+                        list.Add(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(framePoseInfo.angleZ_xyz));
                     }
                     else
                     {
-                        list.Add(Geometry.RadianToDegree(framePoseInfo.angleZ_zyx));
+                        list.Add(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(framePoseInfo.angleZ_zyx));
                     }
                 }
                 // "ANGLE" names the single accessor param, one float per key.
@@ -146,7 +143,7 @@ namespace LanlaNor.AnimationDesign
                 {
                     // Each key is the axis X, Y, Z followed by the angle in degrees, the same
                     // four-value layout the node's rotate element uses.
-                    Vector4 p = new Vector4(framePoseInfo.rotationAxis.X, framePoseInfo.rotationAxis.Y, framePoseInfo.rotationAxis.Z, Geometry.RadianToDegree(framePoseInfo.rotationAngle));
+                    Vector4 p = new Vector4(framePoseInfo.rotationAxis.X, framePoseInfo.rotationAxis.Y, framePoseInfo.rotationAxis.Z, Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(framePoseInfo.rotationAngle));
                     list.Add(p);
                 }
 
@@ -519,7 +516,7 @@ namespace LanlaNor.AnimationDesign
                         writer.WriteStartElement("rotate");//x
                         writer.WriteAttributeString("sid", "rotate");
                         writer.WriteString(ModelFormatConverter.GetTrimedFloatString(v.X) + " " + ModelFormatConverter.GetTrimedFloatString(v.Y) + " " + ModelFormatConverter.GetTrimedFloatString(v.Z)
-                                            + " " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(angle)));
+                                            + " " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(angle)));
                         writer.WriteEndElement();
                     }
                     else if (exportMiscInfo.rotationStyle == RotationStyle.RotationXYZ)
@@ -529,17 +526,17 @@ namespace LanlaNor.AnimationDesign
 
                         writer.WriteStartElement("rotate");//x
                         writer.WriteAttributeString("sid", "rotateX");
-                        writer.WriteString("1 0 0 " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(fAngleX)));
+                        writer.WriteString("1 0 0 " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(fAngleX)));
                         writer.WriteEndElement();
 
                         writer.WriteStartElement("rotate");//y
                         writer.WriteAttributeString("sid", "rotateY");
-                        writer.WriteString("0 1 0 " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(fAngleY)));
+                        writer.WriteString("0 1 0 " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(fAngleY)));
                         writer.WriteEndElement();
 
                         writer.WriteStartElement("rotate");//z
                         writer.WriteAttributeString("sid", "rotateZ");
-                        writer.WriteString("0 0 1 " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(fAngleZ)));
+                        writer.WriteString("0 0 1 " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(fAngleZ)));
                         writer.WriteEndElement();
 
                     }
@@ -550,17 +547,17 @@ namespace LanlaNor.AnimationDesign
 
                         writer.WriteStartElement("rotate");//z
                         writer.WriteAttributeString("sid", "rotateZ");
-                        writer.WriteString("0 0 1 " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(fAngleZ)));
+                        writer.WriteString("0 0 1 " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(fAngleZ)));
                         writer.WriteEndElement();
 
                         writer.WriteStartElement("rotate");//y
                         writer.WriteAttributeString("sid", "rotateY");
-                        writer.WriteString("0 1 0 " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(fAngleY)));
+                        writer.WriteString("0 1 0 " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(fAngleY)));
                         writer.WriteEndElement();
 
                         writer.WriteStartElement("rotate");//x
                         writer.WriteAttributeString("sid", "rotateX");
-                        writer.WriteString("1 0 0 " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(fAngleX)));
+                        writer.WriteString("1 0 0 " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(fAngleX)));
                         writer.WriteEndElement();
                     }
 
@@ -640,7 +637,7 @@ namespace LanlaNor.AnimationDesign
                         writer.WriteStartElement("rotate");//x
                         writer.WriteAttributeString("sid", "rotate");
                         writer.WriteString(ModelFormatConverter.GetTrimedFloatString(v.X) + " " + ModelFormatConverter.GetTrimedFloatString(v.Y) + " " + ModelFormatConverter.GetTrimedFloatString(v.Z)
-                                            + " " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(angle)));
+                                            + " " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(angle)));
                         writer.WriteEndElement();
                     }
                     else if (exportMiscInfo.rotationStyle == RotationStyle.RotationXYZ)
@@ -650,17 +647,17 @@ namespace LanlaNor.AnimationDesign
 
                         writer.WriteStartElement("rotate");//x
                         writer.WriteAttributeString("sid", "rotateX");
-                        writer.WriteString("1 0 0 " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(fAngleX)));
+                        writer.WriteString("1 0 0 " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(fAngleX)));
                         writer.WriteEndElement();
 
                         writer.WriteStartElement("rotate");//y
                         writer.WriteAttributeString("sid", "rotateY");
-                        writer.WriteString("0 1 0 " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(fAngleY)));
+                        writer.WriteString("0 1 0 " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(fAngleY)));
                         writer.WriteEndElement();
 
                         writer.WriteStartElement("rotate");//z
                         writer.WriteAttributeString("sid", "rotateZ");
-                        writer.WriteString("0 0 1 " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(fAngleZ)));
+                        writer.WriteString("0 0 1 " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(fAngleZ)));
                         writer.WriteEndElement();
 
                     }
@@ -671,17 +668,17 @@ namespace LanlaNor.AnimationDesign
 
                         writer.WriteStartElement("rotate");//z
                         writer.WriteAttributeString("sid", "rotateZ");
-                        writer.WriteString("0 0 1 " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(fAngleZ)));
+                        writer.WriteString("0 0 1 " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(fAngleZ)));
                         writer.WriteEndElement();
 
                         writer.WriteStartElement("rotate");//y
                         writer.WriteAttributeString("sid", "rotateY");
-                        writer.WriteString("0 1 0 " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(fAngleY)));
+                        writer.WriteString("0 1 0 " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(fAngleY)));
                         writer.WriteEndElement();
 
                         writer.WriteStartElement("rotate");//x
                         writer.WriteAttributeString("sid", "rotateX");
-                        writer.WriteString("1 0 0 " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(fAngleX)));
+                        writer.WriteString("1 0 0 " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(fAngleX)));
                         writer.WriteEndElement();
                     }
 
@@ -765,7 +762,7 @@ namespace LanlaNor.AnimationDesign
                     writer.WriteStartElement("rotate");//x
                     writer.WriteAttributeString("sid", "rotate");
                     writer.WriteString(ModelFormatConverter.GetTrimedFloatString(v.X) + " " + ModelFormatConverter.GetTrimedFloatString(v.Y) + " " + ModelFormatConverter.GetTrimedFloatString(v.Z)
-                                        + " " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(angle)));
+                                        + " " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(angle)));
                     writer.WriteEndElement();
                 }
                 else if (exportMiscInfo.rotationStyle == RotationStyle.RotationXYZ)
@@ -775,17 +772,17 @@ namespace LanlaNor.AnimationDesign
 
                     writer.WriteStartElement("rotate");//x
                     writer.WriteAttributeString("sid", "rotateX");
-                    writer.WriteString("1 0 0 " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(fAngleX)));
+                    writer.WriteString("1 0 0 " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(fAngleX)));
                     writer.WriteEndElement();
 
                     writer.WriteStartElement("rotate");//y
                     writer.WriteAttributeString("sid", "rotateY");
-                    writer.WriteString("0 1 0 " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(fAngleY)));
+                    writer.WriteString("0 1 0 " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(fAngleY)));
                     writer.WriteEndElement();
 
                     writer.WriteStartElement("rotate");//z
                     writer.WriteAttributeString("sid", "rotateZ");
-                    writer.WriteString("0 0 1 " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(fAngleZ)));
+                    writer.WriteString("0 0 1 " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(fAngleZ)));
                     writer.WriteEndElement();
 
                 }
@@ -796,17 +793,17 @@ namespace LanlaNor.AnimationDesign
 
                     writer.WriteStartElement("rotate");//z
                     writer.WriteAttributeString("sid", "rotateZ");
-                    writer.WriteString("0 0 1 " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(fAngleZ)));
+                    writer.WriteString("0 0 1 " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(fAngleZ)));
                     writer.WriteEndElement();
 
                     writer.WriteStartElement("rotate");//y
                     writer.WriteAttributeString("sid", "rotateY");
-                    writer.WriteString("0 1 0 " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(fAngleY)));
+                    writer.WriteString("0 1 0 " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(fAngleY)));
                     writer.WriteEndElement();
 
                     writer.WriteStartElement("rotate");//x
                     writer.WriteAttributeString("sid", "rotateX");
-                    writer.WriteString("1 0 0 " + ModelFormatConverter.GetTrimedFloatString(Geometry.RadianToDegree(fAngleX)));
+                    writer.WriteString("1 0 0 " + ModelFormatConverter.GetTrimedFloatString(Microsoft.DirectX.Direct3D.Geometry.RadianToDegree(fAngleX)));
                     writer.WriteEndElement();
                 }
 

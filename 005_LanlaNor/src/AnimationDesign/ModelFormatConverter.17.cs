@@ -360,13 +360,13 @@ namespace LanlaNor.AnimationDesign
 
 
                 // write joints
-                writer.WriteStartElement("Name_array ");
+                writer.WriteStartElement("Name_array");
                 writer.WriteAttributeString("id", skinBoneName + "-array");
                 writer.WriteAttributeString("count", frs.Length.ToString());
-                foreach (FrameDerived f in frs)
+                foreach (FrameDerived f1 in frs)
                 {
                     // Name_array is whitespace-separated, so frame names must not contain spaces.
-                    writer.WriteString((exportMiscInfo.frame_name_talble[f] as string) + " ");
+                    writer.WriteString((exportMiscInfo.frame_name_talble[f1] as string) + " ");
                 }
                 writer.WriteEndElement();
                 writer.WriteStartElement("technique_common");
@@ -421,7 +421,7 @@ namespace LanlaNor.AnimationDesign
                     // so each INV_BIND_MATRIX is built against the same matrix written as
                     // bind_shape_matrix.
                     m = Matrix.Invert(m) * component.frame.CombinedTransformationMatrix;
-                    writer.WriteString(ModelFormatConverter.GetMatrixString(Matrix.Invert(m)));
+                    writer.WriteString(GetMatrixString(Matrix.Invert(m)));
                 }
                 writer.WriteEndElement();
                 writer.WriteStartElement("technique_common");

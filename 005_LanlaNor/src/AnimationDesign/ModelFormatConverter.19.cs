@@ -320,7 +320,7 @@ namespace LanlaNor.AnimationDesign
 														//an angle rotation on the x axis?
 														if(channel.transformObject is Rotate && (channel.outputTarget == "ANGLE" || (channel.outputTargetIndices != null && channel.outputTargetIndices.Count == 1 && (int)channel.outputTargetIndices[0] == 3)))
 														{
-															((Rotate) channel.transformObject).angle = Geometry.DegreeToRadian(val);
+															((Rotate) channel.transformObject).angle = Microsoft.DirectX.Direct3D.Geometry.DegreeToRadian(val);
 														}
 													}
 												}
@@ -425,7 +425,7 @@ namespace LanlaNor.AnimationDesign
 														// converted to radians. Example: 30 and 90 at
 														// fraction 0.5 give 60 degrees.
 														float valAng = ((1.0f - scaleFraction) * angle) + (scaleFraction * angle2);
-														(((Rotate) channel.transformObject).angle) = Geometry.DegreeToRadian(valAng);
+														(((Rotate) channel.transformObject).angle) = Microsoft.DirectX.Direct3D.Geometry.DegreeToRadian(valAng);
 													}
 												}
 											}
@@ -490,7 +490,7 @@ namespace LanlaNor.AnimationDesign
 								model.aniCharacter.characterName = model.characterHolder.name;
 								// Each saved animation gets a new Guid, so importing the same file
 								// again adds a new entry.
-								AnimationSaveForm.AddAnimationIntoCharacterAnimationCollection(characterDS, model.aniCharacter, graphicWindow, BoneAction.Type.BASIC, pistonLength, Guid.NewGuid().ToString(), animationName, animationCategoryString);
+								AnimationSaveForm.AddAnimationIntoCharacterAnimationCollection(characterDS, model.aniCharacter, graphicWindow, BoneAction.Type.Standard, pistonLength, Guid.NewGuid().ToString(), animationName, animationCategoryString);
 								//restore the transform matrices and transforms
 								foreach(Node node in model.nodes) {node.RestoreTransformObjectValues();}
 								//reset the rootFrame to Identity

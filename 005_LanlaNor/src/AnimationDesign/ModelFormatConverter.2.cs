@@ -5,7 +5,6 @@ using System.IO;
 using System.Windows.Forms;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
-using LanlaNor.My3DModeling;
 
 namespace LanlaNor.AnimationDesign
 {

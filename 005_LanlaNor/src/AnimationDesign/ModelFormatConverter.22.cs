@@ -8,7 +8,6 @@ using System.Drawing;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 using System.Xml;
-using LanlaNor.CoreBase;
 #endregion
 
 namespace LanlaNor.AnimationDesign
@@ -19,7 +18,7 @@ namespace LanlaNor.AnimationDesign
         {
             partial class Node
             {
-                public void BuildComponent(BaseGraphicWindow graphicWindow, Model model, BaseCharacterHolder characterHolder, FrameDerived frame, Collada colladaObj, Hashtable symbol_skinMaterial_table)
+                public void BuildComponent(AbstractGraphicWindow graphicWindow, Model model, BaseCharacterHolder characterHolder, FrameDerived frame, Collada colladaObj, Hashtable symbol_skinMaterial_table)
                 {
                     // Skinned geometry from controllers and plain geometry instances of this node
                     // are merged into a single component.

@@ -691,6 +691,48 @@ namespace LanlaNor.AnimationDesign
                 public virtual void RestoreValues()
                 {
                 }
+
+                /// <summary>
+                /// Reads the sid attribute and the element's text as floats, as Collada_Matrix.Read does.
+                /// Gives null for an empty element or text that does not parse.
+                /// </summary>
+                protected float[] ReadValues(XmlTextReader reader)
+                {
+                    string startName = reader.Name;
+                    bool empty = reader.IsEmptyElement;
+                    float[] values = null;
+
+                    while (reader.MoveToNextAttribute())
+                    {
+                        if (reader.Name == "sid")
+                        {
+                            this.sid = reader.Value;
+                        }
+                    }
+
+                    if (empty)
+                        return null;
+
+                    while (reader.Read())
+                    {
+                        switch (reader.NodeType)
+                        {
+                            case XmlNodeType.Element:
+                                reader.Skip();
+                                break;
+                            case XmlNodeType.Text:
+                                values = ReadFloatArrayFromString(reader.Value);
+                                break;
+                            case XmlNodeType.EndElement:
+                                if (reader.Name != startName)
+                                    throw new Exception();
+
+                                return values;
+                        }
+                    }
+
+                    throw new Exception();
+                }
             }
 
             /// <summary>
@@ -709,6 +751,20 @@ namespace LanlaNor.AnimationDesign
                 public Lookat(Node node)
                     : base(node)
                 {
+                }
+
+                /// <summary>
+                /// Text: eye point, interest point and up vector, three floats each.
+                /// </summary>
+                public void Read(XmlTextReader reader)
+                {
+                    float[] f = ReadValues(reader);
+                    if (f != null && f.Length >= 9)
+                    {
+                        vEyePt = new Vector3(f[0], f[1], f[2]);
+                        vLookatPoint = new Vector3(f[3], f[4], f[5]);
+                        vEyeUp = new Vector3(f[6], f[7], f[8]);
+                    }
                 }
 
                 public override Matrix Matrix
@@ -859,6 +915,19 @@ namespace LanlaNor.AnimationDesign
                 {
                 }
 
+                /// <summary>
+                /// Text: the axis and the angle in degrees, kept in radians as the channels set it.
+                /// </summary>
+                public void Read(XmlTextReader reader)
+                {
+                    float[] f = ReadValues(reader);
+                    if (f != null && f.Length >= 4)
+                    {
+                        vAxis = new Vector3(f[0], f[1], f[2]);
+                        angle = Microsoft.DirectX.Direct3D.Geometry.DegreeToRadian(f[3]);
+                    }
+                }
+
                 public override Matrix Matrix
                 {
                     get
@@ -903,6 +972,15 @@ namespace LanlaNor.AnimationDesign
                 {
                 }
 
+                public void Read(XmlTextReader reader)
+                {
+                    float[] f = ReadValues(reader);
+                    if (f != null && f.Length >= 3)
+                    {
+                        vScale = new Vector3(f[0], f[1], f[2]);
+                    }
+                }
+
                 public override void SaveValues()
                 {
                     this.vScaleSave = this.vScale;
@@ -935,6 +1013,20 @@ namespace LanlaNor.AnimationDesign
                 public Skew(Node node)
                     : base(node)
                 {
+                }
+
+                /// <summary>
+                /// Text: the angle in degrees, the rotation axis and the translation axis.
+                /// </summary>
+                public void Read(XmlTextReader reader)
+                {
+                    float[] f = ReadValues(reader);
+                    if (f != null && f.Length >= 7)
+                    {
+                        angle = Microsoft.DirectX.Direct3D.Geometry.DegreeToRadian(f[0]);
+                        vAxis = new Vector3(f[1], f[2], f[3]);
+                        vPos = new Vector3(f[4], f[5], f[6]);
+                    }
                 }
 
                 /// <summary>
@@ -972,6 +1064,15 @@ namespace LanlaNor.AnimationDesign
                 public Translate(Node node)
                     : base(node)
                 {
+                }
+
+                public void Read(XmlTextReader reader)
+                {
+                    float[] f = ReadValues(reader);
+                    if (f != null && f.Length >= 3)
+                    {
+                        vPos = new Vector3(f[0], f[1], f[2]);
+                    }
                 }
 
                 public override void SaveValues()

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using System.Collections;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
-using BasicD3DClasses;
+using LanlaNor.BasicD3DClasses;
 
 namespace LanlaNor.AnimationDesign
 {
@@ -146,7 +146,7 @@ namespace LanlaNor.AnimationDesign
             {
                 public string convex_hull_of;
             }
-            private class Mesh
+            private partial class Mesh
             {
                 public Vector3[] vPoints;
                 public ArrayList arFaceIndices;

@@ -17,7 +17,7 @@ namespace LanlaNor.AnimationDesign
 				/// is built unless a vertex input exists. On failure the list is left null, never
 				/// partly filled.
 				/// </summary>
-				public void ConvertToMeshData()
+				protected override void ConvertToMeshData_Internal()
 				{
 					if (this.vertexSourceOffset > -1)
 					{

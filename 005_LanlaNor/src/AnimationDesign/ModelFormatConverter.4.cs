@@ -5,9 +5,6 @@ using System.Data;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
-using LanlaNor.Animations;
-using LanlaNor.Characters;
-using LanlaNor.Common;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 
@@ -694,7 +691,7 @@ namespace LanlaNor.AnimationDesign
                                 storingC.characterName = name;
                                 AnimationSaveForm.AddAnimationIntoCharacterAnimationCollection(dsAnimation,
                                     storingC, graphicWindow,
-                                    BoneAction.Type.REPLACE_BONE, boneAction.secondsPerTimeScale,
+                                    BoneAction.Type.Standard, boneAction.secondsPerTimeScale,
                                     System.Guid.NewGuid().ToString(),
                                     groupNameInAnimation, projectNameInAnimation);
                             }

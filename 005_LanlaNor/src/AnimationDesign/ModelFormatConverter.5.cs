@@ -56,7 +56,7 @@ namespace LanlaNor.AnimationDesign
 										// when no poly was made. Face indices from the file are
 										// range-checked before use.
 										if (faceIndex<polyIndices.Length && polyIndices[faceIndex]>-1 && polyIndices[faceIndex]<component.polys.Count)
-											component.polys[polyIndices[faceIndex]].skinMaterial = skinMaterial;
+											((BasePolygon)component.polys[polyIndices[faceIndex]]).skinMaterial = skinMaterial;
 									}
 
 									// Only the first skin material with a matching name gets the
@@ -72,7 +72,7 @@ namespace LanlaNor.AnimationDesign
 						for (int j = 0; j < mesh_3ds.faceIndices.Length; j++)
 						{
 							if (j < polyIndices.Length &&  polyIndices[j]>-1 && polyIndices[j]<component.polys.Count)
-								component.polys[polyIndices[j]].smoothFlags = mesh_3ds.faceSmooths[j];
+								((BasePolygon)component.polys[polyIndices[j]]).smoothFlags = mesh_3ds.faceSmooths[j];
 						}
 					}
 

@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
-using FileManager2;
 using System.Xml;
 
 namespace LanlaNor.AnimationDesign
@@ -90,7 +89,7 @@ namespace LanlaNor.AnimationDesign
 							new_characterName = My3DUtil.GetUniqueName(existingAnimationCharacterNames, new_characterName);
 
 							// create an animation character 
-							Character	animationCharacter = this.CreateAnimationCharacter(graphicWindow, 
+							Character	animationCharacter = CreateAnimationCharacter(graphicWindow, 
 								characterHolder, dsCharacterList, studioName, projectName, 
 								groupName, new_characterName);
 
@@ -98,7 +97,7 @@ namespace LanlaNor.AnimationDesign
 							{
 								// This maps each frame of the saved base character (the keys) to
 								// the matching frame of the animation character (the values).
-								Hashtable	frameLinkTable = this.BuildFrameLinkTableBTWTwoIdeticalCharacters(
+								Hashtable	frameLinkTable = BuildFrameLinkTableBTWTwoIdeticalCharacters(
 									characterHolder.CharacterObject, animationCharacter);
 
 								// answer import dialog parameter
@@ -171,7 +170,7 @@ namespace LanlaNor.AnimationDesign
 
 											// result of animation
 											BoneAction	animationObject_action = 
-												this.CreateBoneAction(animationCharacter, 
+												CreateBoneAction(animationCharacter, 
 														timeScaleToSeconds);
 
 											// mark all bones as non-compatible
@@ -485,7 +484,7 @@ namespace LanlaNor.AnimationDesign
 							new_characterName = My3DUtil.GetUniqueName(existingAnimationCharacterNames, new_characterName);
 
 							// create an animation character							
-								Character	animationCharacter = this.CreateAnimationCharacter(graphicWindow, 
+								Character	animationCharacter = CreateAnimationCharacter(graphicWindow, 
 									characterHolder, dsCharacterList, studioName, projectName,
 									groupName, new_characterName);
 
@@ -494,7 +493,7 @@ namespace LanlaNor.AnimationDesign
 									#region 3 ... now build link between particle character with animation character
 
 									Hashtable	frame_frame_table = 
-										this.BuildFrameLinkTableBTWTwoIdeticalCharacters(
+										BuildFrameLinkTableBTWTwoIdeticalCharacters(
 										characterHolder.CharacterObject, animationCharacter);
 
 									#endregion 3 ... now build link between particle character with animation character
@@ -581,7 +580,7 @@ namespace LanlaNor.AnimationDesign
 												// set up an action to store animation information
 												// result of animation
 												BoneAction	actionForAnimationCharacter = 
-													this.CreateBoneAction(animationCharacter, 
+													CreateBoneAction(animationCharacter, 
 													timeScaleToSeconds);
 
 												// mark all bones in root as non-compatible
@@ -844,7 +843,7 @@ namespace LanlaNor.AnimationDesign
 
 		// Cancelling clears the shared export settings before returning, as every exit from this
 		// method does.
-		this.CreateExportingData(graphicWindow, false, activatingForm, characterID, characterName, null, restoreSkinPoseToInitialPose,
+		CreateExportingData(graphicWindow, false, activatingForm, characterID, characterName, null, restoreSkinPoseToInitialPose,
 			out characterHolder, out charaName, out paramReady, out canceled);
 
 		if (canceled)

@@ -5,8 +5,6 @@ using System.Collections;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 
-using CharacterClasses;
-using FileManagerNameSpace;
 
 namespace LanlaNor.AnimationDesign
 {

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Windows.Forms;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
-using LanlaNor.EntertainmentDesign.AnimationDesign;
 
 namespace LanlaNor.AnimationDesign
 {
@@ -49,19 +48,19 @@ namespace LanlaNor.AnimationDesign
                     this.characterID = characterID;
                     this.meshID = meshID;
                     this.actionID = actionID;
-                    // Only the exact names of rigid and skin are recognised. Any other typeName
-                    // gives none, while the raw string is still kept.
-                    if (typeName == BoneAction.Type.rigid.ToString())
+                    // Only the exact names of Engaged and Standard are recognised. Any other typeName
+                    // gives Embeded, while the raw string is still kept.
+                    if (typeName == BoneAction.Type.Engaged.ToString())
                     {
-                        this.type = BoneAction.Type.rigid;
+                        this.type = BoneAction.Type.Engaged;
                     }
-                    else if (typeName == BoneAction.Type.skin.ToString())
+                    else if (typeName == BoneAction.Type.Standard.ToString())
                     {
-                        this.type = BoneAction.Type.skin;
+                        this.type = BoneAction.Type.Standard;
                     }
                     else
                     {
-                        this.type = BoneAction.Type.none;
+                        this.type = BoneAction.Type.Embeded;
                     }
                     this.typeName = typeName;
                     this.groupName = groupName;
@@ -308,11 +307,11 @@ namespace LanlaNor.AnimationDesign
                 ArrayList characters = new ArrayList();
 
                 #region Determine and setup extra characters
-                // Rigid actions set up the engaged characters, update them at every sample and
-                // dispose of them at the end. For skin actions, characters stays empty, so the
+                // Engaged actions set up the engaged characters, update them at every sample and
+                // dispose of them at the end. For other actions, characters stays empty, so the
                 // loop updates only animationCharacter. Constraint targets are still assigned from
                 // a one-character list.
-                if (aniSet.type == BoneAction.Type.rigid)
+                if (aniSet.type == BoneAction.Type.Engaged)
                 {
                     characters.Add(animationCharacter);
                     AnimationStorer.InitializeEngagedCharacters(null, animationCharacter, null,
@@ -328,9 +327,9 @@ namespace LanlaNor.AnimationDesign
                 #endregion
                 #region getting animation key frames
                 FrameDerived[] framesInAnimation = animationCharacter.boneAction.framesInAnimation;
-                // Rigid actions, or actions without a frame list, sample every frame of the
+                // Engaged actions, or actions without a frame list, sample every frame of the
                 // character.
-                if (framesInAnimation == null || animationCharacter.boneAction.type == BoneAction.Type.rigid)
+                if (framesInAnimation == null || animationCharacter.boneAction.type == BoneAction.Type.Engaged)
                 {
                     framesInAnimation = animationCharacter.allFrames;
                 }

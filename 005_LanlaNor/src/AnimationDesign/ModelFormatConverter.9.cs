@@ -108,7 +108,7 @@ namespace LanlaNor.AnimationDesign
 			public ushort[] faceIndcies;
 		}
 
-		private class Frame_3ds
+		private partial class Frame_3ds
 		{
 			public FrameDerived frame;
 			public Microsoft.DirectX.Vector3[] vPositions = null;

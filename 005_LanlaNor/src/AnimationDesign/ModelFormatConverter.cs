@@ -9,7 +9,7 @@ using System.Drawing;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 
-using LanlaNor.FileManagerTwoPointTwo;
+using LanlaNor.FileManagerTwoPointOne;
 
 namespace LanlaNor.AnimationDesign
 {
@@ -440,7 +440,7 @@ namespace LanlaNor.AnimationDesign
 
                 // fetch the texture material
                 ArrayList textureFileNames, textureBytes, textureIDs;
-                AnimationStorer.CharacterSourceClerk.GetTextureFileInfo(character.characterID, SkinMaterial.UsageOnSource.BASE_CHARACTER, out textureFileNames, out textureBytes, out textureIDs);
+                AnimationStorer.CharacterSourceClerk.GetTextureFileInfo(character.characterID, character.meshID, out textureFileNames, out textureBytes, out textureIDs);
                 for (int i = 0; i < textureFileNames.Count; i++)
                 {
                     // Textures are written beside the .x file under their stored names so the
@@ -521,7 +521,7 @@ namespace LanlaNor.AnimationDesign
         {
             // Set up an Animation Here
             float repeatTimesPerSecond = 1.0f;
-            character.boneAction = character.CreateNewBoneAction(BoneAction.Type.CONSTANT, repeatTimesPerSecond);
+            character.boneAction = character.CreateNewBoneAction(BoneAction.Type.Standard, repeatTimesPerSecond);
             character.boneAction.positionFrame = character.defaultPositionFrame;
             character.boneAction.positionFrameDirectionMain = character.defaultPositionFrameDirectionMain;
             character.boneAction.positionFrameDirectionSecond = character.defaultPositionFrameDirectionSecond;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Xml;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
-using LanlaNor.Common;
 
 namespace LanlaNor.AnimationDesign
 {

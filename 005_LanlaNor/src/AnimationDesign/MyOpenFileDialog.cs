@@ -9,7 +9,7 @@ namespace LanlaNor.AnimationDesign
 	/// </summary>
 	public class MyOpenFileDialog
 	{
-		private AbstractGraphicWindow graphicWindow;
+		private BaseGraphicWindow graphicWindow;
 		private System.Windows.Forms.Form activateForm;
 
 		System.Windows.Forms.OpenFileDialog openFileDialog;
@@ -20,7 +20,20 @@ namespace LanlaNor.AnimationDesign
 		/// </summary>
 		public string[] FileNames { get { return openFileDialog.FileNames;} }
 
-		public MyOpenFileDialog(AbstractGraphicWindow graphicWindow, Form activateForm,  
+		/// <summary>
+		/// Filter index to start with (1 is the first filter of the filter string).
+		/// </summary>
+		public enum BrowseFilterType { All = 1 }
+
+		public MyOpenFileDialog(BaseGraphicWindow graphicWindow, Form activateForm,
+								bool usingStoredDirectory,
+								string initialDirectory, string  filter, BrowseFilterType filterType,
+								bool multiselect, bool restoreDirectory )
+			: this(graphicWindow, activateForm, usingStoredDirectory, initialDirectory, filter, (int)filterType,
+				multiselect, restoreDirectory) {
+		}
+
+		public MyOpenFileDialog(BaseGraphicWindow graphicWindow, Form activateForm,  
 								bool usingStoredDirectory,
 								string initialDirectory, string  filter, int filterIndex, 
 								bool multiselect, bool restoreDirectory ) {

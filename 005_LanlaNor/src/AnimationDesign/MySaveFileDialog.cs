@@ -9,13 +9,13 @@ namespace LanlaNor.AnimationDesign
 	/// </summary>
 	public class MySaveFileDialog
 	{
-		private AbstractGraphicWindow graphicWindow;
+		private BaseGraphicWindow graphicWindow;
 		private System.Windows.Forms.Form activateForm;
 
 		System.Windows.Forms.SaveFileDialog saveFileDialog;
 		public string FileName { get {return saveFileDialog.FileName;} }
 
-		public MySaveFileDialog(AbstractGraphicWindow graphicWindow, Form activateForm,  
+		public MySaveFileDialog(BaseGraphicWindow graphicWindow, Form activateForm,  
 								bool usingStoredDirectory,
 								string initialDirectory, string  filter, int filterIndex, 
 								bool restoreDirectory)
@@ -23,8 +23,22 @@ namespace LanlaNor.AnimationDesign
 					filter, filterIndex, restoreDirectory) {
 		}
 
+		/// <summary>
+		/// Filter index to start with (1 is the first filter of the filter string).
+		/// </summary>
+		public enum Filter { FILE_INFO = 1 }
+
+		public MySaveFileDialog(string fileNameIn,
+								BaseGraphicWindow graphicWindow, Form activateForm,
+								bool usingStoredDirectory,
+			string initialDirectory, string filter, Filter filterType,
+			bool restoreDirectory )
+			: this (fileNameIn, graphicWindow, activateForm, usingStoredDirectory, initialDirectory,
+					filter, (int)filterType, restoreDirectory) {
+		}
+
 		public MySaveFileDialog(string fileNameIn, 
-								AbstractGraphicWindow graphicWindow, Form activateForm,  
+								BaseGraphicWindow graphicWindow, Form activateForm,  
 								bool usingStoredDirectory,
 			string initialDirectory, string filter, int filterIndex, 
 			bool restoreDirectory ) {

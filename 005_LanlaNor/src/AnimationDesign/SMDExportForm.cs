@@ -1,7 +1,7 @@
 namespace LanlaNor.AnimationDesign
 {
     using LanlaNor.FileManager;
-    using ModelFormatConverter;
+    using static ModelFormatConverter;
     using System;
     using System.Collections;
     using System.ComponentModel;

@@ -1360,6 +1360,51 @@ namespace LanlaNor.AnimationDesign
 
 		#endregion IOMethods
 
+		/// <summary>
+		/// Puts the effects of effectInfos on the buffer (none when the list is empty) and sets
+		/// their parameters; the effect objects the buffer gives back are kept in targetEffectInfos.
+		/// </summary>
+		public static void TransPlantEffect( ArrayList effectInfos , ArrayList targetEffectInfos , SecondaryBuffer secondaryBuffer )
+		{
+			if ( effectInfos == null || secondaryBuffer == null )
+			{
+				return;
+			}
+			EffectDescription[] descriptions		= new EffectDescription[ effectInfos.Count ];
+			for ( int i = 0 ; i < effectInfos.Count ; i++ )
+			{
+				descriptions[ i ]					= ( (EffectInfo)effectInfos[ i ] ).description;
+			}
+			secondaryBuffer.SetEffects( descriptions );
+
+			for ( int i = 0 ; i < effectInfos.Count ; i++ )
+			{
+				EffectInfo effectInfo				= (EffectInfo)effectInfos[ i ];
+				object effect						= secondaryBuffer.GetEffects( i );
+				if ( effect is ChorusEffect && effectInfo.EffectSettings is EffectsChorus )
+					( (ChorusEffect)effect ).AllParameters = (EffectsChorus)effectInfo.EffectSettings;
+				else if ( effect is CompressorEffect && effectInfo.EffectSettings is EffectsCompressor )
+					( (CompressorEffect)effect ).AllParameters = (EffectsCompressor)effectInfo.EffectSettings;
+				else if ( effect is DistortionEffect && effectInfo.EffectSettings is EffectsDistortion )
+					( (DistortionEffect)effect ).AllParameters = (EffectsDistortion)effectInfo.EffectSettings;
+				else if ( effect is EchoEffect && effectInfo.EffectSettings is EffectsEcho )
+					( (EchoEffect)effect ).AllParameters = (EffectsEcho)effectInfo.EffectSettings;
+				else if ( effect is FlangerEffect && effectInfo.EffectSettings is EffectsFlanger )
+					( (FlangerEffect)effect ).AllParameters = (EffectsFlanger)effectInfo.EffectSettings;
+				else if ( effect is GargleEffect && effectInfo.EffectSettings is EffectsGargle )
+					( (GargleEffect)effect ).AllParameters = (EffectsGargle)effectInfo.EffectSettings;
+				else if ( effect is ParamEqEffect && effectInfo.EffectSettings is EffectsParamEq )
+					( (ParamEqEffect)effect ).AllParameters = (EffectsParamEq)effectInfo.EffectSettings;
+				else if ( effect is WavesReverbEffect && effectInfo.EffectSettings is EffectsWavesReverb )
+					( (WavesReverbEffect)effect ).AllParameters = (EffectsWavesReverb)effectInfo.EffectSettings;
+
+				if ( targetEffectInfos != null && i < targetEffectInfos.Count )
+				{
+					( (EffectInfo)targetEffectInfos[ i ] ).Effect = effect;
+				}
+			}
+		}
+
 		//-----Getting Buffer
         public override SecondaryBuffer CreateSoundBufferFromMemoryStream( System.IO.MemoryStream stream , ArrayList arEffectInfos )
         {

@@ -7,7 +7,7 @@ using System.Data;
 
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
-using ModelFormatConverter;
+using static LanlaNor.AnimationDesign.ModelFormatConverter;
 using System.IO;
 
 namespace LanlaNor.AnimationDesign

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using LanlaNor.MushDLN2_9;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 using Microsoft.DirectX.DirectInput;

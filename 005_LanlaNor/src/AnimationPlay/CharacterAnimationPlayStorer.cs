@@ -1253,14 +1253,14 @@ namespace LanlaNor.AnimationPlay
 							{
 								if((int)actionInfoRow["CharacterInfoID"] == mci.characterInfoID)
 								{
-									// Any type string other than Layered is read as Main, so
+									// Any type string other than Embeded is read as Standard, so
 									// unknown or missing-type values default to a main animation.
-									BoneAction.Type actionType = BoneAction.Type.Main;
-									if((string)actionInfoRow["AnimationTypeString"] == BoneAction.Type.Layered.ToString()) actionType = BoneAction.Type.Layered;
-									else if((string)actionInfoRow["AnimationTypeString"] == BoneAction.Type.Main.ToString()) actionType = BoneAction.Type.Main;
+									BoneAction.Type actionType = BoneAction.Type.Standard;
+									if((string)actionInfoRow["AnimationTypeString"] == BoneAction.Type.Embeded.ToString()) actionType = BoneAction.Type.Embeded;
+									else if((string)actionInfoRow["AnimationTypeString"] == BoneAction.Type.Standard.ToString()) actionType = BoneAction.Type.Standard;
 
 									MasterAnimationInfo masterActionInfo;
-									if(actionType == BoneAction.Type.Layered)
+									if(actionType == BoneAction.Type.Embeded)
 									{
 										masterActionInfo = new EmbededAnimationInfo(
 											mci, 

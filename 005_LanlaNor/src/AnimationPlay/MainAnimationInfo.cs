@@ -226,8 +226,8 @@ namespace LanlaNor.AnimationPlay
                 characterInfo.animationChangeTime = appTime;
             }
             this.playStyle = playStyle;
-            // Repose and engaged actions never retreat, so OnceAndRetreat is reduced to Once.
-            if ((type == BoneAction.Type.Repose) || (type == BoneAction.Type.Engaged))
+            // Standard and engaged actions never retreat, so OnceAndRetreat is reduced to Once.
+            if ((type == BoneAction.Type.Standard) || (type == BoneAction.Type.Engaged))
             {
                 if (this.playStyle == PlayStyle.OnceAndRetreat)
                 {
@@ -281,9 +281,9 @@ namespace LanlaNor.AnimationPlay
             }
             else
             {
-                // Restart: first pose the exact end frame, then re-anchor the steps at the new
+                // Loop: first pose the exact end frame, then re-anchor the steps at the new
                 // position, then play the wrapped remainder.
-                if (playStyle == PlayStyle.Restart)
+                if (playStyle == PlayStyle.Loop)
                 {
 
                     targetCharacter.animationSelfBlendingPos = 1.0f;
@@ -419,7 +419,7 @@ namespace LanlaNor.AnimationPlay
             if (characterInfo.character.animationBlendingPos > 0.0f
                 && this.isPrimaryAnimation
                 && this == characterInfo.primaryAnimationInfo
-                && this.type != BoneAction.Type.Reposeing)
+                && this.type != BoneAction.Type.Embeded)
             {
            
                 Matrix posFrameCombinMatBeforeBlending = characterInfo.character.posFrameCombinMatBeforeBlending;

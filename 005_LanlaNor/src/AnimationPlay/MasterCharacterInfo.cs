@@ -4,8 +4,6 @@ using Microsoft.DirectX.Direct3D;
 using Microsoft.DirectX;
 using Microsoft.DirectX.DirectInput;
 
-using CharacterClasses;
-using MixedReality.Portal;
 
 
 namespace LanlaNor.AnimationPlay
@@ -126,7 +124,7 @@ namespace LanlaNor.AnimationPlay
 						// Attach frames still point into the source characters. Each one is
 						// remapped by name to the frame at the same index in the copied character
 						// list, which is why the order of characs and characsCopy must match.
-						foreach(BoneActionStep step in ((BoneActionPositionAction)aniInfo.BoneAction.positionAction).steps)
+						foreach(BoneActionStep step in ((PositionAction)aniInfo.BoneAction.positionAction).steps)
 						{
 							if(step.frameAttachTo != null)
 							{
@@ -268,9 +266,9 @@ namespace LanlaNor.AnimationPlay
 						animationBlendingPos = 0;
 					}
 				}
-				else if(primaryAnimationInfo != null && primaryAnimationInfo.isPrimaryAnimation && primaryAnimationInfo.type != BoneAction.Type.Dynamic)
+				else if(primaryAnimationInfo != null && primaryAnimationInfo.isPrimaryAnimation && primaryAnimationInfo.type != BoneAction.Type.Embeded)
 				{
-					// With no secondary animation, a non-dynamic primary animation still fades in
+					// With no secondary animation, a non-embedded primary animation still fades in
 					// by the same linear rule and is clamped at 0 after the blending time has
 					// passed.
 					animationBlendingPos = 1f - (localAppTime - animationChangeTime)/maxAnimationBlendingTime;

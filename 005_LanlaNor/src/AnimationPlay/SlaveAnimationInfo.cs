@@ -70,7 +70,7 @@ namespace LanlaNor.AnimationPlay
                 this.actionAccomplished = false;
 
                 this.playStyle = playStyle;
-                if ((this.type == BoneAction.Type.Repose) || (this.type == BoneAction.Type.Engaged))
+                if ((this.type == BoneAction.Type.Standard) || (this.type == BoneAction.Type.Engaged))
                 {
                     if (this.playStyle == PlayStyle.OnceAndRetreat)
                     {
@@ -120,7 +120,7 @@ namespace LanlaNor.AnimationPlay
             }
             else
             {
-                if (playStyle == PlayStyle.Restart)
+                if (playStyle == PlayStyle.Loop)
                 {
                     // The end frame and the wrap are run in separate calls, matching the main
                     // animation's two-phase loop step.
