@@ -10,7 +10,8 @@ namespace LanlaNor
     {
         /// <summary>
         /// A new action for character: one empty frame action per frame, an empty position action and
-        /// pin object, the character's position and eye frames, and its scale.
+        /// pin object, a glow effect (effect characters put their own), the character's position and eye frames,
+        /// and its scale.
         /// </summary>
         public BoneAction(Character character, BoneAction.Type type, float scale)
         {
@@ -21,6 +22,7 @@ namespace LanlaNor
             this.FrameFreshScaleSets = new ArrayList();
             this.positionAction = new PositionAction(this);
             this.pinFrameObject = new PinFrameObject(this);
+            this.effectObject = new GlowEffect(this);
             this.random = new Random(DateTime.Now.Millisecond);
             if (character != null)
             {

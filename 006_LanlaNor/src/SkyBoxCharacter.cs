@@ -18,7 +18,7 @@ namespace LanlaNor
 	/// Summary description for SkyBoxCharacter.
 	/// </summary>
 	[Character("SkyBoxObject", IsPictureObject = true)]
-	public class SkyBoxCharacter : Character
+	public partial class SkyBoxCharacter : Character
 	{
 
 		/// <summary>
