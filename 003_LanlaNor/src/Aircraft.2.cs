@@ -29,8 +29,7 @@ namespace LanlaNor
 			drivingForces = new ArrayList();
 			frictionForces = new ArrayList();
 
-			// Gravity per unit mass (cm/s^2 scaled so that a helicopter with Kpf 8000 hovers at
-			// half power).
+			// Gravity per unit mass, chosen so that a helicopter (Kpf 8000) hovers at half power.
 			Kgf = 4000;
 
 			maxPowerStrength = 1;

@@ -17,6 +17,8 @@ namespace LanlaNor
 		{
 			this.brain = new AirplaneBrain(this);
 			this.task = task;
+			// Its target is taken to be there until the radar finds it gone.
+			this.isChaseTargetExist = true;
 			this.landingInfo = landingInfo;
 			this.flame = new AirplaneSmokeMaster(this);
 			this.isMaster = isMasterAircraft;

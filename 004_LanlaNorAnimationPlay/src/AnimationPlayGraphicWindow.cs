@@ -342,6 +342,15 @@ namespace LanlaNor.AnimationPlay
 
             jukebox = new Jukebox();
             jukebox.IsPlay = false;
+            // The jukebox plays the songs in Media\Music.
+            try
+            {
+                foreach (string song in System.IO.Directory.GetFiles(Application.StartupPath + "\\Media\\Music"))
+                {
+                    jukebox.AddSong(song);
+                }
+            }
+            catch { }
 
             base.MinDepthBits = 16;
             // Shadow rendering needs the stencil buffer, which is also cleared each frame in

@@ -52,6 +52,7 @@ namespace LanlaNor
             : base(mainForm, ourRenderTarget)
         {
             this.isSimplyTypeGraphicWindow = true;
+            this.soundDisabled = false;
             this.viewControlManager = new ViewControlManager(this);
 
             this.normalCursor = Cursors.Arrow;

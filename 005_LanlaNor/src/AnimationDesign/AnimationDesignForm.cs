@@ -20,9 +20,9 @@ namespace LanlaNor.AnimationDesign
 	/// </summary>
 	public class AnimationDesignForm : BaseAppForm
 	{
-		// Characters saved by the importers are standard (skinned mesh) objects, the only type the
-		// export forms list.
-		public const string importTypeName = "StandardObject";
+		// The importers save a model (its mesh, frames and textures, no character flags); the
+		// character tree lists this type only when asked to show model objects.
+		public const string importTypeName = "MeshModel";
 
 		public TreeView treeViewCharacter;
 		public TreeView treeViewAnimation;
@@ -218,7 +218,7 @@ namespace LanlaNor.AnimationDesign
 			mnuNewProject.Enabled = node != null;
 			mnuNewGroup.Enabled = hasProject;
 			mnuRename.Enabled = mnuDelete.Enabled = mnuFileInfo.Enabled = node != null;
-			mnuLoadCharacter.Enabled = isCharacter;
+			mnuLoadCharacter.Enabled = isCharacter && node.IsMeshObject;
 			mnuPreview.Enabled = aniNode != null && aniNode.isAnimationNode;
 			mnuAnimationFileInfo.Enabled = isCharacter;
 		}
@@ -238,7 +238,7 @@ namespace LanlaNor.AnimationDesign
 
 		public void PopulateCharacterTree(string studioName, string projectName, string groupName, string characterName)
 		{
-			BaseExplorerOperation.PopulateCharacterTreeView(false, false, true, true, false, false, false, this.treeViewCharacter,
+			BaseExplorerOperation.PopulateCharacterTreeView(false, true, true, true, false, false, false, this.treeViewCharacter,
 				this.dsCharacterList, ref this.characterNodeOfDataSet, ref this.dsCharacter, studioName, projectName, groupName, characterName, null);
 			PopulateAnimationTree();
 		}
@@ -307,7 +307,6 @@ namespace LanlaNor.AnimationDesign
 			}
 			catch (Exception ex)
 			{
-				Console.WriteLine("DEBUGX " + ex);
 				if (graphicWindow.Debuging)
 				{
 					MessageBox.Show(ex.ToString());
@@ -343,11 +342,10 @@ namespace LanlaNor.AnimationDesign
 				else if (format == ".dae")
 					converter.ExportToCollada(productRegistered, graphicWindow.prodName, this, node.characterID, node.Text, studioName, projectName, groupName);
 				else
-					graphicWindow.ShowDialog(new XFileExportForm(studioName, projectName, groupName, graphicWindow, null));
+					converter.ExportToX(productRegistered, this, node.characterID, node.Text, studioName, projectName, groupName);
 			}
 			catch (Exception ex)
 			{
-				Console.WriteLine("DEBUGX " + ex);
 				if (graphicWindow.Debuging)
 				{
 					MessageBox.Show(ex.ToString());
@@ -431,6 +429,20 @@ namespace LanlaNor.AnimationDesign
 			Character character = AnimationStorer.CreateCharacter(dsCharacterList, characterID, meshID, graphicWindow, ds);
 			if (character != null && character.InitializeCharacter(graphicWindow.device))
 			{
+				// A new animation to design, one time scale a tenth of a second, no sound yet; the
+				// pose the character is loaded in is its first key, for every frame.
+				BoneAction action = ModelFormatConverter.CreateBoneAction(character, 0.1f);
+				action.timeMarks = new ArrayList();
+				action.effectInfos = new ArrayList();
+				foreach (FrameDerived frame in character.allFrames)
+				{
+					FrameActionStep step = new FrameActionStep();
+					step.parent = (FrameAction)action.frameActionsHashtable[frame];
+					step.boneActionSettings = new BoneActionSettings();
+					step.boneActionSettings.matrix = frame.TransformationMatrix;
+					step.boneActionSettings.vScale = frame.vScale;
+					step.parent.steps.Add(step);
+				}
 				graphicWindow.AddCharacter(character);
 				return character;
 			}
@@ -631,7 +643,9 @@ namespace LanlaNor.AnimationDesign
 		public void SaveAnimation()
 		{
 			Character character = SceneCharacter;
-			graphicWindow.ShowDialog(new AnimationSaveForm(character, false, character.characterName, character.boneAction.secondsPerTimeScale, graphicWindow, null));
+			graphicWindow.ShowDialog(new AnimationSaveForm(character, false, character.boneAction.name, character.boneAction.secondsPerTimeScale, graphicWindow, null));
+			// The dialog wrote the character's data set from its own copy.
+			dsCharacter = null;
 			PopulateAnimationTree();
 		}
 

@@ -99,17 +99,14 @@ namespace LanlaNor.AnimationDesign
                 character.defaultPositionFrameName = meshRow["PosFN"] as string;
                 character.defaultPositionFrameDirectionMain = new Vector3((float)meshRow["PosFDMX"], (float)meshRow["PosFDMY"], (float)meshRow["PosFDMZ"]);
                 character.defaultPositionFrameDirectionSecond = new Vector3((float)meshRow["PosFDSX"], (float)meshRow["PosFDSY"], (float)meshRow["PosFDSZ"]);
+                // the eye values are kept only for a character with an eye frame
                 string eyeFrameName = meshRow["EyeFN"] as string;
-                character.eyeFrameName = eyeFrameName != null && eyeFrameName != string.Empty ? eyeFrameName : null;
-                character.eyeDirInEyeFrame = new Vector3((float)meshRow["EyeDirX"], (float)meshRow["EyeDirY"], (float)meshRow["EyeDirZ"]);
-                character.eyeUpInEyeFrame = new Vector3((float)meshRow["EyeUpX"], (float)meshRow["EyeUpY"], (float)meshRow["EyeUpZ"]);
-                character.eyePosInEyeFrame = new Vector3((float)meshRow["EyePosX"], (float)meshRow["EyePosY"], (float)meshRow["EyePosZ"]);
-                // -1 in every channel stands for no specular colour
-                if (meshRow["SpecularPower"] != DBNull.Value && meshRow["SpecClrA"] != DBNull.Value)
+                if (eyeFrameName != null && eyeFrameName != string.Empty)
                 {
-                    Color specularColor = (int)meshRow["SpecClrA"] != -1 ?
-                        Color.FromArgb((int)meshRow["SpecClrA"], (int)meshRow["SpecClrR"], (int)meshRow["SpecClrG"], (int)meshRow["SpecClrB"]) : Color.Empty;
-                    character.SetSpecularSetting(specularColor, (int)meshRow["SpecularPower"]);
+                    character.eyeFrameName = eyeFrameName;
+                    character.eyeDirInEyeFrame = new Vector3((float)meshRow["EyeDirX"], (float)meshRow["EyeDirY"], (float)meshRow["EyeDirZ"]);
+                    character.eyeUpInEyeFrame = new Vector3((float)meshRow["EyeUpX"], (float)meshRow["EyeUpY"], (float)meshRow["EyeUpZ"]);
+                    character.eyePosInEyeFrame = new Vector3((float)meshRow["EyePosX"], (float)meshRow["EyePosY"], (float)meshRow["EyePosZ"]);
                 }
             }
             character.characterID = characterID;
@@ -329,6 +326,7 @@ namespace LanlaNor.AnimationDesign
                     }
                     FrameActionStep step = new FrameActionStep();
                     step.parent = fa;
+                    step.boneActionSettings = new BoneActionSettings();
                         step.timeScaleReading = row.TimeScaleReading;
                         step.softingStart = row.SoftingStart;
                         step.softingFinish = row.SoftingFinish;
@@ -352,6 +350,20 @@ namespace LanlaNor.AnimationDesign
                         {
                             step.constraintAxis = new ReferenceVector3(new Vector3(row.ConstraintAxis.X, row.ConstraintAxis.Y, row.ConstraintAxis.Z));
                         }
+                    }
+                    // the attached frame or curve is found by name once all characters are made
+                    if (row.attachingInfo != null)
+                    {
+                        FrameActionStep.AttachingInfo attachingInfo = new FrameActionStep.AttachingInfo();
+                        attachingInfo.attachingCharacterName = row.attachingInfo.attachingCharacterName;
+                        attachingInfo.attchingFrameName = row.attachingInfo.attchingFrameName;
+                        if (row.attachingInfo.attachingMatrix != null)
+                        {
+                            attachingInfo.attachingMatrix = new LanlaNor.ReferenceMatrix(ToMatrix(row.attachingInfo.attachingMatrix));
+                        }
+                        attachingInfo.attachingCurveCharacterName = row.attachingInfo.attachingCurveCharacterName;
+                        attachingInfo.attachingCurvePos = row.attachingInfo.attachingCurvePos;
+                        step.attachingInfo = attachingInfo;
                     }
                     BoneActionSettings setting = step.boneActionSettings;
                     if (row.Style != null && Enum.IsDefined(typeof(BoneActionSettings.BoneActionStyle), row.Style))
@@ -390,6 +402,42 @@ namespace LanlaNor.AnimationDesign
             foreach (FrameAction fa in boneAction.frameActionsHashtable.Values)
             {
                 fa.SortStepsByTime();
+            }
+            #endregion
+
+            #region embedded frames and texture animation
+            if (ads.embededFrameTable != null && ads.embededFrameTable.rows != null)
+            {
+                ArrayList framesInAnimation = new ArrayList();
+                foreach (EmbededFrameTableRow row in ads.embededFrameTable.rows)
+                {
+                    FrameDerived frame = GetFrameByID(row.FrameID, dsCharacter, character);
+                    if (frame != null)
+                    {
+                        framesInAnimation.Add(frame);
+                    }
+                }
+                boneAction.framesInAnimation = (FrameDerived[])framesInAnimation.ToArray(typeof(FrameDerived));
+            }
+            if (ads.mainTextureAnimationTable != null && ads.mainTextureAnimationTable.rows != null
+                && ads.subTextureAnimationTable != null && ads.subTextureAnimationTable.rows != null)
+            {
+                if (boneAction.textureAnimationObject == null)
+                {
+                    boneAction.textureAnimationObject = new TextureAnimationObject(boneAction);
+                }
+                foreach (MainTextureAnimationTableRow mainRow in ads.mainTextureAnimationTable.rows)
+                {
+                    foreach (SubTextureAnimationTableRow subRow in ads.subTextureAnimationTable.rows)
+                    {
+                        if (subRow.MainID == mainRow.ID)
+                        {
+                            TextureContainerCharacter txContainer = FindTextureContainer(graphicWindow, subRow.TxContainerGuid, dsCharacterList);
+                            boneAction.textureAnimationObject.SetTextureAnimation(mainRow.MeshGuid, subRow.MeshContainerName, txContainer,
+                                subRow.Brighten, subRow.OnMainLightSide, subRow.EffectStrength, subRow.Speed);
+                        }
+                    }
+                }
             }
             #endregion
 
@@ -524,6 +572,8 @@ namespace LanlaNor.AnimationDesign
                     if (row.StepNo >= 0 && row.StepNo < boneAction.positionAction.steps.Count)
                     {
                         BoneActionStep step = (BoneActionStep)boneAction.positionAction.steps[row.StepNo];
+                        step.attachFrameCombinedMatrix = new LanlaNor.ReferenceMatrix(Matrix.Identity);
+                        step.attachFrameCombinedToBaseMatrix = new LanlaNor.ReferenceMatrix(Matrix.Identity);
                         step.attachFrameCombinedMatrix.matrix.M11 = row.AttachFrameCombinedMatrixM11;
                         step.attachFrameCombinedMatrix.matrix.M12 = row.AttachFrameCombinedMatrixM12;
                         step.attachFrameCombinedMatrix.matrix.M13 = row.AttachFrameCombinedMatrixM13;
@@ -663,14 +713,86 @@ namespace LanlaNor.AnimationDesign
             characterHolder.CharacterObject = character;
             characterHolder.characterID = characterID;
             characterHolder.genericName = characterName;
-            if (mediaFile != null)
+
+            // one component per mesh, its polygons carrying the skin material of their attribute
+            Hashtable skinMaterials = new Hashtable();
+            foreach (FrameDerived frame in character.allFrames)
             {
-                foreach (string textureFileName in mediaFile.arTexturFileNames)
+                for (MeshContainer meshContainer = frame.MeshContainer; meshContainer != null; meshContainer = meshContainer.NextContainer)
                 {
-                    SkinMaterial skinMaterial = new SkinMaterial(textureFileName);
-                    skinMaterial.fileNameOnSource = textureFileName;
-                    skinMaterial.fileNameOnObject = textureFileName;
-                    characterHolder.skinMaterials.Add(skinMaterial);
+                    Mesh mesh = meshContainer.MeshData.Mesh;
+                    if (mesh == null || mesh.NumberFaces == 0)
+                    {
+                        continue;
+                    }
+                    Mesh tempMesh = mesh.Clone(mesh.Options.Value, CustomVertex.PositionNormalTextured.Format, graphicWindow.device);
+                    CustomVertex.PositionNormalTextured[] verts = (CustomVertex.PositionNormalTextured[])tempMesh.LockVertexBuffer(
+                        typeof(CustomVertex.PositionNormalTextured), LockFlags.None, tempMesh.NumberVertices);
+                    tempMesh.UnlockVertexBuffer();
+                    int[] indices = new int[tempMesh.NumberFaces * 3];
+                    if ((tempMesh.Options.Value & MeshFlags.Use32Bit) != 0)
+                    {
+                        Array.Copy((int[])tempMesh.LockIndexBuffer(typeof(int), LockFlags.None, indices.Length), indices, indices.Length);
+                    }
+                    else
+                    {
+                        short[] source = (short[])tempMesh.LockIndexBuffer(typeof(short), LockFlags.None, indices.Length);
+                        for (int i = 0; i < indices.Length; i++)
+                        {
+                            indices[i] = (ushort)source[i];
+                        }
+                    }
+                    tempMesh.UnlockIndexBuffer();
+                    int[] attributes = tempMesh.LockAttributeBuffer(LockFlags.None);
+                    tempMesh.UnlockAttributeBuffer(attributes);
+                    tempMesh.Dispose();
+
+                    Vector3[] points = new Vector3[verts.Length];
+                    Vector3[] normals = new Vector3[verts.Length];
+                    float[] us = new float[verts.Length];
+                    float[] vs = new float[verts.Length];
+                    for (int i = 0; i < verts.Length; i++)
+                    {
+                        points[i] = verts[i].GetPosition();
+                        normals[i] = verts[i].GetNormal();
+                        us[i] = verts[i].Tu;
+                        vs[i] = verts[i].Tv;
+                    }
+                    BaseComponent component = new BaseComponent();
+                    int[] polyIndices;
+                    BaseComponent.ConstructComponentGeometryContent(component, points, normals, us, vs, indices, out polyIndices);
+
+                    ExtendedMaterial[] materials = meshContainer.GetMaterials();
+                    for (int face = 0; face < polyIndices.Length; face++)
+                    {
+                        int attribute = attributes != null && face < attributes.Length ? attributes[face] : 0;
+                        if (polyIndices[face] < 0 || attribute >= materials.Length)
+                        {
+                            continue;
+                        }
+                        string textureFileName = materials[attribute].TextureFilename;
+                        string key = meshContainer.GetHashCode() + "_" + attribute;
+                        SkinMaterial skinMaterial = (SkinMaterial)skinMaterials[key];
+                        if (skinMaterial == null)
+                        {
+                            skinMaterial = new SkinMaterial("mtr_" + skinMaterials.Count);
+                            skinMaterial.material = materials[attribute].Material3D;
+                            skinMaterial.fileNameOnSource = textureFileName;
+                            skinMaterial.fileNameOnObject = textureFileName;
+                            skinMaterials[key] = skinMaterial;
+                            characterHolder.skinMaterials.Add(skinMaterial);
+                        }
+                        ((BasePolygon)component.polys[polyIndices[face]]).skinMaterial = skinMaterial;
+                    }
+                    foreach (BaseVertex vertex in component.vertices)
+                    {
+                        BaseVertex.AssignSmoothGroupNew(vertex, BaseVertex.GetAllPolysFromEdges(vertex));
+                    }
+
+                    characterHolder.components.Add(component);
+                    component.characterHolder = characterHolder;
+                    component.frame = frame;
+                    component.Name = frame.Name;
                 }
             }
         }
@@ -709,7 +831,7 @@ namespace LanlaNor.AnimationDesign
                 byte[] bytes;
                 bool useTexture;
                 GetSkinMaterialFileBytes(skinMaterial, characterHolder.characterID, characterHolder.meshID, ref alphaState, out bytes, out useTexture);
-                if (useTexture && bytes != null)
+                if (bytes != null)
                 {
                     mediaFile.arTexturFileNames.Add(skinMaterial.fileNameOnObject);
                     mediaFile.arBytes.Add(bytes);

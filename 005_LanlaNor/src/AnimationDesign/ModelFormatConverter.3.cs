@@ -587,9 +587,9 @@ namespace LanlaNor.AnimationDesign
 				ArrayList wExtensions;
 				AnimationStorer.CharacterSourceClerk.GetTextureFileInfo(
 					characterHolder.CharacterObject.characterID, 100, out wOldFileNames, out wData, out wExtensions);
-				// fileName must contain a backslash. With none, LastIndexOf returns -1 and
-				// Substring throws.
-				int i = fileName.LastIndexOf('\\');
+				// fileName must contain a backslash or slash. With none, LastIndexOfAny returns -1
+				// and Substring throws.
+				int i = fileName.LastIndexOfAny(new char[] { '\\', '/' });
 				string wDirectory = fileName.Substring(0, i);
 				if(wOldFileNames!=null)
 				{

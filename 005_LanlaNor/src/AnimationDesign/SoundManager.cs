@@ -599,12 +599,12 @@ namespace LanlaNor.AnimationDesign
                 NotifyThread.Abort();
                 NotifyThread = null;
             }
+            // Create a notification event, for when the buffer reaches the Notify marker 
+            NotificationEvent = new AutoResetEvent(false);
+
             NotifyThread = new Thread(new ThreadStart(this.WaitThread));
             Capturing = true;
             NotifyThread.Start();
-
-            // Create a notification event, for when the buffer reaches the Notify marker 
-            NotificationEvent = new AutoResetEvent(false);
 
             for (int i = 0; i < SoundManager.NumberRecordNotifications; i++)
             {

@@ -1157,9 +1157,13 @@ namespace LanlaNor.AnimationPlay
 
 						foreach(DataRow characterInfoRow in dataSet.Tables["CharacterInfoTable"].Rows)
 						{
-							int maxNumEmbedded = (int)characterInfoRow["MaxNumSimuEmbededAnis"];
-							float startScale = (float)characterInfoRow["StartScale"];
+							// Engaged partners (rows with a parent) are stored without start values.
+							bool hasStartValues = characterInfoRow["StartScale"] != System.DBNull.Value;
+							int maxNumEmbedded = hasStartValues ? (int)characterInfoRow["MaxNumSimuEmbededAnis"] : 5;
+							float startScale = hasStartValues ? (float)characterInfoRow["StartScale"] : 1f;
 							Matrix startMatrix = Matrix.Identity;
+							if(hasStartValues)
+							{
 							startMatrix.M11 = (float)characterInfoRow["StartMatrixM11"];
 							startMatrix.M12 = (float)characterInfoRow["StartMatrixM12"];
 							startMatrix.M13 = (float)characterInfoRow["StartMatrixM13"];
@@ -1176,6 +1180,7 @@ namespace LanlaNor.AnimationPlay
 							startMatrix.M42 = (float)characterInfoRow["StartMatrixM42"];
 							startMatrix.M43 = (float)characterInfoRow["StartMatrixM43"];
 							startMatrix.M44 = (float)characterInfoRow["StartMatrixM44"];
+							}
 
 							MasterCharacterInfo mci 
 								= new MasterCharacterInfo(

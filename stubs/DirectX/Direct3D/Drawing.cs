@@ -34,7 +34,14 @@ namespace Microsoft.DirectX.Direct3D
         public EffectHandle GetTechnique(string name) => name;
 
         public void SetValue(EffectHandle parameter, object value) { values[parameter.ToString()] = value; }
-        public int GetValueInteger(EffectHandle parameter) => values.TryGetValue(parameter.ToString(), out object v) ? Convert.ToInt32(v) : 0;
+        /// <summary>A value set on the effect, else the initial value the effect file declares for it.</summary>
+        public int GetValueInteger(EffectHandle parameter)
+        {
+            if (values.TryGetValue(parameter.ToString(), out object v))
+                return Convert.ToInt32(v);
+            var declared = System.Text.RegularExpressions.Regex.Match(Source, @"\bint\s+" + parameter + @"\s*=\s*(-?\d+)");
+            return declared.Success ? int.Parse(declared.Groups[1].Value) : 0;
+        }
 
         /// <summary>Starts the technique: one pass.</summary>
         public int Begin(FX flags) => 1;
