@@ -29,7 +29,12 @@ namespace LanlaNor.Tests.AirBattle
 
 		public AirBattleTests()
 		{
-			// The game opens Media\Sound relative to the working directory: it is started from its folder.
+			// The game reads its Media under Application.StartupPath, except Media\Sound, which it
+			// opens relative to the working directory: it is started from its folder.
+			foreach (string folder in new string[] { "Aircraft", "Miscellanea", "Particle", "Scene" })
+			{
+				StartupFolder.CopyMedia(folder);
+			}
 			Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
 			form = new AirBattleForm(startForm, 0);
 			Assert.True(form.CreateGraphicsInvironment());
@@ -46,6 +51,7 @@ namespace LanlaNor.Tests.AirBattle
 				form.Dispose();
 			}
 			startForm.Dispose();
+			StartupFolder.Clean();
 		}
 
 		Aircraft Craft(int index)

@@ -1,0 +1,478 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Windows.Forms;
+using LanlaNor.AnimationDesign;
+using LanlaNor.Tests.Store;
+using Xunit;
+
+namespace LanlaNor.Tests.Designer
+{
+	/// <summary>
+	/// Each test opens the Animation Designer as the start form does, gives itself a new studio,
+	/// project and group in the library, and runs one design job through the form's own calls.
+	/// The dialogs a job opens are answered as a user would (see Dialogs).
+	/// </summary>
+	[Collection("Media folder")]
+	public class AnimationDesignTests : IDisposable
+	{
+		readonly Form startForm = new Form();
+		readonly AnimationDesignForm form;
+		readonly string studio, project, group;
+		readonly string outFolder = Path.Combine(Path.GetTempPath(), "designer-" + Guid.NewGuid().ToString("N"));
+
+		public AnimationDesignTests()
+		{
+			StartupFolder.CopyMedia("AnimationDesign");
+			StartupFolder.CopyMedia("Animation Data");
+			StartupFolder.CopyMedia("Character");
+			form = new AnimationDesignForm(startForm);
+			Assert.True(form.CreateGraphicsInvironment());
+			studio = form.AddEntry(null, null, "Test Studio");
+			project = form.AddEntry(studio, null, "Project");
+			group = form.AddEntry(studio, project, "Group");
+			Directory.CreateDirectory(outFolder);
+		}
+
+		public void Dispose()
+		{
+			if (!form.IsDisposed)
+			{
+				form.Close();
+				form.Dispose();
+			}
+			startForm.Dispose();
+			Directory.Delete(outFolder, true);
+			StartupFolder.Clean();
+		}
+
+		static string Model(string name, [CallerFilePath] string path = "")
+		{
+			return Path.Combine(Path.GetDirectoryName(path), "Models", name);
+		}
+
+		string Out(string name)
+		{
+			return Path.Combine(outFolder, name);
+		}
+
+		BaseExplorerOperation.TVCNodeAttribute Node(params string[] names)
+		{
+			return (BaseExplorerOperation.TVCNodeAttribute)BaseExplorerOperation.TreeNodeSorter.FindTreeNodeCascade(form.treeViewCharacter.Nodes, false, names);
+		}
+
+		/// <summary>Imports the model into the test's group; the new character is selected.</summary>
+		void Import(string model, params Action<Form>[] answers)
+		{
+			form.treeViewCharacter.SelectedNode = Node(studio, project, group);
+			using (new Dialogs(answers))
+			{
+				Assert.True(form.ImportFile(Model(model)));
+			}
+		}
+
+		void ImportAndCheck(string model, string name)
+		{
+			Import(model, Dialogs.Accept);
+			Assert.True(form.SelectedNode.isCharacterNode);
+			Assert.Equal(name, form.SelectedNode.Text);
+			Assert.Same(Node(studio, project, group, name), form.SelectedNode);
+		}
+
+		[Fact]
+		public void ImportSmd_AddsTheCharacterToTheTree()
+		{
+			ImportAndCheck("arm.smd", "arm");
+		}
+
+		[Fact]
+		public void ImportMd5_AddsTheCharacterToTheTree()
+		{
+			ImportAndCheck("arm.md5mesh", "arm");
+		}
+
+		[Fact]
+		public void Import3ds_AddsTheCharacterToTheTree()
+		{
+			ImportAndCheck("box.3ds", "box");
+		}
+
+		[Fact]
+		public void ImportCollada_AddsTheCharacterToTheTree()
+		{
+			ImportAndCheck("box.dae", "box");
+		}
+
+		/// <summary>
+		/// Imports arm.smd with the animation arm_wave.smd, which the importer saves on a second
+		/// character "arm_x"; selects that character and its animation.
+		/// </summary>
+		BaseExplorerOperation.AnimationNode ImportedAnimation()
+		{
+			Import("arm.smd", Dialogs.Then(Dialogs.Click("Add..."), Dialogs.Accept), Dialogs.FileName(Model("arm_wave.smd")));
+			form.treeViewCharacter.SelectedNode = Node(studio, project, group, "arm_x");
+			TreeNode animation = BaseExplorerOperation.TreeNodeSorter.FindTreeNodeCascade(form.treeViewAnimation.Nodes, false,
+				"Standard", "Imported_Animations", "imported_animation_0");
+			form.treeViewAnimation.SelectedNode = animation;
+			return (BaseExplorerOperation.AnimationNode)animation;
+		}
+
+		[Fact]
+		public void ImportSmdWithAnimation_AddsAnAnimationCharacter()
+		{
+			Assert.True(ImportedAnimation().isAnimationNode);
+		}
+
+		[Fact]
+		public void ImportOfAnSmdWithoutMesh_IsRefused()
+		{
+			form.treeViewCharacter.SelectedNode = Node(studio, project, group);
+			using (Dialogs d = new Dialogs())
+			{
+				Assert.False(form.ImportFile(Model("arm_wave.smd")));
+				Assert.Equal(new[] { "The selected smd file has no mesh" }, d.Texts);
+			}
+			Assert.Empty(Node(studio, project, group).Nodes);
+		}
+
+		void Export(string format, string file, params Action<Form>[] answers)
+		{
+			ImportedAnimation();
+			using (Dialogs d = new Dialogs(answers))
+			{
+				form.Export(format);
+				Assert.DoesNotContain("The selected character could not be exported.", d.Texts);
+			}
+			Assert.True(new FileInfo(Out(file)).Length > 0);
+		}
+
+		[Fact]
+		public void ExportSmd_WritesTheFile()
+		{
+			Export(".smd", "arm_x.smd", Dialogs.Then(Dialogs.Click("Export"), Dialogs.Cancel), Dialogs.FileName(Out("arm_x.smd")));
+		}
+
+		[Fact]
+		public void ExportMd5_WritesTheFile()
+		{
+			Export(".md5", "arm_x.md5mesh", Dialogs.Then(Dialogs.Click("Export"), Dialogs.Cancel), Dialogs.FileName(Out("arm_x.md5mesh")));
+		}
+
+		[Fact]
+		public void Export3ds_WritesTheFile()
+		{
+			Export(".3ds", "arm_x.3ds", Dialogs.FileName(Out("arm_x.3ds")));
+		}
+
+		[Fact]
+		public void ExportCollada_WritesTheFile()
+		{
+			Export(".dae", "arm_x.dae", Dialogs.Then(Dialogs.Click("Export"), Dialogs.Cancel), Dialogs.FileName(Out("arm_x.dae")));
+		}
+
+		[Fact]
+		public void ExportX_WritesTheFile()
+		{
+			Export(".x", "arm_x.x", Dialogs.Then(Dialogs.Click("Export"), Dialogs.Cancel), Dialogs.FileName(Out("arm_x.x")));
+		}
+
+		[Fact]
+		public void SavedScene_LoadsBack()
+		{
+			ImportedAnimation();
+			Assert.NotNull(form.LoadSelectedCharacter());
+			using (new Dialogs(Dialogs.Accept, Dialogs.FileName(Out("scene.dae"))))
+			{
+				form.SaveScene();
+			}
+			form.ClearScene();
+			using (new Dialogs(Dialogs.FileName(Out("scene.dae")), Dialogs.Accept))
+			{
+				form.LoadScene();
+			}
+			Assert.Equal(1, form.graphicWindow.containedCharacters.Count);
+			Assert.Equal("arm_x", ((Character)form.graphicWindow.containedCharacters[0]).characterName);
+		}
+
+		[Fact]
+		public void SaveAnimation_AddsItToTheCharacter()
+		{
+			ImportedAnimation();
+			Assert.NotNull(form.LoadSelectedCharacter());
+			using (new Dialogs(f =>
+			{
+				AnimationSaveForm saveForm = (AnimationSaveForm)f;
+				Dialogs.Click("New Group")(f);
+				foreach (Control c in Dialogs.All(f))
+				{
+					if (c is TextBox && c != saveForm.txtAnimationName)
+						c.Text = "Moves";
+				}
+				Dialogs.Click("Add")(f);
+				saveForm.txtAnimationName.Text = "Wave";
+				Dialogs.Click("Save")(f);
+			}))
+			{
+				form.SaveAnimation();
+			}
+			Assert.NotNull(BaseExplorerOperation.TreeNodeSorter.FindTreeNodeCascade(form.treeViewAnimation.Nodes, false, "Standard", "Moves", "Wave"));
+		}
+
+		[Fact]
+		public void Library_AddRenameRelocateDelete()
+		{
+			string studio2 = form.AddEntry(null, null, "Test Studio");
+			Assert.True(form.Rename(Node(studio, project, group), "Renamed Group"));
+			Assert.True(form.Rename(Node(studio, project), "Renamed Project"));
+			Assert.True(form.Rename(Node(studio2), studio2 + " B"));
+			form.Relocate(Node(studio, "Renamed Project"), Node(studio2 + " B"));
+			Assert.NotNull(Node(studio2 + " B", "Renamed Project", "Renamed Group"));
+			Assert.Null(Node(studio, "Renamed Project"));
+			form.Delete(Node(studio2 + " B"));
+			Assert.Null(Node(studio2 + " B"));
+			DataRow[] rows = form.dsCharacterList.Tables["GroupTable"].Select("Name = 'Renamed Group'");
+			Assert.DoesNotContain(rows, r => (string)r["StudioName"] == studio2 + " B");
+		}
+
+		[Fact]
+		public void Rename_RefusesAnEmptyNameAndFileNameCharacters()
+		{
+			using (Dialogs d = new Dialogs())
+			{
+				Assert.False(form.Rename(Node(studio, project, group), "  "));
+				Assert.False(form.Rename(Node(studio, project, group), "a/b"));
+				Assert.Single(d.Titles);
+			}
+			Assert.NotNull(Node(studio, project, group));
+		}
+
+		[Fact]
+		public void CharacterFileInfo_SetsTheProtectionFlag()
+		{
+			Import("arm.smd", Dialogs.Accept);
+			using (new Dialogs(Dialogs.Then(Dialogs.Check(true), Dialogs.Click("Apply"))))
+			{
+				form.ShowFileInfo();
+			}
+			Assert.True(form.SelectedNode.isIntrinsic);
+			Assert.True((bool)AnimationStorer.GetCharacterListDataSet().Tables["CharacterTable"].Select("ID = " + form.SelectedNode.characterID)[0]["IsIntrinsic"]);
+		}
+
+		[Fact]
+		public void AnimationFileInfo_SetsTheProtectionFlag()
+		{
+			BaseExplorerOperation.AnimationNode animation = ImportedAnimation();
+			using (new Dialogs(Dialogs.Then(Dialogs.Check(true), Dialogs.Click("Apply"))))
+			{
+				form.ShowAnimationFileInfo();
+			}
+			Assert.True(animation.isIntrinsic);
+			DataRow row = AnimationStorer.GetCharacterIndividualDataSet(animation.characterID).Tables["ActionTable"].Select("ID = " + animation.actionID)[0];
+			Assert.True((bool)row["IsIntrinsic"]);
+		}
+
+		[Fact]
+		public void RecordedSound_Plays()
+		{
+			ImportedAnimation();
+			Character character = form.LoadSelectedCharacter();
+			using (new Dialogs(Dialogs.Accept))
+			{
+				form.soundManager.SelectDeviceAndFormat(true, form.graphicWindow);
+			}
+			Assert.True(form.StartRecording());
+			System.Threading.Thread.Sleep(300);
+			form.StopRecording();
+			Assert.NotNull(character.boneAction.secondaryBuffer);
+			form.PlaySound();
+			Assert.True(character.boneAction.secondaryBuffer.Status.Playing);
+		}
+
+		[Fact]
+		public void FloorTexture_IsPickedFromAnImportedCharacter()
+		{
+			int characterID = ImportedAnimation().characterID;
+			using (new Dialogs(f =>
+			{
+				TreeView tree = (TreeView)Dialogs.Find(f, typeof(TreeView));
+				tree.SelectedNode = BaseExplorerOperation.TreeNodeSorter.FindTreeNodeCascade(tree.Nodes, false, studio, project, group, "arm_x");
+				Dialogs.Click("OK")(f);
+			}))
+			{
+				form.graphicWindow.floor.SetTexture();
+			}
+			Assert.Equal(characterID, form.graphicWindow.floor.textureCharacterID);
+			Assert.NotNull(form.graphicWindow.floor.texturePack);
+		}
+
+		[Fact]
+		public void TextureFromFile_IsShownInTheWindow()
+		{
+			using (new Dialogs(Dialogs.FileName(Model("skin.bmp"))))
+			{
+				Assert.True(form.FetchTexture(true));
+			}
+		}
+
+		[Fact]
+		public void Preview_PlaysTheSelectedAnimation()
+		{
+			ImportedAnimation();
+			using (Dialogs d = new Dialogs(Dialogs.Cancel))
+			{
+				form.Preview();
+				Assert.Equal(new[] { "Animation Preview" }, d.Titles);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Answers the modal dialogs a job opens, as a user would: each answer acts on the next modal
+	/// form shown (file dialogs and message boxes included); a form with no answer left is
+	/// cancelled. Titles and message texts are kept.
+	/// </summary>
+	sealed class Dialogs : IDisposable
+	{
+		readonly Timer timer = new Timer();
+		readonly Queue<Action<Form>> answers;
+		readonly Hashtable seen = new Hashtable();
+		public readonly List<string> Titles = new List<string>();
+		public readonly List<string> Texts = new List<string>();
+		readonly List<Exception> errors = new List<Exception>();
+
+		public Dialogs(params Action<Form>[] answers)
+		{
+			this.answers = new Queue<Action<Form>>(answers);
+			timer.Interval = 100;
+			timer.Tick += Tick;
+			timer.Start();
+		}
+
+		void Tick(object sender, EventArgs e)
+		{
+			foreach (Form f in new ArrayList(Application.OpenForms))
+			{
+				// A form the answer left open (a button that did nothing) is cancelled after 10 s.
+				if (seen.Contains(f) && f.Visible && DateTime.Now - (DateTime)seen[f] > TimeSpan.FromSeconds(10))
+				{
+					seen[f] = DateTime.MaxValue - TimeSpan.FromDays(1);
+					Titles.Add("left open: " + f.Text);
+					f.DialogResult = DialogResult.Cancel;
+				}
+				if (f.Modal && f.Visible && !seen.Contains(f))
+				{
+					seen[f] = DateTime.Now;
+					Titles.Add(f.Text);
+					FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+					if (text != null)
+					{
+						Texts.Add((string)text.GetValue(f));
+					}
+					Action<Form> answer = answers.Count > 0 && text == null ? answers.Dequeue() : Cancel;
+					f.BeginInvoke(new MethodInvoker(delegate
+					{
+						try
+						{
+							answer(f);
+						}
+						catch (Exception ex)
+						{
+							errors.Add(ex);
+						}
+					}));
+				}
+			}
+		}
+
+		/// <summary>An answer that failed (a control not found) fails the test here.</summary>
+		public void Dispose()
+		{
+			timer.Dispose();
+			if (errors.Count > 0)
+			{
+				throw new InvalidOperationException("dialog answer failed", errors[0]);
+			}
+		}
+
+		public static void Accept(Form f)
+		{
+			((Button)f.AcceptButton).PerformClick();
+		}
+
+		public static void Cancel(Form f)
+		{
+			f.DialogResult = DialogResult.Cancel;
+		}
+
+		public static Action<Form> Then(params Action<Form>[] steps)
+		{
+			return f => { foreach (Action<Form> step in steps) step(f); };
+		}
+
+		public static Action<Form> Click(string text)
+		{
+			return f =>
+			{
+				foreach (Control c in All(f))
+				{
+					if (c is Button && c.Text == text)
+					{
+						((Button)c).PerformClick();
+						return;
+					}
+				}
+				throw new InvalidOperationException("no button " + text + " in " + f.Text);
+			};
+		}
+
+		public static Action<Form> Check(bool value)
+		{
+			return f => ((CheckBox)Find(f, typeof(CheckBox))).Checked = value;
+		}
+
+		/// <summary>Types the file name into a file dialog and presses its Open/Save button.</summary>
+		public static Action<Form> FileName(string path)
+		{
+			return f =>
+			{
+				foreach (Control c in All(f))
+				{
+					if (c.GetType() == typeof(ComboBox) && ((ComboBox)c).DropDownStyle == ComboBoxStyle.DropDown)
+					{
+						c.Text = path;
+						break;
+					}
+				}
+				Accept(f);
+			};
+		}
+
+		public static Control Find(Control parent, Type type)
+		{
+			foreach (Control c in All(parent))
+			{
+				if (type.IsInstanceOfType(c))
+				{
+					return c;
+				}
+			}
+			return null;
+		}
+
+		public static IEnumerable<Control> All(Control parent)
+		{
+			foreach (Control c in parent.Controls)
+			{
+				yield return c;
+				foreach (Control d in All(c))
+				{
+					yield return d;
+				}
+			}
+		}
+	}
+}
