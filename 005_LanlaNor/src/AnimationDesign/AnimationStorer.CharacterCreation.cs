@@ -787,6 +787,7 @@ namespace LanlaNor.AnimationDesign
                     foreach (BaseVertex vertex in component.vertices)
                     {
                         BaseVertex.AssignSmoothGroupNew(vertex, BaseVertex.GetAllPolysFromEdges(vertex));
+                        BaseVertex.AssignAttachingSmoothGroup(vertex);
                     }
 
                     characterHolder.components.Add(component);
