@@ -79,6 +79,7 @@ namespace LanlaNor
             {
                 this.oldFrameNames = new ArrayList();
                 this.modifiedFrameNames = new ArrayList();
+                this.textureFileNames = new ArrayList();
             }
             if (device != null && GetDeviceIndex(device) == -1)
             {

@@ -790,6 +790,16 @@ namespace LanlaNor.AnimationDesign
                         BaseVertex.AssignAttachingSmoothGroup(vertex);
                     }
 
+                    // the skin's bone offsets, which a character loaded for modifying is not given
+                    if (meshContainer.SkinInformation != null)
+                    {
+                        Matrix[] offsetMatrices = new Matrix[meshContainer.SkinInformation.NumberBones];
+                        for (int i = 0; i < offsetMatrices.Length; i++)
+                        {
+                            offsetMatrices[i] = meshContainer.SkinInformation.GetBoneOffsetMatrix(i);
+                        }
+                        ((MeshContainerDerived)meshContainer).SetOffsetMatrices(offsetMatrices);
+                    }
                     characterHolder.components.Add(component);
                     component.characterHolder = characterHolder;
                     component.frame = frame;
@@ -808,6 +818,16 @@ namespace LanlaNor.AnimationDesign
             sourceFile.modelInfo = new ModelInfo();
             sourceFile.modelInfo.modelMiscInfo = new ModelMiscInfo();
             Character character = characterHolder.CharacterObject;
+            // the meshes are built from the components with their materials, as for an .x export
+            characterHolder.exporting = true;
+            characterHolder.exportingToXNew = true;
+            characterHolder.exportTexture = true;
+            foreach (BaseComponent component in characterHolder.components)
+            {
+                ArrayList existingNormals = component.RetrieveNormals();
+                component.UpdateMesh(character.graphicWindow);
+                component.ApplyNormals(existingNormals);
+            }
             string tempFileName = CreateTemperaryTextureFileName();
             try
             {

@@ -226,6 +226,8 @@ namespace LanlaNor.AnimationDesign
             resized = false;
             bitmapSave = null;
             hasAlpha = false;
+            // System.Drawing takes only this system's separator
+            file = file.Replace('\\', System.IO.Path.DirectorySeparatorChar);
             try
             {
                 textureFileBytes = null;

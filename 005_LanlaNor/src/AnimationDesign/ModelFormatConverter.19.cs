@@ -353,9 +353,9 @@ namespace LanlaNor.AnimationDesign
 																	}
 																	else
 																	{
-                                                                        valX = My3DUtil.InterpolateFloatHERMITE(new Vector2(channel.vector3Output[lowScaleIndex].X, lowScaleReading), new Vector2(channel.vector3Output[highScaleIndex].X, highScaleReading), outTangents[0], inTangentsFloat4[0], scaleFraction);
-                                                                        valY = My3DUtil.InterpolateFloatHERMITE(new Vector2(channel.vector3Output[lowScaleIndex].Y, lowScaleReading), new Vector2(channel.vector3Output[highScaleIndex].Y, highScaleReading), outTangents[1], inTangentsFloat4[1], scaleFraction);
-                                                                        valZ = My3DUtil.InterpolateFloatHERMITE(new Vector2(channel.vector3Output[lowScaleIndex].Z, lowScaleReading), new Vector2(channel.vector3Output[highScaleIndex].Z, highScaleReading), outTangents[2], inTangentsFloat4[2], scaleFraction);	
+                                                                        valX = My3DUtil.InterpolateFloatHERMITE(new Vector2(lowScaleReading, channel.vector3Output[lowScaleIndex].X), new Vector2(highScaleReading, channel.vector3Output[highScaleIndex].X), outTangents[0], inTangentsFloat4[0], scaleFraction);
+                                                                        valY = My3DUtil.InterpolateFloatHERMITE(new Vector2(lowScaleReading, channel.vector3Output[lowScaleIndex].Y), new Vector2(highScaleReading, channel.vector3Output[highScaleIndex].Y), outTangents[1], inTangentsFloat4[1], scaleFraction);
+                                                                        valZ = My3DUtil.InterpolateFloatHERMITE(new Vector2(lowScaleReading, channel.vector3Output[lowScaleIndex].Z), new Vector2(highScaleReading, channel.vector3Output[highScaleIndex].Z), outTangents[2], inTangentsFloat4[2], scaleFraction);	
                                                                         vec = new Vector3(valX, valY, valZ);
 																	}
 																}

@@ -99,8 +99,7 @@ namespace LanlaNor.AnimationDesign
                 return;
 
             string shortFileName = AnimationStorer.GetFileNameFromFullName(Uri.UnescapeDataString(textureName.Trim()));
-            // The fetcher hands the name to System.Drawing, which takes only this system's separator.
-            string fileName = (filePath + shortFileName).Replace('\\', Path.DirectorySeparatorChar);
+            string fileName = filePath + shortFileName;
             if (!File.Exists(fileName) && Path.GetExtension(shortFileName) == string.Empty)
             {
                 foreach (string extension in new string[] { ".tga", ".png", ".jpg", ".bmp", ".dds" })
