@@ -31,10 +31,11 @@ namespace LanlaNor
                 }
                 // Each clone records its source frame as mainAnimationBlendFrame, and the source
                 // records the clone in the slot for the kind of helper being built. A plain clone
-                // points at itself.
+                // points at itself, and so does a blending clone as its own animationBlendFrame.
                 if (forAnimationBlending)
                 {
                     frame.animationBlendFrame = newFrame;
+                    newFrame.animationBlendFrame = newFrame;
                     ((FrameDerived) newFrame).mainAnimationBlendFrame = frame;
                 }
                 else if (forPrimaryEmededAnimationBlending)

@@ -1761,6 +1761,15 @@ namespace LanlaNor.AnimationDesign
             ds.miscInfo.PositionFrameDirSecondY = theCharacter.boneAction.positionFrameDirectionSecond.Y;
             ds.miscInfo.PositionFrameDirSecondZ = theCharacter.boneAction.positionFrameDirectionSecond.Z;
 
+            // The position frame as it stands at the first key: the player lines the animation up
+            // with where the character stands from it.
+            FrameDerived positionFrame = theCharacter.boneAction.positionFrame != null ? theCharacter.boneAction.positionFrame : theCharacter.frameRoot;
+            theCharacter.UpdateCharacter(0);
+            theCharacter.boneAction.positionFrameFirstStepCombineMatrix = positionFrame.CombinedTransformationMatrix;
+            theCharacter.boneAction.positionFrameFirstStepCombineToBaseMatrix = FrameDerived.GetFrameCombineToBaseMarix(positionFrame);
+            Vector3 positionFramePos = new Vector3(positionFrame.CombinedTransformationMatrix.M41, positionFrame.CombinedTransformationMatrix.M42, positionFrame.CombinedTransformationMatrix.M43);
+            theCharacter.boneAction.positionFrameFirstStepToGroundHeight = positionFramePos.Y - graphicWindow.GroundHeightField(positionFramePos).height;
+
             ds.miscInfo.PosFrameFirstStepCombineMatrixM11 = theCharacter.boneAction.positionFrameFirstStepCombineMatrix.M11;
             ds.miscInfo.PosFrameFirstStepCombineMatrixM12 = theCharacter.boneAction.positionFrameFirstStepCombineMatrix.M12;
             ds.miscInfo.PosFrameFirstStepCombineMatrixM13 = theCharacter.boneAction.positionFrameFirstStepCombineMatrix.M13;
