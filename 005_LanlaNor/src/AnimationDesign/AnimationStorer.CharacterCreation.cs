@@ -790,15 +790,39 @@ namespace LanlaNor.AnimationDesign
                         BaseVertex.AssignAttachingSmoothGroup(vertex);
                     }
 
-                    // the skin's bone offsets, which a character loaded for modifying is not given
+                    // the skin's bone offsets, which a character loaded for modifying is not given,
+                    // and each mesh vertex's bones and weights on the vertices of its corners
                     if (meshContainer.SkinInformation != null)
                     {
                         Matrix[] offsetMatrices = new Matrix[meshContainer.SkinInformation.NumberBones];
+                        ArrayList[] boneIndices = new ArrayList[verts.Length];
+                        ArrayList[] weights = new ArrayList[verts.Length];
+                        for (int i = 0; i < verts.Length; i++)
+                        {
+                            boneIndices[i] = new ArrayList();
+                            weights[i] = new ArrayList();
+                        }
                         for (int i = 0; i < offsetMatrices.Length; i++)
                         {
                             offsetMatrices[i] = meshContainer.SkinInformation.GetBoneOffsetMatrix(i);
+                            BoneInfluences influences = meshContainer.SkinInformation.GetBoneInfluence(i);
+                            int[] vertexIndices = influences.GetVertices();
+                            float[] vertexWeights = influences.GetWeights();
+                            for (int j = 0; j < vertexIndices.Length; j++)
+                            {
+                                boneIndices[vertexIndices[j]].Add(i);
+                                weights[vertexIndices[j]].Add(vertexWeights[j]);
+                            }
                         }
                         ((MeshContainerDerived)meshContainer).SetOffsetMatrices(offsetMatrices);
+                        for (int face = 0; face < polyIndices.Length; face++)
+                        {
+                            for (int corner = 0; polyIndices[face] >= 0 && corner < 3; corner++)
+                            {
+                                BaseVertex.ApplySkinWeight(((BasePolygon)component.polys[polyIndices[face]]).vertices[corner],
+                                    boneIndices[indices[3 * face + corner]], weights[indices[3 * face + corner]]);
+                            }
+                        }
                     }
                     characterHolder.components.Add(component);
                     component.characterHolder = characterHolder;

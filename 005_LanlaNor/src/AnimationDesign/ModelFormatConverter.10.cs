@@ -232,7 +232,7 @@ namespace LanlaNor.AnimationDesign
                                             }
                                         }
 
-                                        temp += strInf;
+                                        temp += " " + infCount.ToString() + strInf;
                                     }
                                     
                                     sr.WriteLine(temp);
