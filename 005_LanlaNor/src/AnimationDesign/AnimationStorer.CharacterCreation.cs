@@ -786,7 +786,6 @@ namespace LanlaNor.AnimationDesign
                     }
                     foreach (BaseVertex vertex in component.vertices)
                     {
-                        BaseVertex.AssignSmoothGroupNew(vertex, BaseVertex.GetAllPolysFromEdges(vertex));
                         BaseVertex.AssignAttachingSmoothGroup(vertex);
                     }
 
