@@ -318,7 +318,7 @@ namespace LanlaNor
             renderFrontFaceFirstInNoneCullMode = false;
         }
 
-        public System.IO.MemoryStream GetAnimationSepecialDataSetStream(BoneAction boneAction)
+        public System.IO.MemoryStream GetSkinSpecificData(BoneAction boneAction)
         {
             BillBoardCharacterAnimation bilboardAction = (BillBoardCharacterAnimation)boneAction;
             DataSet ds = BillBoardCharacter.GenerateAnimationSepecialDataSet(TypeName);

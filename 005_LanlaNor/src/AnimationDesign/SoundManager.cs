@@ -585,9 +585,7 @@ namespace LanlaNor.AnimationDesign
         //---------------------------------------------------------------------
         public bool Capturing = false;
         /// <summary>
-        /// Starts the drain thread and places one notification at the last byte of each chunk. The
-        /// thread starts before NotificationEvent is assigned, so it may read that field before it
-        /// has been set.
+        /// Starts the drain thread and places one notification at the last byte of each chunk.
         /// </summary>
         private void InitNotifications()
         {

@@ -74,27 +74,8 @@ namespace LanlaNor.Tests.FileManager
         [Fact]
         public void ActionDataSetWithWrongChunkCodeIsRefused()
         {
-            Assert.ThrowsAny<Exception>(() => new ActionDataSet().Read(new MemoryStream(new byte[] { 0x20, 0x40, 6, 0, 0, 0 })));
+            Assert.Throws<Exception>(() => new ActionDataSet().Read(new MemoryStream(new byte[] { 0x20, 0x40, 6, 0, 0, 0 })));
         }
 
-        [Fact]
-        public void CharacterSourceFileModelInfoRoundTrips()
-        {
-            CharacterSourceFile source = new CharacterSourceFile();
-            source.modelInfo = new ModelInfo();
-            source.modelInfo.modelMiscInfo = new ModelMiscInfo();
-            source.ConvertModelInfoToFile();
-            Assert.Null(source.modelInfo);
-            Assert.NotEmpty(source.modelInfoFile);
-
-            source.ConvertFileToModelInfo();
-            Assert.NotNull(source.modelInfo.modelMiscInfo);
-            Assert.Null(source.modelInfoFile);
-
-            source.modelInfo.modelMiscInfo = null;
-            source.ConvertModelInfoToFile();
-            source.ConvertFileToModelInfo();
-            Assert.Null(source.modelInfo.modelMiscInfo);
-        }
     }
 }

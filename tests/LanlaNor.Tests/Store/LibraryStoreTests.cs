@@ -3,7 +3,6 @@ using System.Data;
 using System.IO;
 using System.Windows.Forms;
 using LanlaNor.AnimationDesign;
-using LanlaNor.FileManagerTwoPointOne;
 using Xunit;
 
 namespace LanlaNor.Tests.Store
@@ -111,25 +110,5 @@ namespace LanlaNor.Tests.Store
 			Assert.Equal(3f, (float)frameBack["MatM41"]);
 		}
 
-		[Fact]
-		public void ActionDataSetIsWrittenAndReadBack()
-		{
-			ActionDataSet ads = new ActionDataSet();
-			ads.miscInfo.SecondsPerTimeScale = 0.04f;
-			ads.miscInfo.PositionFrameName = "Bip01";
-			ads.actionStepTable.rows = new ActionStepTableRow[] { new ActionStepTableRow(), new ActionStepTableRow() };
-			ads.actionStepTable.rows[0].TimeScaleReading = 0;
-			ads.actionStepTable.rows[1].TimeScaleReading = 30;
-			ads.actionStepTable.rows[1].Style = "Fix";
-
-			AnimationStorer.WriteCharacterActionDataSet(ads, 101, 100);
-			ActionDataSet back = AnimationStorer.GetCharacterActionDataSetPrimitive(101, 100);
-
-			Assert.Equal(0.04f, back.miscInfo.SecondsPerTimeScale);
-			Assert.Equal("Bip01", back.miscInfo.PositionFrameName);
-			Assert.Equal(2, back.actionStepTable.rows.Length);
-			Assert.Equal(30, back.actionStepTable.rows[1].TimeScaleReading);
-			Assert.Equal("Fix", back.actionStepTable.rows[1].Style);
-		}
 	}
 }

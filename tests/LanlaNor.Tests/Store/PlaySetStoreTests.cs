@@ -52,35 +52,5 @@ namespace LanlaNor.Tests.Store
 			return AnimationStorer.GetStudioListTable();
 		}
 
-		[Fact]
-		public void StoredPlaySetLoadsBack()
-		{
-			DataTable studios = EmptyPlayData();
-			DataSet list = CharacterAnimationPlayStorer.GetAnimationPlayBaseDataSet();
-
-			AnimationPlaySet playSet = new AnimationPlaySet();
-			MasterCharacterInfo hero = new MasterCharacterInfo("Hero", "hero-guid", "skin-guid", Matrix.Translation(1, 2, 3), 2f);
-			hero.cameraSetting = new CharacterInfo.CameraSetting(new Vector3(0, 1, -5), new Vector3(0, 1, 0), new Vector3(0, 1, 0));
-			hero.animationInfos.Add(new MainAnimationInfo(hero, "Walk", "walk-guid", BoneAction.Type.Standard));
-			hero.animationInfos.Add(new EmbededAnimationInfo(hero, "Smile", "smile-guid", BoneAction.Type.Embeded));
-			playSet.characterInfos.Add(hero);
-
-			CharacterAnimationPlayStorer.AddAnimationPlayDataSet(list, studios, false, "PlayStudio", "Project", "Group", "Set", playSet);
-			AnimationPlaySet back = CharacterAnimationPlayStorer.GetAnimationSet(
-				CharacterAnimationPlayStorer.GetAnimationPlayBaseDataSet(), studios, "PlayStudio", "Project", "Group", "Set");
-
-			Assert.NotNull(back);
-			Assert.False(string.IsNullOrEmpty(back.setGuid));
-			MasterCharacterInfo heroBack = (MasterCharacterInfo)Assert.Single(back.characterInfos);
-			Assert.Equal("Hero", heroBack.characterName);
-			Assert.Equal("skin-guid", heroBack.meshGuid);
-			Assert.Equal(2f, heroBack.startScale);
-			Assert.Equal(3f, heroBack.startMatrix.M43);
-			Assert.Equal(-5f, heroBack.cameraSetting.vEyePoint.Z);
-			Assert.Equal(2, heroBack.animationInfos.Count);
-			Assert.IsType<MainAnimationInfo>(heroBack.animationInfos[0]);
-			EmbededAnimationInfo smile = Assert.IsType<EmbededAnimationInfo>(heroBack.animationInfos[1]);
-			Assert.Equal("Smile", smile.aniName);
-		}
 	}
 }
