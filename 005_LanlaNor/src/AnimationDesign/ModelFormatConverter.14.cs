@@ -774,7 +774,7 @@ namespace LanlaNor.AnimationDesign
 					array1.CopyTo(array3, 0);
 					int index = 0;
 					// Animated components take consecutive values starting at aniIndex. For
-					// example, aniFlag 7 with aniIndex 12 fills qx, qy and qz from values 12, 13
+					// example, aniFlag 7 with aniIndex 12 fills tx, ty and tz from values 12, 13
 					// and 14.
 					for (int j = 0; j < 6; j++)
 					{
@@ -998,36 +998,36 @@ namespace LanlaNor.AnimationDesign
 					name = words[0];
 					parentID = int.Parse(words[1]);
 					aniFlag = int.Parse(words[2]);
-					// Bits 0x20 down to 0x01 map to tx, ty, tz, qx, qy, qz in flags[0..5]. For
+					// Bits 0x01 up to 0x20 map to tx, ty, tz, qx, qy, qz in flags[0..5]. For
 					// example, aniFlag 63 sets all six and gives anicomponents = 6.
 					if ((aniFlag & 0x20) == 32)
 					{
-						flags[0] = true;
+						flags[5] = true;
 						anicomponents++;
 					}
 					if ((aniFlag & 0x10) == 16)
 					{
-						flags[1] = true;
+						flags[4] = true;
 						anicomponents++;
 					}
 					if ((aniFlag & 8) == 8)
 					{
-						flags[2] = true;
+						flags[3] = true;
 						anicomponents++;
 					}
 					if ((aniFlag & 4) == 4)
 					{
-						flags[3] = true;
+						flags[2] = true;
 						anicomponents++;
 					}
 					if ((aniFlag & 2) == 2)
 					{
-						flags[4] = true;
+						flags[1] = true;
 						anicomponents++;
 					}
 					if ((aniFlag & 1) == 1)
 					{
-						flags[5] = true;
+						flags[0] = true;
 						anicomponents++;
 					}
 					aniIndex = int.Parse(words[3]);

@@ -35,9 +35,7 @@ namespace LanlaNor.AnimationDesign
 
 				BaseComponent component = new BaseComponent();
 
-				// A mesh with exactly three points passes the outer test but gets an empty
-				// component, which is still added below.
-				if (mesh_3ds.points != null && mesh_3ds.points.Length > 3)
+				if (mesh_3ds.points != null && mesh_3ds.points.Length > 2)
 				{
 					int[] polyIndices;
 					BaseComponent.ConstructComponentGeometryContent(component, mesh_3ds.points, null, mesh_3ds.mappingUs, mesh_3ds.mappingVs, mesh_3ds.faceIndices, out polyIndices);
