@@ -9,8 +9,9 @@ using Microsoft.DirectX.Direct3D;
 namespace LanlaNor
 {
     /// <summary>
-    /// This window draws a single mesh with one material and texture. Swaps of the mesh, vertices
-    /// and texture are queued by the setters and applied in FrameMove on the render pass.
+    /// This window draws the floor, the characters and a single mesh with one material and texture.
+    /// Swaps of the mesh, vertices and texture are queued by the setters and applied in FrameMove
+    /// on the render pass.
     /// </summary>
     public class GeneralGraphicWindow3 : BaseGraphicWindow
     {
@@ -84,6 +85,17 @@ namespace LanlaNor
         protected override void OneTimeSceneInitialization()
         {
 
+        }
+
+        protected override void InitializeDeviceObjects()
+        {
+            this.floor.InitializeDeviceObjects(this.device);
+        }
+
+        // The floor's texture pack is kept when unused texture containers are cleaned up.
+        protected override bool UsingTexturePack(TextureContainerCharacter.TexturePack txPack)
+        {
+            return txPack != null && this.floor.texturePack == txPack;
         }
 
         // Called when the app should initializes the device objects
@@ -211,6 +223,8 @@ namespace LanlaNor
 
         private void RenderObjects()
         {
+            this.floor.Render(false);
+            this.RenderObjectsInOrder();
 
             if (this.mesh != null)
             {

@@ -1089,6 +1089,9 @@ namespace LanlaNor
                 for (int x = 0; x < width; x++)
                 {
                     Color c = Color.FromArgb(pixels[y, x]);
+                    // An A8B8G8R8 texel holds red in its lowest byte, where ARGB holds blue.
+                    if (description.Format == Format.A8B8G8R8)
+                        c = Color.FromArgb(c.A, c.B, c.G, c.R);
                     if (c.A != 255)
                         hasAlpha = true;
                     if (!keepAlpha)

@@ -245,6 +245,8 @@ namespace LanlaNor.AnimationDesign
 
 		private void PopulateAnimationTree()
 		{
+			// Mono's TreeView keeps its selected node after its nodes are cleared.
+			this.treeViewAnimation.SelectedNode = null;
 			BaseExplorerOperation.TVCNodeAttribute node = SelectedNode;
 			if (node != null && node.isCharacterNode)
 			{
@@ -561,7 +563,11 @@ namespace LanlaNor.AnimationDesign
 		private void mnuDelete_Click(object sender, EventArgs e)
 		{
 			BaseExplorerOperation.TVCNodeAttribute node = SelectedNode;
-			if (MessageBox.Show("Delete \"" + node.Text + "\" and everything in it?", "", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+			if (node.ContainsProtected())
+			{
+				MessageBox.Show("\"" + node.Text + "\" holds protected items and cannot be deleted.", "", MessageBoxButtons.OK, MessageBoxIcon.Error);
+			}
+			else if (MessageBox.Show("Delete \"" + node.Text + "\" and everything in it?", "", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
 			{
 				Delete(node);
 			}
@@ -631,6 +637,8 @@ namespace LanlaNor.AnimationDesign
 		public void ShowFileInfo()
 		{
 			AnimationStorer.ShowCharacterFileInfo(SelectedNode, graphicWindow, true, ref dsCharacter);
+			// The dialog wrote the character list from its own copy.
+			dsCharacterList = AnimationStorer.GetCharacterListDataSet();
 		}
 
 		public void ShowAnimationFileInfo()
@@ -699,8 +707,8 @@ namespace LanlaNor.AnimationDesign
 
 		#region environment
 		/// <summary>
-		/// Fetches a texture from an image file or from the store and shows it in the graphic
-		/// window.
+		/// Fetches a texture from an image file or from the store and lays it on the floor: the
+		/// fetched file's bytes make the floor's texture pack, as a stored texture's do.
 		/// </summary>
 		public bool FetchTexture(bool fromFile)
 		{
@@ -711,7 +719,10 @@ namespace LanlaNor.AnimationDesign
 			if (ImageFileFetcher.GetTextureFromSource(fromFile, null, false, graphicWindow, graphicWindow.device, 256, 256, Color.Black,
 				out bytes, out bitmap, out hasAlpha, out skinName, out fileName))
 			{
-				((GeneralGraphicWindow3)graphicWindow).SetTexture(new Texture(graphicWindow.device, bitmap, Usage.None, Pool.Managed));
+				TextureContainerCharacter container = new TextureContainerCharacter(-1, -1, null, false, null, null, null, null, false, null, null, graphicWindow, false, false);
+				graphicWindow.textureContainers.Add(container);
+				graphicWindow.floor.texturePack = container.AddTexturePack(null, hasAlpha, new MemoryStream(bytes), false);
+				graphicWindow.CleanUpUnUsedTextureContainers();
 				return true;
 			}
 			return false;

@@ -250,16 +250,26 @@ namespace LanlaNor.Tests.Designer
 			Assert.NotNull(Node(studio, project, group));
 		}
 
+		/// <summary>The flag set in File Info is kept through the next library edit and refuses Library > Delete.</summary>
 		[Fact]
-		public void CharacterFileInfo_SetsTheProtectionFlag()
+		public void CharacterFileInfo_ProtectionSurvivesAnEditAndBlocksDelete()
 		{
 			Import("arm.smd", Dialogs.Accept);
 			using (new Dialogs(Dialogs.Then(Dialogs.Check(true), Dialogs.Click("Apply"))))
 			{
 				form.ShowFileInfo();
 			}
-			Assert.True(form.SelectedNode.isIntrinsic);
-			Assert.True((bool)AnimationStorer.GetCharacterListDataSet().Tables["CharacterTable"].Select("ID = " + form.SelectedNode.characterID)[0]["IsIntrinsic"]);
+			int characterID = form.SelectedNode.characterID;
+			form.AddEntry(null, null, "New Studio");
+			Assert.True((bool)AnimationStorer.GetCharacterListDataSet().Tables["CharacterTable"].Select("ID = " + characterID)[0]["IsIntrinsic"]);
+			form.treeViewCharacter.SelectedNode = Node(studio, project, group, "arm");
+			using (Dialogs d = new Dialogs())
+			{
+				MenuItem library = form.Menu.MenuItems[1];
+				library.MenuItems[4].PerformClick();
+				Assert.Equal(new[] { "\"arm\" holds protected items and cannot be deleted." }, d.Texts);
+			}
+			Assert.NotNull(Node(studio, project, group, "arm"));
 		}
 
 		[Fact]
@@ -273,6 +283,18 @@ namespace LanlaNor.Tests.Designer
 			Assert.True(animation.isIntrinsic);
 			DataRow row = AnimationStorer.GetCharacterIndividualDataSet(animation.characterID).Tables["ActionTable"].Select("ID = " + animation.actionID)[0];
 			Assert.True((bool)row["IsIntrinsic"]);
+		}
+
+		[Fact]
+		public void AnimationFileInfo_ShowsNoneForACharacterWithoutAnimations()
+		{
+			ImportedAnimation();
+			form.treeViewCharacter.SelectedNode = Node(studio, project, group, "arm");
+			using (Dialogs d = new Dialogs())
+			{
+				form.ShowAnimationFileInfo();
+				Assert.Equal(new[] { "Animation: " }, d.Titles);
+			}
 		}
 
 		[Fact]
@@ -306,11 +328,10 @@ namespace LanlaNor.Tests.Designer
 				form.graphicWindow.floor.SetTexture();
 			}
 			Assert.Equal(characterID, form.graphicWindow.floor.textureCharacterID);
-			Assert.NotNull(form.graphicWindow.floor.texturePack);
+			Assert.False(form.graphicWindow.floor.texturePack.disposed);
 		}
 
-		[Fact]
-		public void TextureFromFile_IsShownInTheWindow()
+		void FetchSkin()
 		{
 			using (new Dialogs(Dialogs.FileName(Model("skin.bmp"))))
 			{
@@ -318,15 +339,50 @@ namespace LanlaNor.Tests.Designer
 			}
 		}
 
+		void Render()
+		{
+			typeof(GeneralGraphicWindow3).GetMethod("Render", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form.graphicWindow, null);
+		}
+
+		/// <summary>The textured floor draws in its own material; a scene character draws (and so fetches its effect).</summary>
+		[Fact]
+		public void View_DrawsTheFloorAndTheSceneCharacters()
+		{
+			ImportedAnimation();
+			FetchSkin();
+			Render();
+			Assert.Equal(form.graphicWindow.floor.alphaValue, form.graphicWindow.device.Material.Diffuse.A);
+			Character character = form.LoadSelectedCharacter();
+			Render();
+			Assert.NotNull(character.blendedSkinGlowEffect);
+		}
+
+		[Fact]
+		public void TextureFromFile_IsLaidOnTheFloorInItsColours()
+		{
+			FetchSkin();
+			System.Drawing.Bitmap bitmap = null;
+			bool hasAlpha;
+			My3DUtil.GetBitmapFromTexture(form.graphicWindow.floor.texturePack.GetNormalTexture(), System.Drawing.Color.Empty, ref bitmap, out hasAlpha);
+			Assert.Equal(new System.Drawing.Bitmap(Model("skin.bmp")).GetPixel(0, 0).ToArgb(), bitmap.GetPixel(0, 0).ToArgb());
+		}
+
 		[Fact]
 		public void Preview_PlaysTheSelectedAnimation()
 		{
 			ImportedAnimation();
-			using (Dialogs d = new Dialogs(Dialogs.Cancel))
+			string previewed = null;
+			using (new Dialogs(f =>
+			{
+				BaseGraphicWindow window = (BaseGraphicWindow)f.GetType().GetField("aniPreviewgraphicWindow", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+				Character character = (Character)window.containedCharacters[0];
+				previewed = character.characterName + "/" + character.boneAction.name;
+				Dialogs.Cancel(f);
+			}))
 			{
 				form.Preview();
-				Assert.Equal(new[] { "Animation Preview" }, d.Titles);
 			}
+			Assert.Equal("arm_x/imported_animation_0", previewed);
 		}
 	}
 
