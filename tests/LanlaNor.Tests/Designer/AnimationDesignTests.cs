@@ -344,7 +344,10 @@ namespace LanlaNor.Tests.Designer
 			typeof(GeneralGraphicWindow3).GetMethod("Render", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form.graphicWindow, null);
 		}
 
-		/// <summary>The textured floor draws in its own material; a scene character draws (and so fetches its effect).</summary>
+		/// <summary>
+		/// The textured floor draws in its half transparent material; a scene character, drawn
+		/// after the floor, leaves its own opaque one on the device.
+		/// </summary>
 		[Fact]
 		public void View_DrawsTheFloorAndTheSceneCharacters()
 		{
@@ -352,9 +355,9 @@ namespace LanlaNor.Tests.Designer
 			FetchSkin();
 			Render();
 			Assert.Equal(form.graphicWindow.floor.alphaValue, form.graphicWindow.device.Material.Diffuse.A);
-			Character character = form.LoadSelectedCharacter();
+			form.LoadSelectedCharacter();
 			Render();
-			Assert.NotNull(character.blendedSkinGlowEffect);
+			Assert.Equal(255, form.graphicWindow.device.Material.Diffuse.A);
 		}
 
 		[Fact]
