@@ -26,12 +26,16 @@ namespace LanlaNor
 			groundCrashCheckTime = 5;
 			mass = 1;
 			maxSpeed = My3DUtil.KMPH2CMPS(900);
-			Kpf = 3000;
+			// Thrust (Kpf) and lift (Krf, maxRaiseAngle) as the landing needs them: at its approach
+			// power of 0.2 the plane still holds its height (at about 130 km/h), and a full raise
+			// down sinks it at about 13 degrees, so from 50 m up and 200 m before the runway head
+			// it touches down on the runway.
+			Kpf = 4000;
 			// Drag along the heading balances full thrust at maxSpeed.
 			Kff = Kpf / maxSpeed;
 			Kbf = 0.3f;
-			Krf = 5;
-			maxRaiseAngle = Geometry.DegreeToRadian(17);
+			Krf = 20;
+			maxRaiseAngle = Geometry.DegreeToRadian(10);
 			dropingStyle = (rand.NextDouble() < 0.5 ? -1 : 1) * 2.0f;
 			isConstantOwnSound = false;
 

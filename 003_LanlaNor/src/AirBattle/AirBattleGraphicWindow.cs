@@ -93,27 +93,28 @@ namespace LanlaNor.AirBattle
 
 			ArrayList list = new ArrayList();
 
-			// 0: the player's airplane, standing on its gear at the tail of the runway, nose to the head.
-			float gearHeight = ((AirplaneType)AircraftTypes.types[airplaneType]).misProperties.landingPoints[0].Y;
-			Vector3 runwayTail = island.Position + runway.tailPt - new Vector3(0, gearHeight, 0);
-			list.Add(new Airplane(this, null, airplaneType, Airplane.AirplaneTask.standBy, 0, false, 0,
-				300000, 50000, runwayTail, runway.Direction, true, runwayInfo));
-
-			// 1: the player's helicopter, which stands at the island's origin.
-			list.Add(new Helicopter(this, null, helicopterType, Helicopter.HelicopterTask.standBy, 0, false, 1,
-				20000, 3000, Vector3.Empty, true, parkInfo));
-
-			// 2, 3: enemy airplanes hunting the player's airplane.
-			Airplane enemy = new Airplane(this, null, airplaneType, Airplane.AirplaneTask.destroyTarget, 0.8f, true, 2,
+			// 0, 1: enemy airplanes hunting the player's airplane. An enemy steps its target index
+			// by one past each one downed, so the player's side follows them to the end of the list.
+			Airplane enemy = new Airplane(this, null, airplaneType, Airplane.AirplaneTask.destroyTarget, 0.8f, true, 0,
 				300000, 50000, new Vector3(900000, 60000, 400000), new Vector3(-1, 0, -0.4f), false, runwayInfo);
 			enemy.isAutoPilot = true;
-			enemy.chasingTargetIndex = 0;
+			enemy.chasingTargetIndex = 2;
 			list.Add(enemy);
-			enemy = new Airplane(this, null, airplaneType, Airplane.AirplaneTask.destroyTarget, 0.8f, true, 3,
+			enemy = new Airplane(this, null, airplaneType, Airplane.AirplaneTask.destroyTarget, 0.8f, true, 1,
 				300000, 50000, new Vector3(-800000, 70000, -600000), new Vector3(1, 0, 0.7f), false, runwayInfo);
 			enemy.isAutoPilot = true;
-			enemy.chasingTargetIndex = 0;
+			enemy.chasingTargetIndex = 2;
 			list.Add(enemy);
+
+			// 2: the player's airplane, standing on its gear at the tail of the runway, nose to the head.
+			float gearHeight = ((AirplaneType)AircraftTypes.types[airplaneType]).misProperties.landingPoints[0].Y;
+			Vector3 runwayTail = island.Position + runway.tailPt - new Vector3(0, gearHeight, 0);
+			list.Add(new Airplane(this, null, airplaneType, Airplane.AirplaneTask.standBy, 0, false, 2,
+				300000, 50000, runwayTail, runway.Direction, true, runwayInfo));
+
+			// 3: the player's helicopter, which stands at the island's origin.
+			list.Add(new Helicopter(this, null, helicopterType, Helicopter.HelicopterTask.standBy, 0, false, 3,
+				20000, 3000, Vector3.Empty, true, parkInfo));
 
 			// 4: a helicopter flying back to land on the park port.
 			Helicopter helicopter = new Helicopter(this, null, helicopterType, Helicopter.HelicopterTask.landing, 0.5f, false, 4,
@@ -121,7 +122,7 @@ namespace LanlaNor.AirBattle
 			helicopter.isAutoPilot = true;
 			list.Add(helicopter);
 
-			aircrafts = new Aircrafts(this, list, 0);
+			aircrafts = new Aircrafts(this, list, 2);
 		}
 
 		private static int GetAircraftTypeIndex(AircraftType type)
@@ -239,6 +240,15 @@ namespace LanlaNor.AirBattle
 			{
 				ClearControlFlags(master);
 				master.isAutoPilot = !master.isAutoPilot;
+				// The brain flies its own cruising; standBy leaves the aircraft to the keys.
+				if (master is Helicopter)
+				{
+					((Helicopter)master).task = master.isAutoPilot ? Helicopter.HelicopterTask.cruising : Helicopter.HelicopterTask.standBy;
+				}
+				else
+				{
+					((Airplane)master).task = master.isAutoPilot ? Airplane.AirplaneTask.cruising : Airplane.AirplaneTask.standBy;
+				}
 			}
 			if (Pressed(keys, Key.G))
 			{

@@ -107,7 +107,7 @@ namespace LanlaNor.Tests.AirBattle
 		[Fact]
 		public void KeysFlyThePlayersAirplane()
 		{
-			Airplane plane = (Airplane)Craft(0);
+			Airplane plane = (Airplane)Craft(2);
 			Vector3 start = plane.position;
 			Step(2);
 			Press(Keys.W);
@@ -135,8 +135,8 @@ namespace LanlaNor.Tests.AirBattle
 			Press(Keys.C);
 			Step(1);
 			Release(Keys.C);
-			Assert.Equal(1, window.Aircrafts.masterAirplaneIndex);
-			Helicopter helicopter = (Helicopter)Craft(1);
+			Assert.Equal(3, window.Aircrafts.masterAirplaneIndex);
+			Helicopter helicopter = (Helicopter)Craft(3);
 			Step(30);
 			Vector3 start = helicopter.position;
 
@@ -157,8 +157,8 @@ namespace LanlaNor.Tests.AirBattle
 		[Fact]
 		public void GunFiresAndHits()
 		{
-			Airplane plane = (Airplane)Craft(0);
-			Helicopter target = (Helicopter)Craft(1);
+			Airplane plane = (Airplane)Craft(2);
+			Helicopter target = (Helicopter)Craft(3);
 			Step(2);
 			// The player's helicopter hovers 50 m ahead of the airplane's nose.
 			target.theAPositon.Position = plane.position - 5000 * plane.direction;
@@ -174,7 +174,7 @@ namespace LanlaNor.Tests.AirBattle
 		[Fact]
 		public void MissileExplodesOnTheGroundLeavingACraterMark()
 		{
-			Airplane plane = (Airplane)Craft(0);
+			Airplane plane = (Airplane)Craft(2);
 			Step(2);
 			// High over the island with the nose 60 degrees down.
 			plane.theAPositon.Position = new Vector3(-100000, 100000, 0);
@@ -200,8 +200,8 @@ namespace LanlaNor.Tests.AirBattle
 		[Fact]
 		public void MissileHomesOnAnEnemyAndDownsIt()
 		{
-			Airplane plane = (Airplane)Craft(0);
-			Airplane enemy = (Airplane)Craft(3);
+			Airplane plane = (Airplane)Craft(2);
+			Airplane enemy = (Airplane)Craft(1);
 			plane.theAPositon.Position = new Vector3(-100000, 60000, 0);
 			plane.vSpeed = -20000 * plane.direction;
 			// 400 m ahead and 30 m to the side, flying straight on the same heading.
@@ -238,8 +238,8 @@ namespace LanlaNor.Tests.AirBattle
 		[Fact]
 		public void EnemyOnAutopilotTurnsToPursueAndFireAtThePlayer()
 		{
-			Airplane player = (Airplane)Craft(0);
-			Airplane enemy = (Airplane)Craft(2);
+			Airplane player = (Airplane)Craft(2);
+			Airplane enemy = (Airplane)Craft(0);
 			Assert.True(enemy.isAutoPilot && enemy.isEnemy);
 			// 1.5 km from the player and 200 m up, flying away from it.
 			enemy.theAPositon.Position = player.position + new Vector3(150000, 20000, 0);
@@ -257,8 +257,83 @@ namespace LanlaNor.Tests.AirBattle
 					fired |= missile.isFired;
 				}
 			}
-			Assert.Equal(0, enemy.chasingTarget.index);
+			Assert.Equal(2, enemy.chasingTarget.index);
 			Assert.True(fired, "angle to the player " + angleBefore + " -> " + NoseAngleTo(enemy, player.position));
+		}
+
+		[Fact]
+		public void EnemiesWithThePlayersSideDownedLandInsteadOfChasingEachOther()
+		{
+			Step(2);
+			foreach (Aircraft aircraft in window.Aircrafts.aircrafts)
+			{
+				if (!aircraft.isEnemy)
+				{
+					// Past any aircraft's limit: it is shot down.
+					aircraft.bulletsTaken = 1000;
+				}
+			}
+			Step(30);
+			foreach (Aircraft aircraft in window.Aircrafts.aircrafts)
+			{
+				if (aircraft.isEnemy)
+				{
+					Assert.Equal(Airplane.AirplaneTask.landing, ((Airplane)aircraft).task);
+				}
+			}
+		}
+
+		[Fact]
+		public void EnemyWhoseTargetsAreGoneLandsOnTheRunwayAndStops()
+		{
+			Airplane enemy = (Airplane)Craft(0);
+			enemy.chasingTargetIndex = window.Aircrafts.aircrafts.Count;
+			Step(2);
+			Assert.Equal(Airplane.AirplaneTask.landing, enemy.task);
+			// Brought onto the last step of its approach to keep the flight short: lined up 400 m
+			// before the runway head and 50 m above it, at 36 m/s, gear up.
+			Island island = window.Islands[0];
+			Runway runway = island.misProperties.runways[0];
+			Vector3 head = island.Position + runway.headPt;
+			enemy.theAPositon.Position = head + 40000 * runway.Direction + new Vector3(0, 5000, 0);
+			enemy.spinAircraft(new Vector3(0, 1, 0), (float)Math.Atan2(runway.Direction.X, runway.Direction.Z) - enemy.planeAngle, Vector3.Empty);
+			enemy.vSpeed = -3600 * enemy.direction;
+			enemy.Brain.landingStep = Airplane.AirplaneBrain.LandingStep.LineUpToRunway;
+			Step(540);
+			Assert.Equal(Airplane.AirplaneBrain.LandingStep.Stop, enemy.Brain.landingStep);
+			Assert.True(enemy.vSpeed.Length() < 1, "speed " + enemy.vSpeed.Length());
+			Vector3 fromTail = enemy.position - (island.Position + runway.tailPt);
+			float along = Vector3.Dot(fromTail, runway.Direction);
+			Assert.True(along > 0 && along < (runway.headPt - runway.tailPt).Length(), "along the runway " + along);
+			Assert.True(Horizontal(fromTail - along * runway.Direction) < 1000, "off the runway line " + (fromTail - along * runway.Direction));
+		}
+
+		[Fact]
+		public void PFliesThePlayersAirplaneAndPAgainHandsItBack()
+		{
+			Airplane plane = (Airplane)Craft(2);
+			Step(2);
+			// Flying level at its cruising height, 6 km off the island and away from it.
+			plane.theAPositon.Position = new Vector3(600000, 50000, 0);
+			plane.vSpeed = -10000 * plane.direction;
+			plane.powerStrength = 0.5f;
+			float heading = plane.planeAngle;
+			Press(Keys.P);
+			Step(1);
+			Release(Keys.P);
+			Step(90);
+			Assert.True(Math.Abs(plane.planeAngle - heading) > 0.3f, "heading " + heading + " -> " + plane.planeAngle);
+
+			// The autopilot turns it to the left; the keys turn it to the right.
+			Press(Keys.P);
+			Step(1);
+			Release(Keys.P);
+			Assert.False(plane.isAutoPilot);
+			heading = plane.planeAngle;
+			Press(Keys.Right);
+			Step(60);
+			Release(Keys.Right);
+			Assert.True(plane.planeAngle - heading > 0.05f, "heading " + heading + " -> " + plane.planeAngle);
 		}
 
 		static float NoseAngleTo(Aircraft aircraft, Vector3 point)
