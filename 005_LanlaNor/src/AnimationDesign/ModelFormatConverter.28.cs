@@ -96,7 +96,7 @@ namespace LanlaNor.AnimationDesign
 
             /// <summary>
             /// Samples each chosen animation into a keyframed set, builds the meshes and writes the hierarchy
-            /// with the sets through AnimationStorer.SaveHierarchyToXFile; textures are copied beside the file.
+            /// with the sets through AnimationStorer.SaveHierarchyToXFile; the store's textures are written beside the file.
             /// Frame names are made valid for .x before sampling, so the keys name the frames as written.
             /// </summary>
             private void ExportToX(string fileName)
@@ -161,12 +161,18 @@ namespace LanlaNor.AnimationDesign
 
                 if (cbxExportTexture.Checked)
                 {
+                    // The store's textures are written beside the file under the names its materials give.
                     string folder = Path.GetDirectoryName(Path.GetFullPath(fileName));
+                    ArrayList textureFileNames;
+                    ArrayList textureBytes;
+                    ArrayList alphaStates;
+                    AnimationStorer.CharacterSourceClerk.GetTextureFileInfo(character.characterID, 100, out textureFileNames, out textureBytes, out alphaStates);
                     foreach (SkinMaterial skinMaterial in characterHolder.skinMaterials)
                     {
-                        if (skinMaterial.fileNameOnMachine != null && skinMaterial.fileNameOnObject != null && File.Exists(skinMaterial.fileNameOnMachine))
+                        int j = textureFileNames.IndexOf(skinMaterial.fileNameOnObject);
+                        if (skinMaterial.fileNameOnObject != null && j >= 0)
                         {
-                            File.Copy(skinMaterial.fileNameOnMachine, Path.Combine(folder, skinMaterial.fileNameOnObject), true);
+                            File.WriteAllBytes(Path.Combine(folder, skinMaterial.fileNameOnObject), (byte[])textureBytes[j]);
                         }
                     }
                 }
