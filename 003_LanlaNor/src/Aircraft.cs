@@ -720,9 +720,8 @@ namespace LanlaNor
 				sumOfForcesNumbeOnFriendForceDir = Vector3.Dot(sumOfForces, aFriendForceUnitVector);
 				theFriendPartOfSumOfForces = sumOfForcesNumbeOnFriendForceDir * aFriendForceUnitVector;	
 				// Delta v = F * dt / mass, where dt is the time since the last update stored in
-				// this.appTime. A driving share along the friction (against the motion) is left
-				// out: it may reverse the motion, only friction may not.
-				deltaVFromFriendForce = ((sumOfForcesNumbeOnFriendForceDir < 0 ? theFriendPartOfSumOfForces : Vector3.Empty)+aFrictionForce) * ((appTime-this.appTime) / mass);
+				// this.appTime.
+				deltaVFromFriendForce = (theFriendPartOfSumOfForces+aFrictionForce) * ((appTime-this.appTime) / mass);
 
 				deltaVFromFriendForceOnFDir = Vector3.Dot(deltaVFromFriendForce, aFriendForceUnitVector);
 				currentDeltaVOnThatFriendForceDir = Vector3.Dot(theTempSpeed, aFriendForceUnitVector);

@@ -13,7 +13,7 @@ namespace LanlaNor.Tests.AirBattle
 {
 	/// <summary>
 	/// Each test starts the game as the start form does (form, graphics environment) and then
-	/// drives it frame by frame at 30 frames a second: the window's own FrameMove and Render, keys
+	/// drives it frame by frame, 30 frames a second unless told: the window's own FrameMove and Render, keys
 	/// through the form's key events. The game ramps its controls by the clock (Environment.TickCount)
 	/// and moves by appTime, so frames are paced to take as long as the time they simulate.
 	/// </summary>
@@ -59,11 +59,11 @@ namespace LanlaNor.Tests.AirBattle
 			return (Aircraft)window.Aircrafts.aircrafts[index];
 		}
 
-		void Step(int frames)
+		void Step(int frames, float frameTime = 1f / 30)
 		{
 			for (int i = 0; i < frames; i++)
 			{
-				time += 1f / 30;
+				time += frameTime;
 				typeof(AbstractGraphicWindow).GetField("appTime", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(window, time);
 				Invoke(window, "FrameMove");
 				Invoke(window, "Render");
@@ -290,16 +290,19 @@ namespace LanlaNor.Tests.AirBattle
 			enemy.chasingTargetIndex = window.Aircrafts.aircrafts.Count;
 			Step(2);
 			Assert.Equal(Airplane.AirplaneTask.landing, enemy.task);
-			// Brought onto the last step of its approach to keep the flight short: lined up 400 m
-			// before the runway head and 50 m above it, at 36 m/s, gear up.
+			// Brought onto the last step of its approach to keep the flight short, as the brain
+			// flies it there: lined up 400 m before the runway head and 50 m above it, at the 86 km/h
+			// its 0.2 power holds.
 			Island island = window.Islands[0];
 			Runway runway = island.misProperties.runways[0];
 			Vector3 head = island.Position + runway.headPt;
 			enemy.theAPositon.Position = head + 40000 * runway.Direction + new Vector3(0, 5000, 0);
 			enemy.spinAircraft(new Vector3(0, 1, 0), (float)Math.Atan2(runway.Direction.X, runway.Direction.Z) - enemy.planeAngle, Vector3.Empty);
-			enemy.vSpeed = -3600 * enemy.direction;
+			enemy.vSpeed = -2400 * enemy.direction;
+			enemy.powerStrength = 0.2f;
 			enemy.Brain.landingStep = Airplane.AirplaneBrain.LandingStep.LineUpToRunway;
-			Step(540);
+			// Frames 0.1 s apart, as the game runs while its window is not the active one.
+			Step(400, 0.1f);
 			Assert.Equal(Airplane.AirplaneBrain.LandingStep.Stop, enemy.Brain.landingStep);
 			Assert.True(enemy.vSpeed.Length() < 1, "speed " + enemy.vSpeed.Length());
 			Vector3 fromTail = enemy.position - (island.Position + runway.tailPt);
