@@ -28,12 +28,11 @@ namespace LanlaNor
 			maxSpeed = My3DUtil.KMPH2CMPS(900);
 			// Thrust (Kpf) and lift (Krf, maxRaiseAngle) as the landing needs them: at its approach
 			// power of 0.2 the plane slows to about 86 km/h, under the 99 km/h a full raise needs
-			// to hold its weight, so it sinks a little (about 0.3 m/s) while the approach keeps its
-			// height. Had its lift just balanced its weight, its speed across the wings could sit at
-			// zero, and GetNewSpeed's friction would then cancel the landing step's raise down and
-			// keep it in the air. Sinking, the full raise down takes it from 50 m up and 200 m
-			// before the runway head onto the runway. At chase speed the raise strength stays under
-			// the 0.2 that missile firing needs.
+			// to hold its weight, and a full raise down takes it from 50 m up and 200 m before the
+			// runway head onto the runway. While its speed across the wings sits at zero (Climb
+			// holds the height), GetNewSpeed's friction may still cancel that raise down and keep
+			// it in the air. At chase speed the raise strength stays under the 0.2 that missile
+			// firing needs.
 			Kpf = 4000;
 			// Drag along the heading balances full thrust at maxSpeed.
 			Kff = Kpf / maxSpeed;

@@ -161,7 +161,6 @@ namespace LanlaNor.AnimationDesign
 
                 if (cbxExportTexture.Checked)
                 {
-                    // The store's textures are written beside the file under the names its materials give.
                     string folder = Path.GetDirectoryName(Path.GetFullPath(fileName));
                     ArrayList textureFileNames;
                     ArrayList textureBytes;
