@@ -114,6 +114,8 @@ namespace LanlaNor
 		/// </summary>
 		protected void UpdateAxesFromMatrix()
 		{
+			// Rounding in the chained turns skews the axes; they are kept square.
+			aircraftMatrixPreScale = My3DUtil.RegulateMatrix(aircraftMatrixPreScale);
 			Matrix m = aircraftMatrixPreScale;
 			xAxis = new Vector3(m.M11, m.M12, m.M13);
 			yAxis = new Vector3(m.M21, m.M22, m.M23);

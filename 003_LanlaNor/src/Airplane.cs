@@ -27,18 +27,15 @@ namespace LanlaNor
 			mass = 1;
 			maxSpeed = My3DUtil.KMPH2CMPS(900);
 			// Thrust (Kpf) and lift (Krf, maxRaiseAngle) as the landing needs them: at its approach
-			// power of 0.2 the plane slows to about 86 km/h, under the 99 km/h a full raise needs
-			// to hold its weight, and a full raise down takes it from 50 m up and 200 m before the
-			// runway head onto the runway. While its speed across the wings sits at zero (Climb
-			// holds the height), GetNewSpeed's friction may still cancel that raise down and keep
-			// it in the air. At chase speed the raise strength stays under the 0.2 that missile
-			// firing needs.
+			// power of 0.2 the plane still holds its height (at about 130 km/h), and a full raise
+			// down sinks it at about 13 degrees, so from 50 m up and 200 m before the runway head
+			// it touches down on the runway.
 			Kpf = 4000;
 			// Drag along the heading balances full thrust at maxSpeed.
 			Kff = Kpf / maxSpeed;
 			Kbf = 0.3f;
-			Krf = 14;
-			maxRaiseAngle = Geometry.DegreeToRadian(6);
+			Krf = 20;
+			maxRaiseAngle = Geometry.DegreeToRadian(10);
 			dropingStyle = (rand.NextDouble() < 0.5 ? -1 : 1) * 2.0f;
 			isConstantOwnSound = false;
 

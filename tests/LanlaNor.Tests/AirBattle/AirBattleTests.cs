@@ -291,14 +291,14 @@ namespace LanlaNor.Tests.AirBattle
 			Step(2);
 			Assert.Equal(Airplane.AirplaneTask.landing, enemy.task);
 			// Brought onto the last step of its approach to keep the flight short, as the brain
-			// flies it there: lined up 400 m before the runway head and 50 m above it, at the 86 km/h
+			// flies it there: lined up 400 m before the runway head and 50 m above it, at the 130 km/h
 			// its 0.2 power holds.
 			Island island = window.Islands[0];
 			Runway runway = island.misProperties.runways[0];
 			Vector3 head = island.Position + runway.headPt;
 			enemy.theAPositon.Position = head + 40000 * runway.Direction + new Vector3(0, 5000, 0);
 			enemy.spinAircraft(new Vector3(0, 1, 0), (float)Math.Atan2(runway.Direction.X, runway.Direction.Z) - enemy.planeAngle, Vector3.Empty);
-			enemy.vSpeed = -2400 * enemy.direction;
+			enemy.vSpeed = -3600 * enemy.direction;
 			enemy.powerStrength = 0.2f;
 			enemy.Brain.landingStep = Airplane.AirplaneBrain.LandingStep.LineUpToRunway;
 			// Frames 0.1 s apart, as the game runs while its window is not the active one.
