@@ -63,8 +63,7 @@ namespace LanlaNor.FileManagerTwoPointOne
        
             
             // The writer is built with UnicodeEncoding, so these four chars take 8 bytes. Read
-            // takes only 4 bytes as the marker and then reads the next 4 as the int, so a file
-            // written here does not read back the same way.
+            // takes those 8 bytes as the marker and then reads the next 4 as the int.
             writer.Write (new char [] {'V','O','I','D'});
             // Format number written after the marker. Read takes this value into seq and never
             // checks it.
@@ -158,18 +157,18 @@ namespace LanlaNor.FileManagerTwoPointOne
           
             
             
-            byte [] buf = new byte [4] ;
+            byte [] buf = new byte [8] ;
             
             // The byte count Read returns is ignored, so a short file goes on with whatever the
             // buffer holds.
-            fs.Read (buf, 0, 4);
+            fs.Read (buf, 0, 8);
             
             
-            // Each byte becomes one char directly. actionSeq is built from them but not used.
-            char v1 = (char) buf[0];
-            char v2 = (char) buf[1];
-            char v3 = (char) buf[2];
-            char v4 = (char) buf[3];
+            // Each pair of bytes becomes one UTF-16 char. actionSeq is built from them but not used.
+            char v1 = BitConverter.ToChar (buf, 0);
+            char v2 = BitConverter.ToChar (buf, 2);
+            char v3 = BitConverter.ToChar (buf, 4);
+            char v4 = BitConverter.ToChar (buf, 6);
             
             int seq = (int) FileUtil.ReadInt (fs);
             
