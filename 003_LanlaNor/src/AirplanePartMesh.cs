@@ -41,7 +41,9 @@ namespace LanlaNor
 		/// </summary>
 		public float LoadMesh(Device device, string fileName, string folderPath, bool isProgresive, bool isBlade, bool isRadiusNeeded)
 		{
-			this.isProgresive=isProgresive;
+			// Blades stay non-progressive: UpdateBladeMesh rewrites this.mesh vertex for vertex
+			// from theVertices.
+			this.isProgresive=isProgresive && !isBlade;
 			this.isBlade=isBlade;
 
 			if (device!=null)
