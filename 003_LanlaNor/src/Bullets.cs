@@ -27,6 +27,7 @@ namespace LanlaNor
 		private float particleSize=0.55f;
 		private float explosionSize=1;
 		private float lastRenderTime;
+		private float lastUpdateTime=0;
 
 		/// <summary>
 		/// Hit radius, in the same units as aircraft positions.
@@ -96,7 +97,7 @@ namespace LanlaNor
 								else
 								{
 									Vector3 oldPosition=particle.positionVector;
-									particle.positionVector=particle.positionVector+particleGroup.initialVelocity*(appTime-particleGroup.firedTime);
+									particle.positionVector=particle.positionVector+particleGroup.initialVelocity*(appTime-this.lastUpdateTime);
 
 									particle.size=0;
 									Vector3 newPosition=particle.positionVector;
@@ -173,6 +174,7 @@ namespace LanlaNor
 				}
 			}
 
+			this.lastUpdateTime=appTime;
 			if (this.aircraft.isFiringMachineGun)
 			{
 				this.Fire(appTime);
