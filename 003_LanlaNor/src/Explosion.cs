@@ -72,7 +72,8 @@ namespace LanlaNor
 
 		/// <summary>
 		/// Render skips every group after group 0 while this is true. Update sets it each
-		/// short-explosion frame and clears it if any group is still above the zero cutoff.
+		/// short-explosion frame and clears it if any group is still growing or above the zero
+		/// cutoff.
 		/// </summary>
 		public bool hasFlameDisapeared = false;
 
@@ -94,12 +95,13 @@ namespace LanlaNor
 		}
 
 		/// <summary>
-		/// Clears the groups so the next Update starts emitting from nothing. The flame-gone flag
-		/// and finish time are left as they are.
+		/// Clears the groups so the next Update starts emitting from nothing. The finish time is
+		/// left as it is.
 		/// </summary>
 		private void Reset()
 		{
 			hasGotSmoke = false;
+			hasFlameDisapeared = false;
 			hasExplosionFinished = false;
 			particleGroups.Clear();
 		}
@@ -189,6 +191,7 @@ namespace LanlaNor
 
 						if (!group.hasExpandingFinished)
 						{
+							this.hasFlameDisapeared = false;
 							float groupDeltaTime = appTime - group.creationTime;
 							// Linear growth: 12 sphere sizes per second on top of the start size.
 							// With a start of 200, at 0.5 s this gives 200 * (1 + 6) = 1400.
@@ -440,6 +443,10 @@ namespace LanlaNor
 			for (int j = 0; j < particleGroups.Count; j++)
 			{
 				ParticleGroup group = (ParticleGroup)particleGroups[j];
+				if (group.sphereSize == 0)
+				{
+					continue;
+				}
 				for (int i = 0; i < group.arParticlesList.Count; i++)
 				{
 					Particle p = (Particle)group.arParticlesList[i];
@@ -535,6 +542,11 @@ namespace LanlaNor
 				}
 
 				ParticleGroup group = (ParticleGroup)(particleGroups[count]);
+				// A group of size 0 got no vertices in FillVertexBuffer, so its offsets are stale.
+				if (group.sphereSize == 0)
+				{
+					continue;
+				}
 
 				// Smoke uses normal alpha blending with fog. Flames use additive blending without
 				// fog, so overlapping flames brighten.
