@@ -356,7 +356,7 @@ namespace LanlaNor
 
 				float paddingDistToGround=Math.Abs(Vector3.Dot(v1,Vector3.Empty-wheels[0].position));
 
-				Vector3 positionNew=new Vector3();
+				Vector3 positionNew=new Vector3(position.X,position.Y+paddingDistToGround,position.Z);
 			
 				Vector3 rollAxis=My3DUtil.GetUnitVectorFromTwoVectorsByMultyPlying
 					(v1,new Vector3(0,1,0));
