@@ -294,9 +294,9 @@ namespace LanlaNor
 
 			for (int i = 0 ; i < noOfSurfaceTriangle ; i ++)
 			{
-				short index0 = indices[3 * i];
-				short index1 = indices[3 * i + 1];
-				short index2 = indices[3 * i + 2];
+				int index0 = (ushort)indices[3 * i];
+				int index1 = (ushort)indices[3 * i + 1];
+				int index2 = (ushort)indices[3 * i + 2];
 				Vector3 v0 = new Vector3(positionVertices[index0].X, positionVertices[index0].Y, positionVertices[index0].Z);
 				Vector3 v1 = new Vector3(positionVertices[index1].X, positionVertices[index1].Y, positionVertices[index1].Z);
 				Vector3 v2 = new Vector3(positionVertices[index2].X, positionVertices[index2].Y, positionVertices[index2].Z);
@@ -328,6 +328,7 @@ namespace LanlaNor
 					Vector3 vt = v1;
 					v1 = v2;
 					v2 = vt;
+					normal = -1.0f * normal;
 				}
 		
 				// Finds the circumcentre: p0 is the midpoint of the first edge and d0 lies in the
@@ -663,10 +664,10 @@ namespace LanlaNor
 			{
 				for (int j = 0 ; j < surfaceDesc.Height ; j ++)
 				{
-					// Texture rows step along X from minX, and columns step along Z downward from
-					// maxZ, matching the mapping MarkTexture uses.
-					ptY = - xDistance * ((float)i / (float)(surfaceDesc.Width - 1));
-					ptX = zDistance * ((float)j / (float)(surfaceDesc.Height - 1));
+					// Texture rows step along Z downward from maxZ, and columns step along X from
+					// minX, matching the mapping MarkTexture uses.
+					ptY = - zDistance * ((float)i / (float)(surfaceDesc.Width - 1));
+					ptX = xDistance * ((float)j / (float)(surfaceDesc.Height - 1));
 					ptX = ptX + ptInIsland.X;
 					ptY = ptY + ptInIsland.Z;
 					float height = this.GetPhisicalPointLocalSpaceIn(ptX, islandsContainer.loweastSeaBedHeight, ptY).height;
