@@ -46,6 +46,7 @@ namespace LanlaNor
             
             // Half the bounding sphere radius is kept as waveWidth.
             waveWidth /= 2.0f;
+            vb.Unlock();
             vb.Dispose();
 
             // The texture is marked once, after the mesh size is known.
