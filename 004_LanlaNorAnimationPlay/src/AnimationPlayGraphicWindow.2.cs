@@ -338,7 +338,7 @@ namespace LanlaNor.AnimationPlay {
 						// either.
 						if (playCharacter.characterInfo.guid==characterInfo.guid) {
 							if (characterInfo.animationInfos!=null && characterInfo.animationInfos.Count>0) {
-								if (characterInfo.animationInfos.Count!=playCharacter.characterInfo.animationInfos.Count) {
+								if (playCharacter.characterInfo.animationInfos==null || characterInfo.animationInfos.Count!=playCharacter.characterInfo.animationInfos.Count) {
 									break;
 								}
 								ArrayList aniGuidList = new ArrayList();
