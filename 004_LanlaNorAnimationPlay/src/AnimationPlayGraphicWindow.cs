@@ -299,9 +299,8 @@ namespace LanlaNor.AnimationPlay
             catch
             {
                 MessageBox.Show("Unable to create key board input device.");
-                // Without a keyboard device the rest of construction is skipped, including the
-                // timer, jukebox, key table and settings.
-                return;
+                // Without a keyboard device construction still continues, so the timer, jukebox,
+                // key table and settings are set up.
             }
 
             // Device for mouse input
@@ -694,10 +693,10 @@ namespace LanlaNor.AnimationPlay
                             // target view.
                             Matrix matvInterputed = My3DUtil.InterpulateBetween2Matrices(viewMatrixSave, matvEnd, timeValue, false);
 
-                            // Measured from the eye and look-at points as they stood before this
-                            // frame's update. It is blended against the saved length so the
+                            // Measured from the character camera's target eye and look-at points.
+                            // It is blended against the saved length so the
                             // distance to the look-at point changes smoothly as well.
-                            float eyePtToLookAtPtLength = (vEyeLookAtPt - vEyePt).Length();
+                            float eyePtToLookAtPtLength = (vLookatPoint - vEyePoint).Length();
 
                             float eyePtToLookAtPtLengthCurrent = (1 - timeValue) * lookAtPtToEyeLengthSave + timeValue * eyePtToLookAtPtLength;
 
