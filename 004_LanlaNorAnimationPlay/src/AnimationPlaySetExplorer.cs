@@ -442,6 +442,15 @@ namespace LanlaNor.AnimationPlay
                             {
                                 if (t.Text == name)
                                 {
+                                    if (t.NodeFont != null &&
+                                        t.NodeFont.Style == FontStyle.Underline)
+                                    {
+                                        this.CanRenderAllTime = true;
+                                        MessageBox.Show("Can not override the existing play set, because it is override protected.\r Please use a different name.", "Saving Play Set", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                        this.CanRenderAllTime = false;
+                                        this.UpdateScene();
+                                        return;
+                                    }
                                     // ask to overrider
                                     this.CanRenderAllTime = true;
                                     if (DialogResult.No ==
