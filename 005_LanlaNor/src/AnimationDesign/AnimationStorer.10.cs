@@ -248,9 +248,9 @@ namespace LanlaNor.AnimationDesign
                         foreach (string key in al)
                         {
                             bool isFound = false;
-                            // This looks up the table named "CharacterMeshRow", while the other
-                            // lookups in this file use "CharacterMeshTable".
-                            foreach (DataRow dr in dsCharacter.Tables["CharacterMeshRow"].Rows)
+                            // This looks up the table named "CharacterMeshTable", like the other
+                            // lookups in this file.
+                            foreach (DataRow dr in dsCharacter.Tables["CharacterMeshTable"].Rows)
                             {
                                 if ((string)dr["GUID"] == key)
                                 {
