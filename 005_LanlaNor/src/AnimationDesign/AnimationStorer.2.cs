@@ -134,6 +134,10 @@ namespace LanlaNor.AnimationDesign
 			{
 				dsCharacterList = GetCharacterListDataSet();
 			}
+			if (dsEngage == null)
+			{
+				dsEngage = GetEngageActionDataSet();
+			}
 
 			DataTable tableProject;
 			DataTable tableCharacter;
@@ -330,6 +334,10 @@ namespace LanlaNor.AnimationDesign
 			if (dsCharacterList == null)
 			{
 				dsCharacterList = GetCharacterListDataSet();
+			}
+			if (dsEngage == null)
+			{
+				dsEngage = GetEngageActionDataSet();
 			}
 
 			DataTable tableGroup;
@@ -602,6 +610,10 @@ namespace LanlaNor.AnimationDesign
 			if (dsCharacterList == null)
 			{
 				dsCharacterList = GetCharacterListDataSet();
+			}
+			if (dsEngage == null)
+			{
+				dsEngage = GetEngageActionDataSet();
 			}
 
 			int characterID = -1;
@@ -1063,9 +1075,10 @@ namespace LanlaNor.AnimationDesign
 					catch
 					{
 					}
-					// The test character is disposed here whether or not storing succeeded.
-					// Callers get back a disposed object through the out parameter.
-					testCharacter.Dispose();
+					// The test character is disposed here only when storing failed.
+					// On success the caller gets it back through the out parameter and disposes it.
+					if (!finalize)
+						testCharacter.Dispose();
 					// delete all sound related data in the Sound Temp directory
 
 					try
