@@ -75,7 +75,18 @@ namespace LanlaNor.AnimationDesign
                         meshIn = mesh.SystemMesh;
                     }
                     Vector3 vector6;
-                    float bSphere = Microsoft.DirectX.Direct3D.Geometry.ComputeBoundingSphere(meshIn.VertexBuffer.Lock(0, 0, LockFlags.NoSystemLock), meshIn.NumberVertices, meshIn.VertexFormat, out vector6);
+                    float bSphere;
+                    using (global::Microsoft.DirectX.Direct3D.VertexBuffer vertexBuffer = meshIn.VertexBuffer)
+                    {
+                        try
+                        {
+                            bSphere = Microsoft.DirectX.Direct3D.Geometry.ComputeBoundingSphere(vertexBuffer.Lock(0, 0, LockFlags.NoSystemLock), meshIn.NumberVertices, meshIn.VertexFormat, out vector6);
+                        }
+                        finally
+                        {
+                            vertexBuffer.Unlock();
+                        }
+                    }
                     // A zero direction cannot be normalised, so it falls back to a view from the
                     // front-left and slightly above.
                     if (vLookAtPtToEyeDir == Vector3.Empty)
