@@ -199,7 +199,7 @@ namespace LanlaNor.AnimationDesign
                 ArrayList deletedRows = new ArrayList();
                 foreach (DataRow r in ds.Tables["SoundTimeMarkTable"].Rows)
                 {
-                    if ((int)r["ActionID"] == actionID)
+                    if (r.RowState != DataRowState.Deleted && (int)r["ActionID"] == actionID)
                     {
                         deletedRows.Add(r);
                     }
@@ -213,7 +213,7 @@ namespace LanlaNor.AnimationDesign
                 ArrayList deletedSoundEffectRows = new ArrayList();
                 foreach (DataRow r in ds.Tables["SoundEffectTable"].Rows)
                 {
-                    if ((int)r["ParentID"] == actionID)
+                    if (r.RowState != DataRowState.Deleted && (int)r["ParentID"] == actionID)
                     {
                         deletedSoundEffectRows.Add(r);
                     }
@@ -227,7 +227,7 @@ namespace LanlaNor.AnimationDesign
                 ArrayList deletedFrameScaleRows = new ArrayList();
                 foreach (DataRow r in ds.Tables["FrameScaleTable"].Rows)
                 {
-                    if ((int)r["ActionID"] == actionID)
+                    if (r.RowState != DataRowState.Deleted && (int)r["ActionID"] == actionID)
                     {
                         deletedFrameScaleRows.Add(r);
                     }
@@ -245,7 +245,7 @@ namespace LanlaNor.AnimationDesign
                     ArrayList deletedEbededStartingFrames = new ArrayList();
                     foreach (DataRow r in embedStartingFrameTable.Rows)
                     {
-                        if ((int)r["ActionID"] == actionID)
+                        if (r.RowState != DataRowState.Deleted && (int)r["ActionID"] == actionID)
                         {
                             deletedEbededStartingFrames.Add(r);
                         }
@@ -260,7 +260,7 @@ namespace LanlaNor.AnimationDesign
                 ArrayList deletedPositionActionSteps = new ArrayList();
                 foreach (DataRow r in ds.Tables["ActionStepTable"].Rows)
                 {
-                    if ((int)r["ActionID"] == actionID)
+                    if (r.RowState != DataRowState.Deleted && (int)r["ActionID"] == actionID)
                     {
                         deletedPositionActionSteps.Add(r);
 
@@ -269,7 +269,7 @@ namespace LanlaNor.AnimationDesign
                         ArrayList deletedBoneActionStepRecordSettings = new ArrayList();
                         foreach (DataRow r1 in ds.Tables["FrameSettingTable"].Rows)
                         {
-                            if ((int)r1["StepID"] == (int)r["ID"])
+                            if (r1.RowState != DataRowState.Deleted && (int)r1["StepID"] == (int)r["ID"])
                             {
                                 deletedBoneActionStepRecordSettings.Add(r1);                                 
                             }
@@ -288,7 +288,7 @@ namespace LanlaNor.AnimationDesign
                 ArrayList deletedRows1 = new ArrayList();
                 foreach (DataRow r in ds.Tables["FreeFallGroupTable"].Rows)
                 {
-                    if ((int)r["ActionID"] == actionID)
+                    if (r.RowState != DataRowState.Deleted && (int)r["ActionID"] == actionID)
                     {
                         deletedRows1.Add(r);
                     }
