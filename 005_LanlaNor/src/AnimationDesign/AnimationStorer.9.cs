@@ -113,6 +113,8 @@ namespace LanlaNor.AnimationDesign {
 							break;
 						}
 					}
+					tempMesh.IndexBuffer.Unlock();
+					meshToCheck.IndexBuffer.Unlock();
 				}
 				// The adjacency length is checked even when the earlier checks failed. The element
 				// loop below only runs while compat is still true.
