@@ -592,7 +592,7 @@ namespace LanlaNor.AnimationDesign
                     WriteEngageActionSoundDataSet(ds);
                 }
             }
-            return null;
+            return ds;
         }
 
 
@@ -627,6 +627,8 @@ namespace LanlaNor.AnimationDesign
 
         public static void DeleteEntryInEngageDataSet(DataSet dsEngage, int engageID, int actionID, int characterID)
         {
+            bool loadedEngage = dsEngage == null;
+
             if (dsEngage == null)
             {
                 dsEngage = GetEngageActionDataSet();
@@ -735,10 +737,15 @@ namespace LanlaNor.AnimationDesign
                     // sound files are removed by engage id alone.
                     SoundManager.DeleteSoundFilesInSoundFolder(-1, -1, engageID);
 
-                    // This only accepts the changes in memory. Nothing here writes dsEngage to
-                    // disk, so the caller has to call WriteEngageActionDataSet to keep the
-                    // deletion.
+                    // This only accepts the changes in memory. When the caller passed dsEngage,
+                    // nothing here writes it to disk, so the caller has to call
+                    // WriteEngageActionDataSet to keep the deletion.
                     dsEngage.AcceptChanges();
+
+                    if (loadedEngage)
+                    {
+                        WriteEngageActionDataSet(dsEngage);
+                    }
                 }
             }
         }
@@ -1127,6 +1134,11 @@ namespace LanlaNor.AnimationDesign
                 dsCharacterList = GetCharacterListDataSet();
             }
 
+            if (dsEngage == null)
+            {
+                dsEngage = GetEngageActionDataSet();
+            }
+
 
             foreach (DataRow row in dsCharacterList.Tables["StudioTable"].Rows)
             {
@@ -1191,8 +1203,8 @@ namespace LanlaNor.AnimationDesign
             }
 
             WriteCharacterListDataSet(dsCharacterList);
-            // dsEngage is written as passed. Unlike dsCharacterList it is not loaded when null, so
-            // a null here reaches AcceptChanges in WriteEngageActionDataSet.
+            // dsEngage is loaded above when null, like dsCharacterList, so it is always written
+            // here.
             WriteEngageActionDataSet(dsEngage);
         }
 
