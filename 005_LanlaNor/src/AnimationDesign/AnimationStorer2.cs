@@ -653,9 +653,9 @@ namespace LanlaNor.AnimationDesign
             ArrayList rowsToDelete = new ArrayList();
             foreach (DataRow row in ambientTable.Rows)
             {
-                // Old rows are matched on character.meshID, but new rows are written with the
-                // meshID parameter. In SaveCharacterAmbientColor these two are the same value.
-                if ((int)row["MeshID"] == character.meshID)
+                // Old rows are matched on the meshID parameter, the same ID the new rows are
+                // written with.
+                if ((int)row["MeshID"] == meshID)
                 {
                     rowsToDelete.Add(row);
                 }
