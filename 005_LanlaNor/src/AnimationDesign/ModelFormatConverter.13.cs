@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
@@ -301,7 +302,7 @@ namespace LanlaNor.AnimationDesign
                                 // Each vert line gives its first weight index and its weight
                                 // count. For example, verts with 2 and 3 weights start at 0 and 2,
                                 // and the next vert starts at 5.
-                                string s = prefix + "vert " + nIndex_vertex.ToString() + " ( " + u.ToString("f6") + " " + v.ToString() + " ) "
+                                string s = prefix + "vert " + nIndex_vertex.ToString() + " ( " + u.ToString("f6", CultureInfo.InvariantCulture) + " " + v.ToString(CultureInfo.InvariantCulture) + " ) "
                                     + nWeightCount.ToString() + " " + blendingFrameIndices.Length.ToString();
 
                                 sw.WriteLine(s);
@@ -382,8 +383,8 @@ namespace LanlaNor.AnimationDesign
                         float weight = (float)ar_weight[j];
                         Vector3 vPos = (Vector3)ar_vPos_weight[j];
 
-                        string s = prefix + "weight " + j.ToString() + " " + nIndex_frame.ToString() + " " + weight.ToString("f6")
-                            + " ( " + vPos.X.ToString("f6") + " " + vPos.Y.ToString("f6") + " " + vPos.Z.ToString("f6") + " )";
+                        string s = prefix + "weight " + j.ToString() + " " + nIndex_frame.ToString() + " " + weight.ToString("f6", CultureInfo.InvariantCulture)
+                            + " ( " + vPos.X.ToString("f6", CultureInfo.InvariantCulture) + " " + vPos.Y.ToString("f6", CultureInfo.InvariantCulture) + " " + vPos.Z.ToString("f6", CultureInfo.InvariantCulture) + " )";
 
                         sw.WriteLine(s);
                     }
@@ -661,8 +662,8 @@ namespace LanlaNor.AnimationDesign
 
                                     #endregion convert vertices
 
-                                    string s = prefix_bound + "(" + xMin.ToString("f6") + " " + yMin.ToString("f6") + " " + zMin.ToString("f6") + " ) ( "
-                                        + xMax.ToString("f6") + " " + yMax.ToString("f6") + " " + zMax.ToString("f6") + " )";
+                                    string s = prefix_bound + "(" + xMin.ToString("f6", CultureInfo.InvariantCulture) + " " + yMin.ToString("f6", CultureInfo.InvariantCulture) + " " + zMin.ToString("f6", CultureInfo.InvariantCulture) + " ) ( "
+                                        + xMax.ToString("f6", CultureInfo.InvariantCulture) + " " + yMax.ToString("f6", CultureInfo.InvariantCulture) + " " + zMax.ToString("f6", CultureInfo.InvariantCulture) + " )";
 
                                     sw.WriteLine(s);
                                 }
@@ -680,8 +681,8 @@ namespace LanlaNor.AnimationDesign
                                 // every clip.
                                 foreach(MD5_FramePose md5FramePose_base in ar_md5FramePose_base)
                                 {
-                                    string s = prefix_baseframe + "( " + md5FramePose_base.x.ToString("f6") + " " + md5FramePose_base.y.ToString("f6") + " " + md5FramePose_base.z.ToString("f6")
-                                        + " ) ( " + md5FramePose_base.qx.ToString("f6") + " " + md5FramePose_base.qy.ToString("f6") + " " + md5FramePose_base.qz.ToString("f6") + " )";
+                                    string s = prefix_baseframe + "( " + md5FramePose_base.x.ToString("f6", CultureInfo.InvariantCulture) + " " + md5FramePose_base.y.ToString("f6", CultureInfo.InvariantCulture) + " " + md5FramePose_base.z.ToString("f6", CultureInfo.InvariantCulture)
+                                        + " ) ( " + md5FramePose_base.qx.ToString("f6", CultureInfo.InvariantCulture) + " " + md5FramePose_base.qy.ToString("f6", CultureInfo.InvariantCulture) + " " + md5FramePose_base.qz.ToString("f6", CultureInfo.InvariantCulture) + " )";
 
                                     sw.WriteLine(s);
                                 }
@@ -708,8 +709,8 @@ namespace LanlaNor.AnimationDesign
 
                                             MD5_FramePose md5FramePose = (MD5_FramePose)ar_md5FramePose[i];
 
-                                            string s = prefix_animframe + md5FramePose.x.ToString("f6") + " " + md5FramePose.y.ToString("f6") + " " + md5FramePose.z.ToString("f6")
-                                                + " " + md5FramePose.qx.ToString("f6") + " " + md5FramePose.qy.ToString("f6") + " " + md5FramePose.qz.ToString("f6");
+                                            string s = prefix_animframe + md5FramePose.x.ToString("f6", CultureInfo.InvariantCulture) + " " + md5FramePose.y.ToString("f6", CultureInfo.InvariantCulture) + " " + md5FramePose.z.ToString("f6", CultureInfo.InvariantCulture)
+                                                + " " + md5FramePose.qx.ToString("f6", CultureInfo.InvariantCulture) + " " + md5FramePose.qy.ToString("f6", CultureInfo.InvariantCulture) + " " + md5FramePose.qz.ToString("f6", CultureInfo.InvariantCulture);
 
                                             sw.WriteLine(s);
                                         }
@@ -822,8 +823,8 @@ namespace LanlaNor.AnimationDesign
                     // one.
                     MD5_FramePose md5FramePose = new MD5_FramePose(frame.CombinedTransformationMatrix);
 
-				    frame_md5.strMatrix = "( " + md5FramePose.x.ToString("f6") + " " + md5FramePose.y.ToString("f6") + " " + md5FramePose.z.ToString("f6")
-					    + " ) ( " + md5FramePose.qx.ToString("f6") + " " + md5FramePose.qy.ToString("f6") + " " + md5FramePose.qz.ToString("f6") + " )";
+				    frame_md5.strMatrix = "( " + md5FramePose.x.ToString("f6", CultureInfo.InvariantCulture) + " " + md5FramePose.y.ToString("f6", CultureInfo.InvariantCulture) + " " + md5FramePose.z.ToString("f6", CultureInfo.InvariantCulture)
+					    + " ) ( " + md5FramePose.qx.ToString("f6", CultureInfo.InvariantCulture) + " " + md5FramePose.qy.ToString("f6", CultureInfo.InvariantCulture) + " " + md5FramePose.qz.ToString("f6", CultureInfo.InvariantCulture) + " )";
 
 				    #endregion info for base frame
 

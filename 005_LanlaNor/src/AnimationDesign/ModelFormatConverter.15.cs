@@ -834,7 +834,7 @@ namespace LanlaNor.AnimationDesign
                 writer.WriteElementString("created", DateTime.Now.ToString("u"));
 
                 writer.WriteStartElement("unit");
-                writer.WriteAttributeString("meter", Collada.exportMiscInfo.meterValue.ToString(""));
+                writer.WriteAttributeString("meter", Collada.exportMiscInfo.meterValue.ToString("", System.Globalization.CultureInfo.InvariantCulture));
                 writer.WriteAttributeString("name", Collada.exportMiscInfo.meterName);
                 writer.WriteEndElement();
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 
@@ -679,7 +680,7 @@ namespace LanlaNor.AnimationDesign
         /// </summary>
         private static string GetTrimedFloatString(float fValue)
         {
-            string sValue = fValue.ToString("f6");
+            string sValue = fValue.ToString("f6", CultureInfo.InvariantCulture);
             int index = -1;
             int removeLength = 0;
             Boolean nonZeroFound = false;
