@@ -103,7 +103,7 @@ namespace LanlaNor.AnimationDesign
 
                     //<channel source = "#box001_rotateZ_ANGLE-sampler" target = "box001/rotateZ.ANGLE" />
                     //</animation>
-                    writer.WriteStartElement("channel ");
+                    writer.WriteStartElement("channel");
                     writer.WriteAttributeString("source", "#" + animation_name + "-sampler");
                     // The target must be a node id plus a sid written by Write_node_Element. Node
                     // ids there are frame_name and the Z rotation sid is "rotateZ", so renaming
@@ -185,7 +185,7 @@ namespace LanlaNor.AnimationDesign
 
                     //<channel source = "#box001_rotateZ_ANGLE-sampler" target = "box001/rotateZ.ANGLE" />
                     //</animation>
-                    writer.WriteStartElement("channel ");
+                    writer.WriteStartElement("channel");
                     writer.WriteAttributeString("source", "#" + animation_name + "-sampler");
                     // Targets the single "rotate" sid, which a node carries only when
                     // rotationStyle is RotationAxis.
@@ -293,7 +293,7 @@ namespace LanlaNor.AnimationDesign
 
                     //<channel source = "#box001_rotateZ_ANGLE-sampler" target = "box001/rotateZ.ANGLE" />
                     //</animation>
-                    writer.WriteStartElement("channel ");
+                    writer.WriteStartElement("channel");
                     writer.WriteAttributeString("source", "#" + animation_name + "-sampler");
                     if (animationScaling)
                     {
