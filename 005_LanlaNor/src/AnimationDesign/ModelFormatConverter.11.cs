@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.Windows.Forms;
 using System.IO;
 
@@ -425,7 +426,7 @@ namespace LanlaNor.AnimationDesign
                 public VertexSkinWeight(string word1, string word2)
                 {
                     boneIndex = int.Parse(word1);
-                    weight = System.Math.Abs(float.Parse(word2)); //Weight being Abs has already seen. --Nov 15 2008.
+                    weight = System.Math.Abs(float.Parse(word2, CultureInfo.InvariantCulture)); //Weight being Abs has already seen. --Nov 15 2008.
                 }
             }
 
@@ -684,10 +685,10 @@ namespace LanlaNor.AnimationDesign
                 public BoneMatrix(string[] words)
                 {
                     boneIndex = int.Parse(words[0]);
-                    vPosition = new Vector3(float.Parse(words[1]), float.Parse(words[2]), float.Parse(words[3]));
-                    xAngle = float.Parse(words[4]);
-                    yAngle = float.Parse(words[5]);
-                    zAngle = float.Parse(words[6]);
+                    vPosition = new Vector3(float.Parse(words[1], CultureInfo.InvariantCulture), float.Parse(words[2], CultureInfo.InvariantCulture), float.Parse(words[3], CultureInfo.InvariantCulture));
+                    xAngle = float.Parse(words[4], CultureInfo.InvariantCulture);
+                    yAngle = float.Parse(words[5], CultureInfo.InvariantCulture);
+                    zAngle = float.Parse(words[6], CultureInfo.InvariantCulture);
                 }
                 public Matrix GetBoneMatrix()
                 {
@@ -716,10 +717,10 @@ namespace LanlaNor.AnimationDesign
                 public Vertex(string[] words)
                 {
                     boneIndex = int.Parse(words[0]);
-                    vPos = new Vector3(float.Parse(words[1]), float.Parse(words[2]), float.Parse(words[3]));
-                    vNormal = new Vector3(float.Parse(words[4]), float.Parse(words[5]), float.Parse(words[6]));
-                    u = float.Parse(words[7]);
-                    v = 1 - float.Parse(words[8]);
+                    vPos = new Vector3(float.Parse(words[1], CultureInfo.InvariantCulture), float.Parse(words[2], CultureInfo.InvariantCulture), float.Parse(words[3], CultureInfo.InvariantCulture));
+                    vNormal = new Vector3(float.Parse(words[4], CultureInfo.InvariantCulture), float.Parse(words[5], CultureInfo.InvariantCulture), float.Parse(words[6], CultureInfo.InvariantCulture));
+                    u = float.Parse(words[7], CultureInfo.InvariantCulture);
+                    v = 1 - float.Parse(words[8], CultureInfo.InvariantCulture);
                     vertexSkinWeights = new ArrayList();
                     if (words.Length > 9)
                     {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.Drawing;
 using System.Windows.Forms;
 using System.IO;
@@ -281,9 +282,9 @@ namespace LanlaNor.AnimationDesign
 				public Vert(string[] words)
 				{
 					index = int.Parse(words[1]);
-					u = float.Parse(words[2]);
+					u = float.Parse(words[2], CultureInfo.InvariantCulture);
 					// V is flipped, so the texture origin moves to the other edge.
-					v = 1 - float.Parse(words[3]);
+					v = 1 - float.Parse(words[3], CultureInfo.InvariantCulture);
 					startWeight = int.Parse(words[4]);
 					countWeight = int.Parse(words[5]);
 				}
@@ -444,12 +445,12 @@ namespace LanlaNor.AnimationDesign
 					// already stripped by GetWords.
 					name = words[0];
 					parentID = int.Parse(words[1]);
-					float x = float.Parse(words[2]);
-					float y = float.Parse(words[3]);
-					float z = float.Parse(words[4]);
-					float qX = float.Parse(words[5]);
-					float qY = float.Parse(words[6]);
-					float qZ = float.Parse(words[7]);
+					float x = float.Parse(words[2], CultureInfo.InvariantCulture);
+					float y = float.Parse(words[3], CultureInfo.InvariantCulture);
+					float z = float.Parse(words[4], CultureInfo.InvariantCulture);
+					float qX = float.Parse(words[5], CultureInfo.InvariantCulture);
+					float qY = float.Parse(words[6], CultureInfo.InvariantCulture);
+					float qZ = float.Parse(words[7], CultureInfo.InvariantCulture);
 					MD5_FramePose framePose = new MD5_FramePose(x, y, z, qX, qY, qZ);
 					this.matrix = framePose.ToMatrix();
 				}
@@ -467,8 +468,8 @@ namespace LanlaNor.AnimationDesign
 				{
 					index = int.Parse(words[1]);
 					joint = int.Parse(words[2]);
-					weight = float.Parse(words[3]);
-					vPos = new Vector3(float.Parse(words[4]), float.Parse(words[5]), float.Parse(words[6]));
+					weight = float.Parse(words[3], CultureInfo.InvariantCulture);
+					vPos = new Vector3(float.Parse(words[4], CultureInfo.InvariantCulture), float.Parse(words[5], CultureInfo.InvariantCulture), float.Parse(words[6], CultureInfo.InvariantCulture));
 				}
 			}
 			#endregion
@@ -942,7 +943,7 @@ namespace LanlaNor.AnimationDesign
 								float[] floats = new float[words.Length];
 								for (int i = 0; i < words.Length; i++)
 								{
-									floats[i] = float.Parse(words[i]);
+									floats[i] = float.Parse(words[i], CultureInfo.InvariantCulture);
 								}
 								ar_value.Add(floats);
 								break;
@@ -974,7 +975,7 @@ namespace LanlaNor.AnimationDesign
 							default:
 								for (int i = 0; i < words.Length; i++)
 								{
-									this.values.Add(float.Parse(words[i]));
+									this.values.Add(float.Parse(words[i], CultureInfo.InvariantCulture));
 								}
 								break;
 						}

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Data;
+using System.Globalization;
 using System.Xml;
 using System.Drawing;
 using System.Web;
@@ -780,9 +781,9 @@ namespace LanlaNor.AnimationDesign
 								reader.Skip();
 								break;
 							case XmlNodeType.Text:
-								// float.Parse with no culture argument uses the current culture's
-								// number format.
-								val = My3DUtil.CorrectFloatValue(float.Parse(reader.Value));
+								// float.Parse uses the invariant culture, so the decimal
+								// separator expected is always '.'.
+								val = My3DUtil.CorrectFloatValue(float.Parse(reader.Value, CultureInfo.InvariantCulture));
 								break;
 							case XmlNodeType.EndElement:
 								if(reader.Name != name)

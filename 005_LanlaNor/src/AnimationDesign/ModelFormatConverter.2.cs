@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 using Microsoft.DirectX;
@@ -474,9 +475,9 @@ namespace LanlaNor.AnimationDesign
 									if (lineEndReached) throw new Exception();
 									
 									strWord = ReadNextWord(chLine, ref positionCode, ref lineEndReached);
-									// float.Parse uses the current culture, so the decimal
-									// separator expected follows the machine settings.
-									arP[iX] = My3DUtil.CorrectFloatValue(float.Parse(strWord));
+									// float.Parse uses the invariant culture, so the decimal
+									// separator expected is always '.'.
+									arP[iX] = My3DUtil.CorrectFloatValue(float.Parse(strWord, CultureInfo.InvariantCulture));
 								}
 
 								Vector3 v = new Vector3(arP[0], arP[1], arP[2]);
@@ -492,7 +493,7 @@ namespace LanlaNor.AnimationDesign
 									if (lineEndReached) throw new Exception();
 									
 									strWord = ReadNextWord(chLine, ref positionCode, ref lineEndReached);
-									arP[iX] = My3DUtil.CorrectFloatValue(float.Parse(strWord));
+									arP[iX] = My3DUtil.CorrectFloatValue(float.Parse(strWord, CultureInfo.InvariantCulture));
 								}
 
 								Vector3 v = new Vector3(arP[0], arP[1], arP[2]);
@@ -508,7 +509,7 @@ namespace LanlaNor.AnimationDesign
 									if (lineEndReached) break;
 									
 									strWord = ReadNextWord(chLine, ref positionCode, ref lineEndReached);
-									arP[iX] = My3DUtil.CorrectFloatValue(float.Parse(strWord));
+									arP[iX] = My3DUtil.CorrectFloatValue(float.Parse(strWord, CultureInfo.InvariantCulture));
 								}
 								
 								// V is flipped because OBJ puts the texture origin at the bottom
@@ -755,7 +756,7 @@ namespace LanlaNor.AnimationDesign
 					float fltValue;
 					try
 					{
-						fltValue = My3DUtil.CorrectFloatValue(float.Parse(strWord));
+						fltValue = My3DUtil.CorrectFloatValue(float.Parse(strWord, CultureInfo.InvariantCulture));
 						return fltValue;
 					}
 					catch {}
@@ -783,7 +784,7 @@ namespace LanlaNor.AnimationDesign
 					if (lineEndReached) break;
 					
 					strWord = ReadNextWord(strLine, ref position, ref lineEndReached);
-					float fltValue = My3DUtil.CorrectFloatValue(float.Parse(strWord));
+					float fltValue = My3DUtil.CorrectFloatValue(float.Parse(strWord, CultureInfo.InvariantCulture));
 					int iValue = (int)(fltValue * 255 + 0.5f);
 					iValue = Math.Max(0, iValue);
 					iValue = Math.Min(255, iValue);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.Windows.Forms;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
@@ -699,7 +700,7 @@ namespace LanlaNor.AnimationDesign
 					try {
 						float[] floats = new float[strs.Length];
 						for (int i = 0; i < strs.Length; ++i) {
-							floats[i] = My3DUtil.CorrectFloatValue(float.Parse(strs[i]));
+							floats[i] = My3DUtil.CorrectFloatValue(float.Parse(strs[i], CultureInfo.InvariantCulture));
 						}
 						return floats;
 					}
