@@ -57,6 +57,7 @@ namespace LanlaNor.AnimationDesign
 				private ModelFormatConverter.Collada.Visual_scene vScene;
 				public ArrayList nodes = new ArrayList();
 				private ArrayList nodesInCue = new ArrayList();
+				private ArrayList skippedMeshNodes = new ArrayList();
 				private ArrayList skinedFrames = new ArrayList();
 				public ArrayList polyGroups = new ArrayList();
 				public Hashtable node_frame_Table = new Hashtable();
@@ -95,7 +96,7 @@ namespace LanlaNor.AnimationDesign
 				/// takes its lead node. The first lead node always starts the model. Later ones
 				/// join only if one of their controllers' skeletons resolves into a lead node
 				/// already in it. The loop ends only when SearchMeshNode finds no unflagged node,
-				/// so each pass relies on Grow flagging the node it found.
+				/// so a pass that joins nothing sets its mesh node aside until another lead node joins.
 				/// </summary>
 				private void Build() {
 					while (true) {
@@ -120,6 +121,10 @@ namespace LanlaNor.AnimationDesign
 								this.nodes.Add(leadNode);
 								this.nodesInCue.Add(leadNode);
 								this.Grow();
+								this.skippedMeshNodes.Clear();
+							}
+							else {
+								this.skippedMeshNodes.Add(meshNode);
 							}
 						}
 					}
@@ -212,7 +217,7 @@ namespace LanlaNor.AnimationDesign
 				}
 				private ModelFormatConverter.Collada.Node SearchMeshNode(ModelFormatConverter.Collada.Node node) {
 					if (!node.generalFlag) {
-						if (node.ar_instance_controller.Count > 0 || node.ar_instance_geometry.Count > 0) {
+						if ((node.ar_instance_controller.Count > 0 || node.ar_instance_geometry.Count > 0) && !this.skippedMeshNodes.Contains(node)) {
 							return node;
 						}
 						foreach (ModelFormatConverter.Collada.Node node1 in node.ar_node) {
