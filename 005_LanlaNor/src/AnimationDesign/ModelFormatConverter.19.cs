@@ -615,7 +615,7 @@ namespace LanlaNor.AnimationDesign
 						{
 							case XmlNodeType.Element:
 								string s = reader.Name;
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Text:
 								// If there are several text nodes, the last one wins.
@@ -648,7 +648,7 @@ namespace LanlaNor.AnimationDesign
 						{
 							case XmlNodeType.Element:
 								string s = reader.Name;
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Text:
 								array = ReadFloatArrayFromString(reader.Value);
@@ -679,7 +679,7 @@ namespace LanlaNor.AnimationDesign
 						{
 							case XmlNodeType.Element:
 								string s = reader.Name;
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Text:
 								array = ReadIntArrayFromString(reader.Value);
@@ -710,7 +710,7 @@ namespace LanlaNor.AnimationDesign
 						{
 							case XmlNodeType.Element:
 								string s = reader.Name;
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Text:
 								array = ReadUIntArrayFromString(reader.Value);
@@ -748,7 +748,7 @@ namespace LanlaNor.AnimationDesign
 										val = ReadFloatFromFloatElement(reader);
 										break;
 									default:
-										reader.Skip();
+										SkipElementToEnd(reader);
 										break;
 								}
 								break;
@@ -778,7 +778,7 @@ namespace LanlaNor.AnimationDesign
 						{
 							case XmlNodeType.Element:
 								string s = reader.Name;
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Text:
 								// float.Parse uses the invariant culture, so the decimal
@@ -818,7 +818,7 @@ namespace LanlaNor.AnimationDesign
 										val = ReadColorFromColorElement(reader);
 										break;
 									default:
-										reader.Skip();
+										SkipElementToEnd(reader);
 										break;
 								}
 								break;
@@ -849,7 +849,7 @@ namespace LanlaNor.AnimationDesign
 						{
 							case XmlNodeType.Element:
 								string s = reader.Name;
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Text:
 								val = ReadColorFromString(reader.Value);

@@ -602,8 +602,8 @@ namespace LanlaNor.AnimationDesign
 									this.ReadAxisUpInfo(reader);
 								}
 								else {
-									// Skip consumes the whole subtree of an unknown child.
-									reader.Skip();
+									// SkipElementToEnd consumes the whole subtree of an unknown child.
+									SkipElementToEnd(reader);
 								}
 								break;
 							case XmlNodeType.EndElement:

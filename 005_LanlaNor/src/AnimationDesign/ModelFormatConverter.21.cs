@@ -32,7 +32,7 @@ namespace LanlaNor.AnimationDesign{
 								string s = reader.Name;
 								switch(s){
 									default:
-										reader.Skip();
+										SkipElementToEnd(reader);
 										break;	
 								}
 								break;
@@ -55,7 +55,7 @@ namespace LanlaNor.AnimationDesign{
 							case XmlNodeType.EndElement:
 								// A closing tag other than this element's own means the nesting is
 								// broken. Nested elements are consumed by their own readers or by
-								// Skip, so only the matching end tag should reach here.
+								// SkipElementToEnd, so only the matching end tag should reach here.
 								if(reader.Name != mark){
 									throw new Exception();
 								}
@@ -102,7 +102,7 @@ namespace LanlaNor.AnimationDesign{
 										ReadAnimationScalingStyleInfo1(reader);
 										break;
 									default:
-										reader.Skip();
+										SkipElementToEnd(reader);
 										break;	
 								}
 								break;
@@ -134,7 +134,7 @@ namespace LanlaNor.AnimationDesign{
 										ReadAnimationScalingStyleInfo2(reader);
 										break;
 									default:
-										reader.Skip();
+										SkipElementToEnd(reader);
 										break;	
 								}
 								break;
@@ -168,7 +168,7 @@ namespace LanlaNor.AnimationDesign{
 										Read_scene_mode(reader);
 										break;
 									default:
-										reader.Skip();
+										SkipElementToEnd(reader);
 										break;	
 								}
 								break;
@@ -193,7 +193,7 @@ namespace LanlaNor.AnimationDesign{
 								string s = reader.Name;
 								switch(s){
 									default:
-										reader.Skip();
+										SkipElementToEnd(reader);
 										break;	
 								}
 								break;
@@ -228,7 +228,7 @@ namespace LanlaNor.AnimationDesign{
 								string s = reader.Name;
 								switch(s){
 									default:
-										reader.Skip();
+										SkipElementToEnd(reader);
 										break;	
 								}
 								break;
@@ -258,7 +258,7 @@ namespace LanlaNor.AnimationDesign{
 								string s = reader.Name;
 								switch(s){
 									default:
-										reader.Skip();
+										SkipElementToEnd(reader);
 										break;	
 								}
 								break;
@@ -300,7 +300,7 @@ namespace LanlaNor.AnimationDesign{
 								string s = reader.Name;
 								switch(s){
 									default:
-										reader.Skip();
+										SkipElementToEnd(reader);
 										break;	
 								}
 								break;
@@ -343,7 +343,7 @@ namespace LanlaNor.AnimationDesign{
 										visual_scene.Read(reader);
 										break;
 									default:
-										reader.Skip();
+										SkipElementToEnd(reader);
 										break;	
 								}
 								break;
@@ -388,7 +388,7 @@ namespace LanlaNor.AnimationDesign{
 										node.Read(reader);
 										break;
 									default:
-										reader.Skip();
+										SkipElementToEnd(reader);
 										break;	
 								}
 								break;
@@ -523,7 +523,7 @@ namespace LanlaNor.AnimationDesign{
 										translate.Read(reader);	
 										break;
 									default:
-										reader.Skip();
+										SkipElementToEnd(reader);
 										break;	
 								}
 								break;

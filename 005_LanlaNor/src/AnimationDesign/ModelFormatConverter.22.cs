@@ -544,7 +544,7 @@ namespace LanlaNor.AnimationDesign
                                             }
                                         default:
                                             {
-                                                reader.Skip();
+                                                SkipElementToEnd(reader);
                                                 break;
                                             }
                                     }
@@ -628,7 +628,7 @@ namespace LanlaNor.AnimationDesign
                                             }
                                         default:
                                             {
-                                                reader.Skip();
+                                                SkipElementToEnd(reader);
                                                 break;
                                             }
                                     }
@@ -684,7 +684,7 @@ namespace LanlaNor.AnimationDesign
                                             }
                                         default:
                                             {
-                                                reader.Skip();
+                                                SkipElementToEnd(reader);
                                                 break;
                                             }
                                     }
@@ -740,7 +740,7 @@ namespace LanlaNor.AnimationDesign
                                             }
                                         default:
                                             {
-                                                reader.Skip();
+                                                SkipElementToEnd(reader);
                                                 break;
                                             }
                                     }
@@ -794,7 +794,7 @@ namespace LanlaNor.AnimationDesign
 
                                         default:
                                             {
-                                                reader.Skip();
+                                                SkipElementToEnd(reader);
                                                 break;
                                             }
                                     }
@@ -849,7 +849,7 @@ namespace LanlaNor.AnimationDesign
 
                                         default:
                                             {
-                                                reader.Skip();
+                                                SkipElementToEnd(reader);
                                                 break;
                                             }
                                     }
@@ -900,7 +900,7 @@ namespace LanlaNor.AnimationDesign
                                     {
                                         default:
                                             {
-                                                reader.Skip();
+                                                SkipElementToEnd(reader);
                                                 break;
                                             }
                                     }
@@ -975,7 +975,7 @@ namespace LanlaNor.AnimationDesign
                                             }
                                         default:
                                             {
-                                                reader.Skip();
+                                                SkipElementToEnd(reader);
                                                 break;
                                             }
                                     }
@@ -1078,7 +1078,7 @@ namespace LanlaNor.AnimationDesign
                                             }
                                         default:
                                             {
-                                                reader.Skip();
+                                                SkipElementToEnd(reader);
                                                 break;
                                             }
                                     }
@@ -1142,7 +1142,7 @@ namespace LanlaNor.AnimationDesign
                                             }
                                         default:
                                             {
-                                                reader.Skip();
+                                                SkipElementToEnd(reader);
                                                 break;
                                             }
                                     }

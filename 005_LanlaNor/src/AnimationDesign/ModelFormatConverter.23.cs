@@ -10,6 +10,21 @@ namespace LanlaNor.AnimationDesign
     {
         partial class Collada
         {
+            /// <summary>
+            /// Moves the reader from an element's start tag to its end tag, so the caller's next
+            /// Read reaches the following sibling. A self-closed element is left where it is.
+            /// </summary>
+            private static void SkipElementToEnd(XmlTextReader reader)
+            {
+                if (reader.IsEmptyElement)
+                    return;
+
+                int depth = reader.Depth;
+                while (reader.Read() && reader.Depth > depth)
+                {
+                }
+            }
+
             partial class Channel
             {
                 public void Read(XmlTextReader reader)
@@ -44,7 +59,7 @@ namespace LanlaNor.AnimationDesign
                         {
                             case XmlNodeType.Element:
                                 string name = reader.Name;
-                                reader.Skip();
+                                SkipElementToEnd(reader);
                                 break;
                             case XmlNodeType.Attribute:
                                 break;
@@ -128,7 +143,7 @@ namespace LanlaNor.AnimationDesign
                                         bind_material.Read(reader);
                                         break;
                                     default:
-                                        reader.Skip();
+                                        SkipElementToEnd(reader);
                                         break;
                                     }
 
@@ -176,7 +191,7 @@ namespace LanlaNor.AnimationDesign
                         {
                             case XmlNodeType.Element:
                                 string name = reader.Name;
-                                reader.Skip();
+                                SkipElementToEnd(reader);
                                 break;
                             case XmlNodeType.Attribute:
                                 break;
@@ -249,7 +264,7 @@ namespace LanlaNor.AnimationDesign
                                         bind_material.Read(reader);
                                         break;
                                     default:
-                                        reader.Skip();
+                                        SkipElementToEnd(reader);
                                         break;
                                 }
                                 
@@ -312,7 +327,7 @@ namespace LanlaNor.AnimationDesign
                         {
                             case XmlNodeType.Element:
                                 string name = reader.Name;
-                                reader.Skip();
+                                SkipElementToEnd(reader);
                                 break;
                             case XmlNodeType.Attribute:
                                 break;
@@ -364,7 +379,7 @@ namespace LanlaNor.AnimationDesign
                                         Read_technique_common(reader);
                                         break;
                                     default:
-                                        reader.Skip();
+                                        SkipElementToEnd(reader);
                                         break;
 
                                 }
@@ -420,7 +435,7 @@ namespace LanlaNor.AnimationDesign
                                         this.ar_instance_material.Add(instance_material);
                                         break;
                                     default:
-                                        reader.Skip();
+                                        SkipElementToEnd(reader);
                                         break;
                                 }
                                 
@@ -515,7 +530,7 @@ namespace LanlaNor.AnimationDesign
                                         }
                                         break;
                                     default:
-                                        reader.Skip();
+                                        SkipElementToEnd(reader);
                                         break;
                                 }
                                 
@@ -570,7 +585,7 @@ namespace LanlaNor.AnimationDesign
                             {
                                 case XmlNodeType.Element:
                                     string name = reader.Name;
-                                    reader.Skip();
+                                    SkipElementToEnd(reader);
                                     break;
                                 case XmlNodeType.Attribute:
                                     break;
@@ -635,7 +650,7 @@ namespace LanlaNor.AnimationDesign
                             {
                                 case XmlNodeType.Element:
                                     string name = reader.Name;
-                                    reader.Skip();
+                                    SkipElementToEnd(reader);
                                     break;
                                 case XmlNodeType.Attribute:
                                     break;
@@ -718,7 +733,7 @@ namespace LanlaNor.AnimationDesign
                         switch (reader.NodeType)
                         {
                             case XmlNodeType.Element:
-                                reader.Skip();
+                                SkipElementToEnd(reader);
                                 break;
                             case XmlNodeType.Text:
                                 values = ReadFloatArrayFromString(reader.Value);
@@ -781,16 +796,16 @@ namespace LanlaNor.AnimationDesign
                             Vector3 vXAxis = Vector3.Cross(vYAxis, vZAxis);
 
                             m.M11 = vXAxis.X;
-                            m.M12 = vXAxis.X;
-                            m.M13 = vXAxis.X;
+                            m.M12 = vXAxis.Y;
+                            m.M13 = vXAxis.Z;
 
                             m.M21 = vYAxis.X;
-                            m.M22 = vYAxis.X;
-                            m.M23 = vYAxis.X;
+                            m.M22 = vYAxis.Y;
+                            m.M23 = vYAxis.Z;
 
                             m.M31 = vZAxis.X;
-                            m.M32 = vZAxis.X;
-                            m.M33 = vZAxis.X;
+                            m.M32 = vZAxis.Y;
+                            m.M33 = vZAxis.Z;
                         }
 
                         return m;
@@ -851,7 +866,7 @@ namespace LanlaNor.AnimationDesign
                         {
                             case XmlNodeType.Element:
                                 string name = reader.Name;
-                                reader.Skip();
+                                SkipElementToEnd(reader);
                                 break;
                             case XmlNodeType.Text:
                                 // Parsed again on each text node. If the text arrives in more than
@@ -1134,7 +1149,7 @@ namespace LanlaNor.AnimationDesign
                                         controller.Read(reader);
                                         break;
                                     default:
-                                        reader.Skip();
+                                        SkipElementToEnd(reader);
                                         break;
                                 }
                                 
@@ -1203,7 +1218,7 @@ namespace LanlaNor.AnimationDesign
                                         }
                                         break;
                                     default:
-                                        reader.Skip();
+                                        SkipElementToEnd(reader);
                                         break;
                                 }
                                 
@@ -1297,7 +1312,7 @@ namespace LanlaNor.AnimationDesign
                                         this.vertex_weights.Read(reader);
                                         break;
                                     default:
-                                        reader.Skip();
+                                        SkipElementToEnd(reader);
                                         break;
                                 }
                                 break;

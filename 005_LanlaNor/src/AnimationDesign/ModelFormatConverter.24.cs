@@ -65,7 +65,7 @@ namespace LanlaNor.AnimationDesign
                                 }
                                 // Unrecognized children are skipped together with their whole
                                 // subtree.
-                                reader.Skip();
+                                SkipElementToEnd(reader);
                                 break;
                             case System.Xml.XmlNodeType.EndElement:
                                 // The closing tag must be the one this reader opened; any other
@@ -130,7 +130,7 @@ namespace LanlaNor.AnimationDesign
                                         break;
                                     }
                                 }
-                                reader.Skip();
+                                SkipElementToEnd(reader);
                                 break;
                             case System.Xml.XmlNodeType.EndElement:
                                 if (reader.Name != name)
@@ -300,7 +300,7 @@ namespace LanlaNor.AnimationDesign
                                         break;
                                     }
                                 }
-                                reader.Skip();
+                                SkipElementToEnd(reader);
                                 break;
                             case System.Xml.XmlNodeType.EndElement:
                                 if (reader.Name != name)
@@ -336,7 +336,7 @@ namespace LanlaNor.AnimationDesign
                                         break;
                                     }
                                 }
-                                reader.Skip();
+                                SkipElementToEnd(reader);
                                 break;
                             case System.Xml.XmlNodeType.EndElement:
                                 if (reader.Name != name)
@@ -370,7 +370,7 @@ namespace LanlaNor.AnimationDesign
                                         break;
                                     }
                                 }
-                                reader.Skip();
+                                SkipElementToEnd(reader);
                                 break;
                             case System.Xml.XmlNodeType.EndElement:
                                 if (reader.Name != name)
@@ -397,7 +397,7 @@ namespace LanlaNor.AnimationDesign
                         {
                             case System.Xml.XmlNodeType.Element:
                                 string str = reader.Name;
-                                reader.Skip();
+                                SkipElementToEnd(reader);
                                 break;
                             case System.Xml.XmlNodeType.EndElement:
                                 if (reader.Name != name)
@@ -742,7 +742,7 @@ namespace LanlaNor.AnimationDesign
                                             break;
                                         }
                                     }
-                                    reader.Skip();
+                                    SkipElementToEnd(reader);
                                     break;
                                 case System.Xml.XmlNodeType.EndElement:
                                     if (reader.Name != name)
@@ -801,7 +801,7 @@ namespace LanlaNor.AnimationDesign
                                             break;
                                         }
                                     }
-                                    reader.Skip();
+                                    SkipElementToEnd(reader);
                                     break;
                                 case System.Xml.XmlNodeType.EndElement:
                                     if (reader.Name != name)

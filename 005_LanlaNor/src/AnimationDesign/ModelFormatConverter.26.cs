@@ -135,7 +135,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 							case XmlNodeType.Whitespace:
@@ -256,7 +256,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;
@@ -303,7 +303,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;
@@ -350,7 +350,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;
@@ -480,7 +480,7 @@ namespace LanlaNor.AnimationDesign
 											break;
 										}
 									}
-									reader.Skip();
+									SkipElementToEnd(reader);
 									break;
 								}
 							case XmlNodeType.Comment:
@@ -526,7 +526,7 @@ namespace LanlaNor.AnimationDesign
 											break;
 										}
 									}
-									reader.Skip();
+									SkipElementToEnd(reader);
 									break;
 								}
 							case XmlNodeType.Comment:
@@ -616,7 +616,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;
@@ -688,7 +688,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;
@@ -749,7 +749,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;
@@ -808,7 +808,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;
@@ -883,7 +883,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;
@@ -954,7 +954,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;
@@ -1024,7 +1024,7 @@ namespace LanlaNor.AnimationDesign
 											break;
 										}
 									}
-									reader.Skip();
+									SkipElementToEnd(reader);
 									break;
 								}
 							case XmlNodeType.Comment:
@@ -1089,7 +1089,7 @@ namespace LanlaNor.AnimationDesign
 											break;
 										}
 									}
-									reader.Skip();
+									SkipElementToEnd(reader);
 									break;
 								}
 							case XmlNodeType.Comment:
@@ -1168,7 +1168,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;
