@@ -103,13 +103,13 @@ namespace LanlaNor.AnimationDesign
                                                 break;
 
                                             default:
-                                                reader.Skip();
+                                                SkipElementToEnd(reader);
                                                 break;
                                         }
 									}
 									else
 									{
-										reader.Skip();									
+										SkipElementToEnd(reader);
 									}
 
 									break;
@@ -203,7 +203,7 @@ namespace LanlaNor.AnimationDesign
                                                 break;													
 
 											default:
-												reader.Skip();
+												SkipElementToEnd(reader);
 												break;
 										}
 									break;
@@ -508,7 +508,7 @@ namespace LanlaNor.AnimationDesign
 											break;
 
 										default:
-											reader.Skip();
+											SkipElementToEnd(reader);
 											break;
 									}
 									break;
@@ -658,7 +658,7 @@ namespace LanlaNor.AnimationDesign
 											break;
 
 										default:
-											reader.Skip();
+											SkipElementToEnd(reader);
 											break;
 									}
 									break;
@@ -814,7 +814,7 @@ namespace LanlaNor.AnimationDesign
 											break;
 
 										default:
-											reader.Skip();
+											SkipElementToEnd(reader);
 											break;
 									}
 									break;
@@ -959,7 +959,7 @@ namespace LanlaNor.AnimationDesign
 											break;
 
 										default:
-											reader.Skip();
+											SkipElementToEnd(reader);
 											break;
 									}
 									break;
@@ -1110,7 +1110,7 @@ namespace LanlaNor.AnimationDesign
 											break;
 
 										default:
-											reader.Skip();
+											SkipElementToEnd(reader);
 											break;
 									}
 									break;
