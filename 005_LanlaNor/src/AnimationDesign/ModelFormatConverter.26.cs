@@ -189,7 +189,7 @@ namespace LanlaNor.AnimationDesign
 				public Vector3 vTxCoord;
 
 				/// <summary>
-				/// The normal is copied into a new ReferenceVector3, so changing the clone's normal
+				/// The normal and the colour are copied into new ReferenceVector3s, so changing the clone's
 				/// leaves the original untouched. Sources are shared references.
 				/// </summary>
 				public Collada.PolyPoint Clone()
@@ -199,9 +199,13 @@ namespace LanlaNor.AnimationDesign
 						polyIndex = this.polyIndex,
 						vertexIndex = this.vertexIndex,
 						vertexSource = this.vertexSource,
+						vPos = this.vPos,
 						normalIndex = this.normalIndex,
 						normalSource = this.normalSource,
 						vNormal = ((this.vNormal == null) ? null : new ReferenceVector3(this.vNormal.v)),
+						colorIndex = this.colorIndex,
+						colorSource = this.colorSource,
+						vColor = ((this.vColor == null) ? null : new ReferenceVector3(this.vColor.v)),
 						txCoordIndex = this.txCoordIndex,
 						txCoordSource = this.txCoordSource,
 						vTxCoord = this.vTxCoord
