@@ -599,25 +599,25 @@ namespace LanlaNor.AnimationDesign
 						string wNewFileName = null;
 						for(int k=0; k<wOldTextureFileNames.Count; k++)
 						{
+							wNewFileName = null;
 							if((string)wOldTextureFileNames[k]==wOldFileName)
 							{
 								wNewFileName = (string)wNewFileNamesOnObject[k];
-								break;
 							}
-						}
-						if(wNewFileName!=null)
-						{
-							try
+							if(wNewFileName!=null)
 							{
-								// A texture that fails to write is skipped without stopping the
-								// rest.
-								byte[] wData2 = (byte[])wData[j];
-								FileStream st2 = new FileStream(wDirectory+"\\"+wNewFileName, FileMode.Create);
-								st2.Write(wData2, 0, wData2.Length);
-								st2.Close();
-							}
-							catch
-							{
+								try
+								{
+									// A texture that fails to write is skipped without stopping the
+									// rest.
+									byte[] wData2 = (byte[])wData[j];
+									FileStream st2 = new FileStream(wDirectory+"\\"+wNewFileName, FileMode.Create);
+									st2.Write(wData2, 0, wData2.Length);
+									st2.Close();
+								}
+								catch
+								{
+								}
 							}
 						}
 						//throw away the memory
