@@ -260,6 +260,8 @@ namespace LanlaNor.AnimationDesign
                 }
 
                 pos = childChunkInfo.offset + childChunkInfo.size;
+                if (pos <= childChunkInfo.offset)
+                    break;
                 if (pos >= chunkInfo.offset + chunkInfo.size)
                     break;
                 if (pos > st.Length)

@@ -19,7 +19,7 @@ namespace LanlaNor.AnimationDesign
 		void BuildComponentFrom3dsMesh(BaseCharacterHolder characterHolder, FrameDerived frame, Mesh_3ds mesh_3ds)
 		{
 			frame.TransformationMatrix = mesh_3ds.matrix;
-			frame.isRightHanded = My3DUtil.IsMatrixLeftHanded(mesh_3ds.matrix);
+			frame.isRightHanded = !My3DUtil.IsMatrixLeftHanded(mesh_3ds.matrix);
 
 			// The file's matrix is in world space. Multiplying by the parent's inverse gives the
 			// transform relative to the parent frame.
@@ -133,6 +133,8 @@ namespace LanlaNor.AnimationDesign
 				// sibling is always found from the header's offset plus size. Unknown chunk ids
 				// are skipped the same way.
 				pos = childChunkInfo.offset + childChunkInfo.size;
+				if (pos <= childChunkInfo.offset)
+					break;
 				if (pos >= chunkInfo.offset + chunkInfo.size)
 					break;
 
@@ -168,6 +170,8 @@ namespace LanlaNor.AnimationDesign
 
 				//adding chunkInfo.size bytes to decoded points - ie ensure that we are past this chunk
 				pos = childChunkInfo.offset + childChunkInfo.size;
+				if (pos <= childChunkInfo.offset)
+					break;
 				if (pos >= chunkInfo.offset + chunkInfo.size) //we are past the area of *this* chunk
 					break;
 
@@ -243,6 +247,8 @@ namespace LanlaNor.AnimationDesign
 
 				//Adding chunkInfo.size bytes to decoded points - ie ensure that we are past this chunk
 				pos = childChunkInfo.offset + childChunkInfo.size;
+				if (pos <= childChunkInfo.offset)
+					break;
 				if (pos >= chunkInfo.offset + chunkInfo.size) //we are past the area of *this* chunk
 					break;
 
@@ -385,6 +391,8 @@ namespace LanlaNor.AnimationDesign
 
 				//Adding chunkInfo.size bytes to decoded points - ie ensure that we are past this chunk
 				pos = childChunkInfo.offset + childChunkInfo.size;
+				if (pos <= childChunkInfo.offset)
+					break;
 				if (pos >= chunkInfo.offset + chunkInfo.size) //we are past the area of *this* chunk
 					break;
 
@@ -425,6 +433,8 @@ namespace LanlaNor.AnimationDesign
 
 					//Adding chunkInfo.size bytes to decoded points - ie ensure that we are past this chunk
 					pos = childChunkInfo.offset + childChunkInfo.size;
+					if (pos <= childChunkInfo.offset)
+						break;
 					if (pos >= chunkInfo.offset + chunkInfo.size) //we are past the area of *this* chunk
 						break;
 
@@ -480,6 +490,8 @@ namespace LanlaNor.AnimationDesign
 
 				//Adding chunkInfo.size bytes to decoded points - ie ensure that we are past this chunk
 				pos = childChunkInfo.offset + childChunkInfo.size;
+				if (pos <= childChunkInfo.offset)
+					break;
 				if (pos >= chunkInfo.offset + chunkInfo.size) //we are past the area of *this* chunk
 					break;
 
@@ -622,6 +634,8 @@ namespace LanlaNor.AnimationDesign
 
 				//Adding chunkInfo.size bytes to decoded points - ie ensure that we are past this chunk
 				pos = childChunkInfo.offset + childChunkInfo.size;
+				if (pos <= childChunkInfo.offset)
+					break;
 				if (pos >= chunkInfo.offset + chunkInfo.size) //we are past the area of *this* chunk
 					break;
 
@@ -751,6 +765,8 @@ namespace LanlaNor.AnimationDesign
 
 				//Adding chunkInfo.size bytes to decoded points - ie ensure that we are past this chunk
 				pos = childChunkInfo.offset + childChunkInfo.size;
+				if (pos <= childChunkInfo.offset)
+					break;
 
 				//Function can't return, because there might be more
 				if (pos >= chunkInfo.offset + chunkInfo.size) //we are past the area of *this* chunk
