@@ -55,7 +55,7 @@ namespace LanlaNor.AnimationDesign
                                             break;
                                         }
                                     default:
-                                        reader.Skip();
+                                        SkipElementToEnd(reader);
                                         break;
                                 }
                                 break;
@@ -118,7 +118,7 @@ namespace LanlaNor.AnimationDesign
                                             break;
                                         }
                                     default:
-                                        reader.Skip();
+                                        SkipElementToEnd(reader);
                                         break;
                                 }
                                 break;
@@ -238,7 +238,7 @@ namespace LanlaNor.AnimationDesign
                                             break;
                                         }
                                     default:
-                                        reader.Skip();
+                                        SkipElementToEnd(reader);
                                         break;
                                 }
                                 break;
@@ -285,7 +285,7 @@ namespace LanlaNor.AnimationDesign
                                             break;
                                         }
                                     default:
-                                        reader.Skip();
+                                        SkipElementToEnd(reader);
                                         break;
                                 }
                                 break;
@@ -325,7 +325,7 @@ namespace LanlaNor.AnimationDesign
                                             break;
                                         }
                                     default:
-                                        reader.Skip();
+                                        SkipElementToEnd(reader);
                                         break;
                                 }
                                 break;
@@ -362,7 +362,7 @@ namespace LanlaNor.AnimationDesign
                                 switch (reader.Name)
                                 {
                                     default:
-                                        reader.Skip();
+                                        SkipElementToEnd(reader);
                                         break;
                                 }
                                 break;
@@ -446,7 +446,7 @@ namespace LanlaNor.AnimationDesign
                                                 break;
                                             }
                                         default:
-                                            reader.Skip();
+                                            SkipElementToEnd(reader);
                                             break;
                                     }
                                     break;
@@ -510,7 +510,7 @@ namespace LanlaNor.AnimationDesign
                                                 Read_init_from(reader);
                                                 break;
                                             default:
-                                                reader.Skip();
+                                                SkipElementToEnd(reader);
                                                 break;
                                         }
                                         break;
@@ -546,7 +546,7 @@ namespace LanlaNor.AnimationDesign
                                         switch (reader.Name)
                                         {
                                             default:
-                                                reader.Skip();
+                                                SkipElementToEnd(reader);
                                                 break;
                                         }
                                         break;
@@ -632,7 +632,7 @@ namespace LanlaNor.AnimationDesign
                                         ReadFileUrl(reader);
                                         break;
                                     default:
-                                        reader.Skip();
+                                        SkipElementToEnd(reader);
                                         break;
                                 }
                                 break;
@@ -670,7 +670,7 @@ namespace LanlaNor.AnimationDesign
                                 switch (reader.Name)
                                 {
                                     default:
-                                        reader.Skip();
+                                        SkipElementToEnd(reader);
                                         break;
                                 }
                                 break;
@@ -765,7 +765,7 @@ namespace LanlaNor.AnimationDesign
                                             break;
                                         }
                                     default:
-                                        reader.Skip();
+                                        SkipElementToEnd(reader);
                                         break;
                                 }
                                 break;
@@ -879,7 +879,7 @@ namespace LanlaNor.AnimationDesign
                                                 break;
                                             }
                                         default:
-                                            reader.Skip();
+                                            SkipElementToEnd(reader);
                                             break;
                                     }
                                     break;
@@ -944,7 +944,7 @@ namespace LanlaNor.AnimationDesign
                                                 break;
                                             }
                                         default:
-                                            reader.Skip();
+                                            SkipElementToEnd(reader);
                                             break;
                                     }
                                     break;
@@ -1024,7 +1024,7 @@ namespace LanlaNor.AnimationDesign
                                             shininess = ReadFloatFrom_Element_common_float_or_param_type(reader);
                                             break;
                                         default:
-                                            reader.Skip();
+                                            SkipElementToEnd(reader);
                                             break;
                                     }
                                     break;
