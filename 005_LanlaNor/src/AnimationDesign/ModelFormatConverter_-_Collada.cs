@@ -719,7 +719,7 @@ namespace LanlaNor.AnimationDesign
 
                                     #region Default
                                     default:
-                                        reader.Skip();
+                                        SkipElementToEnd(reader);
                                         break;
                                     #endregion
                                 }
@@ -785,7 +785,7 @@ namespace LanlaNor.AnimationDesign
 
                                 #region Default
                                 default:
-                                    reader.Skip();
+                                    SkipElementToEnd(reader);
                                     break;
                                 #endregion
                             }
