@@ -52,9 +52,9 @@ namespace LanlaNor.AnimationDesign
 										} else if (childName == "shininess") {
 											shininess = ReadFloatFrom_Element_common_float_or_param_type(reader);
 										} else {
-											// Skip consumes the whole unknown subtree, so its end
+											// SkipElementToEnd consumes the whole unknown subtree, so its end
 											// tag is never mistaken for this element's end.
-											reader.Skip();
+											SkipElementToEnd(reader);
 										}
 										break;
 									case XmlNodeType.Attribute:
@@ -111,7 +111,7 @@ namespace LanlaNor.AnimationDesign
 										ar_image.Add(image);
 										image.Read(reader);
 									} else {
-										reader.Skip();
+										SkipElementToEnd(reader);
 									}
 									break;
 								case XmlNodeType.Attribute:
@@ -156,7 +156,7 @@ namespace LanlaNor.AnimationDesign
 									if (childName == "float") {
 										fValue = ModelFormatConverter.Collada.ReadFloatFromFloatElement(reader);
 									} else {
-										reader.Skip();
+										SkipElementToEnd(reader);
 									}
 									break;
 								case XmlNodeType.Attribute:
@@ -208,7 +208,7 @@ namespace LanlaNor.AnimationDesign
 										_texture = new _Texture();
 										_texture.Read(reader);
 									} else {
-										reader.Skip();
+										SkipElementToEnd(reader);
 									}
 									break;
 								case XmlNodeType.Attribute:
@@ -244,7 +244,7 @@ namespace LanlaNor.AnimationDesign
 							while (reader.Read()) {
 								switch (reader.NodeType) {
 									case XmlNodeType.Element:
-										reader.Skip();
+										SkipElementToEnd(reader);
 										break;
 									case XmlNodeType.Text:
 										// Each text node replaces the color, so the last one wins.
@@ -289,7 +289,7 @@ namespace LanlaNor.AnimationDesign
 							while (reader.Read()) {
 								switch (reader.NodeType) {
 									case XmlNodeType.Element:
-										reader.Skip();
+										SkipElementToEnd(reader);
 										break;
 									case XmlNodeType.EndElement:
 										if (reader.Name != elementName) {
