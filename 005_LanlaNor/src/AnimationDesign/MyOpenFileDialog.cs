@@ -58,9 +58,9 @@ namespace LanlaNor.AnimationDesign
 		public DialogResult ShowDialog() {
 			DialogResult result =  openFileDialog.ShowDialog();
 			if (result == DialogResult.OK) {
-				// This stores the process's current directory as it is after the dialog closes.
+				// This stores the folder of the file chosen in the dialog.
 				// Save dialogs read the same stored folder.
-				graphicWindow.currentDirectory = Directory.GetCurrentDirectory();
+				graphicWindow.currentDirectory = Path.GetDirectoryName(openFileDialog.FileName);
 			}
 			return result;
 		}

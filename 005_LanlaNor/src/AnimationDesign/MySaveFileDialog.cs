@@ -67,9 +67,9 @@ namespace LanlaNor.AnimationDesign
 			DialogResult result = saveFileDialog.ShowDialog();
 			if (result == DialogResult.OK) {
 				// The folder is stored on the shared graphic window, so later open and save
-				// dialogs start from it. The value is the process's current directory after the
-				// dialog closes.
-				graphicWindow.currentDirectory = Directory.GetCurrentDirectory();
+				// dialogs start from it. The value is the folder of the file chosen in the
+				// dialog.
+				graphicWindow.currentDirectory = Path.GetDirectoryName(saveFileDialog.FileName);
 			}
 			return result;
 		}

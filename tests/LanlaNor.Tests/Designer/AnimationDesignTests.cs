@@ -405,6 +405,9 @@ namespace LanlaNor.Tests.Designer
 
 		public Dialogs(params Action<Form>[] answers)
 		{
+			// Mono's file dialog opens the Desktop when the folder it showed last (kept in ~/.mono) has gone with
+			// a test's temporary folder, and stops with a message where there is no Desktop.
+			Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolderOption.DoNotVerify));
 			this.answers = new Queue<Action<Form>>(answers);
 			timer.Interval = 100;
 			timer.Tick += Tick;
