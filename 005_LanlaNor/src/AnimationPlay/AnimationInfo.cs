@@ -175,7 +175,8 @@ namespace LanlaNor.AnimationPlay
 				copy.actionAccomplished = this.actionAccomplished;
 				if(this.boneAction != null)
 				{
-					copy.boneAction = this.boneAction.Clone(characterInfo.character, characterInfo.character.graphicWindow.soundManager);
+					copy.BoneAction = this.boneAction.Clone(characterInfo.character, characterInfo.character.graphicWindow.soundManager);
+					copy.secondsPerTimeScaleOriginal = this.secondsPerTimeScaleOriginal;
 				}
 				if(this.currentActionStep != null)
 				{
@@ -474,7 +475,8 @@ namespace LanlaNor.AnimationPlay
 				copy.actionAccomplished = this.actionAccomplished;
 				if(this.boneAction != null)
 				{
-					copy.boneAction = this.boneAction.Clone(characterInfo.character, characterInfo.character.graphicWindow.soundManager);
+					copy.BoneAction = this.boneAction.Clone(characterInfo.character, characterInfo.character.graphicWindow.soundManager);
+					copy.secondsPerTimeScaleOriginal = this.secondsPerTimeScaleOriginal;
 				}
 				if(this.currentActionStep != null)
 				{

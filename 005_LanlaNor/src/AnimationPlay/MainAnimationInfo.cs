@@ -53,6 +53,7 @@ namespace LanlaNor.AnimationPlay
                 if (boneAction != null)
                 {
                     newAni.boneAction = boneAction.Clone(characterInfo.character, characterInfo.character.graphicWindow.soundManager);
+                    newAni.secondsPerTimeScaleOriginal = secondsPerTimeScaleOriginal;
                 }
 
                 // The current step is found again in the cloned action by matching its time-scale

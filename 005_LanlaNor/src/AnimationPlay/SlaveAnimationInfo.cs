@@ -40,6 +40,7 @@ namespace LanlaNor.AnimationPlay
                 if (boneAction != null)
                 {
                     newAni.boneAction = boneAction.Clone(characterInfo.character, characterInfo.character.graphicWindow.soundManager);
+                    newAni.secondsPerTimeScaleOriginal = secondsPerTimeScaleOriginal;
                 }
                 if (currentActionStep != null)
                 {
