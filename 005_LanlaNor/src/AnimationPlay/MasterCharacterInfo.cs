@@ -132,7 +132,7 @@ namespace LanlaNor.AnimationPlay
 								// so the last match is reused instead of searching the list again.
 								if(step.frameAttachTo.character == charac)//=, they are stored next to each other
 								{
-									step.frameAttachTo = ((Character)characs[characIndex]).GetFrame(step.frameAttachTo.Name);
+									step.frameAttachTo = ((Character)characsCopy[characIndex]).GetFrame(step.frameAttachTo.Name);
 								}
 								else for(int j = 0; j < characs.Count; j ++)
 								{
