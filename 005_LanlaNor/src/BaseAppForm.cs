@@ -122,8 +122,9 @@ namespace LanlaNor
 
         private void BaseAppForm_Closed(object sender, EventArgs e)
         {
-            // Needs graphicWindow to be set; a form closed without one throws here.
-            this.graphicWindow.Dispose();
+            // Releases graphicWindow when one was assigned.
+            if (this.graphicWindow != null)
+                this.graphicWindow.Dispose();
         }
         
     }
