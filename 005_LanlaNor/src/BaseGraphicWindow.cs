@@ -2048,6 +2048,7 @@ namespace LanlaNor
 					{
 						if (windowed)
 						{
+							windowed = false;
 							ForceWindowed();
 						}
 						else
