@@ -7,8 +7,8 @@ namespace LanlaNor
   public class ConeArrow
   {
 		/// <summary>
-		/// These static fields are shared by every cone, so clearing triangleList in Dispose
-		/// affects all instances.
+		/// These static fields are shared by every cone; they are built by the first cone and
+		/// kept for all instances.
 		/// </summary>
 		private static CustomVertex.PositionNormal[] verts = null;
 		private static short[] indices;
@@ -182,7 +182,7 @@ namespace LanlaNor
 
     public void Dispose()
     {
-      triangleList = null;
+      // The triangle list is shared by every cone, so it is kept for the others.
     }
   }
 }
