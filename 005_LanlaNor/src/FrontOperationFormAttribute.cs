@@ -57,8 +57,9 @@ namespace LanlaNor
             // The location and size are captured when the form closes. The next load of any form
             // wired to this instance reuses them.
             formPositionRecord = new FormPositionRecord();
-            formPositionRecord.location = form.Location;
-           formPositionRecord.size = form.Size;
+            Rectangle bounds = form.WindowState == FormWindowState.Normal ? form.Bounds : form.RestoreBounds;
+            formPositionRecord.location = bounds.Location;
+           formPositionRecord.size = bounds.Size;
         }
         #endregion
     }
