@@ -436,9 +436,9 @@ namespace LanlaNor
                 }
                 else
                 {
-                    // Last key (no next step): its weight array is used as is, and is shared by
-                    // reference if lengths match below.
-                    newAdvancedTweeningPostions = currentStep.advancedTweeningPositions;
+                    // Last key (no next step): a copy of its weight array is used as is, so the
+                    // step keeps its own values.
+                    newAdvancedTweeningPostions = (float[])currentStep.advancedTweeningPositions.Clone();
                 }              
 
                 // Equal lengths take the new array by reference; otherwise only the overlapping
