@@ -101,9 +101,8 @@ namespace LanlaNor
 								// remember the alpha states
 								if (character.textureAlphaStates == null)
 									character.textureAlphaStates = new ArrayList();
-								// An alpha state is appended for every texture that loads. A file
-								// name is appended only the first time it is seen.
-								character.textureAlphaStates.Add(textureHasAlpha);
+								// An alpha state is appended together with its file name, only
+								// the first time that name is seen.
 
 								// remember names of textures
 								if (character.textureFileNames == null)
@@ -121,7 +120,10 @@ namespace LanlaNor
 								}
 
 								if (!textureFileNameExist)
+								{
 									character.textureFileNames.Add(materials[i].TextureFilename);
+									character.textureAlphaStates.Add(textureHasAlpha);
+								}
 							}
 							catch
 							{
@@ -840,6 +842,7 @@ namespace LanlaNor
 
 				// try to grow the current set, faceInfluences is the max influences bones amount that the availabe group have
 				bool grow= true;
+				ArrayList newBones= new ArrayList();
 				for (int j= 0; j < 3; j++)
 				{
 					int vertIndex= (int)faceIndices[3*adjIndex+j];
@@ -848,10 +851,14 @@ namespace LanlaNor
 					{
 						// GROUP is MAX 12 bones (who ever have 2 or more which may make having 24 or so bones in a group), 
 						// if new bone is not recorded and group record has already exceed paletteentries, stop grow, otherwise keep grwong
-						if (!indexSkinGroup.bones.Contains(vertInfluence) && indexSkinGroup.bones.Count == numberPaletteEntries)
+						if (!indexSkinGroup.bones.Contains(vertInfluence) && !newBones.Contains(vertInfluence))
 						{
-							grow= false;
-							break;
+							newBones.Add(vertInfluence);
+							if (indexSkinGroup.bones.Count + newBones.Count > numberPaletteEntries)
+							{
+								grow= false;
+								break;
+							}
 						}
 					}
 
