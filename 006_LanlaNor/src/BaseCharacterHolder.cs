@@ -317,9 +317,8 @@ namespace LanlaNor
 				// list.
 				string frameName = My3DUtil.RemoveInvalidTextCharactersInName(frame.Name);
 				frameName = My3DUtil.GetUniqueName(frameNames, frameName);
-				// This indexes the first character, so a name that is empty after cleaning throws
-				// here.
-				if(Char.IsDigit(frameName[0]))
+				// A name that is empty after cleaning gets no prefix.
+				if(frameName.Length>0 && Char.IsDigit(frameName[0]))
 				{
 					frameName = "L_"+frameName;
 				}
@@ -333,7 +332,7 @@ namespace LanlaNor
 			{
 				string componentName = My3DUtil.RemoveInvalidTextCharactersInName(component.Name);
 				componentName = My3DUtil.GetUniqueName(componentNames, componentName);
-				if(Char.IsDigit(componentName[0]))
+				if(componentName.Length>0 && Char.IsDigit(componentName[0]))
 				{
 					componentName = "L_"+componentName;
 				}
