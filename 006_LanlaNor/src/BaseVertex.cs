@@ -59,8 +59,7 @@ namespace LanlaNor
 
 
         /// <summary>
-        /// Orders units by weight in ascending order. It returns 0 whenever the left weight is
-        /// larger, so the ordering is not a consistent comparison.
+        /// Orders units by weight in ascending order.
         /// </summary>
         private class SkinBlendingUnitSortClass : IComparer
         {
@@ -81,6 +80,7 @@ namespace LanlaNor
                     {
                         return -1;
                     }
+                    return 1;
                 }
                 return 0;
 
@@ -136,6 +136,7 @@ namespace LanlaNor
                 if (boneUnits.Count > 0)
                 {
                     boneUnits.Sort(new BaseVertex.SkinBlendingUnitSortClass());
+                    boneUnits.Reverse();
                     // Keeps only the first four units after sorting. For example, six distinct
                     // bones give four pairs, and the rest are discarded before normalisation.
                     int dataCount = Math.Min(4, boneUnits.Count);
@@ -539,6 +540,7 @@ namespace LanlaNor
                     }
                 }
 
+                maxNormalCos = Math.Max(-1.0f, Math.Min(1.0f, maxNormalCos));
                 return (float)Math.Acos(maxNormalCos);
             }
 
