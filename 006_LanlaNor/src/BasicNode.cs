@@ -76,8 +76,19 @@ namespace LanlaNor
                                     return true;
                                 }
                             }
-                            // leftFoundBefore is never set, so this branch always runs when the
-                            // forward search fails.
+                            // Walking backward from the left sibling; not finding the right one
+                            // means the two nodes share no sibling list.
+                            BasicNode backSibling = leftSiblingNode.PrevNode;
+                            while (backSibling != null && backSibling != rightSiblingNode)
+                            {
+                                backSibling = backSibling.PrevNode;
+                            }
+                            if (backSibling == null)
+                            {
+                                return false;
+                            }
+                            // leftFoundBefore is never set, so this branch always runs once the
+                            // right sibling is found before the left one.
                             if (!leftFoundBefore)
                             {
                                 reordered = true;
@@ -107,7 +118,10 @@ namespace LanlaNor
                                 // its parent, so the parent's FirstChildNode must point to it.
                                 if (rightPrevNode == null)
                                 {
-                                    leftSiblingNode.ParentNode.FirstChildNode = leftSiblingNode;
+                                    if (leftSiblingNode.ParentNode != null)
+                                    {
+                                        leftSiblingNode.ParentNode.FirstChildNode = leftSiblingNode;
+                                    }
                                 }
                                 else
                                 {
