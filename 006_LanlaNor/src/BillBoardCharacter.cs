@@ -613,10 +613,11 @@ namespace LanlaNor
                         // returned for that point.
                         if (position.Y - groundHeight < 0)
                         {
-                            // The added offset is position.Y along downDir. With an object matrix
-                            // that has no rotation or scale, a position Y of -3 gives a move of
-                            // (0,3,0), which lifts the picture to world Y 0.
-                            downMatrix *= Matrix.Translation(position.Y * downDir);
+                            // The added offset is the depth below ground along downDir. With an
+                            // object matrix that has no rotation or scale, a position Y of -3 over
+                            // a ground height of 0 gives a move of (0,3,0), which lifts the picture
+                            // to the ground.
+                            downMatrix *= Matrix.Translation((position.Y - groundHeight) * downDir);
                         }
                         explodeMatrice = downMatrix;
                     }
