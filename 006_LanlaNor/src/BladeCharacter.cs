@@ -948,6 +948,7 @@ namespace LanlaNor
 			this.graphicWindow.RestoreRenderStates();
 			this.device.Transform.View = matViewBackup;
 			this.device.Transform.Projection = matProjectBackup;
+			this.isRenderingThumbNeil = false;
 
 			this.graphicWindow.renderBlocked = false;
 
