@@ -485,7 +485,7 @@ namespace LanlaNor
 
                             boneAction.pinFrameObject.SortStepsByTime();
 
-                            for (int timeScaleReading = 0; timeScaleReading <= theCharacter.boneAction.maxBoneActionKeyTime; timeScaleReading++)
+                            for (int timeScaleReading = 0; timeScaleReading <= boneAction.maxBoneActionKeyTime; timeScaleReading++)
                             {
                                 PinFrameStep prevPinFrameStep;
                                 int prevPinFrameStepTimeScaleReading;
@@ -494,7 +494,7 @@ namespace LanlaNor
                                 PinFrameStep nextPinFrameStep;
                                 int nextPinFrameStepTimeScaleReading;
 
-                                theCharacter.boneAction.pinFrameObject.GetPrevAndCurrentAndNextStep(timeScaleReading, out prevPinFrameStep,
+                                boneAction.pinFrameObject.GetPrevAndCurrentAndNextStep(timeScaleReading, out prevPinFrameStep,
                                     out prevPinFrameStepTimeScaleReading, out currentPinFrameStep, out currentPinFrameStepTimeScaleReading,
                                     out nextPinFrameStep, out nextPinFrameStepTimeScaleReading);
 
@@ -876,10 +876,10 @@ namespace LanlaNor
             if (changeDefaultData)
             {
                 // Here "sourceBoneAction" is the receiving action, this instance; boneAction is
-                // where the data comes from. Frames are matched by name on the receiver's current
-                // character before that character is replaced below.
-                sourceBoneAction.positionFrame = (boneAction.positionFrame != null) ? sourceBoneAction.character.GetFrame(boneAction.positionFrame.Name) : sourceBoneAction.character.frameRoot;
-                sourceBoneAction.eyeFrame = (boneAction.eyeFrame != null) ? sourceBoneAction.character.GetFrame(boneAction.eyeFrame.Name) : null;
+                // where the data comes from. Frames are matched by name on the incoming action's
+                // character, which replaces the receiver's character below.
+                sourceBoneAction.positionFrame = (boneAction.positionFrame != null) ? boneAction.character.GetFrame(boneAction.positionFrame.Name) : boneAction.character.frameRoot;
+                sourceBoneAction.eyeFrame = (boneAction.eyeFrame != null) ? boneAction.character.GetFrame(boneAction.eyeFrame.Name) : null;
             }
 
             // Specular settings are applied to the receiver's old character, before the character
@@ -948,6 +948,9 @@ namespace LanlaNor
             targetAction.positionFrameFirstStepCombineMatrix = sourceAction.positionFrameFirstStepCombineMatrix;
             targetAction.positionFrameFirstStepCombineToBaseMatrix = sourceAction.positionFrameFirstStepCombineToBaseMatrix;
             targetAction.positionFrameFirstStepToGroundHeight = sourceAction.positionFrameFirstStepToGroundHeight;
+            targetAction.positionFrameLastStepCombineMatrix = sourceAction.positionFrameLastStepCombineMatrix;
+            targetAction.positionFrameLastStepCombineToBaseMatrix = sourceAction.positionFrameLastStepCombineToBaseMatrix;
+            targetAction.positionFrameLastStepToGroundHeight = sourceAction.positionFrameLastStepToGroundHeight;
             targetAction.hasBindingSteps = sourceAction.hasBindingSteps;
             targetAction.reverseAttachingToCurve = sourceAction.reverseAttachingToCurve;
             targetAction.attachingToCurveUpVectorFixedOnCurveCharacter = sourceAction.attachingToCurveUpVectorFixedOnCurveCharacter;
