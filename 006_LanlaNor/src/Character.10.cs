@@ -606,10 +606,10 @@ namespace LanlaNor
                             meshContainer.frame = frame;
                             FrameDerived[] sourceFrameFinals = meshContainer.GetFrames();
 
-                            FrameDerived[] frames = new FrameDerived[sourceFrameFinals.Length];
+                            FrameDerived[] frames = sourceFrameFinals == null ? null : new FrameDerived[sourceFrameFinals.Length];
                             // Bone frames are re-resolved by name in this character, so each index
                             // still matches the container's original bone order.
-                            for(int j=0; j<sourceFrameFinals.Length;j++) frames[j] = this.GetFrame(sourceFrameFinals[j].Name);
+                            for(int j=0; frames != null && j<sourceFrameFinals.Length;j++) frames[j] = this.GetFrame(sourceFrameFinals[j].Name);
                             meshContainer.SetFrames(frames);
                             
                             meshContainer = meshContainer.NextMeshContainder();
