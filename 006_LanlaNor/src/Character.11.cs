@@ -103,10 +103,10 @@ namespace LanlaNor
               Vector3 lowestPoint = Vector3.TransformCoordinate(Vector3.Empty, lowestPosition * Matrix);
               PhisicalPoint lowestPointIntegrity = graphicWindow.GroundHeightField(lowestPoint.X, lowestPoint.Y, lowestPoint.Z);
               // If the part would end up below ground level, it is moved back along down by its
-              // world Y. Note that this is Y itself, not the gap to the ground.
+              // gap to the ground, which is negative, so it is lifted onto the surface.
               if ( lowestPoint.Y - lowestPointIntegrity.height < 0 )
               {
-                lowestPosition *= Matrix.Translation(lowestPoint.Y*downDirecction);
+                lowestPosition *= Matrix.Translation((lowestPoint.Y - lowestPointIntegrity.height)*downDirecction);
               }
 
               meshContainer.explodeMatrice = lowestPosition;
@@ -228,7 +228,7 @@ namespace LanlaNor
             PhisicalPoint lowestPointIntegrity = graphicWindow.GroundHeightField(lowestPoint.X, lowestPoint.Y, lowestPoint.Z);
             if ( lowestPoint.Y - lowestPointIntegrity.height < 0 )
             {
-              lowestPosition *= Matrix.Translation(lowestPoint.Y*downDirecction);
+              lowestPosition *= Matrix.Translation((lowestPoint.Y - lowestPointIntegrity.height)*downDirecction);
             }
             meshContainer.explodeMatrices[iBone] = lowestPosition;
           }
@@ -381,10 +381,10 @@ namespace LanlaNor
           mapPointOutSideSelfX /= proportion;
           facePointOutSideSpinAxis /= proportion;
 
-          // After dividing by the in-plane length, Asin needs a value no greater than 1. A larger
-          // value means the ground cannot be reached by swinging, so the body is left as it is.
-          // There is no lower bound in this test.
-          if ( facePointOutSideSpinAxis <= 1 )
+          // After dividing by the in-plane length, Asin needs a value between -1 and 1. A value
+          // outside that range means the ground cannot be reached by swinging, so the body is
+          // left as it is.
+          if ( facePointOutSideSpinAxis <= 1 && facePointOutSideSpinAxis >= -1 )
           {
             float LVmapPointAngle = My3DUtil.GetPositionAngleByTwoAxisValues(mapPointOutSideSelfX, mapPointOutSideSelfZ);
             // Two angles put the swung point on the ground plane: asin(d) and pi minus asin(d).
