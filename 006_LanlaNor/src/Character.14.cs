@@ -315,7 +315,7 @@ namespace LanlaNor
                                 }
                                 else
                                 {
-                                    Matrix matrix = (offsetMatrices[matrixIndex] * frames[matrixIndex].CombinedTransformationMatrix);
+                                    Matrix matrix = (offsetMatrices[matrixIndex] * frames[matrixIndex].animationBlendFrame.CombinedTransformationMatrix);
                                     device.Transform.SetWorldMatrixByIndex(pal, matrix);
                                 }
                             }
@@ -622,6 +622,8 @@ namespace LanlaNor
                     }
 
 
+                device.RenderState.SpecularEnable = false;
+                device.RenderState.AlphaBlendEnable = false;
             }
         }
 
