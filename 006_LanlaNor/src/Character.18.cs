@@ -164,7 +164,7 @@ namespace LanlaNor {
 								UpdateFrameMatricesDownward(frame, frameMatrix);
 							}
 						}
-						else if (nextFocusingFrame != null) {
+						else if (nextFocusingFrame != null && frame.currentMarkStep != null) {
 							// Only the next step has a focus, so the turn weight rises from 0 to 1
 							// across the span.
 							float elapsedTimeRatio = My3DUtil.GetSoftedElapseTime((float) (timeScaleReading - frame.currentMarkStep.timeScaleReading) / (float) (frame.nextMarkStep.timeScaleReading - frame.currentMarkStep.timeScaleReading), frame.currentMarkStep);
