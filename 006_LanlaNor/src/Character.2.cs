@@ -284,13 +284,21 @@ namespace LanlaNor {
 														character.isAnimationBlendingCharacter ? frameAction.frame.animationBlendFrame : frameAction.frame,
 														character.isAnimationBlendingCharacter ? frameActionStep.attachingInfo.attachingFrame.animationBlendFrame : frameActionStep.attachingInfo.attachingFrame));
 												}
-												else {
+												else if (frameActionStep.attachingInfo.attachingCurveCharacter != null) {
 													characterAttachingInfo.attachingBonds.Add(new CharacterAttachingBond(true, CharacterAttachingType.frame,
 														character.isAnimationBlendingCharacter ? frameAction.frame.animationBlendFrame : frameAction.frame,
 														character.isAnimationBlendingCharacter ? frameActionStep.attachingInfo.attachingCurveCharacter.animationBlendingCharacter : frameActionStep.attachingInfo.attachingCurveCharacter));
 													parentAttachingInfo.attachingBonds.Add(new CharacterAttachingBond(false, CharacterAttachingType.frame,
 														character.isAnimationBlendingCharacter ? frameAction.frame.animationBlendFrame : frameAction.frame,
 														character.isAnimationBlendingCharacter ? frameActionStep.attachingInfo.attachingCurveCharacter.animationBlendingCharacter : frameActionStep.attachingInfo.attachingCurveCharacter));
+												}
+												else {
+													characterAttachingInfo.attachingBonds.Add(new CharacterAttachingBond(true, CharacterAttachingType.frame,
+														character.isAnimationBlendingCharacter ? frameAction.frame.animationBlendFrame : frameAction.frame,
+														character.isAnimationBlendingCharacter ? frameActionStep.focusingFrame.animationBlendFrame : frameActionStep.focusingFrame));
+													parentAttachingInfo.attachingBonds.Add(new CharacterAttachingBond(false, CharacterAttachingType.frame,
+														character.isAnimationBlendingCharacter ? frameAction.frame.animationBlendFrame : frameAction.frame,
+														character.isAnimationBlendingCharacter ? frameActionStep.focusingFrame.animationBlendFrame : frameActionStep.focusingFrame));
 												}
 											}
 										}
