@@ -692,10 +692,10 @@ namespace LanlaNor
 					Vector3 offset = new Vector3(character.BaseMatrix.M41,character.BaseMatrix.M42,character.BaseMatrix.M43)
 						- new Vector3(currentStep.baseMatrixStatic.M41,currentStep.baseMatrixStatic.M42,currentStep.baseMatrixStatic.M43);
 					// Threshold is a ten-thousandth of the object radius, so tiny drift does not
-					// shift the whole path. Only positive components of the offset are tested.
+					// shift the whole path. Each component of the offset is tested by magnitude.
 					float pp = ObjectRadius / 10000.0f;
 
-					if(offset.X > pp || offset.Y > pp || offset.Z > pp)
+					if(Math.Abs(offset.X) > pp || Math.Abs(offset.Y) > pp || Math.Abs(offset.Z) > pp)
 					{
 						boneAction.positionAction.TranslationStepBaseMatrix(offset);
 					}
@@ -729,9 +729,8 @@ namespace LanlaNor
 
 			// Position frame is switched to its main blend frame, while the default keeps the
 			// frame passed in.
-			this.boneAction.positionFrame = boneAction.positionFrame.mainAnimationBlendFrame;
-
 			this.defaultPositionFrame = boneAction.positionFrame;
+			this.boneAction.positionFrame = boneAction.positionFrame.mainAnimationBlendFrame;
 			this.defaultPositionFrameDirectionMain = boneAction.positionFrameDirectionMain;
 			this.defaultPositionFrameDirectionSecond = boneAction.positionFrameDirectionSecond;
 			
