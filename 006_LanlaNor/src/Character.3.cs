@@ -225,12 +225,12 @@ namespace LanlaNor {
                         middle = Math.Min(1, Math.Abs(middle)) * Math.Sign(middle);
                         // Determine stretching direction
                         float fIKRangeIfFlond;
-                        // When the goal is too close, the folded length (lower minus upper) is
+                        // When the goal is too close, the folded length (difference of the bones) is
                         // used; when it is too far, the stretched length (upper plus lower) is
                         // used. Example: upper 3 and lower 4 scale a goal at 8 down to 7, and a
                         // goal at 0.5 out to 1.
                         if (fGoalLengthProjOnIKPane < fInterimPtLowYLen + fInterimPtEndEffectPtLen)
-                            fIKRangeIfFlond = fInterimPtEndEffectPtLen - fInterimPtLowYLen;
+                            fIKRangeIfFlond = Math.Abs(fInterimPtEndEffectPtLen - fInterimPtLowYLen);
                         else
                             fIKRangeIfFlond = fInterimPtLowYLen + fInterimPtEndEffectPtLen;
                         goalProjOnNewIKPlane *= fIKRangeIfFlond / fGoalLengthProjOnIKPane;
