@@ -223,14 +223,14 @@ namespace LanlaNor
 						bool isOutOfFrame = false;
 						// Outside [-1, 1] Acos returns NaN; the value is clamped and the target
 						// pulled back to the nearest reachable distance: length1 + length2 when
-						// too far, length2 - length1 when too close.
+						// too far, |length2 - length1| when too close.
 						if (Math.Abs (u20) > 1f)
 						{
 							u20 = Math.Min (1f, Math.Abs (u20)) * Math.Sign (u20);
 
 							if (lengthTarget < (length1 + length2))
 							{
-								targetInTriangle *= ((length2 - length1) / lengthTarget);
+								targetInTriangle *= (Math.Abs (length2 - length1) / lengthTarget);
 							}
 							else
 							{
