@@ -875,10 +875,10 @@ namespace LanlaNor
 				}
 			}
 			
-			// The old root is given the inverse of the new root's rotation, so the combined matrix
-			// of the old root is the same as before the root was added.
-			frameBody.TransformationMatrix = Matrix.Invert(frameRoot.TransformationMatrix);
-			frameBody.TransformMatrixPrev = frameBody.TransformationMatrix;
+			// The old root keeps its own transform, followed by the inverse of the new root's
+			// rotation, so its combined matrix is the same as before the root was added.
+			frameBody.TransformationMatrix = character.frameRoot.TransformationMatrix * Matrix.Invert(frameRoot.TransformationMatrix);
+			frameBody.TransformMatrixPrev = character.frameRoot.TransformMatrixPrev * Matrix.Invert(frameRoot.TransformationMatrix);
 
 			// Chain up to the skeleton hierarchy.
 			Frame.AppendChild(frameRoot, frameBody);
