@@ -380,9 +380,9 @@ namespace LanlaNor
         meshContainer != null;
         meshContainer = meshContainer.NextMeshContainder())
       {
-        // Only containers whose mesh format has no Texture0 bits are collected. Every container is
+        // Only containers whose mesh format has a nonzero texture count are collected. Every container is
         // cast to MeshContainerDerived, as are the frames below.
-        if ((meshContainer.MeshData.Mesh.VertexFormat & VertexFormats.Texture0) == 0)
+        if ((meshContainer.MeshData.Mesh.VertexFormat & VertexFormats.TextureCountMask) != 0)
         {
           meshContainers.Add(meshContainer);
         }

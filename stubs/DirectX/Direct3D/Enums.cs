@@ -9,7 +9,7 @@ namespace Microsoft.DirectX.Direct3D
         None = 0, Position = 0x002, Transformed = 0x004, PositionBlend1 = 0x006, PositionBlend2 = 0x008,
         PositionBlend3 = 0x00a, PositionBlend4 = 0x00c, PositionMask = 0x400e,
         Normal = 0x010, PointSize = 0x020, Diffuse = 0x040, Specular = 0x080,
-        Texture0 = 0x000, Texture1 = 0x100,
+        Texture0 = 0x000, Texture1 = 0x100, TextureCountMask = 0xf00,
         LastBetaUByte4 = 0x1000,
     }
 
