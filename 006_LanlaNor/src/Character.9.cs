@@ -163,15 +163,14 @@ namespace LanlaNor
             FrameDerived frame2 = character.GetFrame(frame.Name);
             if ((frame.MeshContainer != null) && (frame2 != null))
             {
-                // Only the first clone in the chain is linked back to frame2. Later links below
-                // point at the source frame, not at frame2.
+                // Every clone in the chain is linked back to frame2.
                 frame2.MeshContainer = (MeshContainerDerived) ((MeshContainerDerived) frame.MeshContainer).Clone(character);
                 ((MeshContainerDerived) frame2.MeshContainer).frame = frame2;
                 MeshContainerDerived derived = (MeshContainerDerived) frame2.MeshContainer;
                 for (MeshContainerDerived derived2 = ((MeshContainerDerived) frame.MeshContainer).NextMeshContainder(); derived2 != null; derived2 = derived2.NextMeshContainder())
                 {
                     derived.nextMeshContainer = derived2.Clone(character);
-                    derived.nextMeshContainer.frame = (FrameDerived) frame;
+                    derived.nextMeshContainer.frame = frame2;
                     derived = derived.nextMeshContainer;
                 }
             }
