@@ -210,7 +210,7 @@ namespace LanlaNor
 									}
 								}
 
-								if (backFace)
+								if (backFace && (this.faceDrawStates == null || this.faceDrawStates[f] == true))
 								{
 									// backFaceStates is filled here and read by both of the later
 									// gathering loops, so it must be complete before either one
@@ -314,9 +314,8 @@ namespace LanlaNor
 									}
 									if (mesh.device_vertsToRenderPositionNormalVB_table == null)
 										mesh.device_vertsToRenderPositionNormalVB_table = new Hashtable();
-									// The default-pool buffers are filled only when first created
-									// per device, so later vertex or index changes do not reach
-									// them.
+									// The default-pool vertex buffer is filled only when first
+									// created per device, so later vertex changes do not reach it.
 									if (mesh.device_vertsToRenderPositionNormalVB_table[deviceIn] == null)
 									{
 										VertexBuffer vb = new VertexBuffer(typeof(CustomVertex.PositionNormal), mesh.vertsPositionNormal.Length, deviceIn, Usage.Dynamic | Usage.WriteOnly, CustomVertex.PositionNormal.Format, Pool.Default);
@@ -334,13 +333,13 @@ namespace LanlaNor
 										if (mesh.device_frontFaceIndicesShortIB_table[deviceIn] == null)
 										{
 											// The index buffer is sized to the full face index
-											// array, and the front indices are written in as they
-											// stand at creation time.
+											// array, and the current front indices are written in
+											// on every draw.
 											IndexBuffer ib = new IndexBuffer(typeof(short), mesh.faceIndicesShort.Length,
 												deviceIn, Usage.WriteOnly, Pool.Default);
-											ib.SetData(mesh.frontFaceIndicesShort, 0, LockFlags.None);
 											mesh.device_frontFaceIndicesShortIB_table[deviceIn] = ib;
 										}
+										((IndexBuffer)mesh.device_frontFaceIndicesShortIB_table[deviceIn]).SetData(mesh.frontFaceIndicesShort, 0, LockFlags.None);
 										deviceIn.SetStreamSource(0, (VertexBuffer)
 											mesh.device_vertsToRenderPositionNormalVB_table[deviceIn], 0);
 										deviceIn.Indices = (IndexBuffer)mesh.device_frontFaceIndicesShortIB_table[deviceIn];
@@ -366,9 +365,9 @@ namespace LanlaNor
 											{
 												IndexBuffer ib = new IndexBuffer(typeof(int), mesh.faceIndicesInt.Length,
 													deviceIn, Usage.WriteOnly, Pool.Default);
-												ib.SetData(mesh.frontFaceIndicesInt, 0, LockFlags.None);
 												mesh.device_frontFaceIndicesIntIB_table[deviceIn] = ib;
 											}
+											((IndexBuffer)mesh.device_frontFaceIndicesIntIB_table[deviceIn]).SetData(mesh.frontFaceIndicesInt, 0, LockFlags.None);
 											deviceIn.SetStreamSource(0, (VertexBuffer)
 												mesh.device_vertsToRenderPositionNormalVB_table[deviceIn], 0);
 											deviceIn.Indices = (IndexBuffer)mesh.device_frontFaceIndicesIntIB_table[deviceIn];
