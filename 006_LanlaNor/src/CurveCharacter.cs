@@ -506,6 +506,10 @@ namespace LanlaNor
             ((CurveCharacterAnimation)curveCharacter.boneAction).curveActionObject.curveActions.RemoveAt(curveIndex);
             foreach (CurveAction curveAction in ((CurveCharacterAnimation)curveCharacter.boneAction).curveActionObject.curveActions)
             {
+                if (curveAction.curveVertexActions == null)
+                {
+                    continue;
+                }
                 foreach (CurveVertexAction curveVertexAction in curveAction.curveVertexActions)
                 {
                     if (curveVertexAction.curveAttachToIndex == curveIndex)
@@ -517,9 +521,7 @@ namespace LanlaNor
                         curveVertexAction.curveAttachToIndex--;
                     }
                 }
-                // This break leaves the loop after the first curve action, so attachment indices
-                // are remapped only on curve 0's vertices.
-                break;
+                // Attachment indices are remapped on the vertices of every curve action.
             }
 
 
