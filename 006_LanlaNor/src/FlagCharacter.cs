@@ -1197,7 +1197,7 @@ namespace LanlaNor
                         // result for a node depends on the order of the spring array.
                         if (Vector3.Dot(vectorFromS1ToS2, absoluteWindDir) > 0f) 
                         {
-                            node2WindMove = false;
+                            node1WindMove = false;
                         }
                         if ((Vector3.Dot(absoluteWindDir, vectorToSource) > 0f) && (Vector3.Dot(absoluteWindDir, vectorToFixed) > 0f))
                         {
