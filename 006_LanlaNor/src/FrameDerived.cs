@@ -428,7 +428,7 @@ namespace LanlaNor
                         matrixUpdate = My3DUtil.InterpulateBetween2Matrices(matrixUpdate, endStep.boneActionSettings.matrix, frameBlending.character.animationSelfBlendingPos, false);
 
                         // blend the vScale with the step 0 vScale
-                        vScaleUpdate = (1.0f - frameBlending.character.animationSelfBlendingPos) * frameAction.frame.vScale + frameBlending.character.animationSelfBlendingPos * endStep.boneActionSettings.vScale;
+                        vScaleUpdate = (1.0f - frameBlending.character.animationSelfBlendingPos) * vScaleUpdate + frameBlending.character.animationSelfBlendingPos * endStep.boneActionSettings.vScale;
                     }
                 }
             }
