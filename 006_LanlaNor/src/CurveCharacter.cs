@@ -2603,11 +2603,10 @@ namespace LanlaNor
                         Vector3 vBodyPt = Vector3.TransformCoordinate(Vector3.Empty, matGravity * this.Matrix);
 
                         // If gravity would take the body below the ground height, it is moved back
-                        // up by its Y along the gravity direction. The ground height is read but
-                        // not subtracted in the correction.
+                        // up by its depth below the ground along the gravity direction.
                         if (vBodyPt.Y - graphicWindow.GroundHeightField(vBodyPt.X, vBodyPt.Y, vBodyPt.Z).height < 0f)
                         {
-                            matGravity = matGravity * Matrix.Translation(vBodyPt.Y * vGravityDir);
+                            matGravity = matGravity * Matrix.Translation((vBodyPt.Y - graphicWindow.GroundHeightField(vBodyPt.X, vBodyPt.Y, vBodyPt.Z).height) * vGravityDir);
                         }
                         this.explodeMatrice = matGravity;
                     }

@@ -647,15 +647,15 @@ namespace LanlaNor
                 if (explosionGravity > 0f)
                 {
                     // Gravity is a downward world vector expressed in character space. If the
-                    // displaced origin lands below the ground height, it is shifted by its own Y
-                    // along gravity.
+                    // displaced origin lands below the ground height, it is shifted by its depth
+                    // below the ground along gravity.
                     Vector3 gravityVector = Vector3.TransformNormal(new Vector3(0f, -1f, 0f), Matrix.Invert(Matrix));
                     Matrix firstExplodeMatrice = explodeMatrix * Matrix.Translation(explosionGravity * downTime * gravityVector);
                     Vector3 newLocation = Vector3.TransformCoordinate(Vector3.Empty, firstExplodeMatrice * Matrix);
                     float heightDiff = newLocation.Y - this.graphicWindow.GroundHeightField(newLocation.X, newLocation.Y, newLocation.Z).height;
                     if (heightDiff < 0f)
                     {
-                        firstExplodeMatrice *= Matrix.Translation(newLocation.Y * gravityVector);
+                        firstExplodeMatrice *= Matrix.Translation(heightDiff * gravityVector);
                     }
                     this.explodeMatrice = firstExplodeMatrice;
                 }

@@ -226,10 +226,10 @@ namespace LanlaNor
 						Vector3 vPos = Vector3.TransformCoordinate( Vector3.Empty, mGravityAndExplode*this.Matrix);
 
 						// When that position is below the ground height, a further offset along
-						// the local down vector scaled by its Y is applied.
+						// the local down vector scaled by its depth below the ground is applied.
 						if( vPos.Y - graphicWindow.GroundHeightField( vPos.X, vPos.Y, vPos.Z).height < 0.0f)
 						{
-							mGravityAndExplode *= Matrix.Translation( vPos.Y*vGravity);
+							mGravityAndExplode *= Matrix.Translation( (vPos.Y - graphicWindow.GroundHeightField( vPos.X, vPos.Y, vPos.Z).height)*vGravity);
 						}
 
 						explodeMatrice = mGravityAndExplode;

@@ -839,7 +839,7 @@ namespace LanlaNor
 
 						float heightFromE2G = checkPoint.Y - info.height;
 
-						if(heightFromE2G < 0) m *= Matrix.Translation(checkPoint.Y * down);
+						if(heightFromE2G < 0) m *= Matrix.Translation(heightFromE2G * down);
 						
 
 						this.explodeMatrice = m;
