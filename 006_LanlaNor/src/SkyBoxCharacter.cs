@@ -208,6 +208,7 @@ namespace LanlaNor
 			clonedCharacter.material = this.material;
 			clonedCharacter.width = this.width;
 			clonedCharacter.height = this.height;
+			clonedCharacter.depth = this.depth;
 			clonedCharacter.material = material;
 
 			clonedCharacter = (SkyBoxCharacter)this.Clone(clonedCharacter);
@@ -718,10 +719,10 @@ namespace LanlaNor
 						Vector3 centerPos = Vector3.TransformCoordinate(Vector3.Empty, downTransMatrix * this.Matrix);
 						float groundHeight = this.graphicWindow.GroundHeightField(centerPos.X, centerPos.Y, centerPos.Z).height;
 						// When the wall's centre falls below the ground height, it is shifted
-						// along the local down direction by its world Y.
+						// along the local down direction by its depth below the ground.
 						if(centerPos.Y-groundHeight<0)
 						{
-							downTransMatrix = downTransMatrix*Matrix.Translation(centerPos.Y*gravityDirVector);
+							downTransMatrix = downTransMatrix*Matrix.Translation((centerPos.Y-groundHeight)*gravityDirVector);
 						}
 						selectedFrame.explodeMatrice = downTransMatrix;
 					}
@@ -955,6 +956,7 @@ namespace LanlaNor
 				vb.Dispose();
 				// Later frames of the import preview must not use this texture again.
 				this.texture.Dispose();
+				this.texture = null;
 			}
 			else
 			{
