@@ -315,7 +315,8 @@ namespace LanlaNor
                 explodedOriginPosInWorld.X, explodedOriginPosInWorld.Y, explodedOriginPosInWorld.Z ).height ) < 0 )
                 //the origin of the object is under the ground
                 //The gravity matrix should be corrected, so the origin doesn't go under the ground
-                explodeGravityMatrice *= Matrix.Translation( explodedOriginPosInWorld.Y * down );
+                explodeGravityMatrice *= Matrix.Translation( ( explodedOriginPosInWorld.Y - graphicWindow.GroundHeightField(
+                    explodedOriginPosInWorld.X, explodedOriginPosInWorld.Y, explodedOriginPosInWorld.Z ).height ) * down );
             explodeMatrice = explodeGravityMatrice;
         }
         //Created 03/29/05
