@@ -79,9 +79,7 @@ namespace LanlaNor
             ((MeshContainerDerived)frameRoot.MeshContainer).SetOriginalMaterial(materials);
 
 			// When importing, one false entry per material is added first, and each texture that
-			// loads appends a further entry below. With 3 materials where material 1 has a
-			// texture, the list holds 4 entries, and the one read for material 1 by index is still
-			// a pre-filled false.
+			// loads stores its alpha state at its material's index below.
 			if(isImportingCharacter)
 			{
 				textureAlphaStates=new ArrayList();
@@ -113,16 +111,15 @@ namespace LanlaNor
 								this.textureAlphaStates=new ArrayList();
 							}
 							
-							this.textureAlphaStates.Add(textureContainesAlpha);
+							this.textureAlphaStates[index]=textureContainesAlpha;
 							
 							if(this.textureFileNames==null)
 							{
 								this.textureFileNames=new ArrayList();
 							}								
-							// The indexer only writes an existing element, so this assignment
-							// needs the list to already hold at least index+1 entries; a freshly
-							// created empty list throws here.
-							this.textureFileNames[index]=texturePath;								
+							// The names are appended in load order, as the source file stores
+							// them; textures are matched back by name.
+							this.textureFileNames.Add(texturePath);								
 						}
 						catch
 						{
