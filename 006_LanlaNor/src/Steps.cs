@@ -593,9 +593,8 @@ namespace LanlaNor
 
         public FrameAction Clone(BoneAction action, String frameName)
         {
-            // The frame is looked up by name in the source action's character, not in the target
-            // action's.
-            FrameAction fa = new FrameAction(action, this.action.character.GetFrame(frameName));
+            // The frame is looked up by name in the target action's character.
+            FrameAction fa = new FrameAction(action, action.character.GetFrame(frameName));
             fa.isStartAndEndMatrixTheSame = isStartAndEndMatrixTheSame;
 
             foreach (BaseStep baseStep in steps)
