@@ -376,8 +376,8 @@ namespace LanlaNor
 		static private void FillLandHeightsDateArrayByGridPt(TerrainCharacter character,System.Collections.ArrayList heightsTemp, float minX, float maxX, float intervalX, float minZ, float maxZ, float intervalZ)
 		{
 			//地形配列の縦横の個数
-			int columnCounts = (int)((maxX-minX)/intervalX)+1;
-			int rowCounts = (int)((maxZ-minZ)/intervalZ)+1;
+			int columnCounts = (int)((maxX-minX)/intervalX + 0.5f)+1;
+			int rowCounts = (int)((maxZ-minZ)/intervalZ + 0.5f)+1;
 			
 			character.numRows = rowCounts;
 			character.numColumns = columnCounts;
@@ -821,8 +821,8 @@ namespace LanlaNor
 					Vector3 vPt2 = new Vector3( this.minX+(counterX+1)*this.intervalX, this.landHeights[counterX+1, counterZ+1].heights[0], this.minZ+(counterZ+1)*this.intervalZ );
 					Vector3 vPt3 = new Vector3( this.minX+(counterX+1)*this.intervalX, this.landHeights[counterX+1, counterZ].heights[0], this.minZ+counterZ*this.intervalZ );
 					
-					this.triangleList[counter++] = new SurfaceTriangle(vPt0, vPt1, vPt2, (vPt0.Y!=float.NaN && vPt1.Y!=float.NaN && vPt2.Y!=float.NaN));
-					this.triangleList[counter++] = new SurfaceTriangle(vPt0, vPt2, vPt3, (vPt0.Y!=float.NaN && vPt2.Y!=float.NaN && vPt3.Y!=float.NaN));
+					this.triangleList[counter++] = new SurfaceTriangle(vPt0, vPt1, vPt2, (!float.IsNaN(vPt0.Y) && !float.IsNaN(vPt1.Y) && !float.IsNaN(vPt2.Y)));
+					this.triangleList[counter++] = new SurfaceTriangle(vPt0, vPt2, vPt3, (!float.IsNaN(vPt0.Y) && !float.IsNaN(vPt2.Y) && !float.IsNaN(vPt3.Y)));
 				}
 			}
 		}
