@@ -130,7 +130,7 @@ namespace LanlaNor
                 bool found = false;
                 for (int i = 0; i < vsg.polys.Length; i++)
                 {
-                    if (vsg.polys[i] == poly)
+                    if (!found && vsg.polys[i] == poly)
                     {
                         found = true;
                         continue;
