@@ -1634,11 +1634,7 @@ namespace LanlaNor
                 this.m_IB.Dispose();
             }
             object tempCharacter = this.graphicWindow.FindSameGenericTypeCharacter(this.characterID, this.meshID, this.meshPaletteEntriesModifier, this);
-            if (tempCharacter != null)
-            {
-                return;
-            }
-            if (!isSkinChangingCharacter)
+            if (tempCharacter == null && !isSkinChangingCharacter)
             {
                 if (this.texture != null)
                 {

@@ -1247,6 +1247,7 @@ namespace LanlaNor
 			// the textures are kept.
 			if(graphicWindow.FindSameGenericTypeCharacter(characterID, meshID, meshPaletteEntriesModifier, this)!=null)
 			{
+				base.Dispose();
 				return;
 			}
 

@@ -635,13 +635,11 @@ namespace LanlaNor
 
         public override void Dispose()
         {
-            // The texture can be shared with clones, so nothing is freed while another character
+            // The texture can be shared with clones, so it is not freed while another character
             // of the same generic type remains.
-            if( graphicWindow.FindSameGenericTypeCharacter( this.characterID, this.meshID,
-                meshPaletteEntriesModifier, this ) != null )
-                return;
             // A character that is changing skin keeps its texture, which may still be in use.
-            if( !isSkinChangingCharacter )
+            if( graphicWindow.FindSameGenericTypeCharacter( this.characterID, this.meshID,
+                meshPaletteEntriesModifier, this ) == null && !isSkinChangingCharacter )
             {
                 if( texture != null )
                 {

@@ -2307,14 +2307,16 @@ namespace LanlaNor
 			if(vbWaterSky != null)		{ vbWaterSky.Dispose(); vbWaterSky = null; }
 			if(m_pvbVertices != null)	{ m_pvbVertices.Dispose(); m_pvbVertices = null; }
 			if(m_pvbCaustics != null)	{ m_pvbCaustics.Dispose(); m_pvbCaustics = null; }
+			if(m_pibIndices != null)	{ m_pibIndices.Dispose(); m_pibIndices = null; }
+			if(m_pRenderToSurface != null)	{ m_pRenderToSurface.Dispose(); m_pRenderToSurface = null; }
+			if(m_pCausticSurf != null)	{ m_pCausticSurf.Dispose(); m_pCausticSurf = null; }
+			if(m_pCausticTex != null)	{ m_pCausticTex.Dispose(); m_pCausticTex = null; }
 
 			// The textures are shared with other objects of the same type. They are released only
 			// by the last such object, or never for a skin-changing object.
 			if(this.graphicWindow.FindSameGenericTypeCharacter(this.characterID, 
-				this.meshID, this.meshPaletteEntriesModifier, this) != null)
-				return;
-
-			if(!this.isSkinChangingCharacter)
+				this.meshID, this.meshPaletteEntriesModifier, this) == null &&
+				!this.isSkinChangingCharacter)
 			{
 				if(texture != null) { texture.Dispose(); texture = null;	}
 				if(textureSky != null) { textureSky.Dispose(); textureSky = null; }
