@@ -400,13 +400,10 @@ namespace LanlaNor
 				Vector3 v1 = meshVertices[wFace1].p;
 				Vector3 v2 = meshVertices[wFace2].p;
 				
-				// A face with two equal positions has no usable normal. This clears every vertex
-				// built so far and stops the face loop. Edges already found are still extruded
-				// after the loop.
+				// A face with two equal positions has no usable normal, so it is skipped.
 				if (v0 == v1 || v0 == v2 || v1 == v2)
 				{
-					numVertices = 0;
-					break;
+					continue;
 				}
 				Vector3 vEdge0   = v2-v1;
 				Vector3 vEdge1   = v1-v0;
@@ -506,8 +503,7 @@ namespace LanlaNor
 				
 				if (v0 == v1 || v0 == v2 || v1 == v2)
 				{
-					numVertices = 0;
-					break;
+					continue;
 				}
 				Vector3 vEdge0   = v2-v1;
 				Vector3 vEdge1   = v1-v0;
