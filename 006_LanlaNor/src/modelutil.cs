@@ -399,13 +399,13 @@ namespace LanlaNor
                     // when the point is close to the edge, it needs to be in two groups.
                     // because vertices in different groups will not be checked.
                     float minSegmentVal = v.vPos.X - minX - gridSizeX * segmentIndexX;
-                    // A vertex within threshold of its cell's lower boundary is also placed in the
-                    // cell below. Pairs that straddle a boundary then still meet in some shared
-                    // cell. When segmentIndex is 0, the extra index is -1, which means there is no
-                    // cell below.
+                    // A vertex within threshold of its cell's lower boundary is also placed in
+                    // every cell below, down to the cell holding its position minus threshold.
+                    // Pairs that straddle boundaries then still meet in some shared cell. The
+                    // extra index holds that lowest cell, and -1 means there is none.
                     if (minSegmentVal <= threshold)
                     {
-                        extraSegmentIndexX = segmentIndexX - 1;
+                        extraSegmentIndexX = Math.Min(segmentIndexX, Math.Max(0, (int)((v.vPos.X - threshold - minX) / gridSizeX)));
                     }
                 }
 
@@ -417,7 +417,7 @@ namespace LanlaNor
                     float minSegmentVal = v.vPos.Y - minY - gridSizeY * segmentIndexY;
                     if (minSegmentVal <= threshold)
                     {
-                        extraSegmentIndexY = segmentIndexY - 1;
+                        extraSegmentIndexY = Math.Min(segmentIndexY, Math.Max(0, (int)((v.vPos.Y - threshold - minY) / gridSizeY)));
                     }
                 }
 
@@ -429,36 +429,27 @@ namespace LanlaNor
                     float minSegmentVal = v.vPos.Z - minZ - gridSizeZ * segmentIndexZ;
                     if (minSegmentVal <= threshold)
                     {
-                        extraSegmentIndexZ = segmentIndexZ - 1;
+                        extraSegmentIndexZ = Math.Min(segmentIndexZ, Math.Max(0, (int)((v.vPos.Z - threshold - minZ) / gridSizeZ)));
                     }
                 }
 
                 gridVertices[segmentIndexX, segmentIndexY, segmentIndexZ].Add(v);
 
-                // Only one extra cell is added, the one with every near axis shifted down
-                // together. A pair that is close across a boundary on one axis but not on another
-                // may never share a cell.
-                if (extraSegmentIndexX > -1)
-                {                    
-                    if (extraSegmentIndexY > -1 && extraSegmentIndexZ > -1)
-                        gridVertices[extraSegmentIndexX, extraSegmentIndexY, extraSegmentIndexZ].Add(v);                    
-                    else if (extraSegmentIndexY > -1)
-                        gridVertices[extraSegmentIndexX, extraSegmentIndexY, segmentIndexZ].Add(v);
-                    else if (extraSegmentIndexZ > -1)
-                        gridVertices[extraSegmentIndexX, segmentIndexY, extraSegmentIndexZ].Add(v);
-                    else 
-                        gridVertices[extraSegmentIndexX, segmentIndexY, segmentIndexZ].Add(v);
-                }
-                else if (extraSegmentIndexY > -1)
+                // Every combination of cells between the lowest extra index and the own index on
+                // each axis is added, so a pair close on all axes always shares a cell.
+                int lowX = (extraSegmentIndexX > -1) ? extraSegmentIndexX : segmentIndexX;
+                int lowY = (extraSegmentIndexY > -1) ? extraSegmentIndexY : segmentIndexY;
+                int lowZ = (extraSegmentIndexZ > -1) ? extraSegmentIndexZ : segmentIndexZ;
+                for (int gx = lowX; gx <= segmentIndexX; gx++)
                 {
-                    if (extraSegmentIndexZ > -1)
-                        gridVertices[segmentIndexX, extraSegmentIndexY, extraSegmentIndexZ].Add(v);
-                    else
-                        gridVertices[segmentIndexX, extraSegmentIndexY, segmentIndexZ].Add(v);
-                }
-                else if (extraSegmentIndexZ > -1)
-                {
-                    gridVertices[segmentIndexX, segmentIndexY, extraSegmentIndexZ].Add(v);
+                    for (int gy = lowY; gy <= segmentIndexY; gy++)
+                    {
+                        for (int gz = lowZ; gz <= segmentIndexZ; gz++)
+                        {
+                            if (gx != segmentIndexX || gy != segmentIndexY || gz != segmentIndexZ)
+                                gridVertices[gx, gy, gz].Add(v);
+                        }
+                    }
                 }
 
             }
