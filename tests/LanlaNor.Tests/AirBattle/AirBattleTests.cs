@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.Drawing;
 using System.Reflection;
@@ -215,6 +216,76 @@ namespace LanlaNor.Tests.AirBattle
 			Release(Keys.M);
 			Step(30);
 			Assert.True(enemy.isBeenHit);
+		}
+
+		[Fact]
+		public void BulletsFlyAtTheirOwnSpeed()
+		{
+			Airplane plane = (Airplane)Craft(2);
+			Step(2);
+			plane.theAPositon.Position = new Vector3(-100000, 60000, 0);
+			Press(Keys.Space);
+			Step(1);
+			Release(Keys.Space);
+			Bullets bullets = (Bullets)typeof(Aircraft).GetField("bullets", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plane);
+			Bullets.ParticleGroup group = null;
+			foreach (Bullets.ParticleGroup g in bullets.particleGroups)
+			{
+				if (g.isFired)
+				{
+					group = g;
+				}
+			}
+			Assert.NotNull(group);
+			Vector3 start = ((Bullets.Particle)group.particlesList[0]).positionVector;
+			Step(2);
+			float flown = (((Bullets.Particle)group.particlesList[0]).positionVector - start).Length();
+			float expected = group.initialVelocity.Length() * (time - group.firedTime);
+			Assert.True(Math.Abs(flown - expected) < 0.01f * expected, "flown " + flown + ", expected " + expected);
+		}
+
+		[Fact]
+		public void MissileExplosionHidesItsFlamesOnlyOnceTheyAreGone()
+		{
+			Airplane plane = (Airplane)Craft(2);
+			Step(2);
+			plane.spinAircraft(new Vector3(1, 0, 0), -Geometry.DegreeToRadian(60), Vector3.Empty);
+			// Two shots, so the second impact reuses the first one's explosion.
+			for (int shot = 0; shot < 2; shot++)
+			{
+				// High over the island with the nose 60 degrees down, as the ground test has it.
+				plane.theAPositon.Position = new Vector3(-100000, 100000, 0);
+				plane.vSpeed = Vector3.Empty;
+				Press(Keys.M);
+				Step(1);
+				Release(Keys.M);
+				Missile missile = null;
+				foreach (Missile m in plane.missiles.missiles)
+				{
+					if (m.isFired)
+					{
+						missile = m;
+					}
+				}
+				Assert.NotNull(missile);
+				Explosion explosion = (Explosion)typeof(Missile).GetField("explosion", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(missile);
+				bool hidden = false;
+				for (int i = 0; i < 300 && missile.isFired; i++)
+				{
+					Step(1, 0.05f);
+					if (explosion.hasFlameDisapeared)
+					{
+						hidden = true;
+						ArrayList groups = (ArrayList)typeof(Explosion).GetField("particleGroups", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(explosion);
+						for (int j = 1; j < groups.Count; j++)
+						{
+							float size = (float)groups[j].GetType().GetField("sphereSize").GetValue(groups[j]);
+							Assert.True(size == 0, "shot " + shot + ": flame group " + j + " of size " + size + " hidden");
+						}
+					}
+				}
+				Assert.True(hidden && !missile.isFired, "shot " + shot);
+			}
 		}
 
 		int BlackTexels()
