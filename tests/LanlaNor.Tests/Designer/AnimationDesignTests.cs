@@ -169,6 +169,13 @@ namespace LanlaNor.Tests.Designer
 		}
 
 		[Fact]
+		public void ExportSaveDialog_KeepsTheChosenFolderForTheNextDialog()
+		{
+			Export(".3ds", "arm_x.3ds", Dialogs.FileName(Out("arm_x.3ds")));
+			Assert.Equal(outFolder, form.graphicWindow.currentDirectory);
+		}
+
+		[Fact]
 		public void ExportCollada_WritesTheFile()
 		{
 			Export(".dae", "arm_x.dae", Dialogs.Then(Dialogs.Click("Export"), Dialogs.Cancel), Dialogs.FileName(Out("arm_x.dae")));
