@@ -72,6 +72,23 @@ namespace LanlaNor.Tests.Store
 			Assert.Single(file.Tables["StudioTable"].Rows);
 		}
 
+		/// <summary>Like the character list, the engage data set may be left out: it is then read from its file.</summary>
+		[Fact]
+		public void DeletesWorkWithoutAnEngageDataSet()
+		{
+			DataSet ds = AnimationStorer.GetCharacterListDataSet();
+			AnimationStorer.AddStudioEntry(ds, "Studio", "info", "link", Guid.NewGuid().ToString());
+			AnimationStorer.AddProjectEntry(ds, "Studio", "Project");
+			AnimationStorer.AddGroupEntry(ds, "Studio", "Project", "Group");
+
+			AnimationStorer.DeleteGroupEntry(ds, null, "Studio", "Project", "Group");
+			Assert.Empty(ReadListFile().Tables["GroupTable"].Rows);
+			AnimationStorer.DeleteProjectEntry(ds, null, "Studio", "Project");
+			Assert.Empty(ReadListFile().Tables["ProjectTable"].Rows);
+			AnimationStorer.DeleteStudioEntry(ds, null, "Studio");
+			Assert.Empty(Rows(ReadListFile(), "StudioTable", "Name = 'Studio'"));
+		}
+
 		[Fact]
 		public void CharacterDataSetIsWrittenAndReadBack()
 		{
