@@ -229,6 +229,23 @@ namespace LanlaNor.Tests.Designer
 			Assert.NotNull(BaseExplorerOperation.TreeNodeSorter.FindTreeNodeCascade(form.treeViewAnimation.Nodes, false, "Standard", "Moves", "Wave"));
 		}
 
+		/// <summary>Before an animation is saved, texture animations of meshes the character does not have are dropped.</summary>
+		[Fact]
+		public void OrphanedTextureAnimation_IsRemoved()
+		{
+			ImportedAnimation();
+			Character character = form.LoadSelectedCharacter();
+			string meshGuid = (string)AnimationStorer.GetCharacterIndividualDataSet(character.characterID).Tables["CharacterMeshTable"].Rows[0]["GUID"];
+			TextureContainerCharacter txContainer = new TextureContainerCharacter(-1, -1, string.Empty, false, "tx", string.Empty, string.Empty,
+				string.Empty, false, null, null, form.graphicWindow, true, false);
+			TextureAnimationObject textures = character.boneAction.textureAnimationObject = new TextureAnimationObject(character.boneAction);
+			textures.SetTextureAnimation(meshGuid, null, txContainer, false, false, 1f, 1);
+			textures.SetTextureAnimation(Guid.NewGuid().ToString(), null, txContainer, false, false, 1f, 1);
+
+			AnimationStorer.RemoveOrhpanedAniTexture(character, null);
+			Assert.Equal(new object[] { meshGuid }, TextureAnimationObject.GetKeys(textures).ToArray());
+		}
+
 		[Fact]
 		public void Library_AddRenameRelocateDelete()
 		{
