@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Microsoft.DirectX;
+using Microsoft.DirectX.Direct3D;
 using Xunit;
 
 namespace LanlaNor.Tests.Engine
@@ -68,6 +69,42 @@ Frame Root {
 
 				character.Update(5f, null, Matrix.Identity, false, false, false, false, false, false);
 				Assert.True(hand.pivotPos.X > 10.5f && hand.pivotPos.Y > 0.5f && hand.pivotPos.Y < 9.5f);
+			}
+		}
+
+		/// <summary>A flat 3 by 3 grid at height 0 over x, z in -20..20.</summary>
+		const string Flat = @"xof 0303txt 0032
+Mesh {
+ 9;
+ -20;0;-20;, 0;0;-20;, 20;0;-20;,
+ -20;0;0;, 0;0;0;, 20;0;0;,
+ -20;0;20;, 0;0;20;, 20;0;20;;
+ 8;
+ 3;0,3,1;, 3;1,3,4;, 3;1,4,2;, 3;2,4,5;,
+ 3;3,6,4;, 3;4,6,7;, 3;4,7,5;, 3;5,7,8;;
+}
+";
+
+		[Fact]
+		public void ExplodingPartFallsOntoRaisedGround()
+		{
+			using (EngineWindow w = new EngineWindow())
+			{
+				TerrainCharacter terrain = new TerrainCharacter();
+				terrain.graphicWindow = w.Window;
+				terrain.frameRoot = new FrameDerived();
+				terrain.frameRoot.character = terrain;
+				Mesh mesh = Mesh.FromFile(Path.Combine(w.Folder, w.WriteFile("flat.x", Flat)), MeshFlags.Managed, w.Device);
+				TerrainCharacter.GenerateHeightsData(terrain, mesh, false, 3, 3);
+				terrain.Position = new Vector3(0f, 4f, 0f);
+				w.Window.AddCharacter(terrain);
+
+				StandardCharacter character = Load(w);
+				character.SetMeshExplodeMatrices(true, 0f, 0f, 0f, 0f, false);
+				// Gravity pulls the part far below the ground, which is 4 high here.
+				character.SetMeshExplodeMatrices(false, 0.001f, 100f, 1f, 1f, false);
+				MeshContainerDerived part = (MeshContainerDerived)character.frameRoot.MeshContainer;
+				Assert.Equal(4f, Vector3.TransformCoordinate(Vector3.Empty, part.explodeMatrice * character.Matrix).Y, 2);
 			}
 		}
 	}
