@@ -72,6 +72,23 @@ Frame Root {
 			}
 		}
 
+		[Fact]
+		public void EveryClonedMeshOfAFrameBelongsToTheClonesFrame()
+		{
+			using (EngineWindow w = new EngineWindow())
+			{
+				StandardCharacter character = new StandardCharacter(-1, -1, null, false, "pair", null, null, Guid.NewGuid().ToString(), false,
+					w.Folder + Path.DirectorySeparatorChar, w.WriteFile("pair.x", Arm.Replace("\n Frame Arm", "\n Mesh { 3; 0;0;1;, 1;0;1;, 0;1;1;; 1; 3;0,1,2;; }\n Frame Arm")),
+					w.Window, false, false);
+				Assert.True(character.InitializeCharacter(w.Device));
+				Assert.NotNull(((MeshContainerDerived)character.frameRoot.MeshContainer).NextMeshContainder());
+
+				Character clone = character.Clone();
+				for (MeshContainerDerived mesh = (MeshContainerDerived)clone.frameRoot.MeshContainer; mesh != null; mesh = mesh.NextMeshContainder())
+					Assert.Same(clone.frameRoot, mesh.frame);
+			}
+		}
+
 		/// <summary>A flat 3 by 3 grid at height 0 over x, z in -20..20.</summary>
 		const string Flat = @"xof 0303txt 0032
 Mesh {
