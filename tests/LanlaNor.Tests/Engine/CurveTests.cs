@@ -39,5 +39,28 @@ namespace LanlaNor.Tests.Engine
 				Assert.False(CurveCharacter.DeletePoint(curve, 0, 3, false));
 			}
 		}
+
+		[Fact]
+		public void AnEmptyCurveIsClearedAway()
+		{
+			using (EngineWindow w = new EngineWindow())
+			{
+				CurveCharacter curve = new CurveCharacter(-1, -1, null, false, "curve", null, null, Guid.NewGuid().ToString(), false,
+					null, null, w.Window, true, false);
+				Assert.True(curve.InitializeCharacter(w.Device));
+				curve.boneAction = curve.CreateNewBoneAction(BoneAction.Type.Standard, 1f);
+
+				int index;
+				System.Collections.ArrayList modified;
+				Assert.True(CurveCharacter.AddPoint(curve, 0, new Vector3(0, 0, 0), false, out index, out modified));
+				Assert.True(CurveCharacter.AddPoint(curve, 0, new Vector3(100, 0, 0), false, out index, out modified));
+				Assert.Equal(1, CurveCharacter.AddNewCurve(curve));
+				Assert.Equal(2, curve.curves.Count);
+
+				CurveCharacter.ClearEmptyCurve(curve);
+				Assert.Single(curve.curves);
+				Assert.Equal(2, curve.GetCurve(0).points.Count);
+			}
+		}
 	}
 }
