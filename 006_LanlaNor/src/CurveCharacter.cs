@@ -506,6 +506,10 @@ namespace LanlaNor
             ((CurveCharacterAnimation)curveCharacter.boneAction).curveActionObject.curveActions.RemoveAt(curveIndex);
             foreach (CurveAction curveAction in ((CurveCharacterAnimation)curveCharacter.boneAction).curveActionObject.curveActions)
             {
+                if (curveAction.curveVertexActions == null)
+                {
+                    continue;
+                }
                 foreach (CurveVertexAction curveVertexAction in curveAction.curveVertexActions)
                 {
                     if (curveVertexAction.curveAttachToIndex == curveIndex)
@@ -517,9 +521,7 @@ namespace LanlaNor
                         curveVertexAction.curveAttachToIndex--;
                     }
                 }
-                // This break leaves the loop after the first curve action, so attachment indices
-                // are remapped only on curve 0's vertices.
-                break;
+                // Attachment indices are remapped on the vertices of every curve action.
             }
 
 
@@ -2601,11 +2603,10 @@ namespace LanlaNor
                         Vector3 vBodyPt = Vector3.TransformCoordinate(Vector3.Empty, matGravity * this.Matrix);
 
                         // If gravity would take the body below the ground height, it is moved back
-                        // up by its Y along the gravity direction. The ground height is read but
-                        // not subtracted in the correction.
+                        // up by its depth below the ground along the gravity direction.
                         if (vBodyPt.Y - graphicWindow.GroundHeightField(vBodyPt.X, vBodyPt.Y, vBodyPt.Z).height < 0f)
                         {
-                            matGravity = matGravity * Matrix.Translation(vBodyPt.Y * vGravityDir);
+                            matGravity = matGravity * Matrix.Translation((vBodyPt.Y - graphicWindow.GroundHeightField(vBodyPt.X, vBodyPt.Y, vBodyPt.Z).height) * vGravityDir);
                         }
                         this.explodeMatrice = matGravity;
                     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Data;
+using System.Globalization;
 using System.Xml;
 using System.Drawing;
 using System.Web;
@@ -614,7 +615,7 @@ namespace LanlaNor.AnimationDesign
 						{
 							case XmlNodeType.Element:
 								string s = reader.Name;
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Text:
 								// If there are several text nodes, the last one wins.
@@ -647,7 +648,7 @@ namespace LanlaNor.AnimationDesign
 						{
 							case XmlNodeType.Element:
 								string s = reader.Name;
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Text:
 								array = ReadFloatArrayFromString(reader.Value);
@@ -678,7 +679,7 @@ namespace LanlaNor.AnimationDesign
 						{
 							case XmlNodeType.Element:
 								string s = reader.Name;
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Text:
 								array = ReadIntArrayFromString(reader.Value);
@@ -709,7 +710,7 @@ namespace LanlaNor.AnimationDesign
 						{
 							case XmlNodeType.Element:
 								string s = reader.Name;
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Text:
 								array = ReadUIntArrayFromString(reader.Value);
@@ -747,7 +748,7 @@ namespace LanlaNor.AnimationDesign
 										val = ReadFloatFromFloatElement(reader);
 										break;
 									default:
-										reader.Skip();
+										SkipElementToEnd(reader);
 										break;
 								}
 								break;
@@ -777,12 +778,12 @@ namespace LanlaNor.AnimationDesign
 						{
 							case XmlNodeType.Element:
 								string s = reader.Name;
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Text:
-								// float.Parse with no culture argument uses the current culture's
-								// number format.
-								val = My3DUtil.CorrectFloatValue(float.Parse(reader.Value));
+								// float.Parse uses the invariant culture, so the decimal
+								// separator expected is always '.'.
+								val = My3DUtil.CorrectFloatValue(float.Parse(reader.Value, CultureInfo.InvariantCulture));
 								break;
 							case XmlNodeType.EndElement:
 								if(reader.Name != name)
@@ -817,7 +818,7 @@ namespace LanlaNor.AnimationDesign
 										val = ReadColorFromColorElement(reader);
 										break;
 									default:
-										reader.Skip();
+										SkipElementToEnd(reader);
 										break;
 								}
 								break;
@@ -848,7 +849,7 @@ namespace LanlaNor.AnimationDesign
 						{
 							case XmlNodeType.Element:
 								string s = reader.Name;
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Text:
 								val = ReadColorFromString(reader.Value);

@@ -135,7 +135,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 							case XmlNodeType.Whitespace:
@@ -189,7 +189,7 @@ namespace LanlaNor.AnimationDesign
 				public Vector3 vTxCoord;
 
 				/// <summary>
-				/// The normal is copied into a new ReferenceVector3, so changing the clone's normal
+				/// The normal and the colour are copied into new ReferenceVector3s, so changing the clone's
 				/// leaves the original untouched. Sources are shared references.
 				/// </summary>
 				public Collada.PolyPoint Clone()
@@ -199,9 +199,13 @@ namespace LanlaNor.AnimationDesign
 						polyIndex = this.polyIndex,
 						vertexIndex = this.vertexIndex,
 						vertexSource = this.vertexSource,
+						vPos = this.vPos,
 						normalIndex = this.normalIndex,
 						normalSource = this.normalSource,
 						vNormal = ((this.vNormal == null) ? null : new ReferenceVector3(this.vNormal.v)),
+						colorIndex = this.colorIndex,
+						colorSource = this.colorSource,
+						vColor = ((this.vColor == null) ? null : new ReferenceVector3(this.vColor.v)),
 						txCoordIndex = this.txCoordIndex,
 						txCoordSource = this.txCoordSource,
 						vTxCoord = this.vTxCoord
@@ -256,7 +260,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;
@@ -303,7 +307,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;
@@ -350,7 +354,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;
@@ -480,7 +484,7 @@ namespace LanlaNor.AnimationDesign
 											break;
 										}
 									}
-									reader.Skip();
+									SkipElementToEnd(reader);
 									break;
 								}
 							case XmlNodeType.Comment:
@@ -526,7 +530,7 @@ namespace LanlaNor.AnimationDesign
 											break;
 										}
 									}
-									reader.Skip();
+									SkipElementToEnd(reader);
 									break;
 								}
 							case XmlNodeType.Comment:
@@ -616,7 +620,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;
@@ -688,7 +692,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;
@@ -749,7 +753,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;
@@ -808,7 +812,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;
@@ -883,7 +887,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;
@@ -954,7 +958,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;
@@ -1024,7 +1028,7 @@ namespace LanlaNor.AnimationDesign
 											break;
 										}
 									}
-									reader.Skip();
+									SkipElementToEnd(reader);
 									break;
 								}
 							case XmlNodeType.Comment:
@@ -1089,7 +1093,7 @@ namespace LanlaNor.AnimationDesign
 											break;
 										}
 									}
-									reader.Skip();
+									SkipElementToEnd(reader);
 									break;
 								}
 							case XmlNodeType.Comment:
@@ -1168,7 +1172,7 @@ namespace LanlaNor.AnimationDesign
 						switch (nodeType)
 						{
 							case XmlNodeType.Element:
-								reader.Skip();
+								SkipElementToEnd(reader);
 								break;
 							case XmlNodeType.Comment:
 								break;

@@ -169,6 +169,13 @@ namespace LanlaNor.Tests.Designer
 		}
 
 		[Fact]
+		public void ExportSaveDialog_KeepsTheChosenFolderForTheNextDialog()
+		{
+			Export(".3ds", "arm_x.3ds", Dialogs.FileName(Out("arm_x.3ds")));
+			Assert.Equal(outFolder, form.graphicWindow.currentDirectory);
+		}
+
+		[Fact]
 		public void ExportCollada_WritesTheFile()
 		{
 			Export(".dae", "arm_x.dae", Dialogs.Then(Dialogs.Click("Export"), Dialogs.Cancel), Dialogs.FileName(Out("arm_x.dae")));
@@ -220,6 +227,23 @@ namespace LanlaNor.Tests.Designer
 				form.SaveAnimation();
 			}
 			Assert.NotNull(BaseExplorerOperation.TreeNodeSorter.FindTreeNodeCascade(form.treeViewAnimation.Nodes, false, "Standard", "Moves", "Wave"));
+		}
+
+		/// <summary>Before an animation is saved, texture animations of meshes the character does not have are dropped.</summary>
+		[Fact]
+		public void OrphanedTextureAnimation_IsRemoved()
+		{
+			ImportedAnimation();
+			Character character = form.LoadSelectedCharacter();
+			string meshGuid = (string)AnimationStorer.GetCharacterIndividualDataSet(character.characterID).Tables["CharacterMeshTable"].Rows[0]["GUID"];
+			TextureContainerCharacter txContainer = new TextureContainerCharacter(-1, -1, string.Empty, false, "tx", string.Empty, string.Empty,
+				string.Empty, false, null, null, form.graphicWindow, true, false);
+			TextureAnimationObject textures = character.boneAction.textureAnimationObject = new TextureAnimationObject(character.boneAction);
+			textures.SetTextureAnimation(meshGuid, null, txContainer, false, false, 1f, 1);
+			textures.SetTextureAnimation(Guid.NewGuid().ToString(), null, txContainer, false, false, 1f, 1);
+
+			AnimationStorer.RemoveOrhpanedAniTexture(character, null);
+			Assert.Equal(new object[] { meshGuid }, TextureAnimationObject.GetKeys(textures).ToArray());
 		}
 
 		[Fact]
@@ -405,6 +429,9 @@ namespace LanlaNor.Tests.Designer
 
 		public Dialogs(params Action<Form>[] answers)
 		{
+			// Mono's file dialog opens the Desktop when the folder it showed last (kept in ~/.mono) has gone with
+			// a test's temporary folder, and stops with a message where there is no Desktop.
+			Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolderOption.DoNotVerify));
 			this.answers = new Queue<Action<Form>>(answers);
 			timer.Interval = 100;
 			timer.Tick += Tick;
