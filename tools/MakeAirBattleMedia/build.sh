@@ -4,11 +4,11 @@
 # Needs mono's mcs and the built DirectX stand-in (dotnet build LanlaNor.csproj first).
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
-root=$(cd "$here/../../.." && pwd)
+root=$(cd "$here/../.." && pwd)
 out=${1:-/tmp/MakeAirBattleMedia}
 mkdir -p "$out"
 cp "$root/stubs/DirectX/bin/Debug/net48/Microsoft.DirectX.dll" "$out/"
 mcs -nologo -out:"$out/LanlaNor.exe" -r:"$out/Microsoft.DirectX.dll" -r:System.Drawing.dll -r:System.Windows.Forms.dll \
-  "$here/MakeAirBattleMedia.cs" "$root/003_LanlaNor/src/AirplaneMisProperties.cs" \
-  "$root/003_LanlaNor/src/IslandProperty.cs" "$root/003_LanlaNor/src/AircraftType.cs"
+  "$here/MakeAirBattleMedia.cs" "$root/LanlaNor/AirplaneMisProperties.cs" \
+  "$root/LanlaNor/IslandProperty.cs" "$root/LanlaNor/AircraftType.cs"
 mono "$out/LanlaNor.exe" "$root"
