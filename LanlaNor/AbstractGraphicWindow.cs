@@ -1706,7 +1706,7 @@ namespace LanlaNor
                         lightTarg.Deferred = lightSrc.Deferred;
                         lightTarg.Diffuse = lightSrc.Diffuse;
                         lightTarg.Direction = lightSrc.Direction;
-                        lightTarg.Enabledk = lightSrc.Enabledk;
+                        lightTarg.Enabled = lightSrc.Enabled;
                         lightTarg.Falloff = lightSrc.Falloff;
                         lightTarg.InnerConeAngle = lightSrc.InnerConeAngle;
                         lightTarg.OuterConeAngle = lightSrc.OuterConeAngle;
@@ -2002,7 +2002,7 @@ namespace LanlaNor
                 LightObject light = lights[i];
                 if(i < 1)
                 {
-                    light.Enabledk = true;
+                    light.Enabled = true;
                     light.Type = LightType.Directional;
                     light.Diffuse = Color.Black;
                     light.Ambient = Color.White;
@@ -2028,7 +2028,7 @@ namespace LanlaNor
                 }
                 else
                 {
-                    light.Enabledk = false;
+                    light.Enabled = false;
                 }
                 light.Apply(false);
             }
@@ -2047,22 +2047,22 @@ namespace LanlaNor
                     LightObject light = lights[i];
                     light.Type = LightType.Directional;
                     light.Direction = Vector3.Empty;
-                    light.Enabledk = false;
+                    light.Enabled = false;
                 }
             }
             ResetLightingDataDir();
             LightObject firstLight = lights[0];
-            firstLight.Enabledk = firstLightEnabled;
+            firstLight.Enabled = firstLightEnabled;
             firstLight.Type = LightType.Directional;
             firstLightDir.Normalize();
             firstLight.Direction = firstLightDir;
             LightObject secondLight = lights[1];
-            secondLight.Enabledk = secondLightEnabled;
+            secondLight.Enabled = secondLightEnabled;
             secondLight.Type = LightType.Directional;
             secondLightDir.Normalize();
             secondLight.Direction = secondLightDir;
             LightObject thirdLight = lights[2];
-            thirdLight.Enabledk = thirdLightEnabled;
+            thirdLight.Enabled = thirdLightEnabled;
             thirdLight.Type = LightType.Directional;
             thirdLightDir.Normalize();
             thirdLight.Direction = thirdLightDir;
@@ -2082,7 +2082,7 @@ namespace LanlaNor
                     LightObject light = lights[i];
                     light.Type = LightType.Directional;
                     light.Direction = Vector3.Empty;
-                    light.Enabledk = false;
+                    light.Enabled = false;
                 }
             }
             ResetLightingDataColor();
@@ -2092,19 +2092,19 @@ namespace LanlaNor
                     presentTarget.device.RenderState.Ambient = globalAmbientColor;
             }
             LightObject firstLight = lights[0];
-            firstLight.Enabledk = firstLightEnabled;
+            firstLight.Enabled = firstLightEnabled;
             firstLight.Type = LightType.Directional;
             firstLight.Diffuse = firstLightColor;
             firstLight.Ambient = firstLightColorAmbient;
             firstLight.Specular = firstLightColorSpecular;
             LightObject secondLight = lights[1];
-            secondLight.Enabledk = secondLightEnabled;
+            secondLight.Enabled = secondLightEnabled;
             secondLight.Type = LightType.Directional;
             secondLight.Diffuse = secondLightColor;
             secondLight.Ambient = secondLightColorAmbient;
             secondLight.Specular = secondLightColorSpecular;
             LightObject thirdLight = lights[2];
-            thirdLight.Enabledk = thirdLightEnabled;
+            thirdLight.Enabled = thirdLightEnabled;
             thirdLight.Type = LightType.Directional;
             thirdLight.Diffuse = thirdLightColor;
             thirdLight.Ambient = thirdLightColorAmbient;
@@ -2127,7 +2127,7 @@ namespace LanlaNor
                     LightObject light = lights[i];
                     light.Type = LightType.Directional;
                     light.Direction = Vector3.Empty;
-                    light.Enabledk = false;
+                    light.Enabled = false;
                 }
             }
             BlackOutLightingDataColor();
@@ -2137,19 +2137,19 @@ namespace LanlaNor
                     presentTarget.device.RenderState.Ambient = globalAmbientColor;
             }
             LightObject firstLight = lights[0];
-            firstLight.Enabledk = firstLightEnabled;
+            firstLight.Enabled = firstLightEnabled;
             firstLight.Type = LightType.Directional;
             firstLight.Diffuse = firstLightColor;
             firstLight.Ambient = firstLightColorAmbient;
             firstLight.Specular = firstLightColorSpecular;
             LightObject secondLight = lights[1];
-            secondLight.Enabledk = secondLightEnabled;
+            secondLight.Enabled = secondLightEnabled;
             secondLight.Type = LightType.Directional;
             secondLight.Diffuse = secondLightColor;
             secondLight.Ambient = secondLightColorAmbient;
             secondLight.Specular = secondLightColorSpecular;
             LightObject thirdLight = lights[2];
-            thirdLight.Enabledk = thirdLightEnabled;
+            thirdLight.Enabled = thirdLightEnabled;
             thirdLight.Type = LightType.Directional;
             thirdLight.Diffuse = thirdLightColor;
             thirdLight.Ambient = thirdLightColorAmbient;
@@ -2175,7 +2175,7 @@ namespace LanlaNor
                         LightObject light = lights[i];
                         light.Type = LightType.Directional;
                         light.Direction = Vector3.Empty;
-                        light.Enabledk = false;
+                        light.Enabled = false;
                     }
                 }
             }
@@ -2187,7 +2187,7 @@ namespace LanlaNor
             if(lights != null)
             {
                 LightObject firstLight = lights[0];
-                firstLight.Enabledk = firstLightEnabled;
+                firstLight.Enabled = firstLightEnabled;
                 firstLight.Type = LightType.Directional;
                 firstLightDir.Normalize();
                 firstLight.Direction = firstLightDir;
@@ -2195,7 +2195,7 @@ namespace LanlaNor
                 firstLight.Ambient = firstLightColorAmbient;
                 firstLight.Specular = firstLightColorSpecular;
                 LightObject secondLight = lights[1];
-                secondLight.Enabledk = secondLightEnabled;
+                secondLight.Enabled = secondLightEnabled;
                 secondLight.Type = LightType.Directional;
                 secondLightDir.Normalize();
                 secondLight.Direction = secondLightDir;
@@ -2203,7 +2203,7 @@ namespace LanlaNor
                 secondLight.Ambient = secondLightColorAmbient;
                 secondLight.Specular = secondLightColorSpecular;
                 LightObject thirdLight = lights[2];
-                thirdLight.Enabledk = thirdLightEnabled;
+                thirdLight.Enabled = thirdLightEnabled;
                 thirdLight.Type = LightType.Directional;
                 thirdLightDir.Normalize();
                 thirdLight.Direction = thirdLightDir;
@@ -2388,7 +2388,7 @@ namespace LanlaNor
             private AbstractGraphicWindow graphicWindow;
 						
             public int index;
-            public bool Enabledk;
+            public bool Enabled;
             public Vector3 Direction;
             public Vector3 Position;
             public Color Diffuse;
@@ -2422,7 +2422,7 @@ namespace LanlaNor
             public LightObject Clone()
             {
                 LightObject light = new LightObject(graphicWindow, index);
-                light.Enabledk = this.Enabledk;
+                light.Enabled = this.Enabled;
                 light.Type = this.Type;
                 light.Direction = this.Direction;
                 light.Position = this.Position;                
@@ -2441,7 +2441,7 @@ namespace LanlaNor
             }
             public void Reset()
             {
-                Enabledk = false;
+                Enabled = false;
                 Type = LightType.Directional;
                 Direction = Vector3.Empty;
                 Position = Vector3.Empty;
@@ -2463,7 +2463,7 @@ namespace LanlaNor
             /// </summary>
             public void Apply(AbstractGraphicWindow.LightObject sourceLight)
             {
-                Enabledk = sourceLight.Enabledk;
+                Enabled = sourceLight.Enabled;
                 Type = sourceLight.Type;
                 Direction = sourceLight.Direction;
                 Position = sourceLight.Position;
@@ -2499,7 +2499,7 @@ namespace LanlaNor
                         presentTarget.device.Lights[this.index].Diffuse = Diffuse;
                         presentTarget.device.Lights[this.index].Ambient = Ambient;
                         presentTarget.device.Lights[this.index].Specular = Specular;
-                        presentTarget.device.Lights[this.index].Enabled = Enabledk;
+                        presentTarget.device.Lights[this.index].Enabled = Enabled;
                         presentTarget.device.Lights[this.index].Attenuation0 = Attenuation0;
                         presentTarget.device.Lights[this.index].Attenuation1 = Attenuation1;
                         presentTarget.device.Lights[this.index].Attenuation2 = Attenuation2;
@@ -2518,7 +2518,7 @@ namespace LanlaNor
             /// </summary>
             public void RefreshEnable()
             {
-                if(Enabledk)
+                if(Enabled)
                     graphicWindow.device.Lights[index].Enabled = true;
             }
         }

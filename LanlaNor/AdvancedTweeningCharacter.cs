@@ -612,7 +612,7 @@ namespace LanlaNor
                 // directional term while colours are still passed.
                 if (device.RenderState.Lighting)
                 {
-                    if (graphicWindow.lights[0].Enabledk)
+                    if (graphicWindow.lights[0].Enabled)
                     {
                         Vector3 vec3Dir = device.Lights[0].Direction;
                         vec3Dir.Normalize();
@@ -634,7 +634,7 @@ namespace LanlaNor
                         effect.SetValue("LightColorSpecular0", new Vector4(device.Lights[0].SpecularColor.Red, device.Lights[0].SpecularColor.Green, device.Lights[0].SpecularColor.Blue, device.Lights[0].SpecularColor.Alpha));
                     }
 
-                    if (graphicWindow.lights[1].Enabledk)
+                    if (graphicWindow.lights[1].Enabled)
                     {
                         Vector3 vec3Dir = device.Lights[1].Direction;
                         vec3Dir.Normalize();
@@ -791,14 +791,14 @@ namespace LanlaNor
                                             // of the global ambient and the ambient of each
                                             // enabled light, e.g. 0.5 * (0.2 + 0.3 + 0) = 0.25.
                                             float ar = material.AmbientColor.Red * (graphicAmbient.Red +
-                                                (graphicWindow.lights[0].Enabledk ? device.Lights[0].AmbientColor.Red : 0.0f) +
-                                                (graphicWindow.lights[1].Enabledk ? device.Lights[1].AmbientColor.Red : 0.0f));
+                                                (graphicWindow.lights[0].Enabled ? device.Lights[0].AmbientColor.Red : 0.0f) +
+                                                (graphicWindow.lights[1].Enabled ? device.Lights[1].AmbientColor.Red : 0.0f));
                                             float ag = material.AmbientColor.Green * (graphicAmbient.Green +
-                                                (graphicWindow.lights[0].Enabledk ? device.Lights[0].AmbientColor.Green : 0.0f) +
-                                                (graphicWindow.lights[1].Enabledk ? device.Lights[1].AmbientColor.Green : 0.0f));
+                                                (graphicWindow.lights[0].Enabled ? device.Lights[0].AmbientColor.Green : 0.0f) +
+                                                (graphicWindow.lights[1].Enabled ? device.Lights[1].AmbientColor.Green : 0.0f));
                                             float ab = material.AmbientColor.Blue * (graphicAmbient.Blue +
-                                                (graphicWindow.lights[0].Enabledk ? device.Lights[0].AmbientColor.Blue : 0.0f) +
-                                                (graphicWindow.lights[1].Enabledk ? device.Lights[1].AmbientColor.Blue : 0.0f));
+                                                (graphicWindow.lights[0].Enabled ? device.Lights[0].AmbientColor.Blue : 0.0f) +
+                                                (graphicWindow.lights[1].Enabled ? device.Lights[1].AmbientColor.Blue : 0.0f));
                                             float aa = (float)material.AmbientColor.Alpha;
 
                                             effect.SetValue("AmbientColor", new Vector4(ar, ag, ab, aa));
@@ -945,14 +945,14 @@ namespace LanlaNor
                                     if (device.RenderState.Lighting)
                                     {
                                         float ar = material.AmbientColor.Red * (graphicAmbient.Red +
-                                            (graphicWindow.lights[0].Enabledk ? device.Lights[0].AmbientColor.Red : 0.0f) +
-                                            (graphicWindow.lights[1].Enabledk ? device.Lights[1].AmbientColor.Red : 0.0f));
+                                            (graphicWindow.lights[0].Enabled ? device.Lights[0].AmbientColor.Red : 0.0f) +
+                                            (graphicWindow.lights[1].Enabled ? device.Lights[1].AmbientColor.Red : 0.0f));
                                         float ag = material.AmbientColor.Green * (graphicAmbient.Green +
-                                            (graphicWindow.lights[0].Enabledk ? device.Lights[0].AmbientColor.Green : 0.0f) +
-                                            (graphicWindow.lights[1].Enabledk ? device.Lights[1].AmbientColor.Green : 0.0f));
+                                            (graphicWindow.lights[0].Enabled ? device.Lights[0].AmbientColor.Green : 0.0f) +
+                                            (graphicWindow.lights[1].Enabled ? device.Lights[1].AmbientColor.Green : 0.0f));
                                         float ab = material.AmbientColor.Blue * (graphicAmbient.Blue +
-                                            (graphicWindow.lights[0].Enabledk ? device.Lights[0].AmbientColor.Blue : 0.0f) +
-                                            (graphicWindow.lights[1].Enabledk ? device.Lights[1].AmbientColor.Blue : 0.0f));
+                                            (graphicWindow.lights[0].Enabled ? device.Lights[0].AmbientColor.Blue : 0.0f) +
+                                            (graphicWindow.lights[1].Enabled ? device.Lights[1].AmbientColor.Blue : 0.0f));
                                         float aa = (float)material.AmbientColor.Alpha;
 
                                         effect.SetValue("AmbientColor", new Vector4(ar, ag, ab, aa));

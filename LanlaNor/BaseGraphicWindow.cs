@@ -99,12 +99,12 @@ namespace LanlaNor
 
                             for (int i = 0; i < lights.Length; i++)
                             {
-                                lightEnablesSave[i] = lights[i].Enabledk ;
-                                if (lights[i].Enabledk)
+                                lightEnablesSave[i] = lights[i].Enabled ;
+                                if (lights[i].Enabled)
                                 {
                                     if (i != 0)
                                     {
-                                        lights[i].Enabledk = false;
+                                        lights[i].Enabled = false;
                                         lights[i].Apply(false);
                                     }
                                 }
@@ -118,9 +118,9 @@ namespace LanlaNor
                         // re-applied.
                         for (int i = 0; i < lights.Length; i++)
                         {
-                            if (lights[i].Enabledk != lightEnablesSave[i])
+                            if (lights[i].Enabled != lightEnablesSave[i])
                             {
-                                lights[i].Enabledk = lightEnablesSave[i];
+                                lights[i].Enabled = lightEnablesSave[i];
                                 lights[i].Apply(false);
                             }
                         }
@@ -1685,7 +1685,7 @@ namespace LanlaNor
                         lookDir.Normalize();
 
                         lights[0].Direction = lookDir;
-                        lights[0].Enabledk = true;
+                        lights[0].Enabled = true;
                         lights[0].Apply(false);
                     }
 
@@ -2369,17 +2369,17 @@ namespace LanlaNor
                     key.SetValue("GlobalAmbientColor", GlobalAmbientColor.ToArgb().ToString());
 
                     key.SetValue("HeadLightOn", HeadLightOn ? "True" : "False");
-                    key.SetValue("FirstLightEnabled", lights[0].Enabledk ? "True" : "False");
+                    key.SetValue("FirstLightEnabled", lights[0].Enabled ? "True" : "False");
                     key.SetValue("FirstLightColor", lights[0].Diffuse.ToArgb().ToString());
                     key.SetValue("FirstLightColorAmbient", lights[0].Ambient.ToArgb().ToString());
                     key.SetValue("FirstLightColorSpecular", lights[0].Specular.ToArgb().ToString());
 
-                    key.SetValue("SecondLightEnabled", lights[1].Enabledk ? "True" : "False");
+                    key.SetValue("SecondLightEnabled", lights[1].Enabled ? "True" : "False");
                     key.SetValue("SecondLightColor", lights[1].Diffuse.ToArgb().ToString());
                     key.SetValue("SecondLightColorAmbient", lights[1].Ambient.ToArgb().ToString());
                     key.SetValue("SecondLightColorSpecular", lights[1].Specular.ToArgb().ToString());
 
-                    key.SetValue("ThirdLightEnabled", lights[2].Enabledk ? "True" : "False");
+                    key.SetValue("ThirdLightEnabled", lights[2].Enabled ? "True" : "False");
                     key.SetValue("ThirdLightColor", lights[2].Diffuse.ToArgb().ToString());
                     key.SetValue("ThirdLightColorAmbient", lights[2].Ambient.ToArgb().ToString());
                     key.SetValue("ThirdLightColorSpecular", lights[2].Specular.ToArgb().ToString());
@@ -2674,7 +2674,7 @@ namespace LanlaNor
                 {
                     get
                     {
-                        return lightManager.graphicWindow.lights[index].Enabledk ;
+                        return lightManager.graphicWindow.lights[index].Enabled ;
                     }
                 }
 

@@ -364,7 +364,7 @@ namespace LanlaNor
 					light.Direction = vDir;
 					// The light sits at the bone's origin.
 					light.Position = Vector3.TransformCoordinate( Vector3.Empty, mTotal);
-					light.Enabledk = true;
+					light.Enabled = true;
 					light.Type = ((LightCharacterAnimation)this.boneAction).lightType;
 					light.Diffuse = this.diffuse;
 					light.Ambient = this.ambient;

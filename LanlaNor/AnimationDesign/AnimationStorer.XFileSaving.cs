@@ -38,7 +38,7 @@ namespace LanlaNor.AnimationDesign
                 graphicWindow.SetEnvironmentLighting(true);
                 // Light 2 is switched off for the thumbnail only. ApplyLights(list) at the end
                 // brings back the saved light set.
-                graphicWindow.lights[2].Enabledk = false;
+                graphicWindow.lights[2].Enabled = false;
                 graphicWindow.lights[2].Apply(false);
                 global::GraphicsMesh mesh = null;
                 Texture texture = null;

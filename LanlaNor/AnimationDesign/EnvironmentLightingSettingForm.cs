@@ -614,20 +614,20 @@ namespace LanlaNor.AnimationDesign
 
         private void btnResetColor_Click(object sender, EventArgs e)
         {
-            // Each light's Enabledk flag is saved before the reset and restored afterwards, so
+            // Each light's Enabled flag is saved before the reset and restored afterwards, so
             // resetting colors never switches a light on or off; only lights whose flag changed
             // are reapplied.
             bool[] sts = new bool[graphicWindow.lights.Length];
             for (int i = 0; i < graphicWindow.lights.Length; i++)
-                sts[i] = graphicWindow.lights[i].Enabledk;
+                sts[i] = graphicWindow.lights[i].Enabled;
 
             graphicWindow.ResetLightColors();
             SetColorLbelBackColor();
 
             for (int i = 0; i < graphicWindow.lights.Length; i++)
-                if (graphicWindow.lights[i].Enabledk != sts[i])
+                if (graphicWindow.lights[i].Enabled != sts[i])
                 {
-                    graphicWindow.lights[i].Enabledk = sts[i];
+                    graphicWindow.lights[i].Enabled = sts[i];
                     graphicWindow.lights[i].Apply(false);
                 }
 
@@ -637,20 +637,20 @@ namespace LanlaNor.AnimationDesign
 
         private void btnBlackOut_Click(object sender, EventArgs e)
         {
-            // Same save and restore of Enabledk as the color reset, so blacking out changes colors
+            // Same save and restore of Enabled as the color reset, so blacking out changes colors
             // only and leaves each light's on or off state as it was.
             bool[] sts = new bool[graphicWindow.lights.Length];
             for (int i = 0; i < graphicWindow.lights.Length; i++)
-                sts[i] = graphicWindow.lights[i].Enabledk;
+                sts[i] = graphicWindow.lights[i].Enabled;
 
             graphicWindow.BlackOutLightColors();
             SetColorLbelBackColor();
 
             for (int i = 0; i < graphicWindow.lights.Length; i++)
             {
-                if (graphicWindow.lights[i].Enabledk != sts[i])
+                if (graphicWindow.lights[i].Enabled != sts[i])
                 {
-                    graphicWindow.lights[i].Enabledk = sts[i];
+                    graphicWindow.lights[i].Enabled = sts[i];
                     graphicWindow.lights[i].Apply(false);
                 }
             }

@@ -156,7 +156,7 @@ namespace LanlaNor.AnimationDesign
                                         // consecutive indices 0, 1, 2... in creation order.
                                         AbstractGraphicWindow.LightObject graphicLight = new AbstractGraphicWindow.LightObject(graphicWindow, lightObjects.Count);
                                         lightObjects.Add(graphicLight);
-                                        graphicLight.Enabledk = true;
+                                        graphicLight.Enabled = true;
                                         graphicLight.Diffuse = light.color_common;
                                         graphicLight.Ambient = light.ambientColor;
                                         graphicLight.Specular = light.specularColor;
