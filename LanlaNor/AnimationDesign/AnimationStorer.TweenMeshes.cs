@@ -10,11 +10,6 @@ using System.Windows.Forms;
 using LanlaNor.FileManagerTwoPointOne;
 using LanlaNor;
 using Device = Microsoft.DirectX.Direct3D.Device;
-using MMesh = Microsoft.DirectX.Direct3D.Mesh;
-using MSkinInformation = Microsoft.DirectX.Direct3D.SkinInformation;
-using MEffect = Microsoft.DirectX.Direct3D.Effect;
-using MFile = System.IO.File;
-using MDirectory = System.IO.Directory;
 
 namespace LanlaNor.AnimationDesign {
 	public partial class AnimationStorer {
@@ -81,7 +76,7 @@ namespace LanlaNor.AnimationDesign {
 		/// adjacency as the first stored mesh in CharacterMeshTable. Otherwise it returns a message
 		/// for the user. Any exception, including an empty table, is reported as a load failure.
 		/// </summary>
-		public static string CheckIfMeshCompatible(Device device, DataSet ds, int characterID, MMesh meshToCheck, int[] adj) {
+		public static string CheckIfMeshCompatible(Device device, DataSet ds, int characterID, Mesh meshToCheck, int[] adj) {
 			try {
 				int originalID = (int)ds.Tables["CharacterMeshTable"].Rows[0]["ID"];
 				ExtendedMaterial[] exMaterials = null;
@@ -92,7 +87,7 @@ namespace LanlaNor.AnimationDesign {
 				ArrayList streams;
 				ArrayList textureAlphaStates;
 				CharacterSourceClerk.Read(meshFilename, out meshStream, out textureFilenamesToRead, out streams, out textureAlphaStates);
-				MMesh tempMesh = MMesh.FromStream(meshStream, MeshFlags.SystemMemory, device, out adjStream, out exMaterials);
+				Mesh tempMesh = Mesh.FromStream(meshStream, MeshFlags.SystemMemory, device, out adjStream, out exMaterials);
 				// Adjacency holds three ints per face, e.g. 100 faces give 300 entries, matching
 				// the layout of the adj argument.
 				int[] jumi = (int[])adjStream.Read(typeof(int), tempMesh.NumberFaces * 3);
@@ -185,10 +180,10 @@ namespace LanlaNor.AnimationDesign {
 				ArrayList streams = null;
 				ArrayList textureAlphaStates = null;
 				CharacterSourceClerk.Read(meshFilename, out meshStream, out textureFilenames, out streams, out textureAlphaStates);
-				MMesh tempMesh1 = MMesh.FromStream(meshStream, MeshFlags.SystemMemory, device, out adj, out materials);
+				Mesh tempMesh1 = Mesh.FromStream(meshStream, MeshFlags.SystemMemory, device, out adj, out materials);
 				// Cloning to TweenVertex.Format gives every stored mesh the same vertex layout, so
 				// the vertex arrays can be copied field by field below.
-				MMesh tempMesh2 = tempMesh1.Clone(MeshFlags.SystemMemory, TweenVertex.Format, device);
+				Mesh tempMesh2 = tempMesh1.Clone(MeshFlags.SystemMemory, TweenVertex.Format, device);
 				tempMesh1.Dispose();
 				tempMesh1 = tempMesh2;
 				numVertices = tempMesh1.NumberVertices;
@@ -348,8 +343,8 @@ namespace LanlaNor.AnimationDesign {
 				int[] attrTable = null;
 				float[] blendTable = null;
 				CharacterSourceClerk.Read(meshFilename, out meshStream, out textureFilenames, out streams, out textureAlphaStates, out attrTable, out blendTable);
-				MMesh tempMesh1 = MMesh.FromStream(meshStream, MeshFlags.SystemMemory, device, out adj, out materials);
-				MMesh tempMesh2 = tempMesh1.Clone(MeshFlags.SystemMemory, TweenVertex.Format, device);
+				Mesh tempMesh1 = Mesh.FromStream(meshStream, MeshFlags.SystemMemory, device, out adj, out materials);
+				Mesh tempMesh2 = tempMesh1.Clone(MeshFlags.SystemMemory, TweenVertex.Format, device);
 				tempMesh1.Dispose();
 				tempMesh1 = tempMesh2;
 				// Blend weights apply only to target meshes. With a stored attribute table only
