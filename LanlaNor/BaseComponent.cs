@@ -95,37 +95,37 @@ namespace LanlaNor
 			// data checking 
 			// exceed array, wrong indices
 			int j;
-			bool yyy; 
-			int uuu;
-            // bb marks triangles to drop: those with an out-of-range index and those with a
+			bool indicesInRange; 
+			int corner;
+            // dropFace marks triangles to drop: those with an out-of-range index and those with a
             // repeated corner.
-            bool[] bb = new bool[faceIndices.Length / 3];
+            bool[] dropFace = new bool[faceIndices.Length / 3];
 			for (j = 0 ; j < faceIndices.Length / 3 ; j++)
 			{
-				yyy = true;
-				for (uuu = 0 ; uuu < 3 ; uuu++)
+				indicesInRange = true;
+				for (corner = 0 ; corner < 3 ; corner++)
 				{
-					int index = faceIndices[3 * j + uuu];
+					int index = faceIndices[3 * j + corner];
 					if (index < 0 || index >= meshPoints.Count)
 					{
-						yyy = false;
+						indicesInRange = false;
 						break;
 					}
 				}
 
-				if (!yyy)
+				if (!indicesInRange)
 				{
-					bb[j] = true;
+					dropFace[j] = true;
 					continue;
 				}
 
 				// Edges are registered before the duplicate-corner test, so a degenerate triangle
 				// still leaves its edges in the point's store. They are only turned into polygons
 				// if a valid face uses them.
-				for (uuu = 0 ; uuu < 3 ; uuu++)
+				for (corner = 0 ; corner < 3 ; corner++)
 				{
-					int index = faceIndices[3 * j + uuu];
-					int index1 = faceIndices[3 * j + (uuu + 1) % 3];
+					int index = faceIndices[3 * j + corner];
+					int index1 = faceIndices[3 * j + (corner + 1) % 3];
 
 					MeshPoint ptA = (MeshPoint)meshPoints[index];
 					MeshPoint ptB = (MeshPoint)meshPoints[index1];
@@ -143,7 +143,7 @@ namespace LanlaNor
 				// skipped.
 				if (yci == mci || yci == yycei || mci == yycei)
 				{
-					bb[j] = true;
+					dropFace[j] = true;
 					continue;
 				}
 			}
@@ -155,7 +155,7 @@ namespace LanlaNor
 			for (i_ = 0 ; i_ < newFaceMappings.Length ; i_++)
 			{
 				newFaceMappings[i_] = -1;
-                if (!bb[i_] && !bb[i_])
+                if (!dropFace[i_] && !dropFace[i_])
                 {
                     MeshEdge[] edgesP = new MeshEdge[3];
                     bool[] bsEs = new bool[3];
@@ -392,7 +392,7 @@ namespace LanlaNor
 
             meshEdges = null;
             meshFaces = null;
-            bb = null;
+            dropFace = null;
 
             // setup mapping
             ArrayList[] mapVertexes = new ArrayList[points.Length];
@@ -449,39 +449,39 @@ namespace LanlaNor
 			// data checking 
 			// exceed array, wrong indices
 			int j;
-			bool yyy; 
-			int uuu;
-			bool[] bb = new bool[arFaceIndices.Count];
+			bool indicesInRange; 
+			int corner;
+			bool[] dropFace = new bool[arFaceIndices.Count];
 			for (j = 0 ; j < arFaceIndices.Count ; j++)
 			{
 				int[] faceIndices = (int[])arFaceIndices[j];
 				// Polygons with fewer than three corners are dropped.
 				if (faceIndices.Length < 3)
 				{
-					bb[j] = true;
+					dropFace[j] = true;
 					continue;
 				}
-				yyy = true;
-				for (uuu = 0 ; uuu < faceIndices.Length ; uuu++)
+				indicesInRange = true;
+				for (corner = 0 ; corner < faceIndices.Length ; corner++)
 				{
-					int index = faceIndices[uuu];
+					int index = faceIndices[corner];
 					if (index < 0 || index >= meshPoints.Count)
 					{
-						yyy = false;
+						indicesInRange = false;
 						break;
 					}
 				}
 
-				if (!yyy)
+				if (!indicesInRange)
 				{
-					bb[j] = true;
+					dropFace[j] = true;
 					continue;
 				}
 
-				for (uuu = 0 ; uuu < faceIndices.Length ; uuu++)
+				for (corner = 0 ; corner < faceIndices.Length ; corner++)
 				{
-					int index = faceIndices[uuu];
-					int index1 = faceIndices[(uuu + 1) % faceIndices.Length];
+					int index = faceIndices[corner];
+					int index1 = faceIndices[(corner + 1) % faceIndices.Length];
 
 					MeshPoint ptA = (MeshPoint)meshPoints[index];
 					MeshPoint ptB = (MeshPoint)meshPoints[index1];
@@ -492,20 +492,20 @@ namespace LanlaNor
 				}
 
 				// Any repeated corner anywhere in the polygon drops it, not only adjacent repeats.
-				for (uuu = 0 ; uuu < faceIndices.Length ; uuu++)
+				for (corner = 0 ; corner < faceIndices.Length ; corner++)
 				{
-					int index = faceIndices[uuu];
+					int index = faceIndices[corner];
 					int k1;
-					for (k1 = uuu + 1 ; k1 < faceIndices.Length ; k1++)
+					for (k1 = corner + 1 ; k1 < faceIndices.Length ; k1++)
 					{
 						int index1 = faceIndices[k1];
 						if (index == index1)
 						{
-							bb[j] = true;
+							dropFace[j] = true;
 							break;
 						}
 					}
-					if (bb[j])
+					if (dropFace[j])
 						break;
 				}
 			}
@@ -517,7 +517,7 @@ namespace LanlaNor
 				int[] faceIndices = (int[])arFaceIndices[i_];
 
 				newFaceMappings[i_] = -1;
-				if (!bb[i_])
+				if (!dropFace[i_])
 				{
 					MeshEdge[] edgesP = new MeshEdge[faceIndices.Length];
 					bool[] bsEs = new bool[faceIndices.Length];
@@ -753,7 +753,7 @@ namespace LanlaNor
 
 			meshEdges = null;
 			meshFaces = null;
-			bb = null;
+			dropFace = null;
 			// Unlike the triangle version, every vertex is kept here, including ones no polygon
 			// uses.
 			component.vertices = vertsP;
