@@ -758,18 +758,18 @@ namespace LanlaNor.AnimationDesign
 		{
 			// LastIndexOf returns -1 when a separator is absent, so the whole string is returned.
 			// Both separator kinds are checked; for example, "C:\a/b.x" gives "b.x".
-			int aws = fullFileName.LastIndexOf('\\');
-			int awi = fullFileName.LastIndexOf('/');
-			int position = Math.Max(aws, awi);
+			int lastBackslash = fullFileName.LastIndexOf('\\');
+			int lastSlash = fullFileName.LastIndexOf('/');
+			int position = Math.Max(lastBackslash, lastSlash);
 			string value = fullFileName.Substring(position + 1, fullFileName.Length - position - 1);
 			return value;
 		}
 
 		public static string GetFilePathFromFileFullName(string fileFullName)
 		{
-			int aws = fileFullName.LastIndexOf('\\');
-			int awi = fileFullName.LastIndexOf('/');
-			int position = Math.Max(aws, awi);
+			int lastBackslash = fileFullName.LastIndexOf('\\');
+			int lastSlash = fileFullName.LastIndexOf('/');
+			int position = Math.Max(lastBackslash, lastSlash);
 			// The result always ends in a backslash, even when the input used '/'. For example,
 			// "C:\a\b.x" gives "C:\a\".
 			string value = fileFullName.Substring(0, position) + "\\";
