@@ -374,18 +374,18 @@ namespace LanlaNor.AnimationDesign
                 float secondsPerTime = secondsPerTimeScale / keysPerScale;
                 Matrix matRootPrev = Matrix.Identity;
                 float xLengthCharacterPrev = 1F;
-                float time_xx = 0;
+                float startTime = 0;
                 ArrayList terrainCharacters, charactersInPlay;
                 // Every character is posed at time 0 before the loop. Terrain characters are
                 // updated before the others.
-                ReorderCharactersBeforeUpdate(characters, time_xx, out terrainCharacters, out charactersInPlay);
+                ReorderCharactersBeforeUpdate(characters, startTime, out terrainCharacters, out charactersInPlay);
                 foreach (Character each in terrainCharacters)
                 {
-                    each.UpdateCharacter(time_xx);
+                    each.UpdateCharacter(startTime);
                 }
                 foreach (Character each in charactersInPlay)
                 {
-                    each.UpdateCharacter(time_xx);
+                    each.UpdateCharacter(startTime);
                 }
                 for (time = 0; time <= maxTime; time++)
                 {
