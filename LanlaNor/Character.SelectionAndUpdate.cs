@@ -858,12 +858,12 @@ namespace LanlaNor
             {
                 if (this.boneAction != null)
                 {
-                    Vector3 xx = new Vector3(this.boneAction.positionFrame.CombinedTransformationMatrix.M41,
+                    Vector3 positionFramePosition = new Vector3(this.boneAction.positionFrame.CombinedTransformationMatrix.M41,
                         this.boneAction.positionFrame.CombinedTransformationMatrix.M42, this.boneAction.positionFrame.CombinedTransformationMatrix.M43);
 
                     // Only horizontal drift is cancelled; Y is zeroed so vertical motion stays.
                     // For example, a move of (0.3, 0.1, -0.2) shifts Position by (-0.3, 0, 0.2).
-                    Vector3 diff = xx - baseOrig;
+                    Vector3 diff = positionFramePosition - baseOrig;
                     diff.Y = 0;
                     this.Position -= diff;
  
