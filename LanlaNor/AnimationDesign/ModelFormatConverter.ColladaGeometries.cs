@@ -491,8 +491,8 @@ namespace LanlaNor.AnimationDesign
                             {
                                 // Matrices are 16 floats each, and trailing floats short of a full
                                 // matrix are ignored, so 50 floats yield 3 matrices.
-                                int num1 = source.float_array.floats.Length / 16;
-                                for (int index1 = 0; index1 < num1; ++index1)
+                                int numMatrices = source.float_array.floats.Length / 16;
+                                for (int index1 = 0; index1 < numMatrices; ++index1)
                                 {
                                     float[] floatArray = new float[16];
                                     for (int index2 = 0; index2 < 16; ++index2)
