@@ -384,7 +384,7 @@ namespace LanlaNor.AnimationDesign
 
         }
 
-		public static void Xport(BoneAction action, TweeningCharacter tweeningCharacter, string groupName, string actionName)
+		public static void Export(BoneAction action, TweeningCharacter tweeningCharacter, string groupName, string actionName)
 		{
 		}
 
