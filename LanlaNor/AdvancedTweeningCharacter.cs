@@ -799,7 +799,7 @@ namespace LanlaNor
                                             float ab = material.AmbientColor.Blue * (graphicAmbient.Blue +
                                                 (graphicWindow.lights[0].Enabled ? device.Lights[0].AmbientColor.Blue : 0.0f) +
                                                 (graphicWindow.lights[1].Enabled ? device.Lights[1].AmbientColor.Blue : 0.0f));
-                                            float aa = (float)material.AmbientColor.Alpha;
+                                            float aa = material.AmbientColor.Alpha;
 
                                             effect.SetValue("AmbientColor", new Vector4(ar, ag, ab, aa));
                                             effect.SetValue("DiffuseIn", new Vector4(material.DiffuseColor.Red,
@@ -953,7 +953,7 @@ namespace LanlaNor
                                         float ab = material.AmbientColor.Blue * (graphicAmbient.Blue +
                                             (graphicWindow.lights[0].Enabled ? device.Lights[0].AmbientColor.Blue : 0.0f) +
                                             (graphicWindow.lights[1].Enabled ? device.Lights[1].AmbientColor.Blue : 0.0f));
-                                        float aa = (float)material.AmbientColor.Alpha;
+                                        float aa = material.AmbientColor.Alpha;
 
                                         effect.SetValue("AmbientColor", new Vector4(ar, ag, ab, aa));
                                         effect.SetValue("DiffuseIn", new Vector4(material.DiffuseColor.Red,
