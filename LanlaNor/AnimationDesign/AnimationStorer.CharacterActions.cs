@@ -397,7 +397,7 @@ namespace LanlaNor.AnimationDesign
 		{
 			settingsTree.Export(binaryWriter);
 
-			binaryWriter.Write((int)settingsTree.CountOfNodes);
+			binaryWriter.Write(settingsTree.CountOfNodes);
 			ArrayList queue = new ArrayList();
 			queue.Add(settingsTree);
 
@@ -407,7 +407,7 @@ namespace LanlaNor.AnimationDesign
 				queue.RemoveAt(0);
 
 				setting.Export(binaryWriter);
-				binaryWriter.Write((int)setting.ChildCount);
+				binaryWriter.Write(setting.ChildCount);
 				foreach(IKBoneSettingsTree child in setting.Children)
 				{
 					queue.Add(child);
