@@ -355,9 +355,9 @@ namespace LanlaNor.AnimationDesign
             axisVector.Normalize();
 
             writer.Write(-angle);
-            writer.Write((float)axisVector.X);
-            writer.Write((float)axisVector.Y);
-            writer.Write((float)axisVector.Z);
+            writer.Write(axisVector.X);
+            writer.Write(axisVector.Y);
+            writer.Write(axisVector.Z);
 
             WriteChunkInfoEnd(cin, st, writer);
 
