@@ -42,7 +42,7 @@ namespace LanlaNor
 		private Vector3[] wallCenters = new Vector3[6] ;
 
 		private int color = Color.White.ToArgb();
-		private int colorAlpha = (int)255;
+		private int colorAlpha = 255;
 		private bool brightened;
 		private int colorAniTexture = Color.White.ToArgb();
 
