@@ -855,7 +855,7 @@ namespace LanlaNor.AnimationDesign
 				r2["Scale"] = (float)sourceRow["Scale"];
 				r2["MeshID"] = destMeshID;
 				// Copied actions are never engaged.
-				r2["EngageID"] = (int)-1;
+				r2["EngageID"] = -1;
 				r2["IsStartAndEndFramesPositionTheSame"] = (bool)sourceRow["IsStartAndEndFramesPositionTheSame"];
 				r2["TotalAttachingFree"] = (bool)sourceRow["TotalAttachingFree"];
 				r2["TotalAttaching"] = (bool)sourceRow["TotalAttaching"];

@@ -299,10 +299,10 @@ frameTable.Columns.Add(new DataColumn("MatM44",  typeof(System.Single)));
 							}
 							else
 							{
-								dr["SpecClrA"] = (int)-1;
-								dr["SpecClrR"] = (int)-1;
-								dr["SpecClrB"] = (int)-1;
-								dr["SpecClrG"] = (int)-1;
+								dr["SpecClrA"] = -1;
+								dr["SpecClrR"] = -1;
+								dr["SpecClrB"] = -1;
+								dr["SpecClrG"] = -1;
 							}
 
 							dr["SpecularPower"] = character.SpecularPower;
