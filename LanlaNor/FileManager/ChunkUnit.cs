@@ -37,7 +37,7 @@ namespace LanlaNor.FileManager
             writer.Write (chunkCode);
             // Placeholder for the length; FinshChunkWriting overwrites it once the body size is
             // known.
-            writer.Write ((int)0);
+            writer.Write (0);
         }
         
         protected void FinshChunkWriting ( BinaryWriter writer  )
