@@ -649,8 +649,7 @@ namespace LanlaNor.AnimationDesign
             byte[] b = new byte[1];
             stream.Read(b, 0, 1);
             // BitConverter.ToBoolean treats any non-zero byte as true.
-            Boolean b1 = ToBoolean(b);
-            return b1;
+            return ToBoolean(b);
         }
 
         private static Char ToChar(byte[] bytes)
