@@ -18,8 +18,7 @@ namespace LanlaNor.AnimationDesign
         public static string ChangeFileExtension(string file)
         {
             int start = file.LastIndexOf('\\');
-            string theFile = file.Substring(start + 1, file.LastIndexOf('.') - start - 1) + ".JPG";
-            return theFile;
+            return file.Substring(start + 1, file.LastIndexOf('.') - start - 1) + ".JPG";
         }
 
         /// <summary>
