@@ -761,8 +761,7 @@ namespace LanlaNor.AnimationDesign
 			int lastBackslash = fullFileName.LastIndexOf('\\');
 			int lastSlash = fullFileName.LastIndexOf('/');
 			int position = Math.Max(lastBackslash, lastSlash);
-			string value = fullFileName.Substring(position + 1, fullFileName.Length - position - 1);
-			return value;
+			return fullFileName.Substring(position + 1, fullFileName.Length - position - 1);
 		}
 
 		public static string GetFilePathFromFileFullName(string fileFullName)
@@ -772,8 +771,7 @@ namespace LanlaNor.AnimationDesign
 			int position = Math.Max(lastBackslash, lastSlash);
 			// The result always ends in a backslash, even when the input used '/'. For example,
 			// "C:\a\b.x" gives "C:\a\".
-			string value = fileFullName.Substring(0, position) + "\\";
-			return value;
+			return fileFullName.Substring(0, position) + "\\";
 		}
 		public static void GetFilePathAndFileNameFromFullPath(string fullPath, out string filePath, out string fileName)
 		{
