@@ -636,8 +636,7 @@ namespace LanlaNor.AnimationDesign
 					if (floats.Length == 4) {
 						opacity = ModelFormatConverter.Collada.ConvertFloatToColorInt(floats[3]);
 					}
-					Color color = Color.FromArgb(opacity, red, green, blue);
-					return color;
+					return Color.FromArgb(opacity, red, green, blue);
 				}
 				return Color.White;
 			}
