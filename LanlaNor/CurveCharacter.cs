@@ -2683,8 +2683,7 @@ namespace LanlaNor
         public Matrix GetCurveSpaceMatrix()
         {
             FrameDerived boneInModelingSpace = frameRoot.FrameFirstChild != null ? (FrameDerived)frameRoot.FrameFirstChild : frameRoot;
-            Matrix boneMat = boneInModelingSpace.CombinedTransformationMatrix;
-            return boneMat;
+            return boneInModelingSpace.CombinedTransformationMatrix;
         }
 
         public CubicPoint GetCubicPoint(int curveIndex, int pointIndex)
