@@ -221,8 +221,8 @@ namespace LanlaNor
                 {
                     Particle particle = new Particle();
                     // Uniform angle in 0..2π; dividing by int.MaxValue keeps the fraction below 1.
-                    float thetaRadian = rand.Next(int.MaxValue) / 2147483647.0f * (float)Math.PI * 2.0f;
-                    float phiRadian = rand.Next(int.MaxValue) / 2147483647.0f * (float)Math.PI * 2.0f;
+                    float thetaRadian = rand.Next(int.MaxValue) / (float)int.MaxValue * (float)Math.PI * 2.0f;
+                    float phiRadian = rand.Next(int.MaxValue) / (float)int.MaxValue * (float)Math.PI * 2.0f;
                     // Radius in (0.5, 1], so particles fill a shell rather than collapsing on the
                     // centre.
                     float radius = 1 - ((float)rand.NextDouble() / 2);

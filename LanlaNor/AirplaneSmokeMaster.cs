@@ -45,8 +45,8 @@ namespace LanlaNor
 			while (particleGroups.Count*noInAGroup + particleGroup.particlesList.Count <  particlesLimit&&particleGroup.particlesList.Count<noInAGroup)
 			{
 				Particle particle = new Particle();
-				float angle1 = rand.Next(Int32.MaxValue) / 2147483647f * (float)Math.PI * 2;
-				float angle2 =  rand.Next(Int32.MaxValue) / 2147483647f * (float)Math.PI * 2;
+				float angle1 = rand.Next(Int32.MaxValue) / (float)Int32.MaxValue * (float)Math.PI * 2;
+				float angle2 =  rand.Next(Int32.MaxValue) / (float)Int32.MaxValue * (float)Math.PI * 2;
 				float decreaseValue = 1 - (float)rand.NextDouble()/2;
 				Vector3 pointVector = new Vector3(0,0,0);
 				pointVector.Z = angle2 * 15;
