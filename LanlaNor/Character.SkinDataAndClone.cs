@@ -227,7 +227,7 @@ namespace LanlaNor{
                                     }
                                     else
                                     {
-                                        // A frame counts as a support bone only when none of its
+                                        // A frame counts as a support bone when any of its
                                         // containers holds a mesh without skin information.
                                         bool failIsSupportBone = true;
                                         MeshContainer container = frame.MeshContainer;
