@@ -689,9 +689,10 @@ namespace LanlaNor
 						Vector3 newPos = Vector3.TransformCoordinate(Vector3.Empty, gravityMatrice * this.Matrix);
 						// When the fallen position is below the ground height, the piece is
 						// shifted back by its depth below the ground along local down.
-						if (newPos.Y - this.graphicWindow.GroundHeightField(newPos.X, newPos.Y, newPos.Z).height < 0)
+						float heightAboveGround = newPos.Y - this.graphicWindow.GroundHeightField(newPos.X, newPos.Y, newPos.Z).height;
+						if (heightAboveGround < 0)
 						{
-							gravityMatrice = gravityMatrice * Matrix.Translation((newPos.Y - this.graphicWindow.GroundHeightField(newPos.X, newPos.Y, newPos.Z).height) * gravityLocal);
+							gravityMatrice = gravityMatrice * Matrix.Translation(heightAboveGround * gravityLocal);
 						}
 
 						this.tweenExplodeMatrice = gravityMatrice;

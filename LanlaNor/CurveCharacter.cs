@@ -2604,9 +2604,10 @@ namespace LanlaNor
 
                         // If gravity would take the body below the ground height, it is moved back
                         // up by its depth below the ground along the gravity direction.
-                        if (vBodyPt.Y - graphicWindow.GroundHeightField(vBodyPt.X, vBodyPt.Y, vBodyPt.Z).height < 0f)
+                        float heightAboveGround = vBodyPt.Y - graphicWindow.GroundHeightField(vBodyPt.X, vBodyPt.Y, vBodyPt.Z).height;
+                        if (heightAboveGround < 0f)
                         {
-                            matGravity = matGravity * Matrix.Translation((vBodyPt.Y - graphicWindow.GroundHeightField(vBodyPt.X, vBodyPt.Y, vBodyPt.Z).height) * vGravityDir);
+                            matGravity = matGravity * Matrix.Translation(heightAboveGround * vGravityDir);
                         }
                         this.explodeMatrice = matGravity;
                     }

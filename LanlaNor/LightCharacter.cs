@@ -227,9 +227,10 @@ namespace LanlaNor
 
 						// When that position is below the ground height, a further offset along
 						// the local down vector scaled by its depth below the ground is applied.
-						if( vPos.Y - graphicWindow.GroundHeightField( vPos.X, vPos.Y, vPos.Z).height < 0.0f)
+						float heightAboveGround = vPos.Y - graphicWindow.GroundHeightField( vPos.X, vPos.Y, vPos.Z).height;
+						if( heightAboveGround < 0.0f)
 						{
-							mGravityAndExplode *= Matrix.Translation( (vPos.Y - graphicWindow.GroundHeightField( vPos.X, vPos.Y, vPos.Z).height)*vGravity);
+							mGravityAndExplode *= Matrix.Translation( heightAboveGround*vGravity);
 						}
 
 						explodeMatrice = mGravityAndExplode;

@@ -311,12 +311,12 @@ namespace LanlaNor
                 explodeGravityMatrice * Matrix );
             // Ground height is sampled at the exploded origin's world position. A negative
             // difference means the drop would sink the origin below the ground.
-            if( ( explodedOriginPosInWorld.Y - graphicWindow.GroundHeightField(
-                explodedOriginPosInWorld.X, explodedOriginPosInWorld.Y, explodedOriginPosInWorld.Z ).height ) < 0 )
+            float heightAboveGround = explodedOriginPosInWorld.Y - graphicWindow.GroundHeightField(
+                explodedOriginPosInWorld.X, explodedOriginPosInWorld.Y, explodedOriginPosInWorld.Z ).height;
+            if( heightAboveGround < 0 )
                 //the origin of the object is under the ground
                 //The gravity matrix should be corrected, so the origin doesn't go under the ground
-                explodeGravityMatrice *= Matrix.Translation( ( explodedOriginPosInWorld.Y - graphicWindow.GroundHeightField(
-                    explodedOriginPosInWorld.X, explodedOriginPosInWorld.Y, explodedOriginPosInWorld.Z ).height ) * down );
+                explodeGravityMatrice *= Matrix.Translation( heightAboveGround * down );
             explodeMatrice = explodeGravityMatrice;
         }
         //Created 03/29/05
